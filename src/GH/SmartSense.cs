@@ -1,0 +1,97 @@
+using System.Collections.Generic;
+using System.Linq;
+using Grasshopper.GUI;
+using Grasshopper.Kernel;
+using Grasshopper.Kernel.Special;
+
+namespace Pancake.GH
+{
+    // ReSharper disable once InconsistentNaming
+    public static class SmartSense
+    {
+        /// <summary>
+        /// Members are declared in rising order so that Max() over sources picks the strongest fill
+        /// kind; reordering changes what DetermineParamPreFilled returns.
+        /// </summary>
+        public enum PreFillType
+        {
+            Unknown,
+            ByFixedInput,
+            ByDynamicInput,
+            NotPreFilled
+        }
+
+        public static PreFillType DetermineParamPreFilled(IGH_Param param)
+        {
+            // Floating params are checked before the type tests, so a floating panel or slider
+            // still counts as not pre-filled.
+            if (param.Kind == GH_ParamKind.floating) return PreFillType.NotPreFilled;
+
+            if (param is GH_Panel) return PreFillType.ByFixedInput;
+            if (param is GH_Slider) return PreFillType.ByDynamicInput;
+            if (param is GH_ClusterInputHook) return PreFillType.NotPreFilled;
+
+            // sliders, panels: already filled
+
+            if (param.SourceCount == 0)
+            {
+                // With no input grip the param cannot take wires, so its value is treated as set
+                // by the object itself.
+                if (param.Attributes?.HasInputGrip != true) return PreFillType.ByDynamicInput;
+                // Unwired but holding volatile data means persistent or internal values were set.
+                if (param.VolatileDataCount != 0) return PreFillType.ByFixedInput;
+                return PreFillType.NotPreFilled;
+            }
+
+            // Recursion follows sources upstream and keeps the highest rank; a cycle in the wiring
+            // would not terminate here.
+            var sourceMax = param.Sources.Select(DetermineParamPreFilled).Max();
+            return sourceMax;
+        }
+
+        /// <summary>
+        /// Yields components that recompute when this param changes, looking through component
+        /// input params to their own recipients; a component can be yielded more than once.
+        /// </summary>
+        public static IEnumerable<GH_Component> GetDirectlyAffectedDownstreamComponents(IGH_Param param)
+        {
+            foreach (var downstreamParam in param.Recipients)
+            {
+                switch (downstreamParam.Kind)
+                {
+                    case GH_ParamKind.input: // Input_Param is virtual param; will not be directly recomputed
+                        foreach (var affectedComp in GetDirectlyAffectedDownstreamComponents(downstreamParam)) yield return affectedComp;
+                        break;
+                    case GH_ParamKind.output:
+                        // Output params are skipped unless their top-level owner is a component.
+                        var comp = downstreamParam.Attributes?.GetTopLevel?.DocObject as GH_Component;
+                        if (comp == null) continue;
+                        yield return comp;
+                        break;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Same walk as GetDirectlyAffectedDownstreamComponents, but yields the owned params
+        /// instead of their components.
+        /// </summary>
+        public static IEnumerable<IGH_Param> GetDirectlyAffectedDownstreamParams(IGH_Param param)
+        {
+            foreach (var downstreamParam in param.Recipients)
+            {
+                switch (downstreamParam.Kind)
+                {
+                    case GH_ParamKind.input: // Input_Param is virtual param; will not be directly recomputed
+                        foreach (var affectedDownstreamParam in GetDirectlyAffectedDownstreamParams(downstreamParam))
+                            yield return affectedDownstreamParam;
+                        break;
+                    case GH_ParamKind.output:
+                        var affectedParam = downstreamParam.Attributes?.GetTopLevel?.DocObject;
+                        if (affectedParam is GH_Component) yield return downstreamParam;
+                        break;
+                }
+            }
+        }
+    }
+}

@@ -610,7 +610,7 @@ namespace Pancake.Component
             return true;
         }
 
-        public virtual IExportErrorHost ErrorHost => null;
+        public virtual IExportErrorHost ErrorHost => new ComponentErrorHost(this);
         public virtual ConflictResolvingStrategy ConflictStrategy { get; protected set; } = ConflictResolvingStrategy.UseExisting;
     }
 }

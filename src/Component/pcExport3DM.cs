@@ -328,7 +328,7 @@ namespace Pancake.Component
       // PreExportCheck.
       var opt = versionIn; // default: Same as rhino
 
-      return _activeFileDoc.WriteWithLog(filePath, opt, ref _errorLog);
+      return _activeFileDoc.WriteWithLog(filePath, opt, out _errorLog);
     }
 
     private int inpIndVersion = -1;

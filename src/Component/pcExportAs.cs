@@ -289,7 +289,7 @@ namespace Pancake.Component
         string layername;
         int index;
         IdentifierType idType = itemi.GetLayerIdentifier(out index, out layername);
-        if (idType == IdentifierType.Unspecified)
+        if (idType == IdentifierType.None)
           continue;
         if(idType == IdentifierType.Name)
         {

@@ -118,6 +118,7 @@ namespace Pancake
         /// </summary>
         public override GH_LoadingInstruction PriorityLoad()
         {
+            var loadWatch = Stopwatch.StartNew();
             try
             {
                 // Registered before the untrusted-mode check so it runs in every mode.
@@ -175,6 +176,7 @@ namespace Pancake
                 Instances.ComponentServer.AddCategoryIcon("Pancake", ComponentIcon.PancakeLogoLarge);
                 Instances.ComponentServer.AddCategorySymbolName("Pancake", 'P');
 
+                LoadTime = (int)loadWatch.ElapsedMilliseconds;
                 return DisableComponents ? GH_LoadingInstruction.Abort : GH_LoadingInstruction.Proceed;
             }
             catch (Exception e)

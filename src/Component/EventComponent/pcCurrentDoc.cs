@@ -10,6 +10,7 @@ using Grasshopper.Kernel.Parameters;
 using System.Drawing;
 using System.Windows.Forms;
 using Pancake.Interfaces;
+using EventInterop = Pancake.Utility.EventInterop;
 
 namespace Pancake.Component.EventComponent
 {

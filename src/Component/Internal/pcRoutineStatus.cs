@@ -40,15 +40,15 @@ namespace Pancake.Component.Internal
         /// </summary>
         protected override void SolveInstance(IGH_DataAccess DA)
         {
-            DA.SetData(0, HangDetector._monitor.IsRunning);
-            DA.SetData(1, HangDetector._monitor.run.Value);
-            DA.SetData(2, HangDetector._monitor.ExitCode);
+            DA.SetData(0, HangDetector._monitor?.IsRunning ?? false);
+            DA.SetData(1, HangDetector._monitor?.run.Value ?? false);
+            DA.SetData(2, HangDetector._monitor?.ExitCode ?? -1);
             DA.SetData(3, HangDetector._internalDisabled);
             DA.SetData(4, HangDetector.Enabled);
-            DA.SetData(5, HangDetector._monitor.InternalTask.Status.ToString());
+            DA.SetData(5, HangDetector._monitor?.InternalTask?.Status.ToString());
             // Exception is null when the task has not faulted, so the output is then left empty
             // rather than set to text.
-            DA.SetData(6, HangDetector._monitor.InternalTask.Exception?.ToString());
+            DA.SetData(6, HangDetector._monitor?.InternalTask?.Exception?.ToString());
 
             DA.SetData(7, GH.Params.GhQuantity.HookPlaced);
             DA.SetData(8, GH.PancakePriority.LoadTime);

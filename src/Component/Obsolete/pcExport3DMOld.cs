@@ -262,7 +262,7 @@ namespace Pancake.Component.Obsolete
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, Strings.Rhino5DoesnTSupportExportWithGroups);
             }
 
-            return _activeFileDoc.WriteWithLog(filePath, version, ref _errorLog);
+            return _activeFileDoc.WriteWithLog(filePath, version, out _errorLog);
         }
 
         protected override void PostExport()

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
+using GH_IO;
 using GH_IO.Serialization;
 using Pancake.GH.Params;
 using Pancake.GH.Tweaks;
@@ -201,6 +202,8 @@ namespace Pancake.GH.Attribute {
         }
 
         private void CheckEnsureIndex(string parameter, bool result) {
+            if (!result)
+                throw new InvalidOperationException($"{parameter} cannot be resolved in the export target.");
         }
 
         /// <summary>
@@ -423,7 +426,7 @@ namespace Pancake.GH.Attribute {
             RhinoDoc uiDoc = RhinoDocServer.ActiveUiDoc;
             if (uiDoc == null) return null;
 
-            var context = new ActiveUiDocExportContext(uiDoc);
+            var context = GeneralBakeExportContextHelper.InstanceOfDocument(uiDoc);
             return Construct(context);
         }
 

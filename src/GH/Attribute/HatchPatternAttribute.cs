@@ -9,7 +9,6 @@ using Rhino.Collections;
 using Grasshopper.Kernel.Types;
 using Pancake.Interfaces;
 using Pancake.Helper;
-using Pancake.Modifier;
 
 namespace Pancake.GH.Attribute
 {

@@ -8,7 +8,6 @@ using Rhino.DocObjects;
 using Rhino.FileIO;
 using Pancake.Helper;
 using Pancake.Interfaces;
-using Pancake.Modifier;
 using Pancake.Utility;
 
 namespace Pancake.GH.Attribute

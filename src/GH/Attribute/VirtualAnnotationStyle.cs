@@ -17,5 +17,10 @@ namespace Pancake.GH.Attribute
         /// Generated at construction and never persisted, so it differs between runs.
         /// </summary>
         public ulong UniqueRuntimeId { get; private set; } = RandomNameGenerator.GenerateUniqueRuntimeId();
+
+        public DimensionStyle Construct(IExportContext context)
+        {
+            return new DimensionStyle { Name = Name };
+        }
     }
 }

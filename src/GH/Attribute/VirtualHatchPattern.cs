@@ -19,5 +19,10 @@ namespace Pancake.GH.Attribute
         /// differ.
         /// </summary>
         public ulong UniqueRuntimeId { get; private set; } = RandomNameGenerator.GenerateUniqueRuntimeId();
+
+        public HatchPattern Construct(IExportContext context)
+        {
+            return new HatchPattern { Name = Name };
+        }
     }
 }

@@ -76,7 +76,7 @@ namespace Pancake.Block
         }
 
         /// <summary>
-        /// A geometry item is dropped only on NotMatch. For a nested block, DigInto expands it, but
+        /// A geometry item is dropped only on Ignore. For a nested block, DigInto expands it, but
         /// only in recursive mode; any other result returns it as a single instance.
         /// </summary>
         public IEnumerable<RhinoGeometryGoo> FilterGetGeometricGoos
@@ -85,7 +85,7 @@ namespace Pancake.Block
         {
             foreach (var inBlkGeo in GetInsideGeometry())
             {
-                if (filterGeo(inBlkGeo.Geometry) is FilterResult.NotMatch) continue;
+                if (filterGeo(inBlkGeo.Geometry) is FilterResult.Ignore) continue;
 
                 var newGeo = inBlkGeo.Geometry.DuplicateShallow();
                 yield return new RhinoGeometryGoo
@@ -101,7 +101,7 @@ namespace Pancake.Block
                 foreach (var inBlkBlk in GetNestedBlocks())
                 {
                     var result = filterBlk(inBlkBlk.NestedBlock);
-                    if (result is FilterResult.NotMatch) continue;
+                    if (result is FilterResult.Ignore) continue;
 
                     if (result is FilterResult.DigInto)
                     {
@@ -128,7 +128,7 @@ namespace Pancake.Block
                 {
                     // In non-recursive mode DigInto is treated like a match, so the block comes
                     // back whole.
-                    if (filterBlk(inBlkBlk.NestedBlock) is FilterResult.NotMatch)
+                    if (filterBlk(inBlkBlk.NestedBlock) is FilterResult.Ignore)
                         continue;
 
                     yield return new RhinoGeometryGoo

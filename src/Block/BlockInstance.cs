@@ -387,7 +387,7 @@ namespace Pancake.Block
             {
                 // The filter sees the untransformed definition geometry, and discarded items are
                 // skipped before any copy is made.
-                if (filterGeo(inBlockGeometry.Geometry) == FilterResult.Discard) continue;
+                if (filterGeo(inBlockGeometry.Geometry) == FilterResult.Ignore) continue;
 
                 var goo = inBlockGeometry.Geometry.Duplicate();
                 goo.Transform(Xform);
@@ -403,9 +403,9 @@ namespace Pancake.Block
                 foreach (var nestedBlock in Definition.GetNestedBlocks())
                 {
                     var filtered = filterBlk(nestedBlock.NestedBlock);
-                    if (filtered == FilterResult.Discard) continue;
+                    if (filtered == FilterResult.Ignore) continue;
                     // At the top level only DigInto descends into a nested block. Any other
-                    // non-Discard result keeps the block as a single placed instance.
+                    // non-Ignore result keeps the block as a single placed instance.
                     if (filtered == FilterResult.DigInto)
                     {
                         foreach (var goo in nestedBlock.NestedBlock.FilterGetGoosInternalL2(Xform, filterGeo, filterBlk))
@@ -432,7 +432,7 @@ namespace Pancake.Block
                 foreach (var nestedBlock in Definition.GetNestedBlocks())
                 {
                     var filtered = filterBlk(nestedBlock.NestedBlock);
-                    if (filtered == FilterResult.Discard) continue;
+                    if (filtered == FilterResult.Ignore) continue;
 
                     var inst = nestedBlock.NestedBlock.Duplicate();
                     inst.Transform(Xform);
@@ -454,7 +454,7 @@ namespace Pancake.Block
             var xform = Xform.CombineTransform(additional);
             foreach (var inBlockGeometry in Definition.GetInsideGeometry())
             {
-                if (filterGeo(inBlockGeometry.Geometry) == FilterResult.Discard) continue;
+                if (filterGeo(inBlockGeometry.Geometry) == FilterResult.Ignore) continue;
 
                 var goo = inBlockGeometry.Geometry.Duplicate();
                 goo.Transform(xform);
@@ -468,9 +468,9 @@ namespace Pancake.Block
             foreach (var nestedBlock in Definition.GetNestedBlocks())
             {
                 var filtered = filterBlk(nestedBlock.NestedBlock);
-                if (filtered == FilterResult.Discard) continue;
+                if (filtered == FilterResult.Ignore) continue;
                 // At nested levels only Keep returns the block as an instance. Every other
-                // non-Discard result, including DigInto, descends further.
+                // non-Ignore result, including DigInto, descends further.
                 if (filtered == FilterResult.Keep)
                 {
                     var inst = nestedBlock.NestedBlock.Duplicate();

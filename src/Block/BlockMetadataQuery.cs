@@ -3,7 +3,6 @@ using System.Linq;
 using Grasshopper.Kernel.Types;
 
 using Pancake.Block;
-using Pancake.GH.Component.Definition;
 using Pancake.Utility;
 
 namespace Pancake.Block

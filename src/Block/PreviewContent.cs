@@ -1,5 +1,4 @@
 using Pancake.Utility;
-using Pancake.ScriptEditor;
 using Pancake.Modules;
 
 namespace Pancake.Block

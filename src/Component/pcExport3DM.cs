@@ -15,6 +15,7 @@ using GH_IO.Serialization;
 using File = System.IO.File;
 using Path = System.IO.Path;
 using Pancake.Attributes;
+using Pancake.Dataset;
 using Pancake.Interfaces;
 using Pancake.Utility;
 using Pancake.Utility.AttributeInterop;

@@ -6,7 +6,6 @@ using Grasshopper.Kernel.Special;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Types;
-using Grasshopper.Kernel.Expressions;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
@@ -18,6 +17,7 @@ using Pancake.Utility;
 using Pancake.Utility.SimpleJsonSerializer;
 
 using Pancake.Attributes;
+using Pancake.Dataset;
 
 namespace Pancake.Component {
   [ComponentCategory("output", 0)]

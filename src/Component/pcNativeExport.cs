@@ -3,6 +3,7 @@ using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Types;
 using Pancake.Attributes;
+using Pancake.Dataset;
 using Pancake.Helper;
 using Pancake.Interfaces;
 using Pancake.Utility;

@@ -60,7 +60,7 @@ namespace Pancake.Component
         protected override void RegisterOutputs()
         {
             outIndGeometry = AddParam<Param_Geometry>("importedgeometry", GH_ParamAccess.list);
-            outIndGuid = AddParam<Param_Guid>("importedguid", GH_ParamAccess.list);
+            outIndGuid = AddParam("importedguid", GH_ParamAccess.list);
             if (IsLayerOutputSupported())
                 outIndLayer = AddParam<Param_String>("importedlayer", GH_ParamAccess.list);
             if (IsAttributesOutputSupported())

@@ -5,7 +5,6 @@ using Grasshopper;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Special;
-using Pancake.Native;
 using Pancake.UI;
 
 

@@ -1,6 +1,5 @@
 using System;
 using Eto.Forms;
-using Pancake.Native;
 using Rhino;
 
 namespace Pancake.Helper

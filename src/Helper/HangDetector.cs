@@ -11,7 +11,6 @@ using Pancake.UI;
 using Grasshopper.Kernel.Special;
 using Pancake.Dataset;
 using Pancake.GH.Tweaks;
-using Pancake.UiComponents;
 using Pancake.Utility;
 
 namespace Pancake.Helper

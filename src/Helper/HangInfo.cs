@@ -14,7 +14,7 @@ namespace Pancake.Helper
         /// </summary>
         public static string QueryHangInfo(string methodName, string declaringTypeName)
         {
-            if (methodName != null && methodName.IndexOf("Mesh", StringComparison.OrdinalIgnoreCase) >= 0)
+            if ((methodName + declaringTypeName).IndexOf("Mesh", StringComparison.OrdinalIgnoreCase) >= 0)
                 return Strings.HangInfo_QueryHangInfo_Rhino_hangs_when_creating_mesh_of_GH_geometry__Check_if_your_geometry_is_too_far_away_from_origin_point_;
             if (string.IsNullOrEmpty(declaringTypeName)) return null;
             // RhinoCommon reaches the Rhino core through this class.

@@ -5,7 +5,6 @@ using Rhino.Geometry;
 
 using Grasshopper.Kernel;
 
-using Pancake.Core;
 using Pancake.Modules.PortabilityChecker;
 using Pancake.UI;
 using Pancake.Utility;

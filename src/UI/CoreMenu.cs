@@ -16,6 +16,8 @@ namespace Pancake.UI
     /// </summary>
     internal class CoreMenu
     {
+        private const string ConfigAlwaysEnglish = "AlwaysEnglish";
+
         private ToolStripMenuItem _menu;
 
         public void RegisterMenu()
@@ -54,9 +56,15 @@ namespace Pancake.UI
             var tweaks = AddSubMenu(_menu, Strings.CoreMenu_AddMenuFeatures_Tweaks);
             AddToggle(tweaks, Strings.CoreMenu_AddMenuFeatures_EnableHangProtection, HangDetector.Enabled, SwitchHangProtection);
             AddToggle(tweaks, Strings.CoreMenu_AddMenuFeatures_EnableFileBlockMonitor, Unblock.UnblockMonitor, on => Unblock.UnblockMonitor = on);
+            // No text key names this item; the setting is read by GlobalizationResolver at the next start.
+            AddToggle(tweaks, "Always English", Config.Read(ConfigAlwaysEnglish, false), on =>
+            {
+                Config.Write(ConfigAlwaysEnglish, on);
+                UiHelper.Information(Strings.CoreMenu_mnuAlwaysEnglish_Click_TheSettingWillTakeEffectAfterYouRestartRhino);
+            });
 
             _menu.DropDownItems.Add(new ToolStripSeparator());
-            AddItem(_menu, Strings.CoreMenu_AddMenuFeatures_ManageAddons, ShowPluginManager);
+            AddItem(_menu, Strings.CoreMenu_AddMenuFeatures_ManageAddons, DependencyWalker.ShowPluginManager);
             Presenter.MnuUpdateVersion = AddItem(_menu, Strings.CoreMenu_AddMenuFeatures_CheckNewVersion, Updater.CheckNewerVersion);
 
             strip.Items.Add(_menu);
@@ -154,33 +162,6 @@ namespace Pancake.UI
                 .Select(t => (Modules.TransferSetting.Base)Activator.CreateInstance(t))
                 .ToList();
             Presenter.ShowTransferWindow(providers, out _);
-        }
-
-        /// <summary>
-        /// Lists the loaded Grasshopper libraries in the add-on manager.
-        /// </summary>
-        private static void ShowPluginManager()
-        {
-            var libs = Instances.ComponentServer.Libraries;
-            var names = libs.Select(l => l.Name).ToList();
-            var infos = libs.Select(l => new List<KeyValuePair<string, string>>
-            {
-                new KeyValuePair<string, string>(Strings.Name, l.Name),
-                new KeyValuePair<string, string>(Strings.Version, l.Version),
-                new KeyValuePair<string, string>(Strings.Author, l.AuthorName),
-                new KeyValuePair<string, string>(Strings.Description, l.Description),
-                new KeyValuePair<string, string>(Strings.Location, l.Location),
-                new KeyValuePair<string, string>(Strings.Guid, l.Id.ToString()),
-                new KeyValuePair<string, string>(Strings.CoreLibrary, l.IsCoreLibrary ? "true" : "false")
-            }).ToList();
-            var files = libs.Select(l => new List<KeyValuePair<string, string>>
-            {
-                new KeyValuePair<string, string>(Path.GetFileName(l.Location), l.Location)
-            }).ToList();
-            var objs = libs.Select(l => new List<KeyValuePair<string, string>>()).ToList();
-            var icons = libs.Select(l => (Eto.Drawing.Image)null).ToList();
-            Presenter.ShowPluginManagerWindow(names, names, icons, infos, files, objs,
-                libs.Select(l => l.Version).ToList(), libs.Select(l => l.AuthorName).ToList());
         }
     }
 }

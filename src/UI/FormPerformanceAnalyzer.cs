@@ -5,7 +5,6 @@ using Grasshopper.GUI;
 
 using Pancake.Interfaces;
 using Pancake.Utility;
-using Pancake.Utility.WinForms;
 
 namespace Pancake.UI
 {

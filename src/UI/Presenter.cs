@@ -111,25 +111,40 @@ namespace Pancake.UI
 
 
 
-        public static void ShowPluginManagerWindow(IList<string> names, IList<string> searchKey, IList<Eto.Drawing.Image> pluginIcons,
+        private static FormPluginManager _pluginManager;
+
+        public static void ShowPluginManagerWindow(IList<string> names, IList<string> searchKey, IList<Bitmap> pluginIcons,
             IList<List<KeyValuePair<string, string>>> pluginInfo,
             IList<List<KeyValuePair<string, string>>> pluginFiles,
             IList<List<KeyValuePair<string, string>>> pluginObjs,
             IList<string> append1,
             IList<string> append2,
-            Action<FormAddonManager, string, int, string, string, int> procedure = null)
+            Action<FormPluginManager, string, int, string, string, int> procedure = null)
         {
-            PersistentEtoForm<FormAddonManager>.Show(null, (form) =>
+            // One manager window at a time: an open one is brought to front as it is.
+            if (_pluginManager != null)
             {
-                // Every list is read by index i, so each one needs at least names.Count entries.
-                for (var i = 0; i < names.Count; i++)
-                {
-                    form.AddPlugin(searchKey[i], names[i], pluginIcons[i], append1[i], append2[i], i);
-                    form.AddPluginInfo(names[i], pluginInfo[i], pluginFiles[i], pluginObjs[i], i);
-                }
-            });
-            
+                _pluginManager.Activate();
+                return;
+            }
+            var form = _pluginManager = new FormPluginManager { procedure = procedure };
+            // Every list is read by index i, so each one needs at least names.Count entries.
+            for (var i = 0; i < names.Count; i++)
+            {
+                form.AddPlugin(searchKey[i], names[i], pluginIcons[i], append1[i], append2[i], i);
+                form.AddPluginInfo(names[i], pluginInfo[i], pluginFiles[i], pluginObjs[i], i);
+            }
+            form.Show(Instances.DocumentEditor);
         }
+
+        internal static void OnPluginManagerClose() => _pluginManager = null;
+
+        public static void ShowUndoHistoryWindow(List<Grasshopper.Kernel.Undo.GH_UndoRecord> records, Guid current,
+            Action<Guid, Action> reload, Func<Grasshopper.Kernel.Undo.GH_UndoRecord, ICollection<KeyValuePair<string, string>>> details)
+        {
+            new FormUndoHistory(records, current, reload, details).Show(Instances.DocumentEditor);
+        }
+
         internal enum TransferWindowResult
         {
             /// <summary>

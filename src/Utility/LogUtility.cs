@@ -12,7 +12,6 @@ using Pancake.Attributes;
 using Rhino;
 using Rhino.Runtime;
 using GH_IO.Serialization;
-using Pancake.Serializing;
 
 using Grasshopper.Kernel;
 using Pancake.Interfaces;

@@ -15,7 +15,7 @@ namespace Pancake.Utility
     /// </summary>
     public static class RhinoUtility
     {
-        public const string LayerSeparator = "::";
+        private const string LayerSeparator = "::";
 
         public static Guid FindOrCreateLayer(RhinoDoc doc, string path)
         {

@@ -106,13 +106,6 @@ namespace Rhino.Geometry
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1}", T0, T1);
     }
 
-    public struct UVInterval
-    {
-        public UVInterval(Interval u, Interval v) { U = u; V = v; }
-        public Interval U { get; set; }
-        public Interval V { get; set; }
-        public bool IsValid => U.IsValid && V.IsValid;
-    }
 
     public struct Line : IEquatable<Line>
     {

@@ -1,12 +1,10 @@
 using Grasshopper;
 using Grasshopper.Kernel;
 using Pancake.Dataset;
-using Pancake.GH.CustomComponent;
 using Pancake.GH.Params;
 using Pancake.Utility;
 using Pancake.Utility.EventInterop;
 using Rhino;
-using Pancake.Threading.Tasks;
 
 namespace Pancake.Component.EventComponent
 {

@@ -51,7 +51,7 @@ namespace Pancake.Component.Internal
             DA.SetData(6, HangDetector._monitor?.InternalTask?.Exception?.ToString());
 
             DA.SetData(7, GH.Params.GhQuantity.HookPlaced);
-            DA.SetData(8, GH.PancakePriority.LoadTime);
+            DA.SetData(8, PancakePriority.LoadTime);
         }
 
         protected override Bitmap Icon => null;

@@ -15,7 +15,9 @@ namespace Pancake.Component.Obsolete
     /// The old form of pcAbstractExport: attributes are plain Rhino attributes and a layer input
     /// puts each object on a layer created by the derived class. Derived classes call
     /// InitializeExport once, then ExportSingleObject for each item, then WriteFile and PostExport.
+    /// Obsolete, so its components are hidden but still load from older documents.
     /// </summary>
+    [Obsolete]
     public abstract class pcAbstractExportOld : PancakeComponent
     {
         protected int inpIndGeometry = -1;

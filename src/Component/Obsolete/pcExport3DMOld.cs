@@ -9,6 +9,7 @@ using Rhino.DocObjects;
 using Rhino.Geometry;
 using Pancake.Utility;
 using Pancake.Attributes;
+using Pancake.Dataset;
 using Grasshopper.Kernel.Types;
 using Pancake.ExportUtility;
 

@@ -6,6 +6,7 @@ using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Pancake.Attributes;
+using Pancake.Dataset;
 using Pancake.Utility;
 using Pancake.Utility.EventInterop;
 using Grasshopper.Kernel.Types;

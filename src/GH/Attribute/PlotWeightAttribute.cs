@@ -10,7 +10,7 @@ namespace Pancake.GH.Attribute
 {
     /// <summary>
     /// Plot weight given either as a number or as a source. Value counts only when RawSource is
-    /// FromValue.
+    /// Undefined.
     /// </summary>
     public struct PlotWeightAttribute : IEquatable<PlotWeightAttribute>, IAttributeWithSource<double>, INameCapable
     {
@@ -19,31 +19,31 @@ namespace Pancake.GH.Attribute
         public UniversalSourceParameter RawSource { get; set; }
         public ObjectPlotWeightSource Source => this.RawSource.ToRhino<ObjectPlotWeightSource>();
         /// <summary>
-        /// Any source other than FromValue means Rhino takes the weight from that source and Value
+        /// Any source other than Undefined means Rhino takes the weight from that source and Value
         /// is ignored.
         /// </summary>
-        public bool ShouldUseSource => this.RawSource != UniversalSourceParameter.FromValue;
+        public bool ShouldUseSource => this.RawSource != UniversalSourceParameter.Undefined;
         public override bool Equals(object obj) => obj is PlotWeightAttribute att && this.Equals(att);
         /// <summary>
-        /// Values are compared only for FromValue; two ByLayer weights are equal whatever Value
+        /// Values are compared only for Undefined; two ByLayer weights are equal whatever Value
         /// holds.
         /// </summary>
         public bool Equals(PlotWeightAttribute other)
         {
             if (this.RawSource != other.RawSource) { return false; }
-            if (this.RawSource == UniversalSourceParameter.FromValue) { return this.Value.Equals(other.Value); }
+            if (this.RawSource == UniversalSourceParameter.Undefined) { return this.Value.Equals(other.Value); }
             return true;
         }
         public override int GetHashCode()
         {
-            if (this.RawSource == UniversalSourceParameter.FromValue) { return this.Value.GetHashCode(); }
+            if (this.RawSource == UniversalSourceParameter.Undefined) { return this.Value.GetHashCode(); }
             // Adds 1 so a source hash differs from the value hash of the same number, making
             // collisions between the two kinds less likely.
             return this.Source.GetHashCode() + 1;
         }
         /// <summary>
         /// Maps a source to its shared static instance; an unlisted source returns the default,
-        /// which holds FromValue with weight 0 if FromValue is the enum's zero value.
+        /// which holds Undefined (the enum's zero value) with weight 0.
         /// </summary>
         private static PlotWeightAttribute GetSpecialValue(UniversalSourceParameter source)
         {
@@ -68,7 +68,7 @@ namespace Pancake.GH.Attribute
                 obj = default(PlotWeightAttribute);
                 return false;
             }
-            if (src == UniversalSourceParameter.FromValue)
+            if (src == UniversalSourceParameter.Undefined)
             {
                 carrier = default(PlotWeightAttribute);
                 carrier.Value = value;
@@ -91,7 +91,7 @@ namespace Pancake.GH.Attribute
         public static bool TryParse(IGH_Goo data, out PlotWeightAttribute obj) => PlotWeightAttribute.TryParse(data, out obj, false);
         public override string ToString()
         {
-            if (this.RawSource == UniversalSourceParameter.FromValue)
+            if (this.RawSource == UniversalSourceParameter.Undefined)
             {
                 return this.TypeName + ": " + this.Value.ToString();
             }
@@ -111,20 +111,20 @@ namespace Pancake.GH.Attribute
         public Color Value { get; set; }
         public UniversalSourceParameter RawSource { get; set; }
         public ObjectPlotColorSource Source => this.RawSource.ToRhino<ObjectPlotColorSource>();
-        public bool ShouldUseSource => this.RawSource != UniversalSourceParameter.FromValue;
+        public bool ShouldUseSource => this.RawSource != UniversalSourceParameter.Undefined;
         public override bool Equals(object obj) => obj is PlotColorAttribute att && this.Equals(att);
         /// <summary>
-        /// Colours are compared only for FromValue; all instances of the same source are equal.
+        /// Colours are compared only for Undefined; all instances of the same source are equal.
         /// </summary>
         public bool Equals(PlotColorAttribute other)
         {
             if (this.RawSource != other.RawSource) { return false; }
-            if (this.RawSource == UniversalSourceParameter.FromValue) { return this.Value.Equals(other.Value); }
+            if (this.RawSource == UniversalSourceParameter.Undefined) { return this.Value.Equals(other.Value); }
             return true;
         }
         public override int GetHashCode()
         {
-            if (this.RawSource == UniversalSourceParameter.FromValue) { return this.Value.GetHashCode(); }
+            if (this.RawSource == UniversalSourceParameter.Undefined) { return this.Value.GetHashCode(); }
             // The +1 keeps a source hash apart from the colour hash of the same integer.
             return this.Source.GetHashCode() + 1;
         }
@@ -147,7 +147,7 @@ namespace Pancake.GH.Attribute
                 obj = default(PlotColorAttribute);
                 return false;
             }
-            if (src == UniversalSourceParameter.FromValue)
+            if (src == UniversalSourceParameter.Undefined)
             {
                 carrier = default(PlotColorAttribute);
                 carrier.Value = value;
@@ -168,7 +168,7 @@ namespace Pancake.GH.Attribute
         public static bool TryParse(IGH_Goo data, out PlotColorAttribute obj) => PlotColorAttribute.TryParse(data, out obj, true);
         public override string ToString()
         {
-            if (this.RawSource == UniversalSourceParameter.FromValue)
+            if (this.RawSource == UniversalSourceParameter.Undefined)
             {
                 return this.TypeName + ": " + this.Value.ToRhinoStyleString();
             }
@@ -193,28 +193,28 @@ namespace Pancake.GH.Attribute
         public Color Value { get; set; }
         public UniversalSourceParameter RawSource { get; set; }
         public ObjectColorSource Source => this.RawSource.ToRhino<ObjectColorSource>();
-        public bool ShouldUseSource => this.RawSource != UniversalSourceParameter.FromValue;
+        public bool ShouldUseSource => this.RawSource != UniversalSourceParameter.Undefined;
 
 
         public override bool Equals(object obj) => obj is ObjectColorAttribute att && this.Equals(att);
         /// <summary>
-        /// Colours are compared only for FromValue; any two instances of the same other source are
+        /// Colours are compared only for Undefined; any two instances of the same other source are
         /// equal.
         /// </summary>
         public bool Equals(ObjectColorAttribute other)
         {
             if (this.RawSource != other.RawSource) { return false; }
-            if (this.RawSource == UniversalSourceParameter.FromValue) { return this.Value.Equals(other.Value); }
+            if (this.RawSource == UniversalSourceParameter.Undefined) { return this.Value.Equals(other.Value); }
             return true;
         }
         public override int GetHashCode()
         {
-            if (this.RawSource == UniversalSourceParameter.FromValue) { return this.Value.GetHashCode(); }
+            if (this.RawSource == UniversalSourceParameter.Undefined) { return this.Value.GetHashCode(); }
             return this.Source.GetHashCode() + 1;
         }
         public override string ToString()
         {
-            if (this.RawSource == UniversalSourceParameter.FromValue)
+            if (this.RawSource == UniversalSourceParameter.Undefined)
             {
                 return this.TypeName + ": " + this.Value.ToRhinoStyleString();
             }
@@ -242,7 +242,7 @@ namespace Pancake.GH.Attribute
                 obj = default(ObjectColorAttribute);
                 return false;
             }
-            if (src == UniversalSourceParameter.FromValue)
+            if (src == UniversalSourceParameter.Undefined)
             {
                 carrier = default(ObjectColorAttribute);
                 carrier.Value = value;

@@ -99,6 +99,7 @@ namespace Grasshopper.Kernel
             {
                 ReadParams(_params.Input, server, "InputCount", "InputParam", true);
                 ReadParams(_params.Output, server, "OutputCount", "OutputParam", false);
+                (this as IGH_VariableParameterComponent)?.VariableParameterMaintenance();
             }
             return base.Read(reader);
         }
@@ -120,7 +121,7 @@ namespace Grasshopper.Kernel
                 if (chunk == null) continue;
                 if (i >= list.Count || list[i].GetType().AssemblyQualifiedName != chunk.GetString("TypeName"))
                 {
-                    var type = Type.GetType(chunk.GetString("TypeName"), false);
+                    var type = GH_Document.FindType(chunk.GetString("TypeName"));
                     if (type == null || !(Activator.CreateInstance(type) is IGH_Param created)) continue;
                     if (i < list.Count) Unregister(list[i], input);
                     if (input) _params.RegisterInputParam(created, i);

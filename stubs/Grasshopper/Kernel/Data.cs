@@ -98,9 +98,9 @@ namespace Grasshopper.Kernel.Data
 
         public List<T> EnsurePath(params int[] indices) => EnsurePath(new GH_Path(indices));
 
-        public void Append(T data) => Append(data, m_data.Count == 0 ? new GH_Path(0) : m_data.Keys[m_data.Count - 1]);
+        public void Append(T data) => Append(data, new GH_Path(0));
         public void Append(T data, GH_Path path) => EnsurePath(path).Add(data);
-        public void AppendRange(IEnumerable<T> data) => AppendRange(data, m_data.Count == 0 ? new GH_Path(0) : m_data.Keys[m_data.Count - 1]);
+        public void AppendRange(IEnumerable<T> data) => AppendRange(data, new GH_Path(0));
         public void AppendRange(IEnumerable<T> data, GH_Path path) => EnsurePath(path).AddRange(data);
 
         public void Insert(T data, GH_Path path, int index)

@@ -235,7 +235,7 @@ namespace Grasshopper.Kernel
             for (int i = 0; i < count; i++)
             {
                 var chunk = reader.FindChunk("Object", i);
-                var type = Type.GetType(chunk.GetString("TypeName"), false) ?? FindObjectType(chunk.GetGuid("GUID"));
+                var type = FindType(chunk.GetString("TypeName")) ?? FindObjectType(chunk.GetGuid("GUID"));
                 if (type == null || !(Activator.CreateInstance(type) is IGH_DocumentObject obj)) continue;
                 obj.Read(chunk.FindChunk("Container"));
                 AddObject(obj, false);
@@ -249,6 +249,16 @@ namespace Grasshopper.Kernel
                 pending.PendingSources = null;
             }
             return true;
+        }
+
+        /// <summary>Finds a type by its assembly-qualified name, also among assemblies loaded from a file.</summary>
+        internal static Type FindType(string assemblyQualifiedName)
+        {
+            if (string.IsNullOrEmpty(assemblyQualifiedName)) return null;
+            var type = Type.GetType(assemblyQualifiedName, false);
+            if (type != null) return type;
+            var fullName = assemblyQualifiedName.Split(',')[0].Trim();
+            return AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(fullName, false)).FirstOrDefault(t => t != null);
         }
 
         private static Type FindObjectType(Guid componentGuid)

@@ -74,7 +74,6 @@ namespace Grasshopper.Kernel
         public virtual void CreateAttributes() => m_attributes = new GH_Attributes<IGH_DocumentObject>(this);
 
         public event ObjectChangedEventHandler ObjectChanged;
-        public event EventHandler<GH_SolutionExpiredEventArgs> SolutionExpired;
 
         public virtual void OnObjectChanged(GH_ObjectEventType eventType)
             => ObjectChanged?.Invoke(this, new GH_ObjectChangedEventArgs(this, eventType));
@@ -88,7 +87,6 @@ namespace Grasshopper.Kernel
 
         public virtual void ExpireSolution(bool recompute)
         {
-            SolutionExpired?.Invoke(this, new GH_SolutionExpiredEventArgs(recompute));
             if (recompute) OnPingDocument()?.NewSolution(false);
         }
 
@@ -175,12 +173,6 @@ namespace Grasshopper.Kernel
             if (attributes != null) m_attributes?.Read(attributes);
             return true;
         }
-    }
-
-    public class GH_SolutionExpiredEventArgs : EventArgs
-    {
-        public GH_SolutionExpiredEventArgs(bool recompute) => Recompute = recompute;
-        public bool Recompute { get; }
     }
 
     public abstract class GH_ActiveObject : GH_DocumentObject, IGH_ActiveObject

@@ -60,6 +60,8 @@ namespace Grasshopper.Kernel.Parameters
     {
         public Param_FilePath() : base("File Path", "File", "Contains a collection of file paths") { }
         public override Guid ComponentGuid => new Guid("06953bda-1d37-4d58-9b38-4b3c74e54c8f");
+        public static string AllFilesFilter => "All files (*.*)|*.*";
+        public string FileFilter { get; set; } = AllFilesFilter;
     }
 
     public class Param_GenericObject : GH_StandardParam<IGH_Goo>

@@ -851,7 +851,7 @@ namespace Grasshopper.Kernel.Types
     }
 
     /// <summary>Generic geometry: any Rhino geometry object.</summary>
-    public class GH_GeometryGoo : GH_GeometryBaseGoo<GeometryBase>
+    internal sealed class GH_GeometryGoo : GH_GeometryBaseGoo<GeometryBase>
     {
         public GH_GeometryGoo() { }
         public GH_GeometryGoo(GeometryBase value) : base(value) { }

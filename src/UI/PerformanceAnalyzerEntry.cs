@@ -1,0 +1,9 @@
+namespace Pancake.UI
+{
+    /// <summary>
+    /// One row of the performance analyzer (see IFormPerformanceAnalyzer).
+    /// </summary>
+    public class PerformanceAnalyzerEntry
+    {
+    }
+}

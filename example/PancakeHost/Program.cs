@@ -48,7 +48,9 @@ namespace PancakeHost
             var item = AllItems(editor.MainMenuStrip.Items).FirstOrDefault(i => i.Text.Replace("&", "") == text);
             if (item == null)
             {
-                Console.Error.WriteLine("No menu item: " + text);
+                Console.Error.WriteLine("No menu item: " + text + ". Items:");
+                foreach (var i in AllItems(editor.MainMenuStrip.Items))
+                    Console.Error.WriteLine("  " + i.Text);
                 return 2;
             }
 
@@ -97,7 +99,7 @@ namespace PancakeHost
             doc.NewSolution(false);
 
             foreach (var output in component.Params.Output)
-                Console.WriteLine($"{output.NickName}: {string.Join("; ", output.VolatileData.AllData(true).Select(g => g?.ToString()))}");
+                Console.WriteLine($"{output.NickName}: {string.Join("; ", output.VolatileData.AllData(true).Cast<object>().Select(g => g?.ToString()))}");
             foreach (GH_RuntimeMessageLevel level in Enum.GetValues(typeof(GH_RuntimeMessageLevel)))
                 foreach (var message in component.RuntimeMessages(level))
                     Console.WriteLine($"{level}: {message}");

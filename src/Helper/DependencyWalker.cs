@@ -22,7 +22,8 @@ namespace Pancake.Helper
         public static void WalkThroughAssemblyDependency(Assembly asm, HashSet<string> filePaths)
         {
             if (asm == null || asm.IsDynamic || string.IsNullOrEmpty(asm.Location)) return;
-            var dir = Path.GetDirectoryName(asm.Location);
+            // CodeBase is where the file was loaded from, also when the runtime shadow-copies it.
+            var dir = Path.GetDirectoryName(new Uri(asm.CodeBase).LocalPath);
             foreach (var reference in asm.GetReferencedAssemblies())
             {
                 var path = Path.Combine(dir, reference.Name + ".dll");

@@ -135,15 +135,15 @@ namespace Grasshopper.Kernel
 
     public static class GH_UpgradeUtil
     {
-        public static IGH_Component SwapComponents(IGH_Component oldComponent, Guid newComponentId)
-            => SwapComponents(oldComponent, newComponentId, false);
+        public static IGH_Component SwapComponents(IGH_Component oldComponent, Guid newComponentId, bool copyParameterSettings)
+            => SwapComponents(oldComponent, newComponentId);
 
         /// <summary>
         /// Puts a new component of the given type where the old one is: same place in the document and
-        /// on the canvas, with the old wires moved over input by input and output by output.
-        /// With <paramref name="copyParameterSettings"/> the inputs also keep their mapping, reverse and simplify flags.
+        /// on the canvas. The new component takes over the old one's parameters, with their data and
+        /// wires (and so with their settings), so an upgrader adds the parameters the new version has beyond them.
         /// </summary>
-        public static IGH_Component SwapComponents(IGH_Component oldComponent, Guid newComponentId, bool copyParameterSettings)
+        public static IGH_Component SwapComponents(IGH_Component oldComponent, Guid newComponentId)
         {
             if (oldComponent == null) return null;
             if (!(Instances.ComponentServer.EmitObject(newComponentId) is IGH_Component newComponent)) return null;
@@ -151,21 +151,18 @@ namespace Grasshopper.Kernel
             newComponent.Attributes.Pivot = oldComponent.Attributes?.Pivot ?? default;
             newComponent.Locked = oldComponent.Locked;
 
-            var oldInputs = oldComponent.Params.Input;
-            var newInputs = newComponent.Params.Input;
-            for (int i = 0; i < Math.Min(oldInputs.Count, newInputs.Count); i++)
+            foreach (var param in newComponent.Params.Input.ToList()) newComponent.Params.UnregisterInputParameter(param);
+            foreach (var param in newComponent.Params.Output.ToList()) newComponent.Params.UnregisterOutputParameter(param);
+            foreach (var param in oldComponent.Params.Input.ToList())
             {
-                foreach (var source in oldInputs[i].Sources.ToList()) newInputs[i].AddSource(source);
-                if (!copyParameterSettings) continue;
-                newInputs[i].DataMapping = oldInputs[i].DataMapping;
-                newInputs[i].Reverse = oldInputs[i].Reverse;
-                newInputs[i].Simplify = oldInputs[i].Simplify;
+                oldComponent.Params.UnregisterInputParameter(param, false);
+                newComponent.Params.RegisterInputParam(param);
             }
-
-            var oldOutputs = oldComponent.Params.Output;
-            var newOutputs = newComponent.Params.Output;
-            for (int i = 0; i < Math.Min(oldOutputs.Count, newOutputs.Count); i++)
-                foreach (var recipient in oldOutputs[i].Recipients.ToList()) recipient.ReplaceSource(oldOutputs[i], newOutputs[i]);
+            foreach (var param in oldComponent.Params.Output.ToList())
+            {
+                oldComponent.Params.UnregisterOutputParameter(param, false);
+                newComponent.Params.RegisterOutputParam(param);
+            }
 
             var document = oldComponent.OnPingDocument();
             if (document != null)

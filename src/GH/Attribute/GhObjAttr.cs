@@ -133,6 +133,7 @@ namespace Pancake.GH.Attribute {
 
             try {
                 result = new ObjectAttributes {
+                    Name = Name,
                     CastsShadows = CastShadows,
                     ReceivesShadows = ReceiveShadows,
                     Mode = ObjectMode

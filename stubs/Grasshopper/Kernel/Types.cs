@@ -557,7 +557,7 @@ namespace Grasshopper.Kernel.Types
         }
     }
 
-    public class GH_Line : GH_GeometricGoo<Line>
+    public class GH_Line : GH_GeometricGoo<Line>, IGH_BakeAwareData
     {
         public GH_Line() { }
         public GH_Line(Line value) : base(value) { }
@@ -578,6 +578,12 @@ namespace Grasshopper.Kernel.Types
 
         public override IGH_GeometricGoo Morph(SpaceMorph xmorph)
             => new GH_Line(new Line(xmorph.MorphPoint(m_value.From), xmorph.MorphPoint(m_value.To)));
+
+        public bool BakeGeometry(RhinoDoc doc, ObjectAttributes att, out Guid obj_guid)
+        {
+            obj_guid = doc.Objects.Add(new LineCurve(m_value), att);
+            return obj_guid != Guid.Empty;
+        }
 
         public override bool CastFrom(object source)
         {
@@ -659,7 +665,7 @@ namespace Grasshopper.Kernel.Types
     }
 
     /// <summary>Shared plumbing of the goo types whose value is a curve shape kept as a struct.</summary>
-    public abstract class GH_CurveShapeGoo<T> : GH_GeometricGoo<T>
+    public abstract class GH_CurveShapeGoo<T> : GH_GeometricGoo<T>, IGH_BakeAwareData
     {
         protected GH_CurveShapeGoo() { }
         protected GH_CurveShapeGoo(T value) : base(value) { }
@@ -668,6 +674,12 @@ namespace Grasshopper.Kernel.Types
         public override BoundingBox GetBoundingBox(Transform xform) => Transform(xform).Boundingbox;
         public override IGH_GeometricGoo Transform(Transform xform) => new GH_Curve(ToCurve()).Transform(xform);
         public override IGH_GeometricGoo Morph(SpaceMorph xmorph) => new GH_Curve(ToCurve()).Morph(xmorph);
+
+        public bool BakeGeometry(RhinoDoc doc, ObjectAttributes att, out Guid obj_guid)
+        {
+            obj_guid = doc.Objects.Add(ToCurve(), att);
+            return obj_guid != Guid.Empty;
+        }
 
         public override bool CastTo<Q>(ref Q target)
         {

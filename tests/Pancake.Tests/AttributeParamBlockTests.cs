@@ -1,0 +1,370 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using GH_IO;
+using GH_IO.Serialization;
+using Grasshopper;
+using Grasshopper.Kernel;
+using Grasshopper.Kernel.Types;
+using Pancake.Block;
+using Pancake.Geometry;
+using Pancake.GH.Attribute;
+using Pancake.GH.Params;
+using Pancake.Helper;
+using Pancake.Interfaces;
+using Pancake.Utility;
+using Rhino;
+using Rhino.Collections;
+using Rhino.DocObjects;
+using Rhino.FileIO;
+using Rhino.Geometry;
+using Xunit;
+
+namespace Pancake.Tests
+{
+    [Collection("Host")]
+    public class AttributeParamBlockTests
+    {
+        public AttributeParamBlockTests(HostFixture host) => Assert.True(host.Loaded);
+
+        private static RhinoDoc Doc => RhinoDoc.ActiveDoc;
+
+        private sealed class TargetContext : IExportContext
+        {
+            public TargetContext(RhinoDoc target, File3dm file = null, ConflictResolvingStrategy strategy = ConflictResolvingStrategy.UseExisting)
+            {
+                TargetRhinoDoc = target;
+                ActiveFile3dm = file;
+                ConflictStrategy = strategy;
+            }
+
+            public ExportContextType Type => ActiveFile3dm != null ? ExportContextType.RhinoDocToFile3dm : ExportContextType.RhinoDocToRhinoDoc;
+            public RhinoDoc ActiveRhinoDoc => Doc;
+            public RhinoDoc TargetRhinoDoc { get; }
+            public File3dm ActiveFile3dm { get; }
+            public ConflictResolvingStrategy ConflictStrategy { get; }
+            public ulong UniqueRuntimeId { get; } = RandomNameGenerator.GenerateUniqueRuntimeId();
+            public IExportErrorHost ErrorHost => null;
+        }
+
+        private static List<T> Cast<T>(IGH_Param param, params object[] values)
+        {
+            new GH_Document().AddObject(param, false);
+            param.GetType().GetMethod("SetPersistentData", new[] { typeof(object[]) }).Invoke(param, new object[] { values });
+            param.OnPingDocument().NewSolution(true);
+            return param.VolatileData.AllData(true).Cast<T>().ToList();
+        }
+
+        private static bool RoundTrip(GH_ISerializable source, GH_ISerializable target)
+        {
+            var archive = new GH_Archive();
+            archive.WriteObject("item", source);
+            var read = new GH_Archive();
+            read.Deserialize_Xml(archive.Serialize_Xml());
+            return read.ReadObject("item", target);
+        }
+
+        private static string Unique(string name) => "tc " + name + " " + Guid.NewGuid().ToString("N").Substring(0, 6);
+
+        [Fact]
+        public void ObjectAttributesFromDocumentAndValuesAreExportedAndKeptThrough3dm()
+        {
+            string walls = Unique("Walls"), brick = Unique("Brick"), dashed = Unique("Dashed"), newLayer = Unique("FromGh");
+            var layer = Doc.Layers.Add(new Layer { Name = walls, Color = Color.Red });
+            var material = Doc.Materials.Add(new Material { Name = brick });
+            var linetype = Doc.Linetypes.Add(new Linetype { Name = dashed });
+            var attributes = new ObjectAttributes
+            {
+                LayerIndex = layer, MaterialSource = ObjectMaterialSource.MaterialFromObject, MaterialIndex = material,
+                LinetypeSource = ObjectLinetypeSource.LinetypeFromObject, LinetypeIndex = linetype,
+                ColorSource = ObjectColorSource.ColorFromObject, ObjectColor = Color.Green,
+            };
+            attributes.SetUserString("k", "v");
+            attributes.UserDictionary.Set("n", 3.5);
+            var id = Doc.Objects.Add(new Rhino.Geometry.Point(new Point3d(1, 2, 3)), attributes);
+
+            var fromDoc = Cast<GhObjAttr>(new ParamAttribute(), new GH_Guid(id)).Single();
+            Assert.Equal((walls, brick, dashed), (fromDoc.Layer.FullPath, fromDoc.Material.ReferenceIdentifier, fromDoc.Linetype.ReferenceIdentifier));
+            Assert.Equal(Color.Green, fromDoc.ObjectColor.Value);
+            Assert.Equal(3.5, fromDoc.UserDictionary.GetNamedValues().Single(p => p.Key == "n").Value);
+
+            var userDict = new GhAssoc();
+            userDict.Add("depth", 2);
+            var fromValues = new GhObjAttr
+            {
+                Layer = LayerAttribute.FromValue(new VirtualLayer { Name = newLayer }),
+                Material = MaterialAttribute.FromValue(new VirtualMaterial { Name = "tc Glass" }),
+                Linetype = LinetypeAttribute.FromValue(new VirtualLineType { Name = "tc Dots" }),
+                ObjectColor = new ObjectColorAttribute { Value = Color.Blue },
+                UserDictionary = userDict,
+            };
+
+            var path = HostFixture.TempFile("attr.3dm");
+            var export = (IGH_Component)Instances.ComponentServer.EmitObject(new Guid("24042ba4-51b9-42d6-a264-2eb6e701c115"));
+            new GH_Document().AddObject(export, false);
+            var result = HostFixture.Solve(export, ("Geometry", new object[] { new GH_Point(new Point3d(0, 0, 0)), new GH_Point(new Point3d(5, 0, 0)) }),
+                ("Attributes", new object[] { fromDoc, fromValues }), ("File Location", new object[] { path }), ("Export", new object[] { true }));
+            Assert.True(((GH_Boolean)result["OK"].Single()).Value);
+
+            var file = File3dm.Read(path);
+            var objects = file.Objects.ToList();
+            Assert.Equal(2, objects.Count);
+            var a0 = objects[0].Attributes;
+            Assert.Equal((walls, Color.Red), (file.AllLayers[a0.LayerIndex].Name, file.AllLayers[a0.LayerIndex].Color));
+            Assert.Equal(brick, file.AllMaterials[a0.MaterialIndex].Name);
+            Assert.Equal(dashed, file.AllLinetypes[a0.LinetypeIndex].Name);
+            Assert.Equal((ObjectColorSource.ColorFromObject, Color.Green.ToArgb()), (a0.ColorSource, a0.ObjectColor.ToArgb()));
+            Assert.Equal("v", a0.GetUserString("k"));
+            Assert.Equal(3.5, a0.UserDictionary["n"]);
+            var a1 = objects[1].Attributes;
+            Assert.Equal(newLayer, file.AllLayers[a1.LayerIndex].Name);
+            Assert.Equal("tc Glass", file.AllMaterials[a1.MaterialIndex].Name);
+            Assert.Equal("tc Dots", file.AllLinetypes[a1.LinetypeIndex].Name);
+            Assert.Equal(Color.Blue.ToArgb(), a1.ObjectColor.ToArgb());
+            Assert.Equal(2, a1.UserDictionary["depth"]);
+        }
+
+        [Fact]
+        public void ObjectAttributesResolveReferencesInTargetDocument()
+        {
+            string site = Unique("Site"), missing = Unique("Missing");
+            var parent = Doc.Layers.Add(new Layer { Name = site, Color = Color.Orange });
+            Doc.Layers.Add(new Layer { Name = "Sub", Color = Color.Teal, ParentLayerId = Doc.Layers[parent].Id });
+            var target = RhinoDoc.CreateHeadless(null);
+            var context = new TargetContext(target);
+
+            var copied = new GhObjAttr { Layer = LayerAttribute.FromName(site) }.Construct(context);
+            Assert.Equal((site, Color.Orange), (target.Layers[copied.LayerIndex].FullPath, target.Layers[copied.LayerIndex].Color));
+            Assert.Equal(copied.LayerIndex, new GhObjAttr { Layer = LayerAttribute.FromName(site) }.Construct(context).LayerIndex);
+            var created = new GhObjAttr { Layer = LayerAttribute.FromName(missing + "::Child") }.Construct(context);
+            Assert.Equal(missing + "::Child", target.Layers[created.LayerIndex].FullPath);
+            Assert.Equal(ObjectLinetypeSource.LinetypeFromLayer, created.LinetypeSource);
+            Assert.Equal(ObjectMaterialSource.MaterialFromParent,
+                new GhObjAttr { Material = MaterialAttribute.ByParent, Layer = LayerAttribute.FromName(site) }.Construct(context).MaterialSource);
+
+            var error = Assert.Throws<InvalidOperationException>(() =>
+                new GhObjAttr { Linetype = LinetypeAttribute.FromName(missing) }.Construct(new TargetContext(target)));
+            Assert.Contains("Linetype", error.Message);
+            var assoc = fromGoo(new GhObjAttr { Name = "n1", Layer = LayerAttribute.FromName(site) });
+            Assert.Equal(new[] { "Name", "Layer", "Color" }, assoc.GetNamedValues().Select(p => p.Key));
+
+            static GhAssoc fromGoo(GhObjAttr attr) => attr.CastTo(out GhAssoc a) ? a : null;
+        }
+
+        [Fact]
+        public void TableReferenceParamsResolveByNameOrCreateByValue()
+        {
+            string dashed = Unique("Dashed"), grid = Unique("Grid");
+            var dashedIndex = Doc.Linetypes.Add(new Linetype { Name = dashed });
+            var gridIndex = Doc.HatchPatterns.Add(new HatchPattern { Name = grid });
+            var dots = new VirtualLineType { Name = Unique("Dots") };
+
+            var linetypes = Cast<RefAttributeGoo<LinetypeAttribute>>(new ParamLinetype(), dashed, "bylayer", dots, new GH_String("ByParent"));
+            Assert.Equal(new[] { dashed, "ByLayer", null, "ByParent" }, linetypes.Select(g => g.Text));
+            Assert.Same(LinetypeAttribute.ByLayer, linetypes[1].Value);
+            Assert.Same(LinetypeAttribute.ByParent, linetypes[3].Value);
+            Assert.Same(LinetypeAttribute.FromName(dashed), linetypes[0].Value);
+            Assert.Same(dots, linetypes[2].Value.Value);
+
+            var inDoc = GeneralBakeExportContextHelper.InstanceOfDocument(Doc);
+            Assert.True(linetypes[0].Value.EnsureReferenceIndex(inDoc));
+            Assert.Equal(dashedIndex, linetypes[0].Value.InDocumentIndex);
+            Assert.False(LinetypeAttribute.FromName(Unique("Missing")).EnsureReferenceIndex(inDoc));
+
+            var file = new File3dm();
+            var toFile = new TargetContext(null, file);
+            Assert.True(linetypes[0].Value.EnsureReferenceIndex(toFile));
+            Assert.True(linetypes[2].Value.EnsureReferenceIndex(toFile));
+            Assert.Equal(new[] { "PancakeDefault", dashed, dots.Name }, file.AllLinetypes.Select(l => l.Name));
+
+            var hatch = Cast<RefAttributeGoo<HatchPatternAttribute>>(new ParamHatchPattern(), grid, new VirtualHatchPattern { Name = "tc Cross" });
+            Assert.True(hatch[0].Value.EnsureReferenceIndex(inDoc));
+            Assert.Equal(gridIndex, hatch[0].Value.InDocumentIndex);
+            Assert.True(hatch[1].Value.EnsureReferenceIndex(toFile));
+            Assert.True(hatch[0].Value.EnsureReferenceIndex(toFile));
+            Assert.Equal(new[] { "tc Cross", grid }, file.AllHatchPatterns.Select(h => h.Name));
+
+            var target = RhinoDoc.CreateHeadless(null);
+            var styles = Cast<RefAttributeGoo<AnnotationStyleAttribute>>(new ParamAnnoStyle(), "Default", new VirtualAnnotationStyle { Name = "tc Arch" });
+            Assert.True(styles[0].Value.EnsureReferenceIndex(inDoc));
+            Assert.True(styles[1].Value.EnsureReferenceIndex(new TargetContext(target)));
+            Assert.Equal("tc Arch", target.DimStyles[styles[1].Value.InDocumentIndex.Value].Name);
+
+            var param = new ParamLinetype();
+            Cast<RefAttributeGoo<LinetypeAttribute>>(param, dashed, "ByLayer");
+            var read = new ParamLinetype();
+            Assert.True(RoundTrip(param, read));
+            Assert.Equal(new[] { LinetypeAttribute.FromName(dashed), LinetypeAttribute.ByLayer }, read.PersistentData.AllData(true).Cast<RefAttributeGoo<LinetypeAttribute>>().Select(g => g.Value));
+        }
+
+        [Fact]
+        public void BlockParamsCastDocumentDefinitionsAndBakeTransformedInstances()
+        {
+            var name = Unique("Chair");
+            var defIndex = Doc.InstanceDefinitions.Add(name, "", Point3d.Origin, new GeometryBase[] { new LineCurve(new Point3d(0, 0, 0), new Point3d(1, 0, 0)) });
+            var refId = Doc.Objects.AddInstanceObject(defIndex, Transform.Translation(10, 0, 0), null);
+
+            var byName = Cast<BlockDefinitionGoo>(new ParamBlockDefinition(), name).Single();
+            Assert.IsType<BlockDefinitionInDoc>(byName.Value);
+            Assert.Equal(name, byName.Value.Name);
+            var instance = Cast<BlockInstanceGoo>(new ParamBlockInstance(), new GH_Guid(refId)).Single();
+            Assert.Equal(refId, instance.Value.ReferenceId);
+            Assert.Same(byName.Value, Cast<BlockDefinitionGoo>(new ParamBlockDefinition(), instance).Single().Value);
+            var either = Cast<IGH_Goo>(new ParamBlock(), instance, name);
+            Assert.Same(instance, either[0]);
+            Assert.Same(byName.Value, ((BlockDefinitionGoo)either[1]).Value);
+
+            var moved = (BlockInstanceGoo)instance.Transform(Transform.Translation(0, 5, 0));
+            Assert.Null(moved.Value.ReferenceId);
+            Assert.Equal(refId, instance.Value.ReferenceId);
+            Assert.Equal(new Point3d(10, 5, 0), moved.Value.GetBoundingBox().Min);
+            Assert.Equal(new Point3d(11, 5, 0), moved.Value.GetBoundingBox().Max);
+
+            var param = new ParamBlockInstance();
+            Cast<BlockInstanceGoo>(param, moved, new BlockInstanceGoo { Value = BlockInstance.CreateFrom(byName.Value, Transform.Scale(Point3d.Origin, 2)) });
+            var ids = new List<Guid>();
+            param.BakeGeometry(Doc, ids);
+            Assert.Equal(2, ids.Count);
+            var baked = ids.Select(i => (InstanceObject)Doc.Objects.FindId(i)).ToList();
+            Assert.All(baked, b => Assert.Equal(name, b.InstanceDefinition.Name));
+            Assert.Equal(new Point3d(10, 5, 0), baked[0].InsertionPoint);
+            Assert.Equal(new Point3d(2, 0, 0), baked[1].InstanceXform * new Point3d(1, 0, 0));
+        }
+
+        [Fact]
+        public void VirtualBlockDefinitionsBakeWithNameConflictStrategies()
+        {
+            var name = Unique("Table");
+            var existing = Doc.InstanceDefinitions.Add(name, "", Point3d.Origin, new GeometryBase[] { new LineCurve(new Point3d(0, 0, 0), new Point3d(1, 0, 0)) });
+
+            BlockDefinitionVirtual Virtual(string defName)
+            {
+                var def = BlockDefinitionVirtual.Create(new List<IGH_GeometricGoo> { new GH_Point(new Point3d(1, 2, 3)) }, null);
+                if (defName != null) def.SetName(defName);
+                return def;
+            }
+
+            InstanceDefinition Bake(ConflictResolvingStrategy strategy, string defName)
+            {
+                ExportContextUtility.DefaultConflictStrategy = strategy;
+                var goo = new BlockInstanceGoo { Value = BlockInstance.CreateFrom(Virtual(defName), Transform.Identity) };
+                return goo.BakeGeometry(Doc, null, out var id) ? ((InstanceObject)Doc.Objects.FindId(id)).InstanceDefinition : null;
+            }
+
+            try
+            {
+                Assert.Equal(name + " 01", Bake(ConflictResolvingStrategy.Rename, name).Name);
+                var reused = Bake(ConflictResolvingStrategy.UseExisting, name);
+                Assert.Equal((existing, 1), (reused.Index, reused.GetObjects().Length));
+                Assert.IsType<LineCurve>(reused.GetObjects()[0].Geometry);
+                Assert.Null(Bake(ConflictResolvingStrategy.Ignore, name));
+                Assert.Null(Bake(ConflictResolvingStrategy.Abort, name));
+                var overwritten = Bake(ConflictResolvingStrategy.Overwrite, name);
+                Assert.Equal(existing, overwritten.Index);
+                Assert.IsType<Rhino.Geometry.Point>(Doc.InstanceDefinitions[existing].GetObjects().Single().Geometry);
+                Assert.StartsWith(BlockDefinitionVirtual.AnonymousBlockNamePrefix, Bake(ConflictResolvingStrategy.UseExisting, null).Name);
+            }
+            finally
+            {
+                ExportContextUtility.DefaultConflictStrategy = ConflictResolvingStrategy.UseExisting;
+            }
+
+            var file = new File3dm();
+            var outer = BlockDefinitionVirtual.Create(new List<IGH_GeometricGoo>
+            {
+                new BlockInstanceGoo { Value = BlockInstance.CreateFrom(Virtual("tc Inner"), Transform.Translation(0, 0, 1)) },
+            }, null);
+            outer.SetName("tc Outer");
+            var outerGoo = new BlockInstanceGoo { Value = BlockInstance.CreateFrom(outer, Transform.Identity) };
+            Assert.True(outerGoo.BakeGeometry(new TargetContext(null, file), null, out _));
+            Assert.Equal(new[] { "tc Inner", "tc Outer" }, file.AllInstanceDefinitions.Select(d => d.Name));
+            Assert.False(new BlockInstanceGoo { Value = BlockInstance.CreateFrom(Virtual("tc Inner"), Transform.Identity) }
+                .BakeGeometry(new TargetContext(null, file, ConflictResolvingStrategy.Overwrite), null, out _));
+        }
+
+        [Fact]
+        public void InDocumentDefinitionCacheExpiresOnTableChanges()
+        {
+            Assert.True(InDocBlockInfoCache.EventSubscribed);
+            var defIndex = Doc.InstanceDefinitions.Add(Unique("Lamp"), "", Point3d.Origin, new GeometryBase[] { new LineCurve(new Point3d(0, 0, 0), new Point3d(1, 0, 0)) });
+            var idef = Doc.InstanceDefinitions[defIndex];
+            var cached = BlockDefinitionInDoc.GetInDocumentDefinition(idef);
+            Assert.Same(cached, BlockDefinitionInDoc.GetInDocumentDefinition(idef.Id));
+            Assert.Single(cached.GetInsideGeometry());
+
+            Doc.InstanceDefinitions.ModifyGeometry(defIndex, new GeometryBase[] { new Rhino.Geometry.Point(Point3d.Origin), new Rhino.Geometry.Point(new Point3d(0, 1, 0)) }, null);
+            Assert.Equal(2, cached.GetInsideGeometry().Count());
+            Assert.Contains(idef.Name, BlockDefinitionInDoc.CachedBlockNames);
+
+            Doc.InstanceDefinitions.Delete(idef);
+            Assert.False(cached.IsValidInDoc(Doc));
+            Assert.Null(cached.GetInsideGeometry());
+        }
+
+        [Fact]
+        public void ExtrusionParamCastsByReferenceOrCopyBakesAndKeepsReferences()
+        {
+            var profile = new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(2, 0, 0), new Point3d(2, 1, 0), new Point3d(0, 0, 0) });
+            var extrusion = Extrusion.Create(profile, 5, true);
+            var id = Doc.Objects.AddExtrusion(extrusion, null);
+
+            var goos = Cast<ExtrusionGoo>(new ParamExtrusion(), new GH_Guid(id), extrusion);
+            Assert.True(goos[0].IsReferencedGeometry);
+            Assert.Equal(id, goos[0].ReferenceID);
+            Assert.NotSame(Doc.Objects.FindId(id).Geometry, goos[0].Value);
+            Assert.False(goos[1].IsReferencedGeometry);
+            Assert.Equal(5, goos[0].Boundingbox.Max.Z, 6);
+
+            var moved = (ExtrusionGoo)goos[0].Transform(Transform.Translation(0, 0, 10));
+            Assert.False(moved.IsReferencedGeometry);
+            Assert.Equal(15, moved.Boundingbox.Max.Z, 6);
+
+            var read = new ExtrusionGoo();
+            Assert.True(RoundTrip(goos[0], read));
+            Assert.Equal(id, read.ReferenceID);
+            Assert.NotNull(read.Value);
+            Assert.False(RoundTrip(goos[1], new ExtrusionGoo()));
+
+            var param = new ParamExtrusion();
+            Cast<ExtrusionGoo>(param, new GH_Guid(id), moved);
+            var ids = new List<Guid>();
+            param.BakeGeometry(Doc, ids);
+            Assert.Equal(2, ids.Count);
+            Assert.Equal(15, Doc.Objects.FindId(ids[1]).Geometry.GetBoundingBox(true).Max.Z, 6);
+        }
+
+        [Fact]
+        public void UserDictionaryConvertsToAndFromAssoc()
+        {
+            var inner = new GhAssoc();
+            inner.Add("flag", true);
+            var assoc = new GhAssoc();
+            assoc.Add("text", "hello");
+            assoc.Add("count", 3);
+            assoc.Add("pt", new Point3d(1, 2, 3));
+            assoc.Add("nested", inner);
+            assoc.Add("list", new GhAtomList(new object[] { 1.5, 2.5 }));
+
+            var dict = new ArchivableDictionary();
+            assoc.WriteTo(dict);
+            Assert.Equal(new[] { 1.5, 2.5 }, dict["list"]);
+            var back = dict.ReadToAssoc().GetNamedValues().ToDictionary(p => p.Key, p => p.Value);
+            Assert.Equal(("hello", 3, new Point3d(1, 2, 3)), (back["text"], back["count"], back["pt"]));
+            Assert.Equal(true, ((GhAssoc)back["nested"]).GetNamedValues().Single().Value);
+            Assert.Equal(new[] { 1.5, 2.5 }, ((GhAtomList)back["list"]).ToArray<double>());
+
+            Assert.Throws<NotSupportedException>(() => Single("x", null).WriteTo(new ArchivableDictionary()));
+            Assert.Throws<NotSupportedException>(() => Single("x", new GhAtomList(new object[] { 1.0, "a" })).WriteTo(new ArchivableDictionary()));
+            Assert.Throws<NotSupportedException>(() => Single("x", new GhAtomList(new object[] { new LineCurve(Point3d.Origin, new Point3d(1, 0, 0)) })).WriteTo(new ArchivableDictionary()));
+            Assert.Throws<InvalidOperationException>(() => Single("x", DateTime.Now).WriteTo(new ArchivableDictionary()));
+
+            static GhAssoc Single(string key, object value)
+            {
+                var a = new GhAssoc();
+                a.Add(key, value);
+                return a;
+            }
+        }
+    }
+}

@@ -1,0 +1,221 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Grasshopper;
+using Grasshopper.Kernel;
+using Grasshopper.Kernel.Data;
+using Grasshopper.Kernel.Parameters;
+using Grasshopper.Kernel.Special;
+using Grasshopper.Kernel.Types;
+using Pancake.Component;
+using Pancake.Component.EventComponent;
+using Pancake.Dataset;
+using Pancake.GH.Params;
+using Pancake.Helper;
+using Pancake.PancakeMgr;
+using Pancake.Utility;
+using Xunit;
+
+namespace Pancake.Tests
+{
+    [Collection("Host")]
+    public class CorePlumbingTests
+    {
+        public CorePlumbingTests(HostFixture host) => Assert.True(host.Loaded);
+
+        internal static object Field(object target, string name)
+            => target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(target)
+               ?? target.GetType().BaseType?.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(target);
+
+        [Fact]
+        public void ComponentAndParamFromServerShowLocalizedNamesIconsAndParams()
+        {
+            var component = HostFixture.Place("Get Document Environment");
+            Assert.IsType<pcGetDocEnv>(component);
+            Assert.Equal("Get Document Environment", component.Name);
+            Assert.Equal("pcGetDocEnv", component.NickName);
+            Assert.StartsWith("Gather information", component.Description);
+            Assert.Equal("Pancake", component.Category);
+            Assert.Equal(Strings.Output, component.SubCategory);
+            Assert.Equal(GH_Exposure.primary, component.Exposure);
+            Assert.NotNull(component.Icon_24x24);
+            Assert.Equal(new[] { "Refresh" }, component.Params.Input.Select(p => p.Name));
+            Assert.Equal(new[] { "Env" }, component.Params.Output.Select(p => p.NickName));
+            Assert.Equal(GlobalizationResolver.CurrentLanguageTraits, ((PancakeComponent)component).LastSaveLocalization);
+
+            var param = (IGH_Param)Instances.ComponentServer.EmitObject(new Guid("{684DA57F-94D5-4649-B063-CBF060A4FAB3}"));
+            Assert.IsType<ParamAttribute>(param);
+            Assert.Equal(("Attribute", "ObjAttr", "Pancake"), (param.Name, param.NickName, param.Category));
+            Assert.Equal("Represents attributes that can be applied to Rhino geometry", param.Description);
+            Assert.NotNull(param.Icon_24x24);
+            Assert.Equal(GH_Exposure.primary, param.Exposure);
+        }
+
+        [Fact]
+        public void AddParamTakesNamesFromTableAndReturnsIndices()
+        {
+            var export = new pcExport3DM();
+            Assert.Equal(new[] { "Geometry", "Attributes", "File Location", "Overwrite", "Version", "Export Settings", "Export" },
+                export.Params.Input.Select(p => p.Name));
+            Assert.Equal(new[] { "G", "A", "F", "O", "V", "S", "E" }, export.Params.Input.Select(p => p.NickName));
+            Assert.Equal(Strings.TheGeometryYouWantToExport, export.Params.Input[0].Description);
+            Assert.Equal(new[] { "OK", "Log" }, export.Params.Output.Select(p => p.Name));
+            Assert.Equal(new object[] { 0, 1, 2, 3, 4, 5, 6, 0, 1 },
+                new[] { "inpIndGeometry", "inpIndAttr", "inpIndFile", "inpIndOverwrite", "inpIndVersion", "inpIndOption", "inpIndOK", "outIndOK", "outIndLog" }
+                    .Select(f => Field(export, f)));
+            Assert.Equal(GH_ParamAccess.list, export.Params.Input[0].Access);
+            Assert.True(export.Params.Input[1].Optional);
+            Assert.IsType<Param_String>(export.Params.Input[2]);
+            Assert.False(((Param_Boolean)export.Params.Input[3]).PersistentData.AllData(true).Cast<GH_Boolean>().Single().Value);
+            Assert.Equal(0, ((Param_Integer)export.Params.Input[4]).PersistentData.AllData(true).Cast<GH_Integer>().Single().Value);
+            Assert.Equal(("unknownkey", "unknownkey", ""), ParamIdentifiers.Describe("unknownkey"));
+        }
+
+        [Fact]
+        public void BetaDebugAndGeometrySectionRulesDecideVisibilityAndSuffix()
+        {
+            try
+            {
+                Config.Write("EnableBetaFeatures", false);
+                Config.Write("DevMode", false);
+                var export = new pcExport3DM();
+                Assert.Equal(Strings.Export3DM, export.Name);
+                Assert.Equal(GH_Exposure.hidden, export.Exposure);
+                Assert.Equal(GH_Exposure.hidden, new ParamBlockDefinition().Exposure);
+                Assert.NotEqual(GH_Exposure.hidden, new ParamExtrusion().Exposure);
+                Assert.Equal(GH_Exposure.hidden, new pcCurrentDoc().Exposure);
+
+                Config.Write("EnableBetaFeatures", true);
+                Config.Write("DevMode", true);
+                export = new pcExport3DM();
+                Assert.Equal(Strings.Export3DM + " (beta)", export.Name);
+                Assert.Equal(GH_Exposure.secondary, export.Exposure);
+                Assert.Equal(GH_Exposure.primary, new ParamBlockDefinition().Exposure);
+                Assert.NotEqual(GH_Exposure.hidden, new pcCurrentDoc().Exposure);
+            }
+            finally
+            {
+                Config.Write("EnableBetaFeatures", false);
+                Config.Write("DevMode", false);
+            }
+        }
+
+        [Fact]
+        public void ConfigValuesPersistAcrossRereadOfSettingsFile()
+        {
+            const string text = "line1\nline2 \\n a=b\r\\";
+            Config.Write("Test:Text", text);
+            Config.Write("Test:Flag", true);
+            Config.Write("Test:NotBool", "maybe");
+            var path = Path.Combine(Environment.GetEnvironmentVariable("PANCAKE_SETTINGS_DIR"), "settings.txt");
+            Assert.Contains("Test:Flag=True", File.ReadAllLines(path));
+
+            typeof(Config).GetField("_values", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+            Assert.Equal(text, Config.Read("Test:Text", "def"));
+            Assert.True(Config.Read("Test:Flag", false));
+            Assert.True(Config.Read("Test:NotBool", true));
+            Assert.Equal("def", Config.Read("Test:Missing", "def"));
+
+            Config.SafeMode = true;
+            try
+            {
+                Assert.Equal("safe", Config.Read("Test:Text", "def", "safe"));
+                Assert.False(Config.Read("Test:Flag", false, false));
+            }
+            finally
+            {
+                Config.SafeMode = false;
+            }
+            Assert.True(Config.Read("Test:Flag", false, false));
+        }
+
+        [Fact]
+        public void FeatureManagerLoadsFeatureClassesAndRunsEnabledOnesAtTheirStage()
+        {
+            var startup = (List<Feature>)Field(Config.Features, "_features");
+            Assert.True(startup.OfType<ClusterParamNameMonitor>().Single().IsEffective());
+            Assert.False(startup.OfType<InteractionCaptureFix>().Single().IsEffective());
+
+            var manager = new FeatureManager();
+            manager.LoadFeatures();
+            var features = (List<Feature>)Field(manager, "_features");
+            Assert.Equal(new[] { "ClusterParamNameMonitor", "Drag Geometry", "InteractionCaptureFix", "ProgressiveAutosave" },
+                features.Select(f => f.GetName()).OrderBy(n => n, StringComparer.Ordinal));
+            try
+            {
+                Config.Write("Feature:" + ClusterParamNameMonitor.Name, false);
+                Config.Write("Feature:" + InteractionCaptureFix.Name, true);
+                manager.ProcessStartupHook(FeatureManager.LoadStage.PreUI);
+                Assert.False(features.OfType<InteractionCaptureFix>().Single().IsEffective());
+                manager.ProcessStartupHook(FeatureManager.LoadStage.UI);
+                Assert.True(features.OfType<InteractionCaptureFix>().Single().IsEffective());
+                Assert.False(features.OfType<ClusterParamNameMonitor>().Single().IsEffective());
+            }
+            finally
+            {
+                foreach (var f in features.Where(f => f.IsEffective())) f.OnUnload();
+                Config.Write("Feature:" + ClusterParamNameMonitor.Name, true);
+                Config.Write("Feature:" + InteractionCaptureFix.Name, false);
+            }
+        }
+
+        [Fact]
+        public void VolatileCacheExpiresOnSolutionStart()
+        {
+            Assert.True(VolatileState.Enabled);
+            var doc = Instances.DocumentServer.AddNewDocument();
+            try
+            {
+                var cache = new VolatileCache<int> { Value = 42 };
+                var helper = new VolatileStateHelper();
+                Assert.True(helper.IsForwarded);
+                helper.MarkAsCurrent();
+                Assert.Equal(42, cache.Value);
+                Assert.False(helper.IsForwarded);
+
+                doc.NewSolution(false);
+                Assert.Null(cache.Value);
+                Assert.True(helper.IsForwarded);
+                cache.Value = 7;
+                Assert.Equal(7, cache.Value);
+            }
+            finally
+            {
+                Instances.DocumentServer.RemoveDocument(doc);
+            }
+            var generation = VolatileState.Generation;
+            doc.NewSolution(false);
+            Assert.Equal(generation, VolatileState.Generation);
+        }
+
+        [Fact]
+        public void ReflectionHelperReachesNonPublicMembersOnBaseTypes()
+        {
+            var param = new Param_Integer();
+            Assert.NotNull(ReflectionHelper.GetForeignMethod(typeof(Param_Integer), "Menu_InternaliseDataClicked", false));
+            Assert.Null(ReflectionHelper.GetForeignMethod(typeof(Param_Integer), "Menu_InternaliseDataClicked", true));
+            Assert.NotNull(ReflectionHelper.GetForeignMethod(typeof(Rhino.RhinoDoc), "CreateHeadless", true, typeof(string)));
+            Assert.Null(ReflectionHelper.GetForeignMethod(typeof(Rhino.RhinoDoc), "CreateHeadless", true, typeof(int)));
+            Assert.Same(param.VolatileData, ReflectionHelper.GetField(param, "m_data"));
+            Assert.Null(ReflectionHelper.GetField(param, "no_such_field"));
+            var component = new pcGetDocEnv();
+            Assert.NotNull(component.GetProperty("LightModeIcon", false));
+            Assert.Null(component.GetProperty("LightModeIcon", true));
+            Assert.IsType<GH.Attribute.GhObjAttr>(ReflectionHelper.InvokeForeignMethod(new ParamAttribute(), "InstantiateT", new object[0]));
+            Assert.Equal(false, ReflectionHelper.InvokeForeignMethod(Instances.ComponentServer, "LoadExternalFile",
+                new object[] { null }));
+            Assert.Null(ReflectionHelper.InvokeForeignMethod(param, "NoSuchMethod", new object[0]));
+            Assert.True(typeof(GH_PersistentParam<>).IsSubclassOfRawGeneric(typeof(ParamAttribute)));
+            Assert.False(typeof(GH_PersistentParam<>).IsSubclassOfRawGeneric(typeof(pcGetDocEnv)));
+
+            var tree = new GH_Structure<GH_Integer>();
+            tree.Append(new GH_Integer(1), new GH_Path(0));
+            tree.Append(new GH_Integer(2), new GH_Path(3));
+            var branches = ReflectionHelper.BuildStructureInternalAccessor<GH_Integer>()(tree);
+            Assert.Equal(new[] { new GH_Path(0), new GH_Path(3) }, branches.Keys);
+            Assert.Equal(2, branches[new GH_Path(3)].Single().Value);
+        }
+    }
+}

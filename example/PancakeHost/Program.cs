@@ -88,7 +88,7 @@ namespace PancakeHost
                 var param = component.Params.Input.FirstOrDefault(p => p.Name == key || p.NickName == key);
                 if (param == null)
                 {
-                    Console.Error.WriteLine("No input: " + key);
+                    Console.Error.WriteLine("No input: " + key + ". Inputs: " + string.Join(", ", component.Params.Input.Select(p => $"{p.Name} ({p.NickName})")));
                     return 2;
                 }
 

@@ -354,15 +354,14 @@ namespace Pancake.Block
 
         public override void ApplyTo(IExportContext context)
         {
-            // In the active document only the guid is set and the index stays null, so
-            // EnsureReferenceIndex returns false in that context unless the index was set some
-            // other way.
+            // In the active document the definition itself is used, by its id.
             int? index = null;
             switch (context.Type)
             {
                 case Helper.ExportContextType.ActiveRhinoDoc:
                     _inDocGuid = InDocumentGuid;
-                    return;
+                    index = context.ActiveRhinoDoc.InstanceDefinitions.Find(_inDocId, true)?.Index;
+                    break;
 
                 case Helper.ExportContextType.RhinoDocToRhinoDoc:
                     // Definitions in another document or file are matched by name, not id. If no

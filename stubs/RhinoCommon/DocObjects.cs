@@ -79,6 +79,7 @@ namespace Rhino.DocObjects
 
         public void CopyAttributesFrom(Layer otherLayer)
         {
+            Name = otherLayer.Name;
             Color = otherLayer.Color;
             PlotColor = otherLayer.PlotColor;
             PlotWeight = otherLayer.PlotWeight;

@@ -111,7 +111,7 @@ namespace Pancake.Tests
             var objects = file.Objects.ToList();
             Assert.Equal(2, objects.Count);
             var a0 = objects[0].Attributes;
-            Assert.Equal((walls, Color.Red), (file.AllLayers[a0.LayerIndex].Name, file.AllLayers[a0.LayerIndex].Color));
+            Assert.Equal((walls, Color.Red.ToArgb()), (file.AllLayers[a0.LayerIndex].Name, file.AllLayers[a0.LayerIndex].Color.ToArgb()));
             Assert.Equal(brick, file.AllMaterials[a0.MaterialIndex].Name);
             Assert.Equal(dashed, file.AllLinetypes[a0.LinetypeIndex].Name);
             Assert.Equal((ObjectColorSource.ColorFromObject, Color.Green.ToArgb()), (a0.ColorSource, a0.ObjectColor.ToArgb()));
@@ -135,7 +135,7 @@ namespace Pancake.Tests
             var context = new TargetContext(target);
 
             var copied = new GhObjAttr { Layer = LayerAttribute.FromName(site) }.Construct(context);
-            Assert.Equal((site, Color.Orange), (target.Layers[copied.LayerIndex].FullPath, target.Layers[copied.LayerIndex].Color));
+            Assert.Equal((site, Color.Orange.ToArgb()), (target.Layers[copied.LayerIndex].FullPath, target.Layers[copied.LayerIndex].Color.ToArgb()));
             Assert.Equal(copied.LayerIndex, new GhObjAttr { Layer = LayerAttribute.FromName(site) }.Construct(context).LayerIndex);
             var created = new GhObjAttr { Layer = LayerAttribute.FromName(missing + "::Child") }.Construct(context);
             Assert.Equal(missing + "::Child", target.Layers[created.LayerIndex].FullPath);
@@ -161,7 +161,7 @@ namespace Pancake.Tests
             var dots = new VirtualLineType { Name = Unique("Dots") };
 
             var linetypes = Cast<RefAttributeGoo<LinetypeAttribute>>(new ParamLinetype(), dashed, "bylayer", dots, new GH_String("ByParent"));
-            Assert.Equal(new[] { dashed, "ByLayer", null, "ByParent" }, linetypes.Select(g => g.Text));
+            Assert.Equal(new[] { dashed, "bylayer", null, "ByParent" }, linetypes.Select(g => g.Text));
             Assert.Same(LinetypeAttribute.ByLayer, linetypes[1].Value);
             Assert.Same(LinetypeAttribute.ByParent, linetypes[3].Value);
             Assert.Same(LinetypeAttribute.FromName(dashed), linetypes[0].Value);

@@ -364,7 +364,7 @@ namespace Pancake.Tests
                 Assert.NotEqual(Path.GetFileName(path), Out(docComponent));
                 var opened = RhinoDoc.Open(path, out _);
                 var bs = (System.Collections.IList)typeof(EventBroadcasterHub).GetField("Broadcasters", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-                throw new Exception("DBG " + bs.Count + " " + GH_Document.EnableSolutions + " " + doc.SolutionCount + " " + RhinoDoc.ActiveDoc.Name + " exists=" + EventBroadcasterHub.ExistsMonitorComponent<RhinoDocOpenSaveEvent>());
+                throw new Exception("DBG " + RhinoDocOpenSaveEvent.Instance.Enabled + typeof(EventBroadcaster).GetField("_paused", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(RhinoDocOpenSaveEvent.Instance) + string.Join(",", ((Delegate)typeof(RhinoDoc).GetField("EndOpenDocument", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).GetInvocationList().Select(d => d.Method.DeclaringType.Name + "." + d.Method.Name)) + bs.Count + " " + GH_Document.EnableSolutions + " " + doc.SolutionCount + " " + RhinoDoc.ActiveDoc.Name + " exists=" + EventBroadcasterHub.ExistsMonitorComponent<RhinoDocOpenSaveEvent>());
                 Assert.Equal(Path.GetFileName(path), Out(docComponent));
 
                 var layer = opened.Layers.Add(new Rhino.DocObjects.Layer { Name = "Walls" });

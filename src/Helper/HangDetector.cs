@@ -199,7 +199,7 @@ namespace Pancake.Helper
         /// </summary>
         internal static bool HasWriteAccessToFolder(string folderPath)
         {
-            if(Config.IsMac) return true; // Mac doesn't have the get-able ACL yet.
+            if(Config.IsMac || Environment.OSVersion.Platform == PlatformID.Unix) return true; // Mac and Mono elsewhere don't have the get-able ACL yet.
             
             try
             {
@@ -528,7 +528,7 @@ namespace Pancake.Helper
                 else
                     return true;
             }
-            if(_monitor.IsRunning ^ Switch) return true;
+            if(_monitor.IsRunning == Switch) return true;
             return Switch ? _monitor.Run() : _monitor.Cancel();
         }
         

@@ -78,7 +78,7 @@ namespace Pancake.Tests
             {
                 LayerIndex = layer, MaterialSource = ObjectMaterialSource.MaterialFromObject, MaterialIndex = material,
                 LinetypeSource = ObjectLinetypeSource.LinetypeFromObject, LinetypeIndex = linetype,
-                ColorSource = ObjectColorSource.ColorFromObject, ObjectColor = Color.Green,
+                ColorSource = ObjectColorSource.ColorFromObject, ObjectColor = Color.Green, Name = "tc obj",
             };
             attributes.SetUserString("k", "v");
             attributes.UserDictionary.Set("n", 3.5);
@@ -111,6 +111,7 @@ namespace Pancake.Tests
             var objects = file.Objects.ToList();
             Assert.Equal(2, objects.Count);
             var a0 = objects[0].Attributes;
+            Assert.Equal("tc obj", objects[0].Name);
             Assert.Equal((walls, Color.Red.ToArgb()), (file.AllLayers[a0.LayerIndex].Name, file.AllLayers[a0.LayerIndex].Color.ToArgb()));
             Assert.Equal(brick, file.AllMaterials[a0.MaterialIndex].Name);
             Assert.Equal(dashed, file.AllLinetypes[a0.LinetypeIndex].Name);
@@ -146,10 +147,10 @@ namespace Pancake.Tests
             var error = Assert.Throws<InvalidOperationException>(() =>
                 new GhObjAttr { Linetype = LinetypeAttribute.FromName(missing) }.Construct(new TargetContext(target)));
             Assert.Contains("Linetype", error.Message);
-            var assoc = fromGoo(new GhObjAttr { Name = "n1", Layer = LayerAttribute.FromName(site) });
+            var assoc = ToAssoc(new GhObjAttr { Name = "n1", Layer = LayerAttribute.FromName(site) });
             Assert.Equal(new[] { "Name", "Layer", "Color" }, assoc.GetNamedValues().Select(p => p.Key));
 
-            static GhAssoc fromGoo(GhObjAttr attr) => attr.CastTo(out GhAssoc a) ? a : null;
+            static GhAssoc ToAssoc(GhObjAttr attr) => attr.CastTo(out GhAssoc a) ? a : null;
         }
 
         [Fact]

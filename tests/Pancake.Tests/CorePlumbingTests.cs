@@ -3,11 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Windows.Forms;
 using Grasshopper;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Parameters;
-using Grasshopper.Kernel.Special;
 using Grasshopper.Kernel.Types;
 using Pancake.Component;
 using Pancake.Component.EventComponent;
@@ -51,6 +51,66 @@ namespace Pancake.Tests
             Assert.Equal("Represents attributes that can be applied to Rhino geometry", param.Description);
             Assert.NotNull(param.Icon_24x24);
             Assert.Equal(GH_Exposure.primary, param.Exposure);
+        }
+
+        private static List<string> Answer(Action action, DialogResult answer)
+        {
+            var texts = new List<string>();
+            using (var timer = new Timer { Interval = 20 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                    {
+                        texts.Add(Field(form, "msgbox_text") as string ?? form.Text);
+                        form.DialogResult = answer;
+                    }
+                };
+                timer.Start();
+                action();
+            }
+            return texts;
+        }
+
+        [Fact]
+        public void NamesSavedInAnotherLanguageAreRefreshedAfterAsking()
+        {
+            GH_Document Foreign(params GH_DocumentObject[] objects)
+            {
+                var doc = new GH_Document();
+                foreach (var obj in objects)
+                {
+                    obj.SetValue("LastSaveLocalization", "xx-XX");
+                    obj.Name = "Old";
+                    doc.AddObject(obj, false);
+                }
+                return doc;
+            }
+
+            var canvas = Instances.ActiveCanvas;
+            var previous = canvas.Document;
+            try
+            {
+                var component = new pcGetDocEnv();
+                var param = new ParamAttribute();
+                var doc = Foreign(component, param);
+                Assert.Equal(new[] { Strings.RefreshLocalizedNamesYesNo }, Answer(() => canvas.Document = doc, DialogResult.Yes));
+                Assert.Equal(("Get Document Environment", "Attribute"), (component.Name, param.Name));
+
+                component.Name = "Old";
+                canvas.Document = previous;
+                Assert.Empty(Answer(() => canvas.Document = doc, DialogResult.Yes));
+                Assert.Equal("Old", component.Name);
+
+                var declined = new pcGetDocEnv();
+                Assert.Single(Answer(() => canvas.Document = Foreign(declined), DialogResult.No));
+                Assert.Equal("Old", declined.Name);
+                Assert.Empty(Answer(() => canvas.Document = new GH_Document(), DialogResult.Yes));
+            }
+            finally
+            {
+                canvas.Document = previous;
+            }
         }
 
         [Fact]

@@ -187,7 +187,7 @@ namespace Pancake.Tests
         {
             var id = RhinoDoc.ActiveDoc.Objects.Add(new Point(new Point3d(1, 2, 3)));
             var param = new Param_Geometry();
-            param.SetPersistentData(new GH_Point { ReferenceID = id });
+            param.SetPersistentData(new GH_Point(new Point3d(1, 2, 3)) { ReferenceID = id });
             var doc = HostUi.OnCanvas(param);
 
             var messages = HostUi.Click(Strings.CoreMenu_AddMenuFeatures_InternalizeReferencedGeometry);
@@ -243,7 +243,8 @@ namespace Pancake.Tests
         [Fact]
         public void TweakItemsSwitchHangProtectionBlockMonitorAndLanguage()
         {
-            var old = HangDetector._monitor;
+            var (old, idling) = (HangDetector._monitor, HangDetector._forceIdlingApproach);
+            HangDetector._forceIdlingApproach = true;
             var monitor = new ThreadMonitor(System.Threading.Thread.CurrentThread, st => { });
             monitor.SetDuration(20, 10, 2);
             monitor.Run();
@@ -260,7 +261,7 @@ namespace Pancake.Tests
             finally
             {
                 monitor.Cancel();
-                HangDetector._monitor = old;
+                (HangDetector._monitor, HangDetector._forceIdlingApproach) = (old, idling);
             }
 
             Unblock.AutoUnblock = true;
@@ -282,7 +283,10 @@ namespace Pancake.Tests
         [Fact]
         public void UndoHistoryAndAddonManagerItemsOpenTheirWindows()
         {
-            HostUi.OnCanvas(new Param_Number());
+            var doc = HostUi.OnCanvas();
+            var number = new Param_Number();
+            doc.AddObject(number, false);
+            doc.UndoUtil.RecordEvent("Add", new[] { new Grasshopper.Kernel.Undo.Actions.GH_AddObjectAction(number) });
             foreach (var (item, form) in new[] { (Strings.CoreMenu_AddMenuFeatures_Undo_history, "FormUndoHistory"), (Strings.CoreMenu_AddMenuFeatures_ManageAddons, "FormPluginManager") })
             {
                 HostUi.Click(item);
@@ -318,7 +322,7 @@ namespace Pancake.Tests
             {
                 Config.Write("UpdateSource", "");
                 item.Text = "unchanged";
-                HostUi.Click(Strings.CoreMenu_AddMenuFeatures_CheckNewVersion);
+                HostUi.Answer(item.PerformClick);
                 HostUi.WaitFor(() => false, 300);
                 Assert.Equal("unchanged", item.Text);
 
@@ -333,7 +337,7 @@ namespace Pancake.Tests
                 {
                     File.WriteAllText(source, published + "\n");
                     item.Text = "unchanged";
-                    HostUi.Click(Strings.CoreMenu_AddMenuFeatures_CheckNewVersion);
+                    HostUi.Answer(item.PerformClick);
                     HostUi.WaitFor(() => item.Text != "unchanged");
                     Assert.Equal(expected, item.Text);
                 }
@@ -360,11 +364,9 @@ namespace Pancake.Tests
             try
             {
                 var path = HostFixture.TempFile("events.3dm");
-                rhino.SaveAs(path);
+                RhinoDoc.CreateHeadless(null).SaveAs(path);
                 Assert.NotEqual(Path.GetFileName(path), Out(docComponent));
                 var opened = RhinoDoc.Open(path, out _);
-                var bs = (System.Collections.IList)typeof(EventBroadcasterHub).GetField("Broadcasters", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-                throw new Exception("DBG " + RhinoDocOpenSaveEvent.Instance.Enabled + typeof(EventBroadcaster).GetField("_paused", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(RhinoDocOpenSaveEvent.Instance) + string.Join(",", ((Delegate)typeof(RhinoDoc).GetField("EndOpenDocument", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).GetInvocationList().Select(d => d.Method.DeclaringType.Name + "." + d.Method.Name)) + bs.Count + " " + GH_Document.EnableSolutions + " " + doc.SolutionCount + " " + RhinoDoc.ActiveDoc.Name + " exists=" + EventBroadcasterHub.ExistsMonitorComponent<RhinoDocOpenSaveEvent>());
                 Assert.Equal(Path.GetFileName(path), Out(docComponent));
 
                 var layer = opened.Layers.Add(new Rhino.DocObjects.Layer { Name = "Walls" });

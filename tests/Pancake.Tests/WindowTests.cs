@@ -22,7 +22,7 @@ namespace Pancake.Tests
 {
     /// <summary>
     /// An Eto platform whose handlers keep what they are given and do nothing else, so the plug-in's
-    /// Eto windows can be built, shown and read back here. It is installed once for the whole run.
+    /// Eto windows can be built, shown and read back here. It is current only inside Run, on that thread.
     /// </summary>
     internal sealed class EtoTestPlatform : Eto.Platform
     {
@@ -50,7 +50,8 @@ namespace Pancake.Tests
             var platform = new EtoTestPlatform();
             foreach (var type in typeof(Eto.Platform).Assembly.GetTypes().Where(t => t.IsInterface && t.IsNested && t.Name == "IHandler"))
                 platform.Add(type, () => new Handler(type).GetTransparentProxy());
-            new Eto.Forms.Application(platform);
+            using (platform.Context)
+                new Eto.Forms.Application(platform);
             return platform;
         });
 
@@ -58,17 +59,28 @@ namespace Pancake.Tests
         public override bool IsDesktop => true;
         public override Eto.PlatformFeatures SupportedFeatures => 0;
 
+        /// <summary>Runs the action with this platform as the current one (on this thread only).</summary>
+        public static void Run(Action action)
+        {
+            using (Installed.Value.Context)
+                action();
+        }
+
         /// <summary>The Eto windows of type T that <paramref name="action"/> shows.</summary>
         public static List<T> WindowsShownBy<T>(Action action) where T : Eto.Forms.Window
         {
-            _ = Installed.Value;
-            var before = Eto.Forms.Application.Instance.Windows.ToList();
-            action();
-            return Eto.Forms.Application.Instance.Windows.OfType<T>().Except(before.OfType<T>()).ToList();
+            var shown = new List<T>();
+            Run(() =>
+            {
+                var before = Eto.Forms.Application.Instance.Windows.ToList();
+                action();
+                shown.AddRange(Eto.Forms.Application.Instance.Windows.OfType<T>().Except(before.OfType<T>()));
+            });
+            return shown;
         }
 
-        public static void RaiseClosed(Eto.Forms.Window window)
-            => typeof(Eto.Forms.Window).GetMethod("OnClosed", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(window, new object[] { EventArgs.Empty });
+        public static void RaiseClosed(Eto.Forms.Window window) => Run(() =>
+            typeof(Eto.Forms.Window).GetMethod("OnClosed", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(window, new object[] { EventArgs.Empty }));
     }
 
     internal static class Ui
@@ -185,6 +197,15 @@ namespace Pancake.Tests
                 Assert.Contains("Eto.dll", Ui.Texts(Ui.Field<ListView>(form, "listView3")));
                 Assert.Contains("Get Document Environment", Ui.Texts(Ui.Field<ListView>(form, "listView4")));
                 Assert.Contains("Example Author", Ui.Texts(Ui.Field<ListView>(form, "listView2"), 1));
+
+                Application.DoEvents();
+                Ui.Field<TabControl>(form, "tabControl1").SelectedTab = Ui.Field<TabPage>(form, "tabPage2");
+                var files = Ui.Field<ListView>(form, "listView3");
+                var columnClick = typeof(ListView).GetMethod("OnColumnClick", BindingFlags.Instance | BindingFlags.NonPublic);
+                columnClick.Invoke(files, new object[] { new ColumnClickEventArgs(0) });
+                Assert.Equal(Ui.Texts(files).OrderBy(t => t, StringComparer.CurrentCultureIgnoreCase), Ui.Texts(files));
+                columnClick.Invoke(files, new object[] { new ColumnClickEventArgs(0) });
+                Assert.Equal(Ui.Texts(files).OrderByDescending(t => t, StringComparer.CurrentCultureIgnoreCase), Ui.Texts(files));
             }
             finally
             {
@@ -301,7 +322,9 @@ namespace Pancake.Tests
                 Assert.Equal(8 / UiHelper.GetSystemScale(), panel.Properties.Font.SizeInPoints, 3);
 
                 EtoTestPlatform.RaiseClosed(window);
-                Assert.Single(EtoTestPlatform.WindowsShownBy<AdjustSizeUi>(() => Ui.Click(Strings.AdjustFontSizes)).Except(windows));
+                var reopened = Assert.Single(EtoTestPlatform.WindowsShownBy<AdjustSizeUi>(() => Ui.Click(Strings.AdjustFontSizes)));
+                Assert.NotSame(window, reopened);
+                EtoTestPlatform.RaiseClosed(reopened);
             });
         }
 
@@ -314,22 +337,24 @@ namespace Pancake.Tests
         [Fact]
         public void TransferSettingsReturnsTheTickedSettingsForAFileAction()
         {
-            EtoTestPlatform.WindowsShownBy<Eto.Forms.Window>(() => { });
-            var settings = new[] { new TestSetting("One"), new TestSetting("Two") };
-            Assert.Equal(Presenter.TransferWindowResult.Cancelled, Presenter.ShowTransferWindow(settings, out var none));
-            Assert.Null(none);
-
-            var form = new FormTransferSetting();
-            form.AddSettings(settings);
-            var boxes = Ui.Field<Eto.Forms.StackLayout>(form, "_list").Items.Select(i => (Eto.Forms.CheckBox)i.Control).ToList();
-            Assert.Equal(new[] { "One", "Two" }, boxes.Select(b => b.Text));
-            boxes[1].Checked = true;
-            var buttons = ((Eto.Forms.StackLayout)((Eto.Forms.StackLayout)form.Content).Items[1].Control).Items.Select(i => (Eto.Forms.Button)i.Control).ToList();
-            buttons[0].PerformClick();
-            Assert.Equal(Presenter.TransferWindowResult.SaveToFile, form.Result);
-            Assert.Equal(new[] { settings[1] }, form.GetSelectedSettings());
-            buttons[1].PerformClick();
-            Assert.Equal(Presenter.TransferWindowResult.LoadFromFile, form.Result);
+            EtoTestPlatform.Run(() =>
+            {
+                var settings = new[] { new TestSetting("One"), new TestSetting("Two") };
+                Assert.Equal(Presenter.TransferWindowResult.Cancelled, Presenter.ShowTransferWindow(settings, out var none));
+                Assert.Null(none);
+    
+                var form = new FormTransferSetting();
+                form.AddSettings(settings);
+                var boxes = Ui.Field<Eto.Forms.StackLayout>(form, "_list").Items.Select(i => (Eto.Forms.CheckBox)i.Control).ToList();
+                Assert.Equal(new[] { "One", "Two" }, boxes.Select(b => b.Text));
+                boxes[1].Checked = true;
+                var buttons = ((Eto.Forms.StackLayout)((Eto.Forms.StackLayout)form.Content).Items[1].Control).Items.Select(i => (Eto.Forms.Button)i.Control).ToList();
+                buttons[0].PerformClick();
+                Assert.Equal(Presenter.TransferWindowResult.SaveToFile, form.Result);
+                Assert.Equal(new[] { settings[1] }, form.GetSelectedSettings());
+                buttons[1].PerformClick();
+                Assert.Equal(Presenter.TransferWindowResult.LoadFromFile, form.Result);
+            });
         }
 
         [Fact]

@@ -32,6 +32,16 @@ namespace Grasshopper.Kernel.Parameters
         protected override GH_GetterResult Prompt_Plural(ref List<T> values) => GH_GetterResult.cancel;
     }
 
+    /// <summary>Shared plumbing of the geometry parameters, which keep their data as persistent geometry.</summary>
+    public abstract class GH_StandardGeometryParam<T> : GH_PersistentGeometryParam<T> where T : class, IGH_GeometricGoo
+    {
+        protected GH_StandardGeometryParam(string name, string nickname, string description)
+            : base(new GH_InstanceDescription(name, nickname, description, "Params", "Geometry")) { }
+
+        protected override GH_GetterResult Prompt_Singular(ref T value) => GH_GetterResult.cancel;
+        protected override GH_GetterResult Prompt_Plural(ref List<T> values) => GH_GetterResult.cancel;
+    }
+
     public class Param_String : GH_StandardParam<GH_String>
     {
         public Param_String() : base("Text", "Txt", "Contains a collection of text fragments") { }
@@ -72,7 +82,7 @@ namespace Grasshopper.Kernel.Parameters
         protected override IGH_Goo PreferredCast(object data) => GH_Convert.ToGoo(data);
     }
 
-    public class Param_Geometry : GH_StandardParam<IGH_GeometricGoo>
+    public class Param_Geometry : GH_StandardGeometryParam<IGH_GeometricGoo>
     {
         public Param_Geometry() : base("Geometry", "Geo", "Contains a collection of generic geometry") { }
         public override Guid ComponentGuid => new Guid("ac2bc2cb-70fb-4dd5-9c78-7e1ea97fe278");
@@ -86,13 +96,13 @@ namespace Grasshopper.Kernel.Parameters
         public override Guid ComponentGuid => new Guid("16ef3e75-e315-4899-b531-d3166b42dac9");
     }
 
-    public class Param_Curve : GH_StandardParam<GH_Curve>
+    public class Param_Curve : GH_StandardGeometryParam<GH_Curve>
     {
         public Param_Curve() : base("Curve", "Crv", "Contains a collection of generic curves") { }
         public override Guid ComponentGuid => new Guid("d5967b9f-e8ee-436b-a8ad-29fdcecf32d5");
     }
 
-    public class Param_Surface : GH_StandardParam<GH_Surface>
+    public class Param_Surface : GH_StandardGeometryParam<GH_Surface>
     {
         public Param_Surface() : base("Surface", "Srf", "Contains a collection of generic surfaces") { }
         public override Guid ComponentGuid => new Guid("deaf8653-5528-4286-807c-3de8b8dad781");

@@ -515,12 +515,14 @@ namespace Grasshopper.Kernel.Types
             writer.SetDouble("X", m_value.X);
             writer.SetDouble("Y", m_value.Y);
             writer.SetDouble("Z", m_value.Z);
+            if (IsReferencedGeometry) writer.SetGuid("RefID", ReferenceID);
             return true;
         }
 
         public override bool Read(GH_IReader reader)
         {
             m_value = new Point3d(reader.GetDouble("X"), reader.GetDouble("Y"), reader.GetDouble("Z"));
+            if (reader.ItemExists("RefID")) ReferenceID = reader.GetGuid("RefID");
             return true;
         }
     }

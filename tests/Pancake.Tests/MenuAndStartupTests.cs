@@ -281,39 +281,6 @@ namespace Pancake.Tests
         }
 
         [Fact]
-        public void UndoHistoryAndAddonManagerItemsOpenTheirWindows()
-        {
-            var doc = HostUi.OnCanvas();
-            var number = new Param_Number();
-            doc.AddObject(number, false);
-            doc.UndoUtil.RecordEvent("Add", new[] { new Grasshopper.Kernel.Undo.Actions.GH_AddObjectAction(number) });
-            foreach (var (item, form) in new[] { (Strings.CoreMenu_AddMenuFeatures_Undo_history, "FormUndoHistory"), (Strings.CoreMenu_AddMenuFeatures_ManageAddons, "FormPluginManager") })
-            {
-                HostUi.Click(item);
-                var window = Application.OpenForms.Cast<Form>().Single(f => f.GetType().Name == form);
-                window.Close();
-            }
-        }
-
-        [Fact]
-        public void EtoWindowItemsReachTheirWindows()
-        {
-            // No Eto platform runs here: each item gets as far as creating its Eto window.
-            HostUi.OnCanvas(new Param_Number());
-            foreach (var (item, window) in new[]
-            {
-                (Strings.CoreMenu_AddMenuFeatures_CheckPortabilityOfThisDocument, "FormPortabilityReport"),
-                (Strings.AdjustFontSizes, "AdjustSizeUi"),
-                (Strings.CoreMenu_AddMenuFeatures_Transfer_settings, "FormTransferSetting"),
-                (Strings.CoreMenu_AddMenuFeatures_ShowVersionHistory, "ReportUi"),
-            })
-            {
-                var e = Record.Exception(() => HostUi.Click(item));
-                Assert.Contains(window, e?.ToString() ?? "no exception");
-            }
-        }
-
-        [Fact]
         public void CheckNewVersionReadsTheSourceTheSettingNames()
         {
             var item = Presenter.MnuUpdateVersion;

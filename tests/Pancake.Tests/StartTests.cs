@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using Grasshopper;
 using Xunit;
@@ -20,6 +22,29 @@ namespace Pancake.Tests
             Assert.NotNull(Instances.ComponentServer.FindObjectType("Get Document Environment"));
             var menu = Instances.DocumentEditor.MainMenuStrip.Items.Cast<System.Windows.Forms.ToolStripItem>();
             Assert.Contains(menu, i => i.Text.StartsWith("Pancake"));
+        }
+
+        [Fact]
+        public void ExampleHostLoadsThePluginAndRunsAComponent()
+        {
+            var host = Path.GetFullPath(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory,
+                "../../../../example/PancakeHost/bin/Debug/PancakeHost.exe"));
+            var start = new ProcessStartInfo("mono", $"\"{host}\" \"Get Document Environment\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            using (var process = Process.Start(start))
+            {
+                var output = process.StandardOutput.ReadToEnd();
+                var errors = process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+                Assert.Equal("", errors);
+                Assert.Contains("\"ModelAbsoluteTolerance\":", output);
+                Assert.Contains("\"ModelUnitSystem\":", output);
+            }
         }
     }
 }

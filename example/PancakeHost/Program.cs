@@ -125,6 +125,15 @@ namespace PancakeHost
                     var l = Numbers();
                     return new Line(new Point3d(l[0], l[1], l[2]), new Point3d(l[3], l[4], l[5]));
                 default:
+                    // Generic inputs take the kind the text reads as: a point, a line, a number, a boolean or text.
+                    var parts = text.Split(',');
+                    if ((parts.Length == 3 || parts.Length == 6) && parts.All(n => double.TryParse(n, NumberStyles.Float, CultureInfo.InvariantCulture, out _)))
+                    {
+                        var n = Numbers();
+                        return parts.Length == 3 ? (object) new Point3d(n[0], n[1], n[2]) : new Line(n[0], n[1], n[2], n[3], n[4], n[5]);
+                    }
+                    if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var number)) return number;
+                    if (bool.TryParse(text, out var flag)) return flag;
                     return text;
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Text;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Types;
@@ -121,6 +122,24 @@ namespace Pancake.Component
 
             Params.RegisterOutputParam(param);
             return Params.Output.Count - 1;
+        }
+
+        /// <summary>
+        /// Adds an error and gives false when no encoding has that name.
+        /// </summary>
+        protected bool TryGetEncoding(string name, out Encoding encoding)
+        {
+            try
+            {
+                encoding = Encoding.GetEncoding(name);
+                return true;
+            }
+            catch (ArgumentException)
+            {
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, string.Format(Strings.CannotFindTheEncoding0, name));
+                encoding = null;
+                return false;
+            }
         }
 
         /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using System.Text;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
 using Pancake.Attributes;
@@ -56,16 +55,7 @@ namespace Pancake.Component
                 return;
             }
 
-            Encoding encoding;
-            try
-            {
-                encoding = Encoding.GetEncoding(encodingName);
-            }
-            catch (ArgumentException)
-            {
-                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, string.Format(Strings.CannotFindTheEncoding0, encodingName));
-                return;
-            }
+            if (!TryGetEncoding(encodingName, out var encoding)) return;
 
             try
             {

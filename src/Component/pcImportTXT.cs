@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.IO;
-using System.Text;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
 using Pancake.Attributes;
@@ -38,16 +37,7 @@ namespace Pancake.Component
             if (!DA.GetData(0, ref file)) return;
             DA.GetData(1, ref encodingName);
 
-            Encoding encoding;
-            try
-            {
-                encoding = Encoding.GetEncoding(encodingName);
-            }
-            catch (ArgumentException)
-            {
-                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, string.Format(Strings.CannotFindTheEncoding0, encodingName));
-                return;
-            }
+            if (!TryGetEncoding(encodingName, out var encoding)) return;
 
             try
             {

@@ -105,7 +105,7 @@ namespace Pancake.Helper
 
             if (failed.Count > 0)
                 UiHelper.MinorError("Pancake.DependencyWalker.ShowPluginManager",
-                    string.Format(Strings.DependencyWalker_ShowPluginManager__0__failed ?? "{0} failed", string.Join(", ", failed)));
+                    string.Format(Strings.DependencyWalker_ShowPluginManager__0__failed, string.Join(", ", failed)));
 
             Presenter.ShowPluginManagerWindow(names, names, icons, infos, files, objs, versions, authors);
         }

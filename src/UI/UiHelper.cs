@@ -12,8 +12,8 @@ namespace Pancake.UI
     /// </summary>
     internal static class UiHelper
     {
-        private static string Title => Strings.UiHelper_PancakeTitle ?? "Pancake";
-        private static string TitleError => Strings.UiHelper_PancakeTitleError ?? "Pancake";
+        private static string Title => Strings.UiHelper_PancakeTitle;
+        private static string TitleError => Strings.UiHelper_PancakeTitleError;
 
         public static void Information(string text)
         {
@@ -33,10 +33,8 @@ namespace Pancake.UI
 
         public static void ErrorReport(string id)
         {
-            var text = string.IsNullOrEmpty(Strings.UiHelper_ErrorReport_Template)
-                ? (Strings.UiHelper_ErrorReport_Default ?? "An error occurred.") + Environment.NewLine + id
-                : string.Format(Strings.UiHelper_ErrorReport_Template, id);
-            MessageBox.Show(Instances.DocumentEditor, text, TitleError, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show(Instances.DocumentEditor, string.Format(Strings.UiHelper_ErrorReport_Template, id), TitleError,
+                MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
 
         /// <summary>
@@ -44,9 +42,7 @@ namespace Pancake.UI
         /// </summary>
         public static bool UndoWarning(string text)
         {
-            if (!string.IsNullOrEmpty(Strings.UiHelper_UndoWarning_Template))
-                text = string.Format(Strings.UiHelper_UndoWarning_Template, text);
-            return MessageBox.Show(Instances.DocumentEditor, text, Title, MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) == DialogResult.OK;
+            return MessageBox.Show(Instances.DocumentEditor, string.Format(Strings.UiHelper_UndoWarning_Template, text), Title, MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) == DialogResult.OK;
         }
 
         /// <summary>

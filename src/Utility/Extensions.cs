@@ -71,10 +71,6 @@ namespace Pancake.Utility
                         lines[i] = line;
                     }
                     return;
-                case List<Curve> curves:
-                    foreach (var crv in curves)
-                        crv.Transform(xform);
-                    return;
                 default:
                     throw new NotSupportedException(typeof(T).Name + " cannot be transformed.");
             }

@@ -27,8 +27,7 @@ namespace Pancake.Utility
         /// <summary>
         /// Names the language the resources in use are written in, as recorded by each object.
         /// </summary>
-        public static string CurrentLanguageTraits
-            => Strings.LanguageTraits ?? (Strings.Culture ?? CultureInfo.CurrentUICulture).Name;
+        public static string CurrentLanguageTraits => Strings.LanguageTraits;
 
         /// <summary>
         /// AssemblyResolve handler: loads "Pancake.resources" of a culture from the culture's

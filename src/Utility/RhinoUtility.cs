@@ -54,21 +54,7 @@ namespace Pancake.Utility
 
         public static Guid FindByFullPath(IEnumerable<Layer> table, string path, bool ignoreCase)
         {
-            return FindByFullPath(table, path, ignoreCase, LayerSeparator)?.Id ?? Guid.Empty;
-        }
-
-        private static Layer FindByFullPath(IEnumerable<Layer> table, string path, bool ignoreCase, string separator)
-        {
-            var layers = table.ToList();
-            Layer found = null;
-            foreach (var name in path.Split(new[] { separator }, StringSplitOptions.None))
-            {
-                var parentId = found?.Id ?? Guid.Empty;
-                found = layers.FirstOrDefault(l => l.ParentLayerId == parentId && !l.IsDeleted &&
-                    string.Equals(l.Name, name, ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal));
-                if (found == null) return null;
-            }
-            return found;
+            return FindOrCreate(table, _ => null, path, ignoreCase, LayerSeparator, out _, out _);
         }
 
         private static Layer AddToDoc(RhinoDoc doc, Layer layer)

@@ -99,8 +99,6 @@ namespace Grasshopper.GUI.Canvas
             }
         }
 
-        public bool IsDocument => _document != null;
-
         /// <summary>The object that currently takes the mouse (a pressed button, a dragged slider).</summary>
         public IGH_DocumentObject ActiveObject { get; set; }
 
@@ -131,27 +129,8 @@ namespace Grasshopper.GUI.Canvas
 
 namespace Grasshopper.GUI.Gradient
 {
-    /// <summary>A colour gradient over grips (parameter, colour), linear between grips.</summary>
+    /// <summary>Kept only so that src/UI/Presenter.cs's using of this namespace resolves.</summary>
     public class GH_Gradient
     {
-        private readonly SortedList<double, Color> _grips = new SortedList<double, Color>();
-
-        public void AddGrip(double parameter, Color colour) => _grips[parameter] = colour;
-
-        public Color ColourAt(double t)
-        {
-            if (_grips.Count == 0) return Color.Empty;
-            var keys = _grips.Keys;
-            if (t <= keys[0]) return _grips.Values[0];
-            for (int i = 1; i < keys.Count; i++)
-            {
-                if (t > keys[i]) continue;
-                var f = (t - keys[i - 1]) / (keys[i] - keys[i - 1]);
-                Color a = _grips.Values[i - 1], b = _grips.Values[i];
-                int Mix(int x, int y) => (int) Math.Round(x + (y - x) * f);
-                return Color.FromArgb(Mix(a.A, b.A), Mix(a.R, b.R), Mix(a.G, b.G), Mix(a.B, b.B));
-            }
-            return _grips.Values[keys.Count - 1];
-        }
     }
 }

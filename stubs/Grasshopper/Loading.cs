@@ -9,7 +9,7 @@ using Grasshopper.GUI;
 namespace Grasshopper.Kernel
 {
     public enum GH_LoadingInstruction { Proceed, Abort }
-    public enum GH_LibraryLicense { unset, free, opensource, commercial }
+    public enum GH_LibraryLicense { unset, commercial }
 
     /// <summary>Describes a library; a plug-in derives from it, the server fills in where it came from.</summary>
     public class GH_AssemblyInfo
@@ -46,7 +46,6 @@ namespace Grasshopper.Kernel
     {
         public GH_ExternalFile(string path) => FilePath = path;
         public string FilePath { get; }
-        public bool Exists => System.IO.File.Exists(FilePath);
     }
 
     public class GH_ComponentServer
@@ -105,8 +104,6 @@ namespace Grasshopper.Kernel
 
         public void AddCategoryIcon(string category, Bitmap icon) => _categoryIcons[category] = icon;
         public void AddCategorySymbolName(string category, char symbol) => _categorySymbols[category] = symbol;
-        public Bitmap GetCategoryIcon(string category) => _categoryIcons.TryGetValue(category, out var icon) ? icon : null;
-        public char GetCategorySymbolName(string category) => _categorySymbols.TryGetValue(category, out var symbol) ? symbol : '\0';
 
         /// <summary>Loads a library file the way the host does at start-up; false when it does not load or aborts.</summary>
         public bool LoadExternalFile(GH_ExternalFile file) => file != null && LoadLibrary(file.FilePath);

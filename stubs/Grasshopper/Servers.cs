@@ -19,9 +19,6 @@ namespace Grasshopper.Kernel
         public event GH_DocumentServerEventHandler DocumentAdded;
         public event GH_DocumentServerEventHandler DocumentRemoved;
 
-        public int DocumentCount => _documents.Count;
-        public GH_Document this[int index] => _documents[index];
-
         public GH_Document AddNewDocument()
         {
             var document = new GH_Document();
@@ -54,8 +51,6 @@ namespace Grasshopper.Kernel
 
         public GH_Document Document { get; set; }
 
-        public bool Save() => Document != null && Document.IsFilePathDefined && SaveQuiet(Document.FilePath);
-
         public bool SaveQuiet(string path)
         {
             if (Document == null || string.IsNullOrEmpty(path)) return false;
@@ -86,7 +81,7 @@ namespace Grasshopper.Kernel
     }
 
     [Flags]
-    public enum GH_FileWatcherEvents { Changed = 1, Created = 2, Deleted = 4, Renamed = 8, All = Changed | Created | Deleted | Renamed }
+    public enum GH_FileWatcherEvents { Changed = 1, Created = 2, Deleted = 4, Renamed = 8 }
 
     public sealed class GH_FileWatcher : IDisposable
     {
@@ -111,12 +106,6 @@ namespace Grasshopper.Kernel
 
         public string Path => _watcher.Path;
 
-        public bool Active
-        {
-            get => _watcher.EnableRaisingEvents;
-            set => _watcher.EnableRaisingEvents = value;
-        }
-
         private void OnEvent(object sender, FileSystemEventArgs e) => _handler(e.FullPath);
 
         public void Dispose() => _watcher.Dispose();
@@ -124,10 +113,9 @@ namespace Grasshopper.Kernel
 
     public static class GH_FontServer
     {
-        private static Font _console, _standard;
+        private static Font _console;
 
         public static Font Console => _console ?? (_console = new Font(FontFamily.GenericMonospace, 8f));
-        public static Font Standard => _standard ?? (_standard = new Font(FontFamily.GenericSansSerif, 8f));
 
         public static Font NewFont(Font font, float size) => new Font(font.FontFamily, size, font.Style);
         public static Font NewFont(FontFamily family, float size) => new Font(family, size);

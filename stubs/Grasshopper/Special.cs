@@ -41,8 +41,6 @@ namespace Grasshopper.Kernel.Special
             if (!ObjectIDs.Contains(id)) ObjectIDs.Add(id);
         }
 
-        public void RemoveObject(Guid id) => ObjectIDs.Remove(id);
-
         /// <summary>The grouped objects that are still in the document.</summary>
         public List<IGH_DocumentObject> Objects()
         {
@@ -99,7 +97,6 @@ namespace Grasshopper.Kernel.Special
 
         public Font Font { get; set; } = GH_FontServer.NewFont(GH_FontServer.Console, GH_FontServer.Console.Size);
         public bool Multiline { get; set; } = true;
-        public Color Colour { get; set; } = Color.FromArgb(255, 255, 250, 90);
 
         public void IncreaseFont()
         {
@@ -122,12 +119,6 @@ namespace Grasshopper.Kernel.Special
         public override Guid ComponentGuid => new Guid("59e0b89a-e487-49f8-bab8-b5bab16be14c");
         public GH_PanelProperties Properties { get; } = new GH_PanelProperties();
         public string UserText { get; set; } = string.Empty;
-
-        public void SetUserText(string text)
-        {
-            UserText = text ?? string.Empty;
-            ExpireSolution(true);
-        }
 
         protected override void CollectVolatileData_Custom()
         {
@@ -164,16 +155,6 @@ namespace Grasshopper.Kernel.Special
         public decimal Maximum { get; set; } = 1m;
         public decimal CurrentValue { get; private set; } = 0.25m;
 
-        /// <summary>Sets the value (kept within the bounds) and solves again.</summary>
-        public bool SetSliderValue(decimal value)
-        {
-            value = Math.Min(Math.Max(value, Minimum), Maximum);
-            if (value == CurrentValue) return false;
-            CurrentValue = value;
-            ExpireSolution(true);
-            return true;
-        }
-
         protected override void CollectVolatileData_Custom() => m_data.Append(new GH_Number((double) CurrentValue), new GH_Path(0));
 
         public override bool Write(GH_IWriter writer)
@@ -209,33 +190,12 @@ namespace Grasshopper.Kernel.Special
         protected override void CollectVolatileData_Custom() => m_data.Append(new GH_Boolean(ButtonDown), new GH_Path(0));
     }
 
-    /// <summary>While the mouse holds the button, the attributes keep the canvas captured.</summary>
+    /// <summary>m_captured tells whether the mouse holds the button (and so the canvas).</summary>
     public class GH_ButtonObjectAttributes : GH_FloatingParamAttributes
     {
         private bool m_captured;
 
         public GH_ButtonObjectAttributes(GH_ButtonObject owner) : base(owner) { }
-
-        public bool Captured => m_captured;
-
-        public void Press()
-        {
-            m_captured = true;
-            SetDown(true);
-        }
-
-        public void Release()
-        {
-            m_captured = false;
-            SetDown(false);
-        }
-
-        private void SetDown(bool down)
-        {
-            var button = (GH_ButtonObject) Owner;
-            button.ButtonDown = down;
-            button.ExpireSolution(true);
-        }
     }
 
     /// <summary>A parameter inside a cluster document that stands for one of the cluster's inputs or outputs.</summary>
@@ -356,8 +316,6 @@ namespace Grasshopper.Kernel.Special
             RebuildParameters();
             ExpireSolution(true);
         }
-
-        public void DocumentClosed(GH_Document document) { }
 
         public GH_Document OwnerDocument() => OnPingDocument();
 

@@ -62,7 +62,6 @@ namespace Grasshopper.Kernel.Undo
         public Guid Guid { get; }
         public DateTime Time { get; }
         public GH_UndoState State { get; private set; } = GH_UndoState.undo;
-        public IList<IGH_UndoAction> Actions => _actions.AsReadOnly();
         public int ActionCount => _actions.Count;
         public bool ExpiresSolution => _actions.Any(a => a.ExpiresSolution);
         public bool ExpiresDisplay => _actions.Any(a => a.ExpiresDisplay);
@@ -98,10 +97,7 @@ namespace Grasshopper.Kernel.Undo
         private List<GH_UndoRecord> RedoRecords { get; } = new List<GH_UndoRecord>();
 
         public int MaxRecords { get; set; } = 256;
-        public int UndoCount => UndoRecords.Count;
-        public int RedoCount => RedoRecords.Count;
         public IEnumerable<string> UndoNames => UndoRecords.Select(r => r.Name);
-        public IEnumerable<string> RedoNames => RedoRecords.Select(r => r.Name);
         public event EventHandler UndoStateChanged;
 
         public void PushUndoRecord(GH_UndoRecord record)
@@ -121,14 +117,6 @@ namespace Grasshopper.Kernel.Undo
         }
 
         public void Undo() => Move(UndoRecords, RedoRecords, true);
-        public void Redo() => Move(RedoRecords, UndoRecords, false);
-
-        public void Clear()
-        {
-            UndoRecords.Clear();
-            RedoRecords.Clear();
-            UndoStateChanged?.Invoke(this, EventArgs.Empty);
-        }
 
         private void Move(List<GH_UndoRecord> from, List<GH_UndoRecord> to, bool undo)
         {

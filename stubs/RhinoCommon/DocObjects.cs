@@ -13,10 +13,7 @@ namespace Rhino.DocObjects
     [Flags]
     public enum ObjectType : uint
     {
-        None = 0, Point = 1, PointSet = 2, Curve = 4, Surface = 8, Brep = 0x10, Mesh = 0x20, Light = 0x100,
-        Annotation = 0x200, InstanceDefinition = 0x800, InstanceReference = 0x1000, TextDot = 0x2000, Grip = 0x4000,
-        Detail = 0x8000, Hatch = 0x10000, MorphControl = 0x20000, SubD = 0x40000, ClipPlane = 0x20000000,
-        Extrusion = 0x40000000, AnyObject = 0xFFFFFFFF,
+        Mesh = 0x20, InstanceReference = 0x1000, Extrusion = 0x40000000,
     }
 
     public enum ObjectColorSource { ColorFromLayer = 0, ColorFromObject = 1, ColorFromMaterial = 2, ColorFromParent = 3 }
@@ -51,11 +48,8 @@ namespace Rhino.DocObjects
 
         public Guid ParentLayerId { get; set; }
         public Color Color { get; set; } = Color.Black;
-        public Color PlotColor { get; set; } = Color.Black;
-        public double PlotWeight { get; set; }
         public bool IsVisible { get; set; } = true;
         public bool IsLocked { get; set; }
-        public bool IsExpanded { get; set; }
         public int LinetypeIndex { get; set; } = -1;
         public int RenderMaterialIndex { get; set; } = -1;
 
@@ -81,20 +75,10 @@ namespace Rhino.DocObjects
         {
             Name = otherLayer.Name;
             Color = otherLayer.Color;
-            PlotColor = otherLayer.PlotColor;
-            PlotWeight = otherLayer.PlotWeight;
             IsVisible = otherLayer.IsVisible;
             IsLocked = otherLayer.IsLocked;
-            IsExpanded = otherLayer.IsExpanded;
             LinetypeIndex = otherLayer.LinetypeIndex;
             RenderMaterialIndex = otherLayer.RenderMaterialIndex;
-        }
-
-        public void Default()
-        {
-            CopyAttributesFrom(new Layer());
-            Name = "Default";
-            ParentLayerId = Guid.Empty;
         }
 
         public override string ToString() => FullPath;
@@ -102,38 +86,28 @@ namespace Rhino.DocObjects
 
     public class Material : ModelComponent
     {
-        public Color DiffuseColor { get; set; } = Color.White;
-        public Color SpecularColor { get; set; } = Color.White;
-        public double Transparency { get; set; }
-        public double Shine { get; set; }
         public bool IsDefaultMaterial => Index < 0 && Name == "";
 
         public void Default()
         {
             Name = "";
-            DiffuseColor = SpecularColor = Color.White;
-            Transparency = Shine = 0;
         }
     }
 
     public class Linetype : ModelComponent
     {
-        public double PatternLength { get; set; }
         public void Default()
         {
             Name = "Continuous";
-            PatternLength = 0;
         }
     }
 
     public class HatchPattern : ModelComponent
     {
-        public string Description { get; set; } = "";
     }
 
     public class DimensionStyle : ModelComponent
     {
-        public double TextHeight { get; set; } = 1.0;
     }
 
     public class InstanceDefinition : InstanceDefinitionGeometry
@@ -141,7 +115,6 @@ namespace Rhino.DocObjects
         internal RhinoDoc Document;
         internal List<RhinoObject> Objects = new List<RhinoObject>();
 
-        public int ObjectCount => Objects.Count;
         public RhinoObject[] GetObjects() => Objects.ToArray();
 
         /// <summary>0: used by top-level objects; 1 and above: also by objects inside other definitions.</summary>
@@ -153,9 +126,6 @@ namespace Rhino.DocObjects
             if (wheresToCheck < 1) return false;
             return Document.InstanceDefinitions.Any(d => d != this && !d.IsDeleted && d.Objects.Any(Refers));
         }
-
-        public InstanceObject[] GetReferences(int wheresToCheck) =>
-            Document == null ? new InstanceObject[0] : Document.Objects.OfType<InstanceObject>().Where(o => o.ParentId == Id).ToArray();
     }
 
     public class ObjectAttributes : CommonObject
@@ -177,18 +147,15 @@ namespace Rhino.DocObjects
         public double PlotWeight { get; set; }
         public ObjectPlotWeightSource PlotWeightSource { get; set; }
         public ObjectMode Mode { get; set; }
-        public bool Visible { get; set; } = true;
         public bool CastsShadows { get; set; } = true;
         public bool ReceivesShadows { get; set; } = true;
         public ArchivableDictionary UserDictionary { get; private set; } = new ArchivableDictionary();
 
-        public int GroupCount => _groups.Count;
         public int[] GetGroupList() => _groups.Count == 0 ? null : _groups.ToArray();
         public void AddToGroup(int groupIndex)
         {
             if (groupIndex >= 0 && !_groups.Contains(groupIndex)) _groups.Add(groupIndex);
         }
-        public void RemoveFromAllGroups() => _groups.Clear();
 
         public int UserStringCount => _userStrings.Count;
         public bool SetUserString(string key, string value)
@@ -200,7 +167,6 @@ namespace Rhino.DocObjects
         }
         public string GetUserString(string key) => _userStrings[key];
         public NameValueCollection GetUserStrings() => new NameValueCollection(_userStrings);
-        public bool DeleteAllUserStrings() { _userStrings.Clear(); return true; }
 
         public ObjectAttributes Duplicate()
         {
@@ -238,7 +204,6 @@ namespace Rhino.DocObjects
 
         public RhinoDoc Document { get; internal set; }
         public override Guid Id { get => Attributes.ObjectId; set => Attributes.ObjectId = value; }
-        public ObjectType ObjectType => GeometryData.ObjectType;
         internal bool Selected;
 
         public ObjectAttributes Attributes
@@ -256,10 +221,7 @@ namespace Rhino.DocObjects
         /// <summary>Like RhinoCommon, hands out a copy: changing it does not change the object.</summary>
         public GeometryBase Geometry => WithResolver(GeometryData.Duplicate());
 
-        public bool CommitChanges() => true;
-
         public int Select(bool on) { Selected = on && !IsDeleted; return 1; }
-        public int IsSelected(bool checkSubObjects) => Selected ? 2 : 0;
 
         internal GeometryBase WithResolver(GeometryBase g)
         {
@@ -302,7 +264,6 @@ namespace Rhino.DocObjects
     public class MeshObject : RhinoObject
     {
         internal MeshObject(RhinoDoc doc, GeometryBase geometry, ObjectAttributes attributes) : base(doc, geometry, attributes) { }
-        public Mesh MeshGeometry => (Mesh)Geometry;
     }
 
     public class InstanceObject : RhinoObject
@@ -330,16 +291,13 @@ namespace Rhino.DocObjects
         }
     }
 
-    public class ObjRef : IDisposable
+    public class ObjRef
     {
         private readonly RhinoObject _object;
         private readonly Mesh _mesh;
-        public ObjRef(RhinoObject rhinoObject) : this(rhinoObject, null) { }
         internal ObjRef(RhinoObject rhinoObject, Mesh mesh) { _object = rhinoObject; _mesh = mesh; }
         public Guid ObjectId => _object?.Id ?? Guid.Empty;
-        public RhinoObject Object() => _object;
         public GeometryBase Geometry() => _object?.Geometry;
         public Mesh Mesh() => _mesh ?? _object?.Geometry as Mesh;
-        public void Dispose() { }
     }
 }

@@ -7,7 +7,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using Rhino.Collections;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 
@@ -17,8 +16,6 @@ namespace Rhino.Geometry
     {
         /// <summary>The definition's objects when it lives in a File3dm.</summary>
         internal List<Rhino.FileIO.File3dmObject> FileContent = new List<Rhino.FileIO.File3dmObject>();
-        public string Description { get; set; } = "";
-        public Guid[] GetObjectIds() => FileContent.Select(o => o.Id).ToArray();
     }
 }
 
@@ -68,9 +65,6 @@ namespace Rhino.FileIO
 
     public class FileReadOptions
     {
-        public bool ImportMode { get; set; }
-        public bool OpenMode { get; set; }
-        public bool BatchMode { get; set; }
     }
 
     public class FileWriteOptions
@@ -78,7 +72,6 @@ namespace Rhino.FileIO
         public bool SuppressDialogBoxes { get; set; }
         public bool SuppressAllInput { get; set; }
         public bool WriteSelectedObjectsOnly { get; set; }
-        public int FileVersion { get; set; } = 7;
     }
 
     public class File3dmSettings
@@ -93,7 +86,6 @@ namespace Rhino.FileIO
     {
         public string Notes { get; set; } = "";
         public bool IsVisible { get; set; }
-        public bool IsHtml { get; set; }
     }
 
     public class File3dmObject
@@ -136,7 +128,7 @@ namespace Rhino.FileIO
         {
             if (string.IsNullOrEmpty(name) || FindName(name) != null) return -1;
             var attrs = attributes?.ToList() ?? new List<ObjectAttributes>();
-            var def = Store(new InstanceDefinitionGeometry { Name = name, Description = description ?? "" });
+            var def = Store(new InstanceDefinitionGeometry { Name = name });
             int i = 0;
             foreach (var g in geometry)
             {
@@ -149,9 +141,6 @@ namespace Rhino.FileIO
             }
             return def.Index;
         }
-
-        public int Add(string name, string description, Point3d basePoint, IEnumerable<GeometryBase> geometry) =>
-            Add(name, description, basePoint, geometry, null);
     }
 
     public class File3dmObjectTable : IEnumerable<File3dmObject>
@@ -170,8 +159,6 @@ namespace Rhino.FileIO
             return a.ObjectId;
         }
 
-        public Guid Add(GeometryBase geometry) => Add(geometry, null);
-
         public Guid AddInstanceObject(int instanceDefinitionIndex, Transform instanceXform, ObjectAttributes attributes)
         {
             var def = _parent.AllInstanceDefinitions.FindIndex(instanceDefinitionIndex);
@@ -179,7 +166,6 @@ namespace Rhino.FileIO
         }
 
         public File3dmObject FindId(Guid id) => Items.FirstOrDefault(o => o.Id == id);
-        public bool Delete(Guid objectId) => Items.RemoveAll(o => o.Id == objectId) > 0;
 
         public IEnumerator<File3dmObject> GetEnumerator() => Items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -209,8 +195,6 @@ namespace Rhino.FileIO
         public void Dispose() { }
 
         public bool Write(string path, int version) => WriteWithLog(path, version, out _);
-
-        public bool Write(string path, File3dmWriteOptions options) => Write(path, options?.Version ?? 7);
 
         public bool WriteWithLog(string path, int version, out string errorLog)
         {
@@ -253,7 +237,7 @@ namespace Rhino.FileIO
             r.Add(Settings.ModelRelativeTolerance); r.Add((int)Settings.ModelUnitSystem);
             yield return r;
             r = new Rec("notes");
-            r.Add(Notes?.IsVisible ?? false); r.Add(Notes?.IsHtml ?? false); r.Add(Notes?.Notes ?? "");
+            r.Add(Notes?.IsVisible ?? false); r.Add(Notes?.Notes ?? "");
             yield return r;
             foreach (var s in Strings)
             {
@@ -264,38 +248,22 @@ namespace Rhino.FileIO
             foreach (var l in AllLayers)
             {
                 r = Component("layer", l);
-                r.Add(l.ParentLayerId); r.Add(l.Color); r.Add(l.PlotColor); r.Add(l.PlotWeight); r.Add(l.IsVisible);
-                r.Add(l.IsLocked); r.Add(l.IsExpanded); r.Add(l.LinetypeIndex); r.Add(l.RenderMaterialIndex);
+                r.Add(l.ParentLayerId); r.Add(l.Color); r.Add(l.IsVisible);
+                r.Add(l.IsLocked); r.Add(l.LinetypeIndex); r.Add(l.RenderMaterialIndex);
                 yield return r;
             }
             foreach (var m in AllMaterials)
-            {
-                r = Component("material", m);
-                r.Add(m.DiffuseColor); r.Add(m.SpecularColor); r.Add(m.Transparency); r.Add(m.Shine);
-                yield return r;
-            }
+                yield return Component("material", m);
             foreach (var l in AllLinetypes)
-            {
-                r = Component("linetype", l);
-                r.Add(l.PatternLength);
-                yield return r;
-            }
+                yield return Component("linetype", l);
             foreach (var h in AllHatchPatterns)
-            {
-                r = Component("hatchpattern", h);
-                r.Add(h.Description);
-                yield return r;
-            }
+                yield return Component("hatchpattern", h);
             foreach (var d in AllDimStyles)
-            {
-                r = Component("dimstyle", d);
-                r.Add(d.TextHeight);
-                yield return r;
-            }
+                yield return Component("dimstyle", d);
             foreach (var d in AllInstanceDefinitions)
             {
                 r = Component("idef", d);
-                r.Add(d.Description); r.Add(d.FileContent.Count);
+                r.Add(d.FileContent.Count);
                 yield return r;
                 foreach (var o in d.FileContent) yield return ObjectRecord("idefobject", o);
             }
@@ -330,41 +298,32 @@ namespace Rhino.FileIO
                         Settings.ModelRelativeTolerance = r.Double(); Settings.ModelUnitSystem = (UnitSystem)r.Int();
                         break;
                     case "notes":
-                        Notes = new File3dmNotes { IsVisible = r.Bool(), IsHtml = r.Bool(), Notes = r.Str() };
+                        Notes = new File3dmNotes { IsVisible = r.Bool(), Notes = r.Str() };
                         break;
                     case "string":
                         Strings.Add(new KeyValuePair<string, string>(r.Str(), r.Str()));
                         break;
                     case "layer":
                         var layer = ReadComponent(r, new Layer());
-                        layer.ParentLayerId = r.Guid(); layer.Color = r.Color(); layer.PlotColor = r.Color(); layer.PlotWeight = r.Double();
-                        layer.IsVisible = r.Bool(); layer.IsLocked = r.Bool(); layer.IsExpanded = r.Bool();
+                        layer.ParentLayerId = r.Guid(); layer.Color = r.Color();
+                        layer.IsVisible = r.Bool(); layer.IsLocked = r.Bool();
                         layer.LinetypeIndex = r.Int(); layer.RenderMaterialIndex = r.Int();
                         AllLayers.Store(layer);
                         break;
                     case "material":
-                        var mat = ReadComponent(r, new Material());
-                        mat.DiffuseColor = r.Color(); mat.SpecularColor = r.Color(); mat.Transparency = r.Double(); mat.Shine = r.Double();
-                        AllMaterials.Store(mat);
+                        AllMaterials.Store(ReadComponent(r, new Material()));
                         break;
                     case "linetype":
-                        var lt = ReadComponent(r, new Linetype());
-                        lt.PatternLength = r.Double();
-                        AllLinetypes.Store(lt);
+                        AllLinetypes.Store(ReadComponent(r, new Linetype()));
                         break;
                     case "hatchpattern":
-                        var hp = ReadComponent(r, new HatchPattern());
-                        hp.Description = r.Str();
-                        AllHatchPatterns.Store(hp);
+                        AllHatchPatterns.Store(ReadComponent(r, new HatchPattern()));
                         break;
                     case "dimstyle":
-                        var ds = ReadComponent(r, new DimensionStyle());
-                        ds.TextHeight = r.Double();
-                        AllDimStyles.Store(ds);
+                        AllDimStyles.Store(ReadComponent(r, new DimensionStyle()));
                         break;
                     case "idef":
                         currentDef = ReadComponent(r, new InstanceDefinitionGeometry());
-                        currentDef.Description = r.Str();
                         AllInstanceDefinitions.Store(currentDef);
                         break;
                     case "idefobject":
@@ -396,7 +355,7 @@ namespace Rhino.FileIO
             r.Add(a.ObjectId); r.Add(a.Name); r.Add(a.LayerIndex); r.Add(a.MaterialIndex); r.Add((int)a.MaterialSource);
             r.Add(a.ObjectColor); r.Add((int)a.ColorSource); r.Add(a.LinetypeIndex); r.Add((int)a.LinetypeSource);
             r.Add(a.PlotColor); r.Add((int)a.PlotColorSource); r.Add(a.PlotWeight); r.Add((int)a.PlotWeightSource);
-            r.Add((int)a.Mode); r.Add(a.Visible); r.Add(a.CastsShadows); r.Add(a.ReceivesShadows);
+            r.Add((int)a.Mode); r.Add(a.CastsShadows); r.Add(a.ReceivesShadows);
             var groups = a.GetGroupList() ?? new int[0];
             r.Add(groups.Length);
             foreach (var g in groups) r.Add(g);
@@ -413,7 +372,7 @@ namespace Rhino.FileIO
                 ObjectId = r.Guid(), Name = r.Str(), LayerIndex = r.Int(), MaterialIndex = r.Int(), MaterialSource = (ObjectMaterialSource)r.Int(),
                 ObjectColor = r.Color(), ColorSource = (ObjectColorSource)r.Int(), LinetypeIndex = r.Int(), LinetypeSource = (ObjectLinetypeSource)r.Int(),
                 PlotColor = r.Color(), PlotColorSource = (ObjectPlotColorSource)r.Int(), PlotWeight = r.Double(), PlotWeightSource = (ObjectPlotWeightSource)r.Int(),
-                Mode = (ObjectMode)r.Int(), Visible = r.Bool(), CastsShadows = r.Bool(), ReceivesShadows = r.Bool(),
+                Mode = (ObjectMode)r.Int(), CastsShadows = r.Bool(), ReceivesShadows = r.Bool(),
             };
             int n = r.Int();
             for (int i = 0; i < n; i++) a.AddToGroup(r.Int());
@@ -431,7 +390,6 @@ namespace Rhino.FileIO
             f.Settings.ModelAngleToleranceRadians = doc.ModelAngleToleranceRadians;
             f.Settings.ModelRelativeTolerance = doc.ModelRelativeTolerance;
             f.Settings.ModelUnitSystem = doc.ModelUnitSystem;
-            f.Notes.Notes = doc.Notes;
             f.Strings.AddRange(doc.Strings.Entries);
             foreach (var l in doc.Layers) f.AllLayers.Store((Layer)l.CopyComponent());
             foreach (var m in doc.Materials) f.AllMaterials.Store((Material)m.CopyComponent());
@@ -440,7 +398,7 @@ namespace Rhino.FileIO
             foreach (var d in doc.DimStyles) f.AllDimStyles.Store((DimensionStyle)d.CopyComponent());
             foreach (var d in doc.InstanceDefinitions)
             {
-                var def = new InstanceDefinitionGeometry { Id = d.Id, Name = d.Name, Description = d.Description, IsDeleted = d.IsDeleted };
+                var def = new InstanceDefinitionGeometry { Id = d.Id, Name = d.Name, IsDeleted = d.IsDeleted };
                 def.FileContent.AddRange(d.Objects.Select(o => new File3dmObject(o.GeometryData.Duplicate(), o.Attributes.Duplicate())));
                 f.AllInstanceDefinitions.Store(def);
             }
@@ -462,7 +420,6 @@ namespace Rhino.FileIO
                 doc.ModelAngleToleranceRadians = Settings.ModelAngleToleranceRadians;
                 doc.ModelRelativeTolerance = Settings.ModelRelativeTolerance;
                 doc.ModelUnitSystem = Settings.ModelUnitSystem;
-                doc.Notes = Notes?.Notes ?? "";
                 foreach (var s in Strings) doc.Strings.SetString(s.Key, s.Value);
             }
             var layerMap = new Dictionary<int, int>();
@@ -509,7 +466,7 @@ namespace Rhino.FileIO
 
             foreach (var d in newDefs)
             {
-                int index = doc.InstanceDefinitions.Add(d.Name, d.Description, Point3d.Origin,
+                int index = doc.InstanceDefinitions.Add(d.Name, null, Point3d.Origin,
                     d.FileContent.Select(o => Geometry(o.Geometry)), d.FileContent.Select(o => Attributes(o.Attributes)));
                 if (index >= 0) doc.InstanceDefinitions[index].Id = idefIds[d.Id];
             }
@@ -527,11 +484,5 @@ namespace Rhino.FileIO
             }
             return map;
         }
-    }
-
-    public class File3dmWriteOptions
-    {
-        public int Version { get; set; } = 7;
-        public bool SaveUserData { get; set; } = true;
     }
 }

@@ -18,12 +18,7 @@ namespace Rhino.Geometry
         public double DistanceTo(Point3d other) => (this - other).Length;
         public void Transform(Transform xform) { this = xform * this; }
         public static Point3d operator +(Point3d a, Vector3d v) => new Point3d(a.X + v.X, a.Y + v.Y, a.Z + v.Z);
-        public static Point3d operator +(Point3d a, Point3d b) => new Point3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-        public static Point3d operator -(Point3d a, Vector3d v) => new Point3d(a.X - v.X, a.Y - v.Y, a.Z - v.Z);
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-        public static Point3d operator *(Point3d a, double t) => new Point3d(a.X * t, a.Y * t, a.Z * t);
-        public static Point3d operator *(double t, Point3d a) => a * t;
-        public static Point3d operator /(Point3d a, double t) => new Point3d(a.X / t, a.Y / t, a.Z / t);
         public static bool operator ==(Point3d a, Point3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Point3d a, Point3d b) => !(a == b);
         public static implicit operator Point3d(Point3f p) => new Point3d(p);
@@ -33,15 +28,10 @@ namespace Rhino.Geometry
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z);
     }
 
-    public struct Point3f : IEquatable<Point3f>
+    public struct Point3f
     {
         public float X, Y, Z;
         public Point3f(float x, float y, float z) { X = x; Y = y; Z = z; }
-        public static bool operator ==(Point3f a, Point3f b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
-        public static bool operator !=(Point3f a, Point3f b) => !(a == b);
-        public bool Equals(Point3f other) => this == other;
-        public override bool Equals(object obj) => obj is Point3f p && this == p;
-        public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 7919);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z);
     }
 
@@ -50,14 +40,11 @@ namespace Rhino.Geometry
         public double X, Y, Z;
         public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public Vector3d(Point3d p) : this(p.X, p.Y, p.Z) { }
-        public static Vector3d Zero => new Vector3d(0, 0, 0);
         public static Vector3d XAxis => new Vector3d(1, 0, 0);
         public static Vector3d YAxis => new Vector3d(0, 1, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
-        public static Vector3d Unset => new Vector3d(RhinoMath.UnsetValue, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
         public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y) && RhinoMath.IsValidDouble(Z);
-        public bool IsZero => X == 0 && Y == 0 && Z == 0;
         public bool Unitize()
         {
             var l = Length;
@@ -67,13 +54,7 @@ namespace Rhino.Geometry
         }
         public void Transform(Transform xform) { this = xform * this; }
         public static Vector3d CrossProduct(Vector3d a, Vector3d b) => new Vector3d(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
-        public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-        public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-        public static Vector3d operator -(Vector3d a) => new Vector3d(-a.X, -a.Y, -a.Z);
         public static Vector3d operator *(Vector3d a, double t) => new Vector3d(a.X * t, a.Y * t, a.Z * t);
-        public static Vector3d operator *(double t, Vector3d a) => a * t;
-        public static double operator *(Vector3d a, Vector3d b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
-        public static Vector3d operator /(Vector3d a, double t) => new Vector3d(a.X / t, a.Y / t, a.Z / t);
         public static bool operator ==(Vector3d a, Vector3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Vector3d a, Vector3d b) => !(a == b);
         public bool Equals(Vector3d other) => this == other;
@@ -85,7 +66,6 @@ namespace Rhino.Geometry
     public static class RhinoMath
     {
         public const double UnsetValue = -1.23432101234321E+308;
-        public const double ZeroTolerance = 2.3283064365386963e-10;
         public static bool IsValidDouble(double x) => x != UnsetValue && !double.IsNaN(x) && !double.IsInfinity(x);
     }
 
@@ -93,11 +73,7 @@ namespace Rhino.Geometry
     {
         public double T0, T1;
         public Interval(double t0, double t1) { T0 = t0; T1 = t1; }
-        public double Min => Math.Min(T0, T1);
-        public double Max => Math.Max(T0, T1);
-        public double Length => T1 - T0;
         public bool IsValid => RhinoMath.IsValidDouble(T0) && RhinoMath.IsValidDouble(T1);
-        public double ParameterAt(double t) => T0 + (T1 - T0) * t;
         public static bool operator ==(Interval a, Interval b) => a.T0 == b.T0 && a.T1 == b.T1;
         public static bool operator !=(Interval a, Interval b) => !(a == b);
         public bool Equals(Interval other) => this == other;
@@ -114,12 +90,9 @@ namespace Rhino.Geometry
         public Point3d From { get; set; }
         public Point3d To { get; set; }
         public double Length => From.DistanceTo(To);
-        public Vector3d Direction => To - From;
         public bool IsValid => From.IsValid && To.IsValid && From != To;
         public BoundingBox BoundingBox => new BoundingBox(new[] { From, To });
-        public Point3d PointAt(double t) => From + (To - From) * t;
         public bool Transform(Transform xform) { From = xform * From; To = xform * To; return true; }
-        public LineCurve ToNurbsCurve() => new LineCurve(this);
         public static bool operator ==(Line a, Line b) => a.From == b.From && a.To == b.To;
         public static bool operator !=(Line a, Line b) => !(a == b);
         public bool Equals(Line other) => this == other;
@@ -132,14 +105,6 @@ namespace Rhino.Geometry
     {
         private Point3d _origin;
         private Vector3d _x, _y, _z;
-        public Plane(Point3d origin, Vector3d normal)
-        {
-            _origin = origin;
-            _z = normal; _z.Unitize();
-            var a = Math.Abs(_z.X) < 0.9 ? Vector3d.XAxis : Vector3d.YAxis;
-            _y = Vector3d.CrossProduct(_z, a); _y.Unitize();
-            _x = Vector3d.CrossProduct(_y, _z); _x.Unitize();
-        }
         public Plane(Point3d origin, Vector3d xDirection, Vector3d yDirection)
         {
             _origin = origin;
@@ -148,13 +113,10 @@ namespace Rhino.Geometry
             _y = Vector3d.CrossProduct(_z, _x); _y.Unitize();
         }
         public static Plane WorldXY => new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
-        public static Plane Unset => new Plane { _origin = Point3d.Unset, _x = Vector3d.Unset, _y = Vector3d.Unset, _z = Vector3d.Unset };
         public Point3d Origin { get => _origin; set => _origin = value; }
         public Vector3d XAxis { get => _x; set => _x = value; }
         public Vector3d YAxis { get => _y; set => _y = value; }
         public Vector3d ZAxis { get => _z; set => _z = value; }
-        public Vector3d Normal => _z;
-        public bool IsValid => _origin.IsValid && _x.IsValid && _y.IsValid && _z.IsValid;
         public Point3d PointAt(double u, double v) => _origin + _x * u + _y * v;
         public bool Transform(Transform xform)
         {
@@ -176,8 +138,6 @@ namespace Rhino.Geometry
     {
         private Point3d _min, _max;
         public BoundingBox(Point3d min, Point3d max) { _min = min; _max = max; }
-        public BoundingBox(double minX, double minY, double minZ, double maxX, double maxY, double maxZ)
-            : this(new Point3d(minX, minY, minZ), new Point3d(maxX, maxY, maxZ)) { }
         public BoundingBox(IEnumerable<Point3d> points) : this()
         {
             this = Empty;
@@ -188,9 +148,6 @@ namespace Rhino.Geometry
         public Point3d Min { get => _min; set => _min = value; }
         public Point3d Max { get => _max; set => _max = value; }
         public bool IsValid => _min.IsValid && _max.IsValid && _min.X <= _max.X && _min.Y <= _max.Y && _min.Z <= _max.Z;
-        public Point3d Center => (_min + _max) * 0.5;
-        public Vector3d Diagonal => _max - _min;
-        public bool Contains(Point3d p) => IsValid && p.X >= _min.X && p.Y >= _min.Y && p.Z >= _min.Z && p.X <= _max.X && p.Y <= _max.Y && p.Z <= _max.Z;
         public Point3d[] GetCorners()
         {
             if (!IsValid) return null;
@@ -215,7 +172,6 @@ namespace Rhino.Geometry
             Union(other._min);
             Union(other._max);
         }
-        public static BoundingBox Union(BoundingBox a, BoundingBox b) { a.Union(b); return a; }
         public bool Transform(Transform xform)
         {
             if (!IsValid) return false;
@@ -233,7 +189,6 @@ namespace Rhino.Geometry
         public Interval X { get; set; }
         public Interval Y { get; set; }
         public Interval Z { get; set; }
-        public bool IsValid => Plane.IsValid && X.IsValid && Y.IsValid && Z.IsValid;
         public Point3d PointAt(double x, double y, double z) => Plane.Origin + Plane.XAxis * x + Plane.YAxis * y + Plane.ZAxis * z;
         public Point3d[] GetCorners()
         {
@@ -249,38 +204,26 @@ namespace Rhino.Geometry
 
     public struct Circle
     {
-        public Circle(Plane plane, double radius) { Plane = plane; Radius = radius; }
-        public Circle(Point3d center, double radius) : this(new Plane(center, Vector3d.ZAxis), radius) { }
         public Plane Plane { get; set; }
         public double Radius { get; set; }
-        public Point3d Center => Plane.Origin;
-        public bool IsValid => Plane.IsValid && Radius > 0;
         public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
         public NurbsCurve ToNurbsCurve() => NurbsCurve.Sample(PointAt, 0, 2 * Math.PI, 32);
     }
 
     public struct Arc
     {
-        public Arc(Plane plane, double radius, double angleRadians) { Plane = plane; Radius = radius; AngleDomain = new Interval(0, angleRadians); }
-        public Arc(Circle circle, Interval angleIntervalRadians) { Plane = circle.Plane; Radius = circle.Radius; AngleDomain = angleIntervalRadians; }
         public Plane Plane { get; set; }
         public double Radius { get; set; }
         public Interval AngleDomain { get; set; }
-        public bool IsValid => Plane.IsValid && Radius > 0 && AngleDomain.Length != 0;
         public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
         public NurbsCurve ToNurbsCurve() => NurbsCurve.Sample(PointAt, AngleDomain.T0, AngleDomain.T1, 16);
     }
 
     public struct Rectangle3d
     {
-        public Rectangle3d(Plane plane, double width, double height) : this(plane, new Interval(0, width), new Interval(0, height)) { }
-        public Rectangle3d(Plane plane, Interval x, Interval y) { Plane = plane; X = x; Y = y; }
         public Plane Plane { get; set; }
         public Interval X { get; set; }
         public Interval Y { get; set; }
-        public double Width => Math.Abs(X.Length);
-        public double Height => Math.Abs(Y.Length);
-        public bool IsValid => Plane.IsValid && X.IsValid && Y.IsValid;
         public Point3d Corner(int index)
         {
             switch (index)
@@ -296,11 +239,7 @@ namespace Rhino.Geometry
 
     public class Polyline : List<Point3d>
     {
-        public Polyline() { }
         public Polyline(IEnumerable<Point3d> points) : base(points) { }
-        public bool IsValid => Count >= 2;
-        public bool IsClosed => Count > 2 && this[0] == this[Count - 1];
-        public BoundingBox BoundingBox => new BoundingBox(this);
         public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
         public Polyline Duplicate() => new Polyline(this);
     }

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
-using Rhino.DocObjects;
 using Rhino.FileIO;
 using Rhino.Runtime;
 
@@ -21,7 +20,6 @@ namespace Rhino.Geometry
             info.AddValue("data", r.ToString());
         }
 
-        public abstract ObjectType ObjectType { get; }
         public virtual bool IsValid => true;
 
         /// <summary>Moves every defining point of the geometry through the function.</summary>
@@ -92,7 +90,6 @@ namespace Rhino.Geometry
     {
         public Point(Point3d location) { Location = location; }
         public Point3d Location { get; set; }
-        public override ObjectType ObjectType => ObjectType.Point;
         public override bool IsValid => Location.IsValid;
         internal override void MapPoints(Func<Point3d, Point3d> f) => Location = f(Location);
         internal override IEnumerable<Point3d> DefiningPoints() { yield return Location; }
@@ -103,7 +100,6 @@ namespace Rhino.Geometry
     [Serializable]
     public abstract class Curve : GeometryBase
     {
-        public override ObjectType ObjectType => ObjectType.Curve;
         public Point3d PointAtStart => DefiningPoints().FirstOrDefault();
         public Point3d PointAtEnd => DefiningPoints().LastOrDefault();
         public bool IsClosed => DefiningPoints().Count() > 2 && PointAtStart == PointAtEnd;
@@ -140,9 +136,6 @@ namespace Rhino.Geometry
     {
         private Polyline _points;
         public PolylineCurve(IEnumerable<Point3d> points) { _points = new Polyline(points); }
-        public int PointCount => _points.Count;
-        public Point3d Point(int index) => _points[index];
-        public Polyline ToPolyline() => _points.Duplicate();
         public override bool IsValid => _points.Count >= 2;
         internal override void MapPoints(Func<Point3d, Point3d> f) { for (int i = 0; i < _points.Count; i++) _points[i] = f(_points[i]); }
         internal override IEnumerable<Point3d> DefiningPoints() => _points;
@@ -160,7 +153,6 @@ namespace Rhino.Geometry
             _points = Enumerable.Repeat(Point3d.Origin, pointCount).ToList();
         }
         public int Degree { get; private set; }
-        public IList<Point3d> Points => _points;
         public override bool IsValid => _points.Count > Degree;
         internal static NurbsCurve Sample(Func<double, Point3d> at, double t0, double t1, int segments)
         {
@@ -183,8 +175,6 @@ namespace Rhino.Geometry
         public int B { get; set; }
         public int C { get; set; }
         public int D { get; set; }
-        public bool IsTriangle => C == D;
-        public bool IsQuad => C != D;
     }
 
     public class MeshVertexList : List<Point3f>
@@ -199,15 +189,11 @@ namespace Rhino.Geometry
         public int AddFace(int a, int b, int c) => AddFace(new MeshFace(a, b, c));
         public int AddFace(int a, int b, int c, int d) => AddFace(new MeshFace(a, b, c, d));
         public int AddFace(MeshFace face) { Add(face); return Count - 1; }
-        public int QuadCount => this.Count(f => f.IsQuad);
-        public int TriangleCount => this.Count(f => f.IsTriangle);
     }
 
     public class MeshingParameters
     {
         public static MeshingParameters Default => new MeshingParameters();
-        public static MeshingParameters FastRenderMesh => new MeshingParameters();
-        public static MeshingParameters QualityRenderMesh => new MeshingParameters();
     }
 
     [Serializable]
@@ -215,7 +201,6 @@ namespace Rhino.Geometry
     {
         public MeshVertexList Vertices { get; private set; } = new MeshVertexList();
         public MeshFaceList Faces { get; private set; } = new MeshFaceList();
-        public override ObjectType ObjectType => ObjectType.Mesh;
         public override bool IsValid => Vertices.Count > 0 && Faces.Count > 0;
 
         public void Append(Mesh other)
@@ -224,11 +209,6 @@ namespace Rhino.Geometry
             int offset = Vertices.Count;
             Vertices.AddRange(other.Vertices);
             foreach (var f in other.Faces) Faces.Add(new MeshFace(f.A + offset, f.B + offset, f.C + offset, f.D + offset));
-        }
-
-        public void Append(IEnumerable<Mesh> meshes)
-        {
-            foreach (var m in meshes) Append(m);
         }
 
         /// <summary>Drops vertices no face uses.</summary>
@@ -259,8 +239,6 @@ namespace Rhino.Geometry
             m.Faces.AddFace(3, 0, 4, 7);
             return m;
         }
-
-        public static Mesh CreateFromBox(BoundingBox box, int xCount, int yCount, int zCount) => CreateFromBox(new Box(box), xCount, yCount, zCount);
 
         public static Mesh[] CreateFromBrep(Brep brep, MeshingParameters meshingParameters) =>
             brep?.Shape == null ? null : new[] { brep.Shape.DuplicateMesh() };
@@ -310,7 +288,6 @@ namespace Rhino.Geometry
     [Serializable]
     public abstract class Surface : GeometryBase
     {
-        public override ObjectType ObjectType => ObjectType.Surface;
         internal abstract Mesh ToMesh();
     }
 
@@ -319,10 +296,7 @@ namespace Rhino.Geometry
     public class Brep : GeometryBase
     {
         internal Mesh Shape = new Mesh();
-        public override ObjectType ObjectType => ObjectType.Brep;
         public override bool IsValid => Shape.IsValid;
-        public static Brep CreateFromBox(Box box) => new Brep { Shape = Mesh.CreateFromBox(box, 1, 1, 1) };
-        public static Brep CreateFromMesh(Mesh mesh, bool trimmedTriangles) => new Brep { Shape = mesh.DuplicateMesh() };
         internal override void MapPoints(Func<Point3d, Point3d> f) => Shape.MapPoints(f);
         internal override IEnumerable<Point3d> DefiningPoints() => Shape.DefiningPoints();
         internal override void CloneData() => Shape = Shape.DuplicateMesh();
@@ -338,7 +312,6 @@ namespace Rhino.Geometry
         public Point3d PathStart { get; private set; }
         public Point3d PathEnd { get; private set; }
         public bool IsCapped { get; private set; }
-        public override ObjectType ObjectType => ObjectType.Extrusion;
         public override bool IsValid => _profile.Count >= 2 && PathStart != PathEnd;
 
         public static Extrusion Create(Curve planarCurve, double height, bool cap)
@@ -349,8 +322,6 @@ namespace Rhino.Geometry
             e.PathEnd = e.PathStart + Vector3d.ZAxis * height;
             return e;
         }
-
-        public Brep ToBrep() => new Brep { Shape = ToMesh() };
 
         internal override Mesh ToMesh()
         {
@@ -406,20 +377,8 @@ namespace Rhino.Geometry
     public class Hatch : GeometryBase
     {
         private List<Point3d> _boundary = new List<Point3d>();
-        public int PatternIndex { get; set; }
-        public double PatternRotation { get; set; }
-        public double PatternScale { get; set; } = 1.0;
         public Point3d BasePoint { get; set; }
-        public override ObjectType ObjectType => ObjectType.Hatch;
         public override bool IsValid => _boundary.Count >= 3;
-
-        public static Hatch[] Create(Curve curve, int hatchPatternIndex, double rotationRadians, double scale, double tolerance)
-        {
-            if (curve == null || !curve.IsClosed) return new Hatch[0];
-            return new[] { new Hatch { _boundary = curve.DefiningPoints().ToList(), PatternIndex = hatchPatternIndex, PatternRotation = rotationRadians, PatternScale = scale } };
-        }
-
-        public Curve[] Get3dCurves(bool outer) => outer ? new Curve[] { new PolylineCurve(_boundary) } : new Curve[0];
 
         internal override void MapPoints(Func<Point3d, Point3d> f)
         {
@@ -432,14 +391,14 @@ namespace Rhino.Geometry
 
         internal override void WriteData(Rec r)
         {
-            r.Add(PatternIndex); r.Add(PatternRotation); r.Add(PatternScale); r.Add(BasePoint);
+            r.Add(BasePoint);
             r.Add(_boundary.Count);
             foreach (var p in _boundary) r.Add(p);
         }
 
         internal override void ReadData(Rec r)
         {
-            PatternIndex = r.Int(); PatternRotation = r.Double(); PatternScale = r.Double(); BasePoint = r.Point();
+            BasePoint = r.Point();
             int n = r.Int();
             _boundary = new List<Point3d>();
             for (int i = 0; i < n; i++) _boundary.Add(r.Point());
@@ -449,11 +408,7 @@ namespace Rhino.Geometry
     [Serializable]
     public abstract class AnnotationBase : GeometryBase
     {
-        public override ObjectType ObjectType => ObjectType.Annotation;
         public Plane Plane { get; set; } = Plane.WorldXY;
-        public string PlainText { get; set; } = "";
-        public string RichText => PlainText;
-        public Guid DimensionStyleId { get; set; }
         internal override void MapPoints(Func<Point3d, Point3d> f)
         {
             var p = Plane;
@@ -464,22 +419,16 @@ namespace Rhino.Geometry
         internal override void WriteData(Rec r)
         {
             r.Add(Plane.Origin); r.Add(new Point3d(Plane.XAxis)); r.Add(new Point3d(Plane.YAxis));
-            r.Add(PlainText); r.Add(DimensionStyleId);
         }
         internal override void ReadData(Rec r)
         {
             Plane = new Plane(r.Point(), new Vector3d(r.Point()), new Vector3d(r.Point()));
-            PlainText = r.Str(); DimensionStyleId = r.Guid();
         }
     }
 
     [Serializable]
     public class TextEntity : AnnotationBase
     {
-        public string Text { get => PlainText; set => PlainText = value; }
-        public double TextHeight { get; set; } = 1.0;
-        internal override void WriteData(Rec r) { base.WriteData(r); r.Add(TextHeight); }
-        internal override void ReadData(Rec r) { base.ReadData(r); TextHeight = r.Double(); }
     }
 
     [Serializable]
@@ -492,7 +441,6 @@ namespace Rhino.Geometry
         }
         public Guid ParentIdefId { get; private set; }
         public Transform Xform { get; private set; }
-        public override ObjectType ObjectType => ObjectType.InstanceReference;
         public override bool IsValid => ParentIdefId != Guid.Empty && Xform.IsValid;
 
         public override bool Transform(Transform xform)
@@ -547,10 +495,6 @@ namespace Rhino.Geometry
 
     public enum MeshType
     {
-        Default = 0,
         Render = 1,
-        Analysis = 2,
-        Preview = 3,
-        Any = 4,
     }
 }

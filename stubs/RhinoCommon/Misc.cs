@@ -37,20 +37,11 @@ namespace Rhino.Collections
         private readonly List<KeyValuePair<string, object>> _items = new List<KeyValuePair<string, object>>();
 
         public int Count => _items.Count;
-        public string[] Keys => _items.Select(i => i.Key).ToArray();
-        public bool ContainsKey(string key) => _items.Any(i => i.Key == key);
 
         public object this[string key]
         {
             get => _items.FirstOrDefault(i => i.Key == key).Value;
             set => Set(key, value);
-        }
-
-        public bool TryGetValue(string key, out object value)
-        {
-            var i = _items.FindIndex(p => p.Key == key);
-            value = i < 0 ? null : _items[i].Value;
-            return i >= 0;
         }
 
         public bool Set(string key, object value)
@@ -63,9 +54,6 @@ namespace Rhino.Collections
             else _items[i] = new KeyValuePair<string, object>(key, stored);
             return true;
         }
-
-        public bool Remove(string key) => _items.RemoveAll(p => p.Key == key) > 0;
-        public void Clear() => _items.Clear();
 
         private static object Store(object value)
         {
@@ -194,16 +182,10 @@ namespace Rhino.Display
 
     public class DisplayMaterial
     {
-        public DisplayMaterial() { }
-        public DisplayMaterial(Color diffuse) { Diffuse = diffuse; }
-        public DisplayMaterial(Color diffuse, double transparency) { Diffuse = diffuse; Transparency = transparency; }
-        public Color Diffuse { get; set; } = Color.White;
-        public double Transparency { get; set; }
     }
 
     public class RhinoViewport
     {
-        public string Name { get; set; } = "Perspective";
     }
 
     /// <summary>No viewport exists without Rhino: everything is visible and nothing is drawn.</summary>
@@ -223,8 +205,7 @@ namespace Rhino.Input
 {
     public enum GetResult
     {
-        NoResult = 0, Cancel = 1, Nothing = 2, Option = 3, Number = 4, Color = 5, Undo = 6, Miss = 7, Point = 8,
-        Point2d = 9, Line2d = 10, Rectangle2d = 11, Object = 12, String = 13,
+        Cancel = 1, Option = 3, Object = 12,
     }
 }
 
@@ -236,8 +217,7 @@ namespace Rhino.Input.Custom
         private readonly List<ObjRef> _picked = new List<ObjRef>();
         public ObjectType GeometryFilter { get; set; }
         public int ObjectCount => _picked.Count;
-        public string CommandPrompt { get; private set; }
-        public void SetCommandPrompt(string prompt) { CommandPrompt = prompt; }
+        public void SetCommandPrompt(string prompt) { }
         public int AddOption(string englishOption, string englishOptionValue) => 1;
         public Rhino.Input.GetResult Get() => Rhino.Input.GetResult.Cancel;
         public Rhino.Input.GetResult GetMultiple(int minimumNumber, int maximumNumber) => Rhino.Input.GetResult.Cancel;
@@ -263,21 +243,18 @@ namespace Rhino.UI
 {
     public class MouseCallbackEventArgs : EventArgs
     {
-        public System.Windows.Forms.MouseButtons MouseButton { get; internal set; }
-        public bool Cancel { get; set; }
     }
 
     /// <summary>No Rhino view raises mouse events here; the handlers run only when called.</summary>
     public abstract class MouseCallback
     {
-        public bool Enabled { get; set; }
         protected virtual void OnMouseUp(MouseCallbackEventArgs e) { }
     }
 }
 
 namespace Rhino.UI.Gumball
 {
-    public enum GumballMode { None = 0, Menu = 1, TranslateFree = 2 }
+    public enum GumballMode { None = 0 }
 }
 
 namespace Rhino.Render

@@ -10,38 +10,23 @@ namespace Rhino
 {
     public enum UnitSystem
     {
-        None = 0, Microns = 1, Millimeters = 2, Centimeters = 3, Meters = 4, Kilometers = 5, Microinches = 6, Mils = 7,
-        Inches = 8, Feet = 9, Miles = 10, CustomUnits = 11, Angstroms = 12, Nanometers = 13, Decimeters = 14,
-        Dekameters = 15, Hectometers = 16, Megameters = 17, Gigameters = 18, Yards = 19, PrinterPoints = 20,
-        PrinterPicas = 21, NauticalMiles = 22, AstronomicalUnits = 23, LightYears = 24, Parsecs = 25, Unset = 255,
+        Millimeters = 2, Inches = 8, Feet = 9,
     }
 
     public class DocumentEventArgs : EventArgs
     {
         internal DocumentEventArgs(RhinoDoc doc) { Document = doc; }
         public RhinoDoc Document { get; }
-        public uint DocumentSerialNumber => Document?.RuntimeSerialNumber ?? 0;
     }
 
     public class DocumentOpenEventArgs : DocumentEventArgs
     {
-        internal DocumentOpenEventArgs(RhinoDoc doc, string fileName, bool merge, bool reference) : base(doc)
-        {
-            FileName = fileName; Merge = merge; Reference = reference;
-        }
-        public string FileName { get; }
-        public bool Merge { get; }
-        public bool Reference { get; }
+        internal DocumentOpenEventArgs(RhinoDoc doc) : base(doc) { }
     }
 
     public class DocumentSaveEventArgs : DocumentEventArgs
     {
-        internal DocumentSaveEventArgs(RhinoDoc doc, string fileName, bool exportSelected) : base(doc)
-        {
-            FileName = fileName; ExportSelected = exportSelected;
-        }
-        public string FileName { get; }
-        public bool ExportSelected { get; }
+        internal DocumentSaveEventArgs(RhinoDoc doc) : base(doc) { }
     }
 
     public class RhinoDoc : IDisposable
@@ -59,8 +44,7 @@ namespace Rhino
             HatchPatterns = new HatchPatternTable(this);
             DimStyles = new DimStyleTable(this);
             InstanceDefinitions = new InstanceDefinitionTable(this);
-            Groups = new GroupTable(this);
-            Strings = new StringTable(this);
+            Strings = new StringTable();
             Layers.Add(new Layer { Name = "Default" });
             DimStyles.Add(new DimensionStyle { Name = "Default" }, false);
         }
@@ -68,19 +52,16 @@ namespace Rhino
         public static RhinoDoc ActiveDoc { get; set; }
 
         public static event EventHandler<DocumentEventArgs> NewDocument;
-        public static event EventHandler<DocumentEventArgs> CloseDocument;
-        public static event EventHandler<DocumentOpenEventArgs> BeginOpenDocument;
         public static event EventHandler<DocumentOpenEventArgs> EndOpenDocument;
         public static event EventHandler<DocumentSaveEventArgs> BeginSaveDocument;
         public static event EventHandler<DocumentSaveEventArgs> EndSaveDocument;
         public static event EventHandler<LayerTableEventArgs> LayerTableEvent;
         public static event EventHandler<InstanceDefinitionTableEventArgs> InstanceDefinitionTableEvent;
 
-        internal static void RaiseLayerEvent(RhinoDoc doc, LayerTableEventType type, int index, Layer newState, Layer oldState) =>
-            LayerTableEvent?.Invoke(doc, new LayerTableEventArgs(doc, type, index, newState, oldState));
+        internal static void RaiseLayerEvent(RhinoDoc doc) => LayerTableEvent?.Invoke(doc, new LayerTableEventArgs());
 
-        internal static void RaiseInstanceDefinitionEvent(RhinoDoc doc, InstanceDefinitionTableEventType type, int index, InstanceDefinition newState, InstanceDefinition oldState) =>
-            InstanceDefinitionTableEvent?.Invoke(doc, new InstanceDefinitionTableEventArgs(doc, type, index, newState, oldState));
+        internal static void RaiseInstanceDefinitionEvent(RhinoDoc doc, InstanceDefinitionTableEventType type, InstanceDefinition newState) =>
+            InstanceDefinitionTableEvent?.Invoke(doc, new InstanceDefinitionTableEventArgs(type, newState));
 
         /// <summary>Creates a document, makes it the active one and raises NewDocument.</summary>
         public static RhinoDoc Create(string modelTemplateFileName)
@@ -106,13 +87,12 @@ namespace Rhino
             wasAlreadyOpen = ActiveDoc != null && string.Equals(ActiveDoc.Path, filePath, StringComparison.OrdinalIgnoreCase);
             if (wasAlreadyOpen) return ActiveDoc;
             var doc = new RhinoDoc();
-            BeginOpenDocument?.Invoke(null, new DocumentOpenEventArgs(doc, filePath, false, false));
             var file = File3dm.Read(filePath);
             if (file == null) return null;
             file.MergeInto(doc, true);
             doc.Path = filePath;
             ActiveDoc = doc;
-            EndOpenDocument?.Invoke(null, new DocumentOpenEventArgs(doc, filePath, false, false));
+            EndOpenDocument?.Invoke(null, new DocumentOpenEventArgs(doc));
             return doc;
         }
 
@@ -124,13 +104,10 @@ namespace Rhino
         public HatchPatternTable HatchPatterns { get; }
         public DimStyleTable DimStyles { get; }
         public InstanceDefinitionTable InstanceDefinitions { get; }
-        public GroupTable Groups { get; }
         public StringTable Strings { get; }
-        public string Notes { get; set; } = "";
 
         public double ModelAbsoluteTolerance { get; set; } = 0.001;
         public double ModelAngleToleranceRadians { get; set; } = Math.PI / 180.0;
-        public double ModelAngleToleranceDegrees => ModelAngleToleranceRadians * 180.0 / Math.PI;
         public double ModelRelativeTolerance { get; set; } = 0.0;
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
 
@@ -143,11 +120,11 @@ namespace Rhino
         /// <summary>Writes the whole document to the path, raising the save events, and takes the path as its own.</summary>
         public bool SaveAs(string file3dmPath)
         {
-            BeginSaveDocument?.Invoke(this, new DocumentSaveEventArgs(this, file3dmPath, false));
+            BeginSaveDocument?.Invoke(this, new DocumentSaveEventArgs(this));
             if (!File3dm.FromDocument(this, false).Write(file3dmPath, 7)) return false;
             Path = file3dmPath;
             _name = null;
-            EndSaveDocument?.Invoke(this, new DocumentSaveEventArgs(this, file3dmPath, false));
+            EndSaveDocument?.Invoke(this, new DocumentSaveEventArgs(this));
             return true;
         }
 
@@ -165,7 +142,6 @@ namespace Rhino
         {
             if (IsDisposed) return;
             IsDisposed = true;
-            CloseDocument?.Invoke(this, new DocumentEventArgs(this));
             if (ActiveDoc == this) ActiveDoc = null;
         }
     }
@@ -173,13 +149,9 @@ namespace Rhino
     public static class RhinoApp
     {
         public static int ExeVersion { get; set; } = 7;
-        public static int ExeServiceRelease { get; set; }
         public static bool IsRunningHeadless { get; set; }
 
         public static void Wait() { }
-        public static void WriteLine(string message) => Console.WriteLine(message);
-
-        public static bool RunScript(string script, bool echo) => RunScript(script, script, echo);
 
         /// <summary>
         /// Carries out _-Export "file" ... (the active document's selected objects are written as File3dm does; a
@@ -205,7 +177,6 @@ namespace Rhino
 
 namespace Rhino.Commands
 {
-    public enum Result { Success = 0, Cancel = 1, Nothing = 2, Failure = 3 }
 
     public abstract class Command
     {

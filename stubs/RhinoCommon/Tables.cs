@@ -2,39 +2,25 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Drawing;
 using System.Linq;
 using Rhino.Geometry;
 
 namespace Rhino.DocObjects.Tables
 {
-    public enum InstanceDefinitionTableEventType { Added = 0, Deleted = 1, Undeleted = 2, Modified = 3, Sorted = 4 }
-    public enum LayerTableEventType { Added = 0, Deleted = 1, Undeleted = 2, Modified = 3, Sorted = 4, Current = 5 }
+    public enum InstanceDefinitionTableEventType { Added = 0, Deleted = 1, Modified = 3 }
 
     public class InstanceDefinitionTableEventArgs : EventArgs
     {
-        internal InstanceDefinitionTableEventArgs(RhinoDoc doc, InstanceDefinitionTableEventType type, int index, InstanceDefinition newState, InstanceDefinition oldState)
+        internal InstanceDefinitionTableEventArgs(InstanceDefinitionTableEventType type, InstanceDefinition newState)
         {
-            Document = doc; EventType = type; InstanceDefinitionIndex = index; NewState = newState; OldState = oldState;
+            EventType = type; NewState = newState;
         }
-        public RhinoDoc Document { get; }
         public InstanceDefinitionTableEventType EventType { get; }
-        public int InstanceDefinitionIndex { get; }
         public InstanceDefinition NewState { get; }
-        public InstanceDefinition OldState { get; }
     }
 
     public class LayerTableEventArgs : EventArgs
     {
-        internal LayerTableEventArgs(RhinoDoc doc, LayerTableEventType type, int index, Layer newState, Layer oldState)
-        {
-            Document = doc; EventType = type; LayerIndex = index; NewState = newState; OldState = oldState;
-        }
-        public RhinoDoc Document { get; }
-        public LayerTableEventType EventType { get; }
-        public int LayerIndex { get; }
-        public Layer NewState { get; }
-        public Layer OldState { get; }
     }
 
     public abstract class RhinoDocCommonTable<T> : IEnumerable<T> where T : ModelComponent
@@ -44,7 +30,6 @@ namespace Rhino.DocObjects.Tables
         public RhinoDoc Document { get; }
         public int Count => Items.Count;
         public T this[int index] => index >= 0 && index < Items.Count ? Items[index] : null;
-        public T FindIndex(int index) => this[index];
         public IEnumerator<T> GetEnumerator() => Items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
@@ -76,18 +61,16 @@ namespace Rhino.DocObjects.Tables
                 return -1;
             var stored = Store(layer);
             stored.Lookup = FindId;
-            RhinoDoc.RaiseLayerEvent(Document, LayerTableEventType.Added, stored.Index, stored, null);
+            RhinoDoc.RaiseLayerEvent(Document);
             return stored.Index;
         }
-
-        public int Add(string layerName, Color layerColor) => Add(new Layer { Name = layerName, Color = layerColor });
 
         public bool SetCurrentLayerIndex(int layerIndex, bool quiet)
         {
             var layer = this[layerIndex];
             if (layer == null || layer.IsDeleted) return false;
             CurrentLayerIndex = layerIndex;
-            RhinoDoc.RaiseLayerEvent(Document, LayerTableEventType.Current, layerIndex, layer, null);
+            RhinoDoc.RaiseLayerEvent(Document);
             return true;
         }
 
@@ -98,19 +81,6 @@ namespace Rhino.DocObjects.Tables
         }
 
         public Layer FindId(Guid layerId) => Items.FirstOrDefault(l => l.Id == layerId && !l.IsDeleted);
-        public Layer FindName(string layerName) => FindLiveName(layerName);
-
-        public bool Modify(Layer newSettings, int layerIndex, bool quiet)
-        {
-            var layer = this[layerIndex];
-            if (layer == null || newSettings == null) return false;
-            var old = (Layer)layer.CopyComponent();
-            layer.Name = newSettings.Name;
-            layer.ParentLayerId = newSettings.ParentLayerId;
-            layer.CopyAttributesFrom(newSettings);
-            RhinoDoc.RaiseLayerEvent(Document, LayerTableEventType.Modified, layerIndex, layer, old);
-            return true;
-        }
 
         /// <summary>Refuses the current layer, a layer with objects and a layer with live sub-layers.</summary>
         public bool Delete(int layerIndex, bool quiet)
@@ -120,7 +90,7 @@ namespace Rhino.DocObjects.Tables
             if (Document.Objects.Any(o => o.Attributes.LayerIndex == layerIndex)) return false;
             if (Items.Any(l => !l.IsDeleted && l.ParentLayerId == layer.Id)) return false;
             layer.IsDeleted = true;
-            RhinoDoc.RaiseLayerEvent(Document, LayerTableEventType.Deleted, layerIndex, layer, null);
+            RhinoDoc.RaiseLayerEvent(Document);
             return true;
         }
     }
@@ -129,7 +99,6 @@ namespace Rhino.DocObjects.Tables
     {
         internal MaterialTable(RhinoDoc doc) : base(doc) { }
         public int Add(Material material) => Store(material).Index;
-        public int Add() => Add(new Material());
         public int Find(string materialName, bool ignoreDeletedMaterials) =>
             Items.FirstOrDefault(m => (!ignoreDeletedMaterials || !m.IsDeleted) && m.Name == materialName)?.Index ?? -1;
     }
@@ -163,10 +132,10 @@ namespace Rhino.DocObjects.Tables
         public int Add(string name, string description, Point3d basePoint, IEnumerable<GeometryBase> geometry, IEnumerable<ObjectAttributes> attributes)
         {
             if (string.IsNullOrEmpty(name) || Find(name) != null) return -1;
-            var def = Store(new InstanceDefinition { Name = name, Description = description ?? "" });
+            var def = Store(new InstanceDefinition { Name = name });
             def.Document = Document;
             def.Objects = MakeObjects(basePoint, geometry, attributes);
-            RhinoDoc.RaiseInstanceDefinitionEvent(Document, InstanceDefinitionTableEventType.Added, def.Index, def, null);
+            RhinoDoc.RaiseInstanceDefinitionEvent(Document, InstanceDefinitionTableEventType.Added, def);
             return def.Index;
         }
 
@@ -194,9 +163,8 @@ namespace Rhino.DocObjects.Tables
         {
             var def = this[idefIndex];
             if (def == null || def.IsDeleted) return false;
-            var old = (InstanceDefinition)def.CopyComponent();
             def.Objects = MakeObjects(Point3d.Origin, newGeometry, newAttributes);
-            RhinoDoc.RaiseInstanceDefinitionEvent(Document, InstanceDefinitionTableEventType.Modified, idefIndex, def, old);
+            RhinoDoc.RaiseInstanceDefinitionEvent(Document, InstanceDefinitionTableEventType.Modified, def);
             return true;
         }
 
@@ -211,7 +179,7 @@ namespace Rhino.DocObjects.Tables
                 Document.Objects.Delete(refs, true);
             }
             def.IsDeleted = true;
-            RhinoDoc.RaiseInstanceDefinitionEvent(Document, InstanceDefinitionTableEventType.Deleted, idefIndex, def, null);
+            RhinoDoc.RaiseInstanceDefinitionEvent(Document, InstanceDefinitionTableEventType.Deleted, def);
             return true;
         }
 
@@ -232,8 +200,6 @@ namespace Rhino.DocObjects.Tables
                 if (Find(name) == null) return name;
             }
         }
-
-        public string GetUnusedInstanceDefinitionName() => GetUnusedInstanceDefinitionName("Block");
     }
 
     public sealed class ObjectTable : IEnumerable<RhinoObject>
@@ -241,7 +207,6 @@ namespace Rhino.DocObjects.Tables
         private readonly List<RhinoObject> _objects = new List<RhinoObject>();
         internal ObjectTable(RhinoDoc doc) { Document = doc; }
         public RhinoDoc Document { get; }
-        public int Count => _objects.Count;
 
         public Guid Add(GeometryBase geometry, ObjectAttributes attributes)
         {
@@ -255,7 +220,6 @@ namespace Rhino.DocObjects.Tables
 
         public Guid Add(GeometryBase geometry) => Add(geometry, null);
         public Guid AddExtrusion(Extrusion extrusion, ObjectAttributes attributes) => Add(extrusion, attributes);
-        public Guid AddMesh(Mesh mesh, ObjectAttributes attributes) => Add(mesh, attributes);
 
         public Guid AddInstanceObject(int instanceDefinitionIndex, Transform instanceXform, ObjectAttributes attributes)
         {
@@ -281,7 +245,6 @@ namespace Rhino.DocObjects.Tables
 
         public bool Select(Guid objectId) => FindId(objectId)?.Select(true) == 1;
         public int Select(IEnumerable<Guid> objectIds) => objectIds.Count(Select);
-        public bool Unselect(Guid objectId) => FindId(objectId)?.Select(false) == 1;
 
         public int UnselectAll(bool ignorePersistentSelections)
         {
@@ -294,54 +257,15 @@ namespace Rhino.DocObjects.Tables
 
         public IEnumerable<RhinoObject> GetSelectedObjects(bool includeLights, bool includeGrips) => _objects.Where(o => o.Selected).ToList();
 
-        public bool ModifyAttributes(Guid objectId, ObjectAttributes newAttributes, bool quiet)
-        {
-            var obj = FindId(objectId);
-            if (obj == null || newAttributes == null) return false;
-            obj.Attributes = newAttributes;
-            return true;
-        }
-
         public IEnumerator<RhinoObject> GetEnumerator() => _objects.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    public sealed class GroupTable
-    {
-        private readonly List<string> _names = new List<string>();
-        internal GroupTable(RhinoDoc doc) { Document = doc; }
-        public RhinoDoc Document { get; }
-        public int Count => _names.Count;
-        public int Add(string groupName)
-        {
-            if (!string.IsNullOrEmpty(groupName) && _names.Contains(groupName)) return -1;
-            _names.Add(groupName ?? "");
-            return _names.Count - 1;
-        }
-        public int Add() => Add("Group" + (_names.Count + 1).ToString("00"));
-        public int Add(IEnumerable<Guid> objectIds)
-        {
-            var index = Add();
-            foreach (var id in objectIds)
-            {
-                var obj = Document.Objects.FindId(id);
-                obj?.Attributes.AddToGroup(index);
-            }
-            return index;
-        }
-        public int Find(string groupName) => _names.IndexOf(groupName);
-        public string GetName(int groupIndex) => groupIndex >= 0 && groupIndex < _names.Count ? _names[groupIndex] : null;
-        public RhinoObject[] GroupMembers(int groupIndex) =>
-            Document.Objects.Where(o => o.Attributes.GetGroupList()?.Contains(groupIndex) == true).ToArray();
     }
 
     /// <summary>Document strings; a key of the form "section\entry" belongs to a section.</summary>
     public sealed class StringTable
     {
         private readonly List<KeyValuePair<string, string>> _entries = new List<KeyValuePair<string, string>>();
-        internal StringTable(RhinoDoc doc) { Document = doc; }
-        public RhinoDoc Document { get; }
-        public int Count => _entries.Count;
+        internal StringTable() { }
         internal IEnumerable<KeyValuePair<string, string>> Entries => _entries;
 
         public string GetValue(string key)
@@ -372,8 +296,6 @@ namespace Rhino.DocObjects.Tables
 
         public string[] GetEntryNames(string section) =>
             _entries.Select(e => e.Key).Where(k => k.StartsWith(section + "\\", StringComparison.Ordinal)).Select(k => k.Substring(section.Length + 1)).ToArray();
-
-        public void Delete(string key) => SetString(key, null);
 
         private int IndexOf(string key) => _entries.FindIndex(e => e.Key == key);
     }

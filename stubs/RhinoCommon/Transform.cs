@@ -15,16 +15,6 @@ namespace Rhino.Geometry
         }
 
         public static Transform Identity => new Transform(1.0);
-        public static Transform ZeroTransformation => new Transform();
-        public static Transform Unset
-        {
-            get
-            {
-                var t = new Transform();
-                for (int i = 0; i < 16; i++) t[i / 4, i % 4] = RhinoMath.UnsetValue;
-                return t;
-            }
-        }
 
         public double this[int row, int column]
         {
@@ -62,9 +52,6 @@ namespace Rhino.Geometry
             }
         }
 
-        public bool IsIdentity => this == Identity;
-        public bool IsZero => this == ZeroTransformation;
-
         public static Transform Translation(Vector3d motion) => Translation(motion.X, motion.Y, motion.Z);
 
         public static Transform Translation(double dx, double dy, double dz)
@@ -82,33 +69,6 @@ namespace Rhino.Geometry
             t.M23 = anchor.Z * (1 - scaleFactor);
             return t;
         }
-
-        public static Transform Rotation(double angleRadians, Vector3d rotationAxis, Point3d rotationCenter)
-        {
-            var a = rotationAxis;
-            a.Unitize();
-            double c = Math.Cos(angleRadians), s = Math.Sin(angleRadians), k = 1 - c;
-            var r = Identity;
-            r.M00 = c + a.X * a.X * k; r.M01 = a.X * a.Y * k - a.Z * s; r.M02 = a.X * a.Z * k + a.Y * s;
-            r.M10 = a.Y * a.X * k + a.Z * s; r.M11 = c + a.Y * a.Y * k; r.M12 = a.Y * a.Z * k - a.X * s;
-            r.M20 = a.Z * a.X * k - a.Y * s; r.M21 = a.Z * a.Y * k + a.X * s; r.M22 = c + a.Z * a.Z * k;
-            return Translation(new Vector3d(rotationCenter)) * r * Translation(-new Vector3d(rotationCenter));
-        }
-
-        public static Transform PlaneToPlane(Plane plane0, Plane plane1)
-        {
-            var from = Identity;
-            from.M00 = plane0.XAxis.X; from.M01 = plane0.XAxis.Y; from.M02 = plane0.XAxis.Z;
-            from.M10 = plane0.YAxis.X; from.M11 = plane0.YAxis.Y; from.M12 = plane0.YAxis.Z;
-            from.M20 = plane0.ZAxis.X; from.M21 = plane0.ZAxis.Y; from.M22 = plane0.ZAxis.Z;
-            var to = Identity;
-            to.M00 = plane1.XAxis.X; to.M10 = plane1.XAxis.Y; to.M20 = plane1.XAxis.Z;
-            to.M01 = plane1.YAxis.X; to.M11 = plane1.YAxis.Y; to.M21 = plane1.YAxis.Z;
-            to.M02 = plane1.ZAxis.X; to.M12 = plane1.ZAxis.Y; to.M22 = plane1.ZAxis.Z;
-            return Translation(new Vector3d(plane1.Origin)) * to * from * Translation(-new Vector3d(plane0.Origin));
-        }
-
-        public static Transform Multiply(Transform a, Transform b) => a * b;
 
         public static Transform operator *(Transform a, Transform b)
         {
@@ -140,42 +100,6 @@ namespace Rhino.Geometry
         }
 
         public static bool operator !=(Transform a, Transform b) => !(a == b);
-
-        public bool TryGetInverse(out Transform inverseTransform)
-        {
-            // Gauss-Jordan elimination with partial pivoting on [this | I].
-            var a = new double[4, 8];
-            for (int i = 0; i < 4; i++)
-            {
-                for (int j = 0; j < 4; j++) a[i, j] = this[i, j];
-                a[i, 4 + i] = 1;
-            }
-            for (int c = 0; c < 4; c++)
-            {
-                int p = c;
-                for (int r = c + 1; r < 4; r++)
-                    if (Math.Abs(a[r, c]) > Math.Abs(a[p, c])) p = r;
-                if (Math.Abs(a[p, c]) < 1e-300)
-                {
-                    inverseTransform = ZeroTransformation;
-                    return false;
-                }
-                if (p != c)
-                    for (int j = 0; j < 8; j++) { var t = a[c, j]; a[c, j] = a[p, j]; a[p, j] = t; }
-                var d = a[c, c];
-                for (int j = 0; j < 8; j++) a[c, j] /= d;
-                for (int r = 0; r < 4; r++)
-                {
-                    if (r == c || a[r, c] == 0) continue;
-                    var f = a[r, c];
-                    for (int j = 0; j < 8; j++) a[r, j] -= f * a[c, j];
-                }
-            }
-            inverseTransform = new Transform();
-            for (int i = 0; i < 4; i++)
-                for (int j = 0; j < 4; j++) inverseTransform[i, j] = a[i, 4 + j];
-            return true;
-        }
 
         public BoundingBox TransformBoundingBox(BoundingBox bbox)
         {

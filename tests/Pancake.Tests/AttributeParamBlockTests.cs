@@ -154,6 +154,37 @@ namespace Pancake.Tests
         }
 
         [Fact]
+        public void ObjectAttributesParamKeepsValuesThroughDocumentWriteAndRead()
+        {
+            string layer = Unique("Roof") + "::Tiles", glass = Unique("Glass");
+            Doc.Materials.Add(new Material { Name = glass });
+            var userDict = new GhAssoc();
+            userDict.Add("depth", 2);
+            var param = new ParamAttribute();
+            var ghDoc = new GH_Document();
+            ghDoc.AddObject(param, false);
+            param.SetPersistentData(new GhObjAttr
+            {
+                Name = "tc kept", Layer = LayerAttribute.FromName(layer), Material = MaterialAttribute.FromName(glass),
+                ObjectColor = new ObjectColorAttribute { Value = Color.Purple }, UserDictionary = userDict,
+                UserStrings = new List<KeyValuePair<string, string>> { new("k", "v") },
+            });
+            var path = HostFixture.TempFile("attr.ghx");
+            Assert.True(new GH_DocumentIO(ghDoc).SaveQuiet(path));
+
+            var io = new GH_DocumentIO();
+            Assert.True(io.Open(path));
+            var read = io.Document.Objects.OfType<ParamAttribute>().Single().PersistentData.AllData(true).Cast<GhObjAttr>().Single();
+            var target = RhinoDoc.CreateHeadless(null);
+            var attr = read.Construct(new TargetContext(target));
+            Assert.Equal(("tc kept", ObjectMaterialSource.MaterialFromObject), (attr.Name, attr.MaterialSource));
+            Assert.Equal((layer, glass), (target.Layers[attr.LayerIndex].FullPath, target.Materials[attr.MaterialIndex].Name));
+            Assert.Equal((ObjectColorSource.ColorFromObject, Color.Purple.ToArgb()), (attr.ColorSource, attr.ObjectColor.ToArgb()));
+            Assert.Equal(ObjectLinetypeSource.LinetypeFromLayer, attr.LinetypeSource);
+            Assert.Equal(("v", 2), (attr.GetUserString("k"), attr.UserDictionary["depth"]));
+        }
+
+        [Fact]
         public void TableReferenceParamsResolveByNameOrCreateByValue()
         {
             string dashed = Unique("Dashed"), grid = Unique("Grid");

@@ -260,6 +260,21 @@ namespace Pancake.Tests
             Assert.Equal(HangDetector.Enabled, Out("HangDetector_Enabled"));
             Assert.Equal(HangDetector._monitor?.IsRunning ?? false, Out("HangDetector_IsRunning"));
             Assert.Empty(HostFixture.Messages(component, GH_RuntimeMessageLevel.Error));
+
+            // Before hang protection starts there is no monitor: its outputs stay empty, the rest still report.
+            var monitor = HangDetector._monitor;
+            HangDetector._monitor = null;
+            try
+            {
+                outputs = HostFixture.Solve(component);
+                Assert.Empty(outputs["HangDetector_IsRunning"]);
+                Assert.Equal(PancakePriority.LoadTime, Out("Priority_LoadTime"));
+                Assert.Empty(HostFixture.Messages(component, GH_RuntimeMessageLevel.Error));
+            }
+            finally
+            {
+                HangDetector._monitor = monitor;
+            }
         }
     }
 }

@@ -37,12 +37,13 @@ namespace Pancake.Component.Internal
 
         /// <summary>
         /// No inputs, so this runs once per solution and reads the current values at that moment.
+        /// The hang monitor does not exist until hang protection has started, so its outputs are then empty.
         /// </summary>
         protected override void SolveInstance(IGH_DataAccess DA)
         {
-            DA.SetData(0, HangDetector._monitor?.IsRunning ?? false);
-            DA.SetData(1, HangDetector._monitor?.run.Value ?? false);
-            DA.SetData(2, HangDetector._monitor?.ExitCode ?? -1);
+            DA.SetData(0, HangDetector._monitor?.IsRunning);
+            DA.SetData(1, HangDetector._monitor?.run.Value);
+            DA.SetData(2, HangDetector._monitor?.ExitCode);
             DA.SetData(3, HangDetector._internalDisabled);
             DA.SetData(4, HangDetector.Enabled);
             DA.SetData(5, HangDetector._monitor?.InternalTask?.Status.ToString());

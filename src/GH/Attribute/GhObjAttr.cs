@@ -518,7 +518,52 @@ namespace Pancake.GH.Attribute {
         }
 
         public bool Read(GH_IReader reader) {
+            Name = reader.ItemExists(nameof(Name)) ? reader.GetString(nameof(Name)) : null;
+            CastShadows = reader.GetBoolean(nameof(CastShadows));
+            ReceiveShadows = reader.GetBoolean(nameof(ReceiveShadows));
+            ObjectMode = (ObjectMode)reader.GetInt32(nameof(ObjectMode));
+
+            if (reader.ItemExists(nameof(Layer))) Layer = LayerAttribute.FromName(reader.GetString(nameof(Layer)));
+            if (reader.ItemExists(nameof(Material))) Material = FromText(reader.GetString(nameof(Material)), MaterialAttribute.FromName, MaterialAttribute.ByLayer, MaterialAttribute.ByParent);
+            if (reader.ItemExists(nameof(Linetype))) Linetype = FromText(reader.GetString(nameof(Linetype)), LinetypeAttribute.FromName, LinetypeAttribute.ByLayer, LinetypeAttribute.ByParent);
+
+            ObjectColor = new ObjectColorAttribute { RawSource = (UniversalSourceParameter)reader.GetInt32(nameof(ObjectColor) + "Source"), Value = reader.GetDrawingColor(nameof(ObjectColor)) };
+            PlotColor = new PlotColorAttribute { RawSource = (UniversalSourceParameter)reader.GetInt32(nameof(PlotColor) + "Source"), Value = reader.GetDrawingColor(nameof(PlotColor)) };
+            PlotWeight = new PlotWeightAttribute { RawSource = (UniversalSourceParameter)reader.GetInt32(nameof(PlotWeight) + "Source"), Value = reader.GetDouble(nameof(PlotWeight)) };
+
+            UserStrings = null;
+            var strings = reader.FindChunk(nameof(UserStrings));
+            if (strings != null) {
+                int count = strings.GetInt32("Count");
+                UserStrings = new List<KeyValuePair<string, string>>(count);
+                for (int i = 0; i < count; i++) {
+                    var item = strings.FindChunk("Item", i);
+                    UserStrings.Add(new KeyValuePair<string, string>(item.GetString("Key"), item.GetString("Value")));
+                }
+            }
+
+            var dictionary = reader.FindChunk(nameof(UserDictionary));
+            UserDictionary = dictionary == null ? null : new GhAssoc();
+            UserDictionary?.Read(dictionary);
+
             return true;
+        }
+
+        // Table entries are kept as RefAttributeGoo keeps them: the reference name (layer full
+        // path) or the "ByLayer"/"ByParent" source. A definition made only inside Grasshopper
+        // (virtual) is not saved, so it reads back as the default.
+        private static string ToText(UniversalSourceParameter source, string name) =>
+            source == UniversalSourceParameter.FromParent || source == UniversalSourceParameter.FromLayer ? source.ToFriendlyString() : name;
+
+        private static TAttr FromText<TAttr>(string text, Func<string, TAttr> fromName, TAttr byLayer, TAttr byParent) {
+            var keyword = text.Trim();
+            if (string.Equals(keyword, UniversalSourceParameter.FromParent.ToFriendlyString(), StringComparison.OrdinalIgnoreCase))
+                return byParent;
+            return string.Equals(keyword, UniversalSourceParameter.FromLayer.ToFriendlyString(), StringComparison.OrdinalIgnoreCase) ? byLayer : fromName(text);
+        }
+
+        private static void SetIfNotNull(GH_IWriter writer, string name, string text) {
+            if (text != null) writer.SetString(name, text);
         }
 
         public object ScriptVariable() {
@@ -531,6 +576,36 @@ namespace Pancake.GH.Attribute {
         }
 
         public bool Write(GH_IWriter writer) {
+            SetIfNotNull(writer, nameof(Name), Name);
+            writer.SetBoolean(nameof(CastShadows), CastShadows);
+            writer.SetBoolean(nameof(ReceiveShadows), ReceiveShadows);
+            writer.SetInt32(nameof(ObjectMode), (int)ObjectMode);
+
+            SetIfNotNull(writer, nameof(Layer), Layer.ReferenceIdentifier);
+            SetIfNotNull(writer, nameof(Material), ToText(Material.RawSource, Material.ReferenceIdentifier));
+            SetIfNotNull(writer, nameof(Linetype), ToText(Linetype.RawSource, Linetype.ReferenceIdentifier));
+
+            writer.SetInt32(nameof(ObjectColor) + "Source", (int)ObjectColor.RawSource);
+            writer.SetDrawingColor(nameof(ObjectColor), ObjectColor.Value);
+            writer.SetInt32(nameof(PlotColor) + "Source", (int)PlotColor.RawSource);
+            writer.SetDrawingColor(nameof(PlotColor), PlotColor.Value);
+            writer.SetInt32(nameof(PlotWeight) + "Source", (int)PlotWeight.RawSource);
+            writer.SetDouble(nameof(PlotWeight), PlotWeight.Value);
+
+            if (HasUserStrings) {
+                var strings = writer.CreateChunk(nameof(UserStrings));
+                strings.SetInt32("Count", UserStrings.Count);
+                for (int i = 0; i < UserStrings.Count; i++) {
+                    var item = strings.CreateChunk("Item", i);
+                    item.SetString("Key", UserStrings[i].Key);
+                    item.SetString("Value", UserStrings[i].Value);
+                }
+            }
+
+            if (HasUserDictionary) {
+                UserDictionary.Write(writer.CreateChunk(nameof(UserDictionary)));
+            }
+
             return true;
         }
 

@@ -9,7 +9,7 @@ namespace Pancake.GH.Params
     /// </summary>
     public sealed class GhQuantity : GH_Goo<double>
     {
-        public static bool HookPlaced { get; internal set; }
+        public static bool HookPlaced { get; }
 
         public GhQuantity()
         {

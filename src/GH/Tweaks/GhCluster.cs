@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Special;
+using Pancake.Utility;
 
 namespace Pancake.GH.Tweaks
 {
@@ -21,14 +21,12 @@ namespace Pancake.GH.Tweaks
             Hook
         }
 
-        private const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-
         /// <summary>
         /// Null when the cluster has no readable inner document (e.g. password-protected).
         /// </summary>
         public static GH_Document GetInternalDocument(GH_Cluster cluster)
         {
-            return typeof(GH_Cluster).GetField("m_internalDocument", Flags)?.GetValue(cluster) as GH_Document;
+            return ReflectionHelper.GetField(cluster, "m_internalDocument") as GH_Document;
         }
 
         /// <summary>
@@ -36,7 +34,7 @@ namespace Pancake.GH.Tweaks
         /// </summary>
         public static IDictionary<Guid, Guid> GetClusterHookmap(GH_Cluster cluster, HookMapDirection direction)
         {
-            if (!(typeof(GH_Cluster).GetField("m_hookMap", Flags)?.GetValue(cluster) is IDictionary<Guid, Guid> map))
+            if (!(ReflectionHelper.GetField(cluster, "m_hookMap") is IDictionary<Guid, Guid> map))
                 return null;
             return direction == HookMapDirection.Param
                 ? new Dictionary<Guid, Guid>(map)

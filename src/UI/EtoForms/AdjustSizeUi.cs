@@ -10,7 +10,7 @@ namespace Pancake.UI.EtoForms
     /// </summary>
     internal class AdjustSizeUi : Form
     {
-        internal static readonly (string Text, Presenter.AdjustSizeOperation Operation)[] Operations =
+        private static readonly (string Text, Presenter.AdjustSizeOperation Operation)[] Operations =
         {
             ("-", Presenter.AdjustSizeOperation.Decrease),
             ("Reset", Presenter.AdjustSizeOperation.Reset),

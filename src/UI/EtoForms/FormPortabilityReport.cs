@@ -74,10 +74,10 @@ namespace Pancake.UI.EtoForms
         /// <summary>
         /// The configurations of the plug-in that are not hidden.
         /// </summary>
-        internal static List<IPortabilityCheckerConfiguration> Configurations => CreateAll<IPortabilityCheckerConfiguration>()
+        private static List<IPortabilityCheckerConfiguration> Configurations => CreateAll<IPortabilityCheckerConfiguration>()
             .Where(c => !c.Hidden).ToList();
 
-        internal static List<IPortabilityCheckerAction> Actions => CreateAll<IPortabilityCheckerAction>()
+        private static List<IPortabilityCheckerAction> Actions => CreateAll<IPortabilityCheckerAction>()
             .OrderBy(a => a.Order).ToList();
 
         private static IEnumerable<T> CreateAll<T>() => typeof(FormPortabilityReport).Assembly.GetTypes()
@@ -87,10 +87,10 @@ namespace Pancake.UI.EtoForms
         /// <summary>
         /// Every entry the configuration's checkers give for the document, checker by checker.
         /// </summary>
-        internal static ResultEntry[] Analyze(GH_Document doc, IPortabilityCheckerConfiguration configuration)
+        private static ResultEntry[] Analyze(GH_Document doc, IPortabilityCheckerConfiguration configuration)
             => configuration.Checkers.SelectMany(checker => checker.AnalyzeDocument(doc)).ToArray();
 
-        internal static bool IsActionEnabled(IPortabilityCheckerAction action, ResultEntry[] results, ResultEntry selected)
+        private static bool IsActionEnabled(IPortabilityCheckerAction action, ResultEntry[] results, ResultEntry selected)
             => action.ShouldEnable(results) &&
                (action.SelectionNotRequired || (selected != null && action.ShouldEnableOnSelection(selected)));
 

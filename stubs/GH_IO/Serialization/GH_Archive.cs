@@ -12,8 +12,6 @@ namespace GH_IO.Serialization
 
         public GH_IWriter CreateTopLevelNode(string name) => _root.CreateChunk(name);
 
-        public GH_IReader GetRootNode => _root;
-
         public bool WriteObject(string name, GH_ISerializable obj) => obj.Write(CreateTopLevelNode(name));
 
         public bool ReadObject(string name, GH_ISerializable obj)

@@ -16,35 +16,17 @@ namespace GH_IO
 
 namespace GH_IO.Serialization
 {
-    public interface GH_IChunk
-    {
-        string Name { get; }
-        int Index { get; }
-        int ItemCount { get; }
-        int ChunkCount { get; }
-    }
-
-    public interface GH_IReader : GH_IChunk
+    public interface GH_IReader
     {
         List<GH_Item> Items { get; }
-        List<GH_IReader> Chunks { get; }
         bool ItemExists(string itemName);
-        bool ItemExists(string itemName, int itemIndex);
-        GH_Item FindItem(string itemName);
-        GH_Item FindItem(string itemName, int itemIndex);
         GH_IReader FindChunk(string chunkName);
         GH_IReader FindChunk(string chunkName, int chunkIndex);
-        bool ChunkExists(string chunkName);
         bool GetBoolean(string itemName);
-        bool GetBoolean(string itemName, int itemIndex);
         int GetInt32(string itemName);
-        int GetInt32(string itemName, int itemIndex);
-        long GetInt64(string itemName);
         double GetDouble(string itemName);
-        double GetDouble(string itemName, int itemIndex);
         float GetSingle(string itemName);
         string GetString(string itemName);
-        string GetString(string itemName, int itemIndex);
         Guid GetGuid(string itemName);
         Guid GetGuid(string itemName, int itemIndex);
         DateTime GetDate(string itemName);
@@ -57,21 +39,15 @@ namespace GH_IO.Serialization
         bool TryGetGuid(string itemName, ref Guid value);
     }
 
-    public interface GH_IWriter : GH_IChunk
+    public interface GH_IWriter
     {
         GH_IWriter CreateChunk(string chunkName);
         GH_IWriter CreateChunk(string chunkName, int chunkIndex);
-        bool RemoveItem(string itemName);
         void SetBoolean(string itemName, bool itemValue);
-        void SetBoolean(string itemName, int itemIndex, bool itemValue);
         void SetInt32(string itemName, int itemValue);
-        void SetInt32(string itemName, int itemIndex, int itemValue);
-        void SetInt64(string itemName, long itemValue);
         void SetDouble(string itemName, double itemValue);
-        void SetDouble(string itemName, int itemIndex, double itemValue);
         void SetSingle(string itemName, float itemValue);
         void SetString(string itemName, string itemValue);
-        void SetString(string itemName, int itemIndex, string itemValue);
         void SetGuid(string itemName, Guid itemValue);
         void SetGuid(string itemName, int itemIndex, Guid itemValue);
         void SetDate(string itemName, DateTime itemValue);
@@ -156,7 +132,6 @@ namespace GH_IO.Serialization
         public int ItemCount => _items.Count;
         public int ChunkCount => _chunks.Count;
         public List<GH_Item> Items => new List<GH_Item>(_items);
-        public List<GH_IReader> Chunks => _chunks.Cast<GH_IReader>().ToList();
 
         public override string ToString() => Index >= 0 ? $"{Name}({Index})" : Name;
 
@@ -166,11 +141,9 @@ namespace GH_IO.Serialization
                                                    ?? _items.FirstOrDefault(i => Same(i.Name, itemName));
         public GH_Item FindItem(string itemName, int itemIndex) => _items.FirstOrDefault(i => Same(i.Name, itemName) && i.Index == itemIndex);
         public bool ItemExists(string itemName) => FindItem(itemName) != null;
-        public bool ItemExists(string itemName, int itemIndex) => FindItem(itemName, itemIndex) != null;
 
         public GH_IReader FindChunk(string chunkName) => _chunks.FirstOrDefault(c => Same(c.Name, chunkName));
         public GH_IReader FindChunk(string chunkName, int chunkIndex) => _chunks.FirstOrDefault(c => Same(c.Name, chunkName) && c.Index == chunkIndex);
-        public bool ChunkExists(string chunkName) => FindChunk(chunkName) != null;
 
         public GH_IWriter CreateChunk(string chunkName) => CreateChunk(chunkName, -1);
 
@@ -188,8 +161,6 @@ namespace GH_IO.Serialization
         }
 
         internal IEnumerable<GH_Chunk> ChildChunks => _chunks;
-
-        public bool RemoveItem(string itemName) => _items.RemoveAll(i => Same(i.Name, itemName)) > 0;
 
         internal void Set(string name, int index, GH_Types type, object value)
         {
@@ -221,15 +192,10 @@ namespace GH_IO.Serialization
         }
 
         public void SetBoolean(string itemName, bool itemValue) => Set(itemName, -1, GH_Types.gh_bool, itemValue);
-        public void SetBoolean(string itemName, int itemIndex, bool itemValue) => Set(itemName, itemIndex, GH_Types.gh_bool, itemValue);
         public void SetInt32(string itemName, int itemValue) => Set(itemName, -1, GH_Types.gh_int32, itemValue);
-        public void SetInt32(string itemName, int itemIndex, int itemValue) => Set(itemName, itemIndex, GH_Types.gh_int32, itemValue);
-        public void SetInt64(string itemName, long itemValue) => Set(itemName, -1, GH_Types.gh_int64, itemValue);
         public void SetDouble(string itemName, double itemValue) => Set(itemName, -1, GH_Types.gh_double, itemValue);
-        public void SetDouble(string itemName, int itemIndex, double itemValue) => Set(itemName, itemIndex, GH_Types.gh_double, itemValue);
         public void SetSingle(string itemName, float itemValue) => Set(itemName, -1, GH_Types.gh_single, itemValue);
         public void SetString(string itemName, string itemValue) => Set(itemName, -1, GH_Types.gh_string, itemValue);
-        public void SetString(string itemName, int itemIndex, string itemValue) => Set(itemName, itemIndex, GH_Types.gh_string, itemValue);
         public void SetGuid(string itemName, Guid itemValue) => Set(itemName, -1, GH_Types.gh_guid, itemValue);
         public void SetGuid(string itemName, int itemIndex, Guid itemValue) => Set(itemName, itemIndex, GH_Types.gh_guid, itemValue);
         public void SetDate(string itemName, DateTime itemValue) => Set(itemName, -1, GH_Types.gh_date, itemValue);
@@ -237,15 +203,10 @@ namespace GH_IO.Serialization
         public void SetByteArray(string itemName, byte[] itemValue) => Set(itemName, -1, GH_Types.gh_bytearray, itemValue);
 
         public bool GetBoolean(string itemName) => Get<bool>(FindItem(itemName), itemName);
-        public bool GetBoolean(string itemName, int itemIndex) => Get<bool>(FindItem(itemName, itemIndex), itemName);
         public int GetInt32(string itemName) => Get<int>(FindItem(itemName), itemName);
-        public int GetInt32(string itemName, int itemIndex) => Get<int>(FindItem(itemName, itemIndex), itemName);
-        public long GetInt64(string itemName) => Get<long>(FindItem(itemName), itemName);
         public double GetDouble(string itemName) => Get<double>(FindItem(itemName), itemName);
-        public double GetDouble(string itemName, int itemIndex) => Get<double>(FindItem(itemName, itemIndex), itemName);
         public float GetSingle(string itemName) => Get<float>(FindItem(itemName), itemName);
         public string GetString(string itemName) => Get<string>(FindItem(itemName), itemName);
-        public string GetString(string itemName, int itemIndex) => Get<string>(FindItem(itemName, itemIndex), itemName);
         public Guid GetGuid(string itemName) => Get<Guid>(FindItem(itemName), itemName);
         public Guid GetGuid(string itemName, int itemIndex) => Get<Guid>(FindItem(itemName, itemIndex), itemName);
         public DateTime GetDate(string itemName) => Get<DateTime>(FindItem(itemName), itemName);

@@ -15,7 +15,6 @@ namespace Grasshopper.Kernel
     {
         private GH_ComponentParamServer _params;
 
-        protected GH_Component(IGH_InstanceDescription tag) : base(tag) { }
         protected GH_Component(string name, string nickname, string description, string category, string subCategory)
             : base(name, nickname, description, category, subCategory) { }
 
@@ -146,12 +145,6 @@ namespace Grasshopper.Kernel
         public IGH_Component Owner { get; }
         public List<IGH_Param> Input { get; } = new List<IGH_Param>();
         public List<IGH_Param> Output { get; } = new List<IGH_Param>();
-        public int ParameterCount => Input.Count + Output.Count;
-
-        public bool IsInputParam(IGH_Param param) => Input.Contains(param);
-        public bool IsOutputParam(IGH_Param param) => Output.Contains(param);
-        public int IndexOfInputParam(string name) => Input.FindIndex(p => p.Name == name || p.NickName == name);
-        public int IndexOfOutputParam(string name) => Output.FindIndex(p => p.Name == name || p.NickName == name);
 
         public bool RegisterInputParam(IGH_Param param) => RegisterInputParam(param, Input.Count);
 
@@ -207,8 +200,6 @@ namespace Grasshopper.Kernel
         }
 
         private List<IGH_Param> List => _input ? _owner.Params.Input : _owner.Params.Output;
-        public int ParamCount => List.Count;
-        public IGH_Param this[int index] => List[index];
 
         public int AddParameter(IGH_Param param)
         {
@@ -226,39 +217,17 @@ namespace Grasshopper.Kernel
             return AddParameter(param);
         }
 
-        protected int Add<TParam, TGoo>(TParam param, string name, string nickname, string description, GH_ParamAccess access, object[] defaults)
-            where TParam : GH_PersistentParam<TGoo> where TGoo : class, IGH_Goo
-        {
-            if (defaults != null) param.SetPersistentData(defaults);
-            return AddParameter(param, name, nickname, description, access);
-        }
-
         public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access)
             => AddParameter(new Param_Boolean(), name, nickname, description, access);
         public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access)
             => AddParameter(new Param_Integer(), name, nickname, description, access);
-        public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access)
-            => AddParameter(new Param_Number(), name, nickname, description, access);
         public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access)
             => AddParameter(new Param_String(), name, nickname, description, access);
-        public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access)
-            => AddParameter(new Param_GenericObject(), name, nickname, description, access);
-        public int AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access)
-            => AddParameter(new Param_Geometry(), name, nickname, description, access);
     }
 
     public class GH_InputParamManager : GH_ParamManager
     {
         public GH_InputParamManager(GH_Component owner) : base(owner, true) { }
-
-        public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, bool @default)
-            => Add<Param_Boolean, GH_Boolean>(new Param_Boolean(), name, nickname, description, access, new object[] { @default });
-        public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, int @default)
-            => Add<Param_Integer, GH_Integer>(new Param_Integer(), name, nickname, description, access, new object[] { @default });
-        public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, double @default)
-            => Add<Param_Number, GH_Number>(new Param_Number(), name, nickname, description, access, new object[] { @default });
-        public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access, string @default)
-            => Add<Param_String, GH_String>(new Param_String(), name, nickname, description, access, new object[] { @default });
     }
 
     public class GH_OutputParamManager : GH_ParamManager
@@ -272,7 +241,6 @@ namespace Grasshopper.Kernel
         private readonly GH_Component _owner;
         private int _branch, _item, _itemCount;
         private GH_Path _path;
-        private bool _abort;
 
         public GH_ComponentDataAccess(GH_Component owner) => _owner = owner;
 
@@ -287,14 +255,14 @@ namespace Grasshopper.Kernel
             var master = drivers.OrderByDescending(p => p.VolatileData.PathCount).FirstOrDefault();
             int branches = master == null ? 1 : Math.Max(1, master.VolatileData.PathCount);
             var document = _owner.OnPingDocument();
-            for (_branch = 0; _branch < branches && !_abort; _branch++)
+            for (_branch = 0; _branch < branches; _branch++)
             {
                 _path = master != null && master.VolatileData.PathCount > 0
                     ? master.VolatileData.Paths[Math.Min(_branch, master.VolatileData.PathCount - 1)]
                     : new GH_Path(0);
                 var items = drivers.Where(p => p.Access == GH_ParamAccess.item).Select(p => Branch(p).Count).DefaultIfEmpty(1).Max();
                 _itemCount = Math.Max(1, items);
-                for (_item = 0; _item < _itemCount && !_abort; _item++)
+                for (_item = 0; _item < _itemCount; _item++)
                 {
                     if (document != null && document.AbortRequested) return;
                     try
@@ -316,9 +284,6 @@ namespace Grasshopper.Kernel
             if (tree.PathCount == 0) return new object[0];
             return tree.get_Branch(Math.Min(_branch, tree.PathCount - 1)) ?? new object[0];
         }
-
-        private int InputIndex(string name) => _owner.Params.IndexOfInputParam(name);
-        private int OutputIndex(string name) => _owner.Params.IndexOfOutputParam(name);
 
         private bool Convert<T>(object item, out T result)
         {
@@ -373,8 +338,6 @@ namespace Grasshopper.Kernel
             return true;
         }
 
-        public bool GetData<T>(string name, ref T destination) => GetData(InputIndex(name), ref destination);
-
         public bool GetDataList<T>(int index, List<T> list)
         {
             if (index < 0 || index >= Inputs.Count || list == null) return false;
@@ -387,8 +350,6 @@ namespace Grasshopper.Kernel
             }
             return true;
         }
-
-        public bool GetDataList<T>(string name, List<T> list) => GetDataList(InputIndex(name), list);
 
         public bool GetDataTree<T>(int index, out GH_Structure<T> tree) where T : IGH_Goo
         {
@@ -410,8 +371,6 @@ namespace Grasshopper.Kernel
             return true;
         }
 
-        public bool GetDataTree<T>(string name, out GH_Structure<T> tree) where T : IGH_Goo => GetDataTree(InputIndex(name), out tree);
-
         public bool SetData(int paramIndex, object data)
         {
             if (paramIndex < 0 || paramIndex >= Outputs.Count) return false;
@@ -421,16 +380,12 @@ namespace Grasshopper.Kernel
             return true;
         }
 
-        public bool SetData(string paramName, object data) => SetData(OutputIndex(paramName), data);
-
         public bool SetDataList(int paramIndex, IEnumerable data)
         {
             if (paramIndex < 0 || paramIndex >= Outputs.Count) return false;
             Outputs[paramIndex].AddVolatileDataList(OutputPath(), data);
             return true;
         }
-
-        public bool SetDataList(string paramName, IEnumerable data) => SetDataList(OutputIndex(paramName), data);
 
         private GH_Path OutputPath() => _itemCount > 1 ? _path.AppendElement(_item) : _path;
 
@@ -440,9 +395,5 @@ namespace Grasshopper.Kernel
             Outputs[paramIndex].AddVolatileDataTree(tree);
             return true;
         }
-
-        public bool SetDataTree(string paramName, IGH_Structure tree) => SetDataTree(OutputIndex(paramName), tree);
-
-        public void AbortComponentSolution() => _abort = true;
     }
 }

@@ -13,7 +13,6 @@ namespace Grasshopper.Kernel.Data
     {
         private readonly int[] _indices;
 
-        public GH_Path() : this(0) { }
         public GH_Path(params int[] indices) => _indices = indices == null || indices.Length == 0 ? new[] { 0 } : (int[]) indices.Clone();
         public GH_Path(GH_Path other) : this(other._indices) { }
 
@@ -22,8 +21,6 @@ namespace Grasshopper.Kernel.Data
         public int this[int index] => _indices[index];
 
         public GH_Path AppendElement(int index) => new GH_Path(_indices.Concat(new[] { index }).ToArray());
-        public GH_Path PrependElement(int index) => new GH_Path(new[] { index }.Concat(_indices).ToArray());
-        public GH_Path CullElement() => _indices.Length <= 1 ? new GH_Path(0) : new GH_Path(_indices.Take(_indices.Length - 1).ToArray());
 
         public int CompareTo(GH_Path other)
         {
@@ -37,8 +34,6 @@ namespace Grasshopper.Kernel.Data
         public override bool Equals(object obj) => obj is GH_Path p && Equals(p);
         public override int GetHashCode() => _indices.Aggregate(17, (h, i) => h * 31 + i);
         public override string ToString() => "{" + string.Join(";", _indices) + "}";
-        public static bool operator ==(GH_Path a, GH_Path b) => a is null ? b is null : a.Equals(b);
-        public static bool operator !=(GH_Path a, GH_Path b) => !(a == b);
     }
 
     public interface IGH_Structure
@@ -50,9 +45,6 @@ namespace Grasshopper.Kernel.Data
         IList get_Branch(GH_Path path);
         IList get_Branch(int index);
         IEnumerable AllData(bool skipNulls);
-        IGH_Goo get_DataItem(GH_Path path, int index);
-        void Clear();
-        string DataDescription(bool includeIndices, bool includePaths);
     }
 
     public class GH_Structure<T> : IGH_Structure, GH_ISerializable, IEnumerable<T> where T : IGH_Goo
@@ -73,21 +65,12 @@ namespace Grasshopper.Kernel.Data
         public int DataCount => m_data.Values.Sum(b => b.Count);
         public bool IsEmpty => DataCount == 0;
         public IList<GH_Path> Paths => m_data.Keys.ToList();
-        public IList<List<T>> Branches => m_data.Values.ToList();
         public List<T> this[GH_Path path] => get_Branch(path) as List<T>;
 
         public IList get_Branch(GH_Path path) => m_data.TryGetValue(path, out var list) ? list : null;
         public IList get_Branch(int index) => m_data.Values[index];
-        public T get_FirstItem(bool skipNulls) => AllData(skipNulls).Cast<T>().FirstOrDefault();
-        public GH_Path get_Path(int index) => m_data.Keys[index];
-        public T get_DataItem(int index) => Items().Skip(index).FirstOrDefault();
-        IGH_Goo IGH_Structure.get_DataItem(GH_Path path, int index) => get_DataItem(path, index);
-        public T get_DataItem(GH_Path path, int index)
-            => m_data.TryGetValue(path, out var list) && index >= 0 && index < list.Count ? list[index] : default;
 
         private IEnumerable<T> Items() => m_data.Values.SelectMany(b => b);
-
-        public bool PathExists(GH_Path path) => m_data.ContainsKey(path);
 
         public List<T> EnsurePath(GH_Path path)
         {
@@ -96,11 +79,8 @@ namespace Grasshopper.Kernel.Data
             return list;
         }
 
-        public List<T> EnsurePath(params int[] indices) => EnsurePath(new GH_Path(indices));
-
         public void Append(T data) => Append(data, new GH_Path(0));
         public void Append(T data, GH_Path path) => EnsurePath(path).Add(data);
-        public void AppendRange(IEnumerable<T> data) => AppendRange(data, new GH_Path(0));
         public void AppendRange(IEnumerable<T> data, GH_Path path) => EnsurePath(path).AddRange(data);
 
         public void Insert(T data, GH_Path path, int index)
@@ -116,7 +96,6 @@ namespace Grasshopper.Kernel.Data
             foreach (var pair in other.m_data) AppendRange(pair.Value, pair.Key);
         }
 
-        public bool RemovePath(GH_Path path) => m_data.Remove(path);
         public void Clear() => m_data.Clear();
 
         public void Flatten() => Flatten(new GH_Path(0));
@@ -158,25 +137,11 @@ namespace Grasshopper.Kernel.Data
         }
 
         public GH_Structure<T> Duplicate() => new GH_Structure<T>(this, false);
-        public GH_Structure<T> ShallowDuplicate() => new GH_Structure<T>(this, true);
 
         public IEnumerable AllData(bool skipNulls) => skipNulls ? Items().Where(x => x != null) : Items();
-        public List<T> FlattenData() => Items().ToList();
 
         public IEnumerator<T> GetEnumerator() => Items().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-
-        public string DataDescription(bool includeIndices, bool includePaths)
-        {
-            var lines = new List<string>();
-            foreach (var pair in m_data)
-            {
-                if (includePaths) lines.Add(pair.Key.ToString());
-                for (int i = 0; i < pair.Value.Count; i++)
-                    lines.Add((includeIndices ? i + ": " : string.Empty) + (pair.Value[i]?.ToString() ?? "<null>"));
-            }
-            return string.Join(Environment.NewLine, lines);
-        }
 
         public override string ToString() => $"Tree (PathCount={PathCount}, DataCount={DataCount})";
 

@@ -25,7 +25,6 @@ namespace Grasshopper.Kernel
         public Guid DocumentID { get; private set; } = Guid.NewGuid();
         public string FilePath { get; set; }
         public bool IsFilePathDefined => !string.IsNullOrEmpty(FilePath);
-        public string DisplayName => IsFilePathDefined ? System.IO.Path.GetFileNameWithoutExtension(FilePath) : "unnamed";
         public IGH_DocumentOwner Owner { get; set; }
         public bool Enabled { get; set; } = true;
         public bool Nested { get; set; }
@@ -36,7 +35,6 @@ namespace Grasshopper.Kernel
         public int SolutionCount { get; private set; }
 
         public IList<IGH_DocumentObject> Objects => new ReadOnlyCollection<IGH_DocumentObject>(_objects);
-        public int ObjectCount => _objects.Count;
         public IEnumerable<IGH_ActiveObject> ActiveObjects() => _objects.OfType<IGH_ActiveObject>();
 
         public GH_UndoServer UndoServer => _undoServer ?? (_undoServer = new GH_UndoServer(this));
@@ -108,20 +106,7 @@ namespace Grasshopper.Kernel
             return null;
         }
 
-        public T FindObject<T>(Guid id, bool topLevelOnly) where T : class, IGH_DocumentObject => FindObject(id, topLevelOnly) as T;
-
         public List<IGH_DocumentObject> SelectedObjects() => _objects.Where(o => o.Attributes != null && o.Attributes.Selected).ToList();
-        public int SelectedCount => SelectedObjects().Count;
-
-        public void SelectAll()
-        {
-            foreach (var obj in _objects.Where(o => o.Attributes != null)) obj.Attributes.Selected = true;
-        }
-
-        public void DeselectAll()
-        {
-            foreach (var obj in _objects.Where(o => o.Attributes != null)) obj.Attributes.Selected = false;
-        }
 
         public void DestroyAttributeCache()
         {
@@ -133,8 +118,6 @@ namespace Grasshopper.Kernel
         public int CloseAllSubsidiaries() => 0;
         public int UpdateAllSubsidiaries() => 0;
 
-        public GH_Document OwnerDocument() => Owner?.OwnerDocument();
-
         public void RequestAbortSolution()
         {
             if (_solving) _abort = true;
@@ -144,8 +127,6 @@ namespace Grasshopper.Kernel
         {
             foreach (var obj in ActiveObjects()) obj.ClearData();
         }
-
-        public void ScheduleSolution(int delay) => NewSolution(false);
 
         public void NewSolution(bool expireAllObjects)
         {
@@ -358,37 +339,6 @@ namespace Grasshopper.Kernel
                 case Arc a: return a.ToNurbsCurve();
                 case Rectangle3d r: return r.ToPolyline().ToPolylineCurve();
                 default: return null;
-            }
-        }
-
-        public static byte[] CommonObjectToByteArray(Rhino.Runtime.CommonObject data)
-        {
-            if (data == null) return null;
-            try
-            {
-                using (var stream = new System.IO.MemoryStream())
-                {
-                    new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(stream, data);
-                    return stream.ToArray();
-                }
-            }
-            catch (System.Runtime.Serialization.SerializationException)
-            {
-                return null;
-            }
-        }
-
-        public static T ByteArrayToCommonObject<T>(byte[] data) where T : Rhino.Runtime.CommonObject
-        {
-            if (data == null || data.Length == 0) return null;
-            try
-            {
-                using (var stream = new System.IO.MemoryStream(data))
-                    return new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Deserialize(stream) as T;
-            }
-            catch (System.Runtime.Serialization.SerializationException)
-            {
-                return null;
             }
         }
 

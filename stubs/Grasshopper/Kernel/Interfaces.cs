@@ -3,7 +3,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Windows.Forms;
 using GH_IO;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
@@ -20,14 +19,14 @@ namespace Grasshopper.Kernel
         hidden = -1, primary = 2, secondary = 4, tertiary = 8, quarternary = 16, quinary = 32, senary = 64, septenary = 128, obscure = 65536,
     }
 
-    public enum GH_GetterResult { success, cancel, accept }
-    public enum GH_ObjectEventType { NickName, NickNameAccepted, Icon, IconDisplayMode, Layout, Options, Sources, PersistentData, DataMapping, Enabled, Preview }
+    public enum GH_GetterResult { success, cancel }
+    public enum GH_ObjectEventType { Layout, Sources, PersistentData, DataMapping, Enabled }
     public enum GH_ParamAccess { item, list, tree }
     public enum GH_ParameterSide { Input, Output }
     public enum GH_ParamKind { unknown, floating, input, output }
     public enum GH_ProcessStep { PreProcess, Process, PostProcess }
     public enum GH_RuntimeMessageLevel { Blank = 0, Remark = 1, Warning = 10, Error = 20 }
-    public enum GH_Synchronisation { unset, syncinternal, syncreferenced, syncoutofdate, syncmissing }
+    public enum GH_Synchronisation { unset, syncinternal, syncreferenced }
     public enum GH_DataMapping { None, Flatten, Graft }
     public enum GH_SolutionPhase { Blank, Collecting, Collected, Computing, Computed, Failed }
 
@@ -48,7 +47,6 @@ namespace Grasshopper.Kernel
 
         public GH_Document Document { get; }
         public IList<IGH_DocumentObject> Objects { get; }
-        public int ObjectCount => Objects.Count;
     }
 
     public class GH_ObjectChangedEventArgs : EventArgs
@@ -105,8 +103,6 @@ namespace Grasshopper.Kernel
         string Category { get; set; }
         string SubCategory { get; set; }
         Guid InstanceGuid { get; }
-        bool HasCategory { get; }
-        bool HasSubCategory { get; }
     }
 
     public interface IGH_DocumentObject : IGH_InstanceDescription, GH_ISerializable
@@ -116,38 +112,28 @@ namespace Grasshopper.Kernel
         GH_Exposure Exposure { get; }
         bool Obsolete { get; }
         IGH_Attributes Attributes { get; set; }
-        event ObjectChangedEventHandler ObjectChanged;
         void CreateAttributes();
         GH_Document OnPingDocument();
         void ExpireSolution(bool recompute);
-        void ExpirePreview(bool redraw);
         void AddedToDocument(GH_Document document);
         void RemovedFromDocument(GH_Document document);
         void IsolateObject();
         void NewInstanceGuid();
-        void NewInstanceGuid(Guid uuid);
         void OnObjectChanged(GH_ObjectEventType eventType);
-        bool AppendMenuItems(ToolStripDropDown menu);
     }
 
     public interface IGH_ActiveObject : IGH_DocumentObject
     {
         bool Locked { get; set; }
         GH_SolutionPhase Phase { get; set; }
-        GH_RuntimeMessageLevel RuntimeMessageLevel { get; }
         IList<string> RuntimeMessages(GH_RuntimeMessageLevel level);
-        void AddRuntimeMessage(GH_RuntimeMessageLevel level, string text);
-        void ClearRuntimeMessages();
         void ClearData();
         void CollectData();
         void ComputeData();
-        bool IsDataProvider { get; }
     }
 
     public interface IGH_Param : IGH_ActiveObject
     {
-        Type Type { get; }
-        string TypeName { get; }
         GH_ParamKind Kind { get; }
         GH_ParamAccess Access { get; set; }
         bool Optional { get; set; }
@@ -160,12 +146,9 @@ namespace Grasshopper.Kernel
         IGH_Structure VolatileData { get; }
         int VolatileDataCount { get; }
         void AddSource(IGH_Param source);
-        void AddSource(IGH_Param source, int index);
         void RemoveSource(IGH_Param source);
-        void RemoveSource(Guid sourceId);
         void RemoveAllSources();
         void ReplaceSource(IGH_Param oldSource, IGH_Param newSource);
-        void ReplaceSource(Guid oldSourceId, IGH_Param newSource);
         bool AddVolatileData(GH_Path path, int index, object data);
         void AddVolatileDataList(GH_Path path, IEnumerable list);
         void AddVolatileDataTree(IGH_Structure tree);
@@ -174,7 +157,6 @@ namespace Grasshopper.Kernel
     public interface IGH_Component : IGH_ActiveObject
     {
         GH_ComponentParamServer Params { get; }
-        string Message { get; set; }
     }
 
     public interface IGH_VariableParameterComponent
@@ -191,27 +173,21 @@ namespace Grasshopper.Kernel
         IGH_DocumentObject DocObject { get; }
         IGH_Attributes Parent { get; set; }
         IGH_Attributes GetTopLevel { get; }
-        bool IsTopLevel { get; }
         bool Selected { get; set; }
         bool HasInputGrip { get; }
-        bool HasOutputGrip { get; }
         PointF Pivot { get; set; }
         RectangleF Bounds { get; set; }
-        Guid InstanceGuid { get; }
         void ExpireLayout();
         void PerformLayout();
     }
 
     public interface IGH_DocumentOwner
     {
-        void DocumentModified(GH_Document document);
-        void DocumentClosed(GH_Document document);
         GH_Document OwnerDocument();
     }
 
     public interface IGH_PreviewArgs
     {
-        GH_Document Document { get; }
         RhinoViewport Viewport { get; }
         DisplayPipeline Display { get; }
         Color WireColour { get; }
@@ -258,19 +234,11 @@ namespace Grasshopper.Kernel
 
     public interface IGH_DataAccess
     {
-        int Iteration { get; }
         bool GetData<T>(int index, ref T destination);
-        bool GetData<T>(string name, ref T destination);
         bool GetDataList<T>(int index, List<T> list);
-        bool GetDataList<T>(string name, List<T> list);
         bool GetDataTree<T>(int index, out GH_Structure<T> tree) where T : IGH_Goo;
-        bool GetDataTree<T>(string name, out GH_Structure<T> tree) where T : IGH_Goo;
         bool SetData(int paramIndex, object data);
-        bool SetData(string paramName, object data);
         bool SetDataList(int paramIndex, IEnumerable data);
-        bool SetDataList(string paramName, IEnumerable data);
         bool SetDataTree(int paramIndex, IGH_Structure tree);
-        bool SetDataTree(string paramName, IGH_Structure tree);
-        void AbortComponentSolution();
     }
 }

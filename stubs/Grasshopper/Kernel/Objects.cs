@@ -13,8 +13,6 @@ namespace Grasshopper.Kernel
     {
         private Guid _instanceGuid = Guid.NewGuid();
 
-        public GH_InstanceDescription() : this(string.Empty, string.Empty, string.Empty, string.Empty, string.Empty) { }
-
         public GH_InstanceDescription(string name, string nickname, string description, string category, string subcategory)
         {
             Name = name;
@@ -24,17 +22,12 @@ namespace Grasshopper.Kernel
             SubCategory = subcategory;
         }
 
-        public GH_InstanceDescription(IGH_InstanceDescription other)
-            : this(other.Name, other.NickName, other.Description, other.Category, other.SubCategory) { }
-
         public virtual string Name { get; set; }
         public virtual string NickName { get; set; }
         public virtual string Description { get; set; }
         public virtual string Category { get; set; }
         public virtual string SubCategory { get; set; }
         public Guid InstanceGuid => _instanceGuid;
-        public bool HasCategory => !string.IsNullOrEmpty(Category);
-        public bool HasSubCategory => !string.IsNullOrEmpty(SubCategory);
 
         public void NewInstanceGuid() => _instanceGuid = Guid.NewGuid();
         public void NewInstanceGuid(Guid uuid) => _instanceGuid = uuid == Guid.Empty ? Guid.NewGuid() : uuid;
@@ -90,20 +83,12 @@ namespace Grasshopper.Kernel
             if (recompute) OnPingDocument()?.NewSolution(false);
         }
 
-        public virtual void ExpirePreview(bool redraw) { }
         public virtual void AddedToDocument(GH_Document document) { }
         public virtual void RemovedFromDocument(GH_Document document) { }
         public virtual void IsolateObject() { }
 
-        public virtual bool AppendMenuItems(ToolStripDropDown menu)
-        {
-            AppendAdditionalMenuItems(menu);
-            return true;
-        }
-
         public virtual void AppendAdditionalMenuItems(ToolStripDropDown menu) { }
 
-        public static ToolStripMenuItem Menu_AppendItem(ToolStrip menu, string text) => Menu_AppendItem(menu, text, null, true, false);
         public static ToolStripMenuItem Menu_AppendItem(ToolStrip menu, string text, EventHandler click) => Menu_AppendItem(menu, text, click, true, false);
         public static ToolStripMenuItem Menu_AppendItem(ToolStrip menu, string text, EventHandler click, bool enabled) => Menu_AppendItem(menu, text, click, enabled, false);
 
@@ -126,12 +111,8 @@ namespace Grasshopper.Kernel
 
         private T GetStored<T>(string name, T @default) => _valueTable.TryGetValue(name, out var v) && v is T t ? t : @default;
         public bool GetValue(string name, bool @default) => GetStored(name, @default);
-        public int GetValue(string name, int @default) => GetStored(name, @default);
-        public double GetValue(string name, double @default) => GetStored(name, @default);
         public string GetValue(string name, string @default) => GetStored(name, @default);
         public void SetValue(string name, bool value) => _valueTable[name] = value;
-        public void SetValue(string name, int value) => _valueTable[name] = value;
-        public void SetValue(string name, double value) => _valueTable[name] = value;
         public void SetValue(string name, string value) => _valueTable[name] = value;
 
         public override string ToString() => $"{Name} ({NickName})";
@@ -196,7 +177,6 @@ namespace Grasshopper.Kernel
         }
 
         public GH_SolutionPhase Phase { get; set; }
-        public virtual bool IsDataProvider => true;
 
         public GH_RuntimeMessageLevel RuntimeMessageLevel
             => _messages.Count == 0 ? GH_RuntimeMessageLevel.Blank : _messages.Max(m => m.Key);
@@ -284,10 +264,8 @@ namespace Grasshopper.Kernel.Attributes
         }
 
         public virtual bool HasInputGrip => false;
-        public virtual bool HasOutputGrip => false;
         public PointF Pivot { get; set; }
         public RectangleF Bounds { get; set; }
-        public Guid InstanceGuid => Owner.InstanceGuid;
         public virtual void ExpireLayout() => Bounds = RectangleF.Empty;
         public virtual void PerformLayout() => Bounds = new RectangleF(Pivot, new SizeF(100, 40));
 
@@ -315,13 +293,11 @@ namespace Grasshopper.Kernel.Attributes
     {
         public GH_FloatingParamAttributes(IGH_Param owner) : base(owner) { }
         public override bool HasInputGrip => true;
-        public override bool HasOutputGrip => true;
     }
 
     public class GH_LinkedParamAttributes : GH_Attributes<IGH_Param>
     {
         public GH_LinkedParamAttributes(IGH_Param owner, IGH_Attributes parent) : base(owner) => Parent = parent;
         public override bool HasInputGrip => Owner.Kind == GH_ParamKind.input;
-        public override bool HasOutputGrip => Owner.Kind == GH_ParamKind.output;
     }
 }

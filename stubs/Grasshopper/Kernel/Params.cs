@@ -32,15 +32,11 @@ namespace Grasshopper.Kernel
         }
 
         protected GH_Param(IGH_InstanceDescription tag) : base(tag) { }
-        protected GH_Param(IGH_InstanceDescription tag, GH_ParamAccess access) : base(tag) => Access = access;
         protected GH_Param(string name, string nickname, string description, string category, string subcategory)
             : base(name, nickname, description, category, subcategory) { }
-        protected GH_Param(string name, string nickname, string description, string category, string subcategory, GH_ParamAccess access)
-            : base(name, nickname, description, category, subcategory) => Access = access;
 
         public override void CreateAttributes() => m_attributes = new GH_FloatingParamAttributes(this);
 
-        public Type Type => typeof(T);
         public virtual string TypeName => InstantiateT()?.TypeName ?? typeof(T).Name;
 
         public GH_ParamKind Kind
@@ -98,8 +94,6 @@ namespace Grasshopper.Kernel
             OnObjectChanged(GH_ObjectEventType.Sources);
         }
 
-        public void RemoveSource(Guid sourceId) => RemoveSource(_sources.FirstOrDefault(s => s.InstanceGuid == sourceId));
-
         public void RemoveAllSources()
         {
             foreach (var source in _sources.ToList()) RemoveSource(source);
@@ -112,9 +106,6 @@ namespace Grasshopper.Kernel
             RemoveSource(oldSource);
             AddSource(newSource, index);
         }
-
-        public void ReplaceSource(Guid oldSourceId, IGH_Param newSource)
-            => ReplaceSource(_sources.FirstOrDefault(s => s.InstanceGuid == oldSourceId), newSource);
 
         public override void IsolateObject()
         {
@@ -269,14 +260,10 @@ namespace Grasshopper.Kernel
         private readonly GH_Structure<T> _persistent = new GH_Structure<T>();
 
         protected GH_PersistentParam(IGH_InstanceDescription tag) : base(tag) { }
-        protected GH_PersistentParam(IGH_InstanceDescription tag, GH_ParamAccess access) : base(tag, access) { }
         protected GH_PersistentParam(string name, string nickname, string description, string category, string subcategory)
             : base(name, nickname, description, category, subcategory) { }
-        protected GH_PersistentParam(string name, string nickname, string description, string category, string subcategory, GH_ParamAccess access)
-            : base(name, nickname, description, category, subcategory, access) { }
 
         public GH_Structure<T> PersistentData => _persistent;
-        public int PersistentDataCount => _persistent.DataCount;
 
         public void SetPersistentData(params object[] values)
         {
@@ -352,6 +339,5 @@ namespace Grasshopper.Kernel
     public abstract class GH_PersistentGeometryParam<T> : GH_PersistentParam<T> where T : class, IGH_GeometricGoo
     {
         protected GH_PersistentGeometryParam(IGH_InstanceDescription tag) : base(tag) { }
-        protected GH_PersistentGeometryParam(IGH_InstanceDescription tag, GH_ParamAccess access) : base(tag, access) { }
     }
 }

@@ -12,8 +12,6 @@ namespace Grasshopper.Kernel.Types
 {
     public interface IGH_GooProxy
     {
-        IGH_Goo ProxyOwner { get; }
-        bool Valid { get; }
     }
 
     public interface IGH_Goo : GH_ISerializable
@@ -36,13 +34,7 @@ namespace Grasshopper.Kernel.Types
         Guid ReferenceID { get; set; }
         bool IsReferencedGeometry { get; }
         bool IsGeometryLoaded { get; }
-        BoundingBox GetBoundingBox(Transform xform);
-        IGH_GeometricGoo DuplicateGeometry();
-        IGH_GeometricGoo Transform(Transform xform);
-        IGH_GeometricGoo Morph(SpaceMorph xmorph);
-        void ClearCaches();
         bool LoadGeometry();
-        bool LoadGeometry(RhinoDoc doc);
     }
 
     public struct UVInterval
@@ -64,7 +56,6 @@ namespace Grasshopper.Kernel.Types
 
         protected GH_Goo() { }
         protected GH_Goo(T internal_data) => m_value = internal_data;
-        protected GH_Goo(GH_Goo<T> other) => m_value = other == null ? default : other.m_value;
 
         public virtual T Value
         {

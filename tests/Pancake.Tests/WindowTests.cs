@@ -297,6 +297,26 @@ namespace Pancake.Tests
         }
 
         [Fact]
+        public void ShowVersionHistoryItemReportsTheWatermarkHistory()
+        {
+            var empty = EtoTestPlatform.WindowsShownBy<ReportUi>(() => Ui.Click(Strings.CoreMenu_AddMenuFeatures_ShowVersionHistory)).Single();
+            Assert.StartsWith(Strings.VersionTrack_ShowVersionHistory_NoVerInfoFound, Ui.Field<Eto.Forms.TextArea>(empty, "_text").Text);
+
+            Ui.Click(Strings.CoreMenu_AddMenuFeatures_EnableVersionWatermarkInGH);
+            try
+            {
+                var report = EtoTestPlatform.WindowsShownBy<ReportUi>(() => Ui.Click(Strings.CoreMenu_AddMenuFeatures_ShowVersionHistory)).Single();
+                var text = Ui.Field<Eto.Forms.TextArea>(report, "_text").Text;
+                Assert.StartsWith(Strings.VersionTrack_ShowVersionHistory_HistoryGH, text);
+                Assert.Contains(ProjectHelper.Author, text);
+            }
+            finally
+            {
+                Ui.AnswerDialogs(() => Ui.Click(Strings.CoreMenu_AddMenuFeatures_RemoveVersionWatermarkInGH));
+            }
+        }
+
+        [Fact]
         public void AdjustFontSizesWindowIsKeptOnceAndItsButtonsResizeThePanels()
         {
             var doc = new GH_Document();

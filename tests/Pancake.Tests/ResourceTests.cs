@@ -1,4 +1,7 @@
+using System.Collections;
+using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Pancake.GH.Settings;
 using Pancake.UI;
@@ -21,6 +24,8 @@ namespace Pancake.Tests
         {
             Assert.False(string.IsNullOrEmpty(string.Format(Strings.Presenter_UpdateVersionItemDispatch_New_version__0__is_available_, "9.9")));
             Assert.Contains("9.9", string.Format(Strings.Presenter_UpdateVersionItemDispatch_New_version__0__is_available_, "9.9"));
+            var keys = Strings.ResourceManager.GetResourceSet(CultureInfo.InvariantCulture, true, true).Cast<DictionaryEntry>().Select(e => (string)e.Key);
+            Assert.All(keys, key => Assert.NotNull(typeof(Strings).GetProperty(key, BindingFlags.Static | BindingFlags.NonPublic)));
             Assert.NotNull(ComponentIcon.PancakeLogo);
             Assert.NotNull(ComponentIcon.BlkDef);
 

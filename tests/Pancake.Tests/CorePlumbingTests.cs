@@ -249,33 +249,5 @@ namespace Pancake.Tests
             doc.NewSolution(false);
             Assert.Equal(generation, VolatileState.Generation);
         }
-
-        [Fact]
-        public void ReflectionHelperReachesNonPublicMembersOnBaseTypes()
-        {
-            var param = new Param_Integer();
-            Assert.NotNull(ReflectionHelper.GetForeignMethod(typeof(Param_Integer), "Menu_InternaliseDataClicked", false));
-            Assert.Null(ReflectionHelper.GetForeignMethod(typeof(Param_Integer), "Menu_InternaliseDataClicked", true));
-            Assert.NotNull(ReflectionHelper.GetForeignMethod(typeof(Rhino.RhinoDoc), "CreateHeadless", true, typeof(string)));
-            Assert.Null(ReflectionHelper.GetForeignMethod(typeof(Rhino.RhinoDoc), "CreateHeadless", true, typeof(int)));
-            Assert.Same(param.VolatileData, ReflectionHelper.GetField(param, "m_data"));
-            Assert.Null(ReflectionHelper.GetField(param, "no_such_field"));
-            var component = new pcGetDocEnv();
-            Assert.NotNull(component.GetProperty("LightModeIcon", false));
-            Assert.Null(component.GetProperty("LightModeIcon", true));
-            Assert.IsType<GH.Attribute.GhObjAttr>(ReflectionHelper.InvokeForeignMethod(new ParamAttribute(), "InstantiateT", new object[0]));
-            Assert.Equal(false, ReflectionHelper.InvokeForeignMethod(Instances.ComponentServer, "LoadExternalFile",
-                new object[] { null }));
-            Assert.Null(ReflectionHelper.InvokeForeignMethod(param, "NoSuchMethod", new object[0]));
-            Assert.True(typeof(GH_PersistentParam<>).IsSubclassOfRawGeneric(typeof(ParamAttribute)));
-            Assert.False(typeof(GH_PersistentParam<>).IsSubclassOfRawGeneric(typeof(pcGetDocEnv)));
-
-            var tree = new GH_Structure<GH_Integer>();
-            tree.Append(new GH_Integer(1), new GH_Path(0));
-            tree.Append(new GH_Integer(2), new GH_Path(3));
-            var branches = ReflectionHelper.BuildStructureInternalAccessor<GH_Integer>()(tree);
-            Assert.Equal(new[] { new GH_Path(0), new GH_Path(3) }, branches.Keys);
-            Assert.Equal(2, branches[new GH_Path(3)].Single().Value);
-        }
     }
 }

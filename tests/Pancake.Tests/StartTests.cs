@@ -38,7 +38,8 @@ namespace Pancake.Tests
             using (var process = Process.Start(start))
             {
                 var output = process.StandardOutput.ReadToEnd();
-                var errors = process.StandardError.ReadToEnd();
+                // Mono's X11 back end now and then warns of the display's locale modifiers; that is not the plug-in's.
+                var errors = process.StandardError.ReadToEnd().Replace("Could not set X locale modifiers\n", "");
                 process.WaitForExit();
                 Assert.Equal(0, process.ExitCode);
                 Assert.Equal("", errors);

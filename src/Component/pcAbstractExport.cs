@@ -180,7 +180,7 @@ namespace Pancake.Component
             return list[index];
         }
 
-        private void EnsureDirectoryExists(string fullpath)
+        internal static void EnsureDirectoryExists(GH_ActiveObject owner, string fullpath)
         {
             // Create the directory
             try
@@ -197,13 +197,13 @@ namespace Pancake.Component
                     }
                     catch
                     {
-                        AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Fail to create the target directory.");
+                        owner.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Fail to create the target directory.");
                     }
                 }
             }
             catch
             {
-                AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, "Cannot ensure the file can be created.");
+                owner.AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, "Cannot ensure the file can be created.");
             }
         }
 
@@ -211,7 +211,7 @@ namespace Pancake.Component
         /// Set the attributes as the signature made by Pancake.
         /// Additional name parameter will let the user data be set with the name param.
         /// </summary>
-        protected void SetSignatureAndBakeName(Rhino.DocObjects.ObjectAttributes attr, string name = null)
+        protected internal static void SetSignatureAndBakeName(Rhino.DocObjects.ObjectAttributes attr, string name = null)
         {
             if (Config.PreventGeneratingSignature) return;
             // "*" marks an unnamed object, so the user string is never set to an empty value.
@@ -282,7 +282,7 @@ namespace Pancake.Component
                 }
 
                 // Create the directory guaranteeing the file can be correctly created.
-                EnsureDirectoryExists(filePath);
+                EnsureDirectoryExists(this, filePath);
             }
 
 

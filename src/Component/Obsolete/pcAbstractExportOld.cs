@@ -132,35 +132,6 @@ namespace Pancake.Component.Obsolete
             return list.Count == 1 ? list[0] : list[index];
         }
 
-        private void EnsureDirectoryExists(string fullpath)
-        {
-            try
-            {
-                var dir = Path.GetDirectoryName(fullpath);
-                if (!Directory.Exists(dir))
-                {
-                    try
-                    {
-                        Directory.CreateDirectory(dir);
-                    }
-                    catch
-                    {
-                        AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Fail to create the target directory.");
-                    }
-                }
-            }
-            catch
-            {
-                AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, "Cannot ensure the file can be created.");
-            }
-        }
-
-        protected void SetSignatureAndBakeName(ObjectAttributes attr, string name = null)
-        {
-            if (Config.PreventGeneratingSignature) return;
-            attr.SetUserString("_PancakeGenerated", string.IsNullOrEmpty(name) ? "*" : name);
-        }
-
         private static string GetDocLayerPath(RhinoDoc doc, int index)
         {
             if (doc == null || index < 0 || index >= doc.Layers.Count) return null;
@@ -195,7 +166,7 @@ namespace Pancake.Component.Obsolete
             }
             if (filePath.IndexOf("\n", StringComparison.Ordinal) != -1)
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, Strings.FilePathContainsNewLine);
-            EnsureDirectoryExists(filePath);
+            pcAbstractExport.EnsureDirectoryExists(this, filePath);
 
             var geometryList = new List<object>();
             if (!DA.GetDataList(inpIndGeometry, geometryList)) return;
@@ -319,7 +290,7 @@ namespace Pancake.Component.Obsolete
                         }
                     }
 
-                    SetSignatureAndBakeName(attr);
+                    pcAbstractExport.SetSignatureAndBakeName(attr);
                     try
                     {
                         if (!ExportSingleObject(item, attr, layerName, i)) skipped++;

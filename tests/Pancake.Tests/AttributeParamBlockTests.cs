@@ -84,6 +84,11 @@ namespace Pancake.Tests
             attributes.UserDictionary.Set("n", 3.5);
             var id = Doc.Objects.Add(new Rhino.Geometry.Point(new Point3d(1, 2, 3)), attributes);
 
+            var onDefault = Doc.Objects.Add(new Rhino.Geometry.Point(new Point3d(0, 1, 0)), new ObjectAttributes
+            {
+                LayerIndex = Doc.Layers.FindByFullPath("Default", -1), Name = "tc default", ColorSource = ObjectColorSource.ColorFromObject, ObjectColor = Color.Yellow,
+            });
+            var fromDefault = Cast<GhObjAttr>(new ParamAttribute(), new GH_Guid(onDefault)).Single();
             var fromDoc = Cast<GhObjAttr>(new ParamAttribute(), new GH_Guid(id)).Single();
             Assert.Equal((walls, brick, dashed), (fromDoc.Layer.FullPath, fromDoc.Material.ReferenceIdentifier, fromDoc.Linetype.ReferenceIdentifier));
             Assert.Equal(Color.Green, fromDoc.ObjectColor.Value);
@@ -103,13 +108,13 @@ namespace Pancake.Tests
             var path = HostFixture.TempFile("attr.3dm");
             var export = (IGH_Component)Instances.ComponentServer.EmitObject(new Guid("24042ba4-51b9-42d6-a264-2eb6e701c115"));
             new GH_Document().AddObject(export, false);
-            var result = HostFixture.Solve(export, ("Geometry", new object[] { new GH_Point(new Point3d(0, 0, 0)), new GH_Point(new Point3d(5, 0, 0)) }),
-                ("Attributes", new object[] { fromDoc, fromValues }), ("File Location", new object[] { path }), ("Export", new object[] { true }));
+            var result = HostFixture.Solve(export, ("Geometry", new object[] { new GH_Point(new Point3d(0, 0, 0)), new GH_Point(new Point3d(5, 0, 0)), new GH_Point(new Point3d(0, 1, 0)) }),
+                ("Attributes", new object[] { fromDoc, fromValues, fromDefault }), ("File Location", new object[] { path }), ("Export", new object[] { true }));
             Assert.True(((GH_Boolean)result["OK"].Single()).Value);
 
             var file = File3dm.Read(path);
             var objects = file.Objects.ToList();
-            Assert.Equal(2, objects.Count);
+            Assert.Equal(3, objects.Count);
             var a0 = objects[0].Attributes;
             Assert.Equal("tc obj", objects[0].Name);
             Assert.Equal((walls, Color.Red.ToArgb()), (file.AllLayers[a0.LayerIndex].Name, file.AllLayers[a0.LayerIndex].Color.ToArgb()));
@@ -124,6 +129,8 @@ namespace Pancake.Tests
             Assert.Equal("tc Dots", file.AllLinetypes[a1.LinetypeIndex].Name);
             Assert.Equal(Color.Blue.ToArgb(), a1.ObjectColor.ToArgb());
             Assert.Equal(2, a1.UserDictionary["depth"]);
+            var a2 = objects[2].Attributes;
+            Assert.Equal(("tc default", "Default", Color.Yellow.ToArgb()), (a2.Name, file.AllLayers[a2.LayerIndex].Name, a2.ObjectColor.ToArgb()));
         }
 
         [Fact]

@@ -132,10 +132,10 @@ namespace Pancake.GH.Attribute {
 
             // Check if layer exists in document
             Guid dstParentLayerId = RhinoUtility.FindByFullPath(to.AllLayers, name, true);
-            // If the target already has the path, no index is set and the call returns false,
-            // leaving any earlier index in place.
+            // If the target already has the path, that layer is the one to use.
             if (dstParentLayerId != Guid.Empty) {
-                return false;
+                index = to.AllLayers.FindId(dstParentLayerId).Index;
+                return true;
             }
 
             // We want a new layer
@@ -167,7 +167,8 @@ namespace Pancake.GH.Attribute {
             // Check if layer exists in document
             int existingLayerIndex = to.Layers.FindByFullPath(name, -1);
             if (existingLayerIndex >= 0) {
-                return false;
+                index = existingLayerIndex;
+                return true;
             }
 
             // We want a new layer

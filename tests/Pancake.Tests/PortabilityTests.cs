@@ -146,12 +146,15 @@ namespace Pancake.Tests
             var source = Geometry("S", Referenced());
             var wired = Geometry("W");
             wired.AddSource(source);
+            var floatingWired = Geometry("F");
+            floatingWired.AddSource(source);
             var twice = new Component(Guid.NewGuid(), Geometry("A", Referenced()), Geometry("B", Referenced()));
             var onlyWired = new Component(Guid.NewGuid(), wired, Geometry("I", new GH_Point(new Point3d(1, 1, 1))));
             var output = new Component(DataOutput, Geometry("X", new GH_Point(new Point3d(1, 1, 1))), Geometry("Y", Referenced()));
-            var results = Check<ReferencedGeometryChecker>(Solved(source, twice, onlyWired, output));
+            var results = Check<ReferencedGeometryChecker>(Solved(source, floatingWired, twice, onlyWired, output));
 
-            Assert.Equal(2, results.Count);
+            Assert.Equal(3, results.Count);
+            Assert.Equal(Strings.UsesReferencedGeometry, results.Single(r => r.Object == source).Section);
             Assert.Equal(Strings.UsesReferencedGeometry, results.Single(r => r.Object == twice).Section);
             var dataOutput = results.Single(r => r.Object == output);
             Assert.Equal((Strings.ReferencedGeometryInDataOutput, "Y"), (dataOutput.Section, dataOutput.Name));

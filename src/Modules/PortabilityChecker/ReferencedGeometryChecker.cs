@@ -24,9 +24,9 @@ namespace Pancake.Modules.PortabilityChecker
 			{
 				var containsReferencedGeometry = false;
 
-				// Only unwired inputs are checked, because wired ones receive their data from
-				// objects that are checked themselves.
-				if (obj is IGH_Param param && param.Kind == GH_ParamKind.input && param.SourceCount == 0)
+				// Only unwired free-standing parameters are checked, because wired ones receive their
+				// data from objects that are checked themselves.
+				if (obj is IGH_Param param && param.Kind == GH_ParamKind.floating && param.SourceCount == 0)
 				{
 					containsReferencedGeometry |= ContainsReferencedGeometry(param);
 				}

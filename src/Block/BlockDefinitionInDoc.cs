@@ -194,8 +194,8 @@ namespace Pancake.Block
         public override string ToString() => $"In-document Block Definition: {_name}";
 
         /// <summary>
-        /// With disposing true, the stored name is not refreshed from the document; only the meshes
-        /// and cached geometry are released. Afterwards the geometry is rebuilt lazily on next
+        /// With disposing true, the stored name is not refreshed from the document; only the meshes,
+        /// cached geometry and box are released. Afterwards the geometry is rebuilt lazily on next
         /// access.
         /// </summary>
         public void ExpireCache(bool disposing = false)
@@ -208,6 +208,7 @@ namespace Pancake.Block
 
             _geometry?.Dispose();
             _geometry = null;
+            _bbox = null;
         }
 
         private void RefreshInformation()

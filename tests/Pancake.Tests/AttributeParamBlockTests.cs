@@ -331,9 +331,12 @@ namespace Pancake.Tests
             var cached = BlockDefinitionInDoc.GetInDocumentDefinition(idef);
             Assert.Same(cached, BlockDefinitionInDoc.GetInDocumentDefinition(idef.Id));
             Assert.Single(cached.GetInsideGeometry());
+            Assert.Equal(new Point3d(1, 0, 0), cached.BoundingBox.Max);
 
             Doc.InstanceDefinitions.ModifyGeometry(defIndex, new GeometryBase[] { new Rhino.Geometry.Point(Point3d.Origin), new Rhino.Geometry.Point(new Point3d(0, 1, 0)) }, null);
             Assert.Equal(2, cached.GetInsideGeometry().Count());
+            Assert.Equal(new Point3d(0, 1, 0), cached.BoundingBox.Max);
+            Assert.Equal(new Point3d(0, 1, 0), BlockInstance.CreateFrom(cached, Transform.Identity).GetBoundingBox().Max);
             Assert.Contains(idef.Name, BlockDefinitionInDoc.CachedBlockNames);
 
             Doc.InstanceDefinitions.Delete(idef);

@@ -254,6 +254,7 @@ namespace Pancake
 
 
             GhAction.PostponedStartTasksUi += LoadExtensionManager;
+            GhAction.PostponedStartTasksUi += UserObjectLoader.LoadExtraFolders;
 
             GhAction.PostponedStartTasksUi += EventBroadcasterHub.SetUp;
             GhAction.PostponedStartTasksUi += RhinoDocOpenSaveEvent.RegisterEvents;

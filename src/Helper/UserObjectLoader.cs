@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Grasshopper;
+using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
 using Pancake.Dataset;
 using Pancake.Utility;
@@ -29,6 +30,11 @@ namespace Pancake.Helper
             Config.Write(ConfigKey, string.Join("\n", list));
             LoadUserObjects(list.Except(previous));
         }
+
+        /// <summary>
+        /// Start-up task (UI stage): loads the user objects of the saved folders.
+        /// </summary>
+        public static void LoadExtraFolders(GH_Canvas canvas) => LoadUserObjects(ExtraFolders);
 
         private static void LoadUserObjects(IEnumerable<string> folders)
         {

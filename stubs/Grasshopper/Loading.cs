@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Reflection;
+using GH_IO.Serialization;
 using Grasshopper.GUI;
 
 namespace Grasshopper.Kernel
@@ -58,9 +59,11 @@ namespace Grasshopper.Kernel
             public Guid Id;
             public string Name, NickName;
             public GH_AssemblyInfo Library;
+            public GH_IReader Data;
         }
 
         private readonly List<ObjectEntry> _objects = new List<ObjectEntry>();
+        private readonly List<ObjectEntry> _userObjects = new List<ObjectEntry>();
         private readonly Dictionary<Guid, ObjectEntry> _objectsById = new Dictionary<Guid, ObjectEntry>();
         private readonly Dictionary<Guid, IGH_UpgradeObject> _upgraders = new Dictionary<Guid, IGH_UpgradeObject>();
         private readonly List<IGH_SettingFrontend> _settingFrontends = new List<IGH_SettingFrontend>();
@@ -105,8 +108,28 @@ namespace Grasshopper.Kernel
         public void AddCategoryIcon(string category, Bitmap icon) => _categoryIcons[category] = icon;
         public void AddCategorySymbolName(string category, char symbol) => _categorySymbols[category] = symbol;
 
-        /// <summary>Loads a library file the way the host does at start-up; false when it does not load or aborts.</summary>
-        public bool LoadExternalFile(GH_ExternalFile file) => file != null && LoadLibrary(file.FilePath);
+        /// <summary>Loads a library file (or a .ghuser user object) the way the host does at start-up; false when it does not load or aborts.</summary>
+        public bool LoadExternalFile(GH_ExternalFile file)
+            => file != null && (file.FilePath.EndsWith(".ghuser", StringComparison.OrdinalIgnoreCase) ? LoadUserObject(file.FilePath) : LoadLibrary(file.FilePath));
+
+        /// <summary>
+        /// A user object is an archive whose "UserObject" chunk holds the object's type id (ComponentGuid), its
+        /// Name, NickName, Category and Description, and the object's own data in an "Object" chunk.
+        /// </summary>
+        private bool LoadUserObject(string path)
+        {
+            var archive = new GH_Archive();
+            var chunk = archive.ReadFromFile(path) ? archive.GetRootNode.FindChunk("UserObject") : null;
+            var type = chunk == null ? null : FindObjectType(chunk.GetGuid("ComponentGuid"));
+            var data = chunk?.FindChunk("Object");
+            if (type == null || data == null)
+            {
+                Tracing.Assert(new Guid("{3C8F6A20-5D1B-4E7A-9B2C-7A4E1D0F6B83}"), $"User object {path} could not be loaded");
+                return false;
+            }
+            _userObjects.Add(new ObjectEntry { Type = type, Name = chunk.GetString("Name"), NickName = chunk.GetString("NickName"), Data = data });
+            return true;
+        }
 
         public bool LoadLibrary(string path)
         {
@@ -214,14 +237,28 @@ namespace Grasshopper.Kernel
         public Type FindObjectType(string name)
         {
             EnsureCore();
-            return (_objects.FirstOrDefault(o => string.Equals(o.Name, name, StringComparison.OrdinalIgnoreCase))
-                ?? _objects.FirstOrDefault(o => string.Equals(o.NickName, name, StringComparison.OrdinalIgnoreCase)))?.Type;
+            return Find(_objects, name)?.Type;
         }
 
+        private static ObjectEntry Find(List<ObjectEntry> entries, string name)
+            => entries.FirstOrDefault(o => string.Equals(o.Name, name, StringComparison.OrdinalIgnoreCase))
+                ?? entries.FirstOrDefault(o => string.Equals(o.NickName, name, StringComparison.OrdinalIgnoreCase));
+
         public IGH_DocumentObject EmitObject(Guid id) => Create(FindObjectType(id));
-        public IGH_DocumentObject EmitObject(string name) => Create(FindObjectType(name));
+
+        /// <summary>An object by name or nickname, else a user object by its name or nickname.</summary>
+        public IGH_DocumentObject EmitObject(string name) => Create(FindObjectType(name)) ?? Create(Find(_userObjects, name));
 
         private static IGH_DocumentObject Create(Type type) => type == null ? null : (IGH_DocumentObject) Activator.CreateInstance(type);
+
+        /// <summary>A copy of the user object's object: its type, read from the saved data, with an instance id of its own.</summary>
+        private static IGH_DocumentObject Create(ObjectEntry userObject)
+        {
+            var obj = Create(userObject?.Type);
+            obj?.Read(userObject.Data);
+            obj?.NewInstanceGuid();
+            return obj;
+        }
 
         public IGH_UpgradeObject FindUpgrader(Guid upgradeFrom) => _upgraders.TryGetValue(upgradeFrom, out var upgrader) ? upgrader : null;
 

@@ -1,18 +1,21 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
 using System.Windows.Forms;
+using GH_IO.Serialization;
 using Grasshopper;
+using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Special;
 using Grasshopper.Kernel.Undo;
 using Grasshopper.Kernel.Undo.Actions;
+using Pancake.Component;
 using Pancake.GH.Settings;
+using Pancake.GH.Tweaks;
 using Pancake.Helper;
 using Pancake.UI;
 using Pancake.UI.EtoForms;
@@ -384,9 +387,24 @@ namespace Pancake.Tests
             Assert.Equal("Pancake", page.Category);
             var old = Directory.CreateDirectory(HostFixture.TempFile("old")).FullName;
             var added = Directory.CreateDirectory(HostFixture.TempFile("added")).FullName;
-            var userObject = Path.Combine(added, "Tool.ghuser");
-            File.WriteAllText(userObject, "user object");
+            void WriteUserObject(string folder, string name)
+            {
+                var archive = new GH_Archive();
+                var chunk = archive.CreateTopLevelNode("UserObject");
+                var obj = new pcGetDocEnv();
+                chunk.SetGuid("ComponentGuid", obj.ComponentGuid);
+                foreach (var item in new[] { "Name", "NickName", "Category", "Description" }) chunk.SetString(item, name);
+                obj.Write(chunk.CreateChunk("Object"));
+                archive.WriteToFile(Path.Combine(folder, name + ".ghuser"), true, false);
+            }
             UserObjectLoader.SetExtraFolders(new[] { old });
+            // A user object put in a saved folder loads with the UI-stage start-up tasks.
+            WriteUserObject(old, "Saved Tool");
+            var startup = (Action<GH_Canvas>)typeof(GhAction).GetField("PostponedStartTasksUi", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            foreach (var task in startup.GetInvocationList().Where(t => t.Method.DeclaringType == typeof(UserObjectLoader)))
+                task.DynamicInvoke(Instances.ActiveCanvas);
+            Assert.IsType<pcGetDocEnv>(Instances.ComponentServer.EmitObject("Saved Tool"));
+            WriteUserObject(added, "Added Tool");
 
             var host = new Form();
             var control = page.SettingsUI();
@@ -407,28 +425,9 @@ namespace Pancake.Tests
             list.Items[0].Selected = true;
             Ui.Field<Button>(control, "button1").PerformClick();
             Assert.Equal(new[] { added }, Ui.Texts(list));
-
-            var traces = new List<string>();
-            var listener = new DelegateListener(traces.Add);
-            Trace.Listeners.Add(listener);
-            try
-            {
-                host.Close();
-            }
-            finally
-            {
-                Trace.Listeners.Remove(listener);
-            }
+            host.Close();
             Assert.Equal(new[] { added }, UserObjectLoader.ExtraFolders);
-            Assert.Contains(traces, t => t.Contains(userObject));
-        }
-
-        private sealed class DelegateListener : TraceListener
-        {
-            private readonly Action<string> _write;
-            public DelegateListener(Action<string> write) => _write = write;
-            public override void Write(string message) => _write(message);
-            public override void WriteLine(string message) => _write(message);
+            Assert.IsType<pcGetDocEnv>(Instances.ComponentServer.EmitObject("Added Tool"));
         }
     }
 }

@@ -10,6 +10,8 @@ namespace GH_IO.Serialization
     {
         private GH_Chunk _root = new GH_Chunk("Root");
 
+        public GH_Chunk GetRootNode => _root;
+
         public GH_IWriter CreateTopLevelNode(string name) => _root.CreateChunk(name);
 
         public bool WriteObject(string name, GH_ISerializable obj) => obj.Write(CreateTopLevelNode(name));

@@ -23,7 +23,7 @@ namespace Pancake.Dataset
         static readonly object Lock = new object();
         static Dictionary<string, string> _values;
 
-        static string SettingsFilePath
+        internal static string SettingsFilePath
         {
             get
             {
@@ -52,6 +52,15 @@ namespace Pancake.Dataset
                 }
                 return _values = values;
             }
+        }
+
+        /// <summary>
+        /// Forgets the values read, so the next read takes them from the settings file again.
+        /// </summary>
+        internal static void Reload()
+        {
+            lock (Lock)
+                _values = null;
         }
 
         static bool TryGet(string key, out string value)

@@ -15,6 +15,7 @@ namespace Pancake.UI
     internal class CoreMenu
     {
         private const string ConfigAlwaysEnglish = "AlwaysEnglish";
+        private const string BundleFilter = "*.zip|*.zip";
 
         private ToolStripMenuItem _menu;
 
@@ -159,7 +160,36 @@ namespace Pancake.UI
                 .Where(t => !t.IsAbstract && t.IsSubclassOf(typeof(Modules.TransferSetting.Base)))
                 .Select(t => (Modules.TransferSetting.Base)Activator.CreateInstance(t))
                 .ToList();
-            Presenter.ShowTransferWindow(providers, out _);
+            switch (Presenter.ShowTransferWindow(providers, out var selected))
+            {
+                case Presenter.TransferWindowResult.SaveToFile:
+                    var target = UiHelper.SaveFileDialog(Strings.SavePackedSettings, BundleFilter);
+                    if (target == null) return;
+                    try
+                    {
+                        Modules.TransferSetting.Bundle.Save(target, selected);
+                        UiHelper.Information(Strings.SettingsSuccesfullySaved);
+                    }
+                    catch (Exception)
+                    {
+                        UiHelper.MinorError("Pancake.TransferSetting.Save", Strings.CannotSaveSettings);
+                    }
+                    break;
+                case Presenter.TransferWindowResult.LoadFromFile:
+                    var source = UiHelper.OpenFileDialog(Strings.OpenPackedSettings, BundleFilter);
+                    if (source == null || !UiHelper.AskYesNo(Strings.AllExistingFilesAndSettingsWillBeOverridedOnlyTheChosenItemsWillBeAffected)) return;
+                    try
+                    {
+                        UiHelper.Information(Modules.TransferSetting.Bundle.Load(source, selected)
+                            ? Strings.NeedRestartRhinoGrasshopperApplyImportedSettings
+                            : Strings.SettingsSuccesfullyApplied);
+                    }
+                    catch (Exception e)
+                    {
+                        UiHelper.MinorError("Pancake.TransferSetting.Load", e.Message);
+                    }
+                    break;
+            }
         }
     }
 }

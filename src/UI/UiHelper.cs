@@ -67,6 +67,17 @@ namespace Pancake.UI
             }
         }
 
+        /// <summary>
+        /// Returns the file to write, or null when cancelled. The filter uses the WinForms form.
+        /// </summary>
+        public static string SaveFileDialog(string title, string filter)
+        {
+            using (var dialog = new SaveFileDialog { Title = title, Filter = filter })
+            {
+                return dialog.ShowDialog(Instances.DocumentEditor) == DialogResult.OK ? dialog.FileName : null;
+            }
+        }
+
         public static void OpenFolder(string path)
         {
             Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });

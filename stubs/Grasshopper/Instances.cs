@@ -41,7 +41,7 @@ namespace Grasshopper
 
     public static class CentralSettings
     {
-        private static readonly GH_SettingsFile Settings = new GH_SettingsFile("grasshopper_kernel.settings");
+        private static readonly GH_SettingsFile Settings = new GH_SettingsFile("grasshopper_kernel.xml");
 
         public static PointStyle PreviewPointStyle
         {
@@ -50,7 +50,7 @@ namespace Grasshopper
         }
     }
 
-    /// <summary>A settings file of "key=value" lines in <see cref="Folders.SettingsFolder"/>.</summary>
+    /// <summary>A settings file in <see cref="Folders.SettingsFolder"/>, of "key=value" lines in place of Grasshopper's XML.</summary>
     internal sealed class GH_SettingsFile
     {
         private readonly string _fileName;

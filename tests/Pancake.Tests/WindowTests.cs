@@ -12,10 +12,13 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Special;
 using Grasshopper.Kernel.Undo;
 using Grasshopper.Kernel.Undo.Actions;
+using Pancake.Dataset;
 using Pancake.GH.Settings;
 using Pancake.Helper;
+using Pancake.Modules.TransferSetting;
 using Pancake.UI;
 using Pancake.UI.EtoForms;
+using Rhino.Display;
 using Xunit;
 
 namespace Pancake.Tests
@@ -348,32 +351,56 @@ namespace Pancake.Tests
             });
         }
 
-        private sealed class TestSetting : Modules.TransferSetting.Base
-        {
-            public TestSetting(string name) => Name = name;
-            public override string Name { get; }
-        }
-
         [Fact]
-        public void TransferSettingsReturnsTheTickedSettingsForAFileAction()
+        public void TransferSettingsSavesTheTickedProvidersToABundleAndLoadsThemIntoFreshFolders()
         {
             EtoTestPlatform.Run(() =>
             {
-                var settings = new[] { new TestSetting("One"), new TestSetting("Two") };
+                Base[] settings = { new ConfigProvider(), new GrasshopperProvider(), new GrasshopperLibProvider() };
                 Assert.Equal(Presenter.TransferWindowResult.Cancelled, Presenter.ShowTransferWindow(settings, out var none));
                 Assert.Null(none);
-    
+
                 var form = new FormTransferSetting();
                 form.AddSettings(settings);
                 var boxes = Ui.Field<Eto.Forms.StackLayout>(form, "_list").Items.Select(i => (Eto.Forms.CheckBox)i.Control).ToList();
-                Assert.Equal(new[] { "One", "Two" }, boxes.Select(b => b.Text));
+                Assert.Equal(settings.Select(s => s.Name), boxes.Select(b => b.Text));
                 boxes[1].Checked = true;
                 var buttons = ((Eto.Forms.StackLayout)((Eto.Forms.StackLayout)form.Content).Items[1].Control).Items.Select(i => (Eto.Forms.Button)i.Control).ToList();
                 buttons[0].PerformClick();
                 Assert.Equal(Presenter.TransferWindowResult.SaveToFile, form.Result);
                 Assert.Equal(new[] { settings[1] }, form.GetSelectedSettings());
+                boxes[0].Checked = boxes[2].Checked = true;
                 buttons[1].PerformClick();
                 Assert.Equal(Presenter.TransferWindowResult.LoadFromFile, form.Result);
+
+                Config.Write("TransferTest", "kept");
+                CentralSettings.PreviewPointStyle = PointStyle.X;
+                var library = Path.GetFileName(HostFixture.TempFile("Transfer.gha"));
+                File.WriteAllText(Path.Combine(Folders.DefaultAssemblyFolder, library), "library");
+                var bundle = HostFixture.TempFile("settings.zip");
+                Bundle.Save(bundle, form.GetSelectedSettings());
+
+                var settingsDir = Environment.GetEnvironmentVariable("PANCAKE_SETTINGS_DIR");
+                Environment.SetEnvironmentVariable("PANCAKE_SETTINGS_DIR", HostFixture.TempFile("settings"));
+                Folders.SettingsRoot = HostFixture.TempFile("grasshopper");
+                Config.Reload();
+                try
+                {
+                    Assert.Null(Config.Read("TransferTest", null));
+                    Assert.True(Bundle.Load(bundle, settings));
+                    Assert.Equal("kept", Config.Read("TransferTest", null));
+                    Assert.Equal(PointStyle.X, CentralSettings.PreviewPointStyle);
+                    Assert.Equal("library", File.ReadAllText(Path.Combine(Folders.DefaultAssemblyFolder, library)));
+                    var refused = Assert.Throws<IOException>(() => Bundle.Load(bundle, settings));
+                    Assert.Equal(Strings.GrasshopperLibProvider_LoadFromByteArray_CannotOverride, refused.Message);
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("PANCAKE_SETTINGS_DIR", settingsDir);
+                    Folders.SettingsRoot = null;
+                    Config.Reload();
+                    CentralSettings.PreviewPointStyle = default(PointStyle);
+                }
             });
         }
 

@@ -6,5 +6,14 @@ namespace Pancake.Modules.TransferSetting
     public abstract class Base
     {
         public abstract string Name { get; }
+
+        public abstract byte[] SaveToByteArray();
+
+        public abstract void LoadFromByteArray(byte[] data);
+
+        /// <summary>
+        /// Loaded data take effect when Rhino and Grasshopper restart, unless a provider applies them at once.
+        /// </summary>
+        public virtual bool NeedRestart => true;
     }
 }

@@ -207,8 +207,10 @@ namespace Pancake
         /// </summary>
         private static void LoadNecessaryStartupHooks(GH_Canvas canvas)
         {
-            // Runs either from CanvasCreated or from DelayedStart; both paths register the menu.
+            // Runs either from CanvasCreated or from DelayedStart, in safe mode too; both paths register
+            // the load-error window and the menu.
             StartupEventsProcessed = true;
+            RegisterPancakeErrorWindow(canvas);
             Config.Features.ProcessStartupHook(LoadStage.UI);
 
             Menu.RegisterMenu();
@@ -259,14 +261,13 @@ namespace Pancake
             GhAction.PostponedStartTasksUi += RhinoDocOpenSaveEvent.RegisterEvents;
             GhAction.PostponedStartTasksUi +=
                 BlockDefinitionInDoc.RegisterEvents;
-            GhAction.PostponedStartTasksUi += RegisterPancakeErrorWindow;
         }
 
         /// <summary>
         /// The error report is deferred until the editor window is shown so the dialog has a parent
         /// UI.
         /// </summary>
-        private void RegisterPancakeErrorWindow(GH_Canvas obj)
+        private static void RegisterPancakeErrorWindow(GH_Canvas obj)
         {
             if (!Instances.IsDocumentEditor) return;
 

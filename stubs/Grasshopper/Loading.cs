@@ -113,7 +113,10 @@ namespace Grasshopper.Kernel
             Assembly assembly;
             try
             {
+                // LoadFrom hands back a library already loaded under the same name; a copy from another
+                // file is loaded again, as a second assembly.
                 assembly = Assembly.LoadFrom(path);
+                if (assembly.Location != System.IO.Path.GetFullPath(path)) assembly = Assembly.LoadFile(System.IO.Path.GetFullPath(path));
             }
             catch (Exception ex)
             {

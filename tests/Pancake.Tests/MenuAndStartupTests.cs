@@ -112,6 +112,31 @@ namespace Pancake.Tests
         }
 
         [Fact]
+        public void SecondCopyLoadedThroughTheServerReportsTheDuplicateWhenTheEditorIsShown()
+        {
+            // The copy's start-up (safe mode, menu, features) would join the shared editor, so both loads run in a domain of their own.
+            var copy = Path.Combine(Directory.CreateDirectory(HostFixture.TempFile("copy")).FullName, "Pancake.dll");
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Pancake.dll"), copy);
+            var domain = AppDomain.CreateDomain("copy", null, AppDomain.CurrentDomain.SetupInformation);
+            domain.SetData("copy", copy);
+            domain.DoCallBack(LoadTwiceAndShowEditor);
+            Assert.Contains("Pancake are loaded multiple times", (string)domain.GetData("errors"));
+            AppDomain.Unload(domain);
+        }
+
+        private static void LoadTwiceAndShowEditor()
+        {
+            var errors = new StringWriter();
+            Console.SetError(errors);
+            RhinoDoc.Create(null);
+            Instances.ComponentServer.LoadLibrary(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Pancake.dll"));
+            Instances.ComponentServer.LoadLibrary((string)AppDomain.CurrentDomain.GetData("copy"));
+            using (var editor = Instances.CreateDocumentEditor())
+                editor.Show();
+            AppDomain.CurrentDomain.SetData("errors", errors.ToString());
+        }
+
+        [Fact]
         public void MenuShowsTheIssueItemsAndNoneWithoutCode()
         {
             Assert.Equal(string.Format(Strings.CoreMenu_AddMenuFeatures_Pancake_for_GH__0_, Updater.CoreVersion.ToString(3)), HostUi.PancakeMenu.Text);

@@ -12,7 +12,8 @@ namespace Pancake.Component
     /// <summary>
     /// Splits an association into its keys and values. Nested associations are unwrapped down to
     /// the given depth (0 = not unwrapped); an unwrapped entry's key is the path of names joined
-    /// by "/", an unnamed level being written as its index.
+    /// by "/", an unnamed level being written as its index. pcAssocToKvOld shares this solve
+    /// without the depth input.
     /// </summary>
     [ComponentCategory("logic", 1)]
     public class pcAssocToKv : PancakeComponent
@@ -41,7 +42,7 @@ namespace Pancake.Component
             object input = null;
             var depth = 0;
             if (!DA.GetData(0, ref input)) return;
-            DA.GetData(1, ref depth);
+            if (Params.Input.Count > 1) DA.GetData(1, ref depth);
 
             if (!GooHelper.TryGetOrCastToInstance(input, out GhAssoc assoc) || assoc == null)
             {

@@ -10,7 +10,8 @@ namespace Pancake.Component
 {
     /// <summary>
     /// Writes lines of text to a file with the given encoding. The inputs before the encoding
-    /// are those of the older component the upgrader swaps for this one.
+    /// are those of the older component the upgrader swaps for this one, pcExportTXTOld, which
+    /// shares this solve: without the encoding input it writes utf-8.
     /// </summary>
     [ComponentCategory("output", 1)]
     public class pcExportTXT : PancakeComponent
@@ -41,11 +42,12 @@ namespace Pancake.Component
             var overwrite = false;
             var encodingName = "utf-8";
             var export = false;
+            var last = Params.Input.Count - 1;
             DA.GetDataList(0, content);
             DA.GetData(1, ref filePath);
             DA.GetData(2, ref overwrite);
-            DA.GetData(3, ref encodingName);
-            DA.GetData(4, ref export);
+            if (last > 3) DA.GetData(3, ref encodingName);
+            DA.GetData(last, ref export);
             if (!export) return;
             DA.SetData(0, false);
 

@@ -199,19 +199,27 @@ namespace Grasshopper.Kernel.Undo.Actions
         }
     }
 
+    /// <summary>Keeps the written state of the object as it was when recorded; undo adds a copy made from it.</summary>
     public class GH_RemoveObjectAction : GH_ObjectUndoAction
     {
+        private readonly GH_Archive _state = new GH_Archive();
         private int _index;
 
         public GH_RemoveObjectAction(IGH_DocumentObject obj) : base(obj)
         {
             RecordWires();
+            _state.WriteObject("Object", obj);
             _index = obj.OnPingDocument()?.Objects.IndexOf(obj) ?? int.MaxValue;
         }
 
         protected override void Internal_Undo(GH_Document doc)
         {
-            if (doc.FindObject(ObjectId, true) == null) doc.AddObject(Object, false, _index < 0 ? int.MaxValue : _index);
+            if (doc.FindObject(ObjectId, true) == null)
+            {
+                var copy = (IGH_DocumentObject) Activator.CreateInstance(Object.GetType());
+                _state.ReadObject("Object", copy);
+                doc.AddObject(copy, false, _index < 0 ? int.MaxValue : _index);
+            }
             RestoreWires(doc);
         }
 

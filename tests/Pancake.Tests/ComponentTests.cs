@@ -11,6 +11,7 @@ using Grasshopper.Kernel.Types;
 using Pancake.Component;
 using Pancake.Component.EventComponent;
 using Pancake.GH.Params;
+using Pancake.GH.Upgrader;
 using Pancake.Helper;
 using Rhino;
 using Rhino.DocObjects;
@@ -22,24 +23,6 @@ namespace Pancake.Tests
     public class ComponentTests
     {
         public ComponentTests(HostFixture host) => Assert.True(host.Loaded);
-
-        public class OldAssocToKvLayout : pcAssocToKv
-        {
-            public override Guid ComponentGuid => new Guid("91ac4e40-bdd3-4ce7-bc82-2898829480e3");
-            protected override void RegisterInputs() => AddParam("assoc", GH_ParamAccess.item);
-        }
-
-        public class OldExportTxtLayout : pcExportTXT
-        {
-            public override Guid ComponentGuid => new Guid("04042ba4-ffff-42d6-a264-2eb6e701c115");
-            protected override void RegisterInputs()
-            {
-                AddParam<Param_String>("content", GH_ParamAccess.list);
-                AddParam<Param_String>("filelocation", GH_ParamAccess.item);
-                AddParam("overwrite", false, GH_ParamAccess.item);
-                AddParam("export", false, GH_ParamAccess.item);
-            }
-        }
 
         private static IGH_Component Emit(Guid id) => ExportImportTests.Emit(id.ToString());
 
@@ -120,44 +103,47 @@ namespace Pancake.Tests
             return upgraded;
         }
 
+        internal static readonly byte[] Utf8Key = { 0xEF, 0xBB, 0xBF, 0xC3, 0xBC };
+
+        /// <summary>On the canvas: an association's key goes through Deconstruct Association to an Export TXT that writes it to the file.</summary>
+        internal static (GH_Document doc, string path) KeyToFile(Guid assocToKv, Guid exportTxt)
+        {
+            var assoc = new GhAssoc();
+            assoc.Add("ü", new GH_String("v"));
+            var source = new Param_GenericObject();
+            source.SetPersistentData(assoc);
+            var kv = (IGH_Component)Instances.ComponentServer.EmitObject(assocToKv);
+            var txt = (IGH_Component)Instances.ComponentServer.EmitObject(exportTxt);
+            kv.Params.Input[0].AddSource(source);
+            txt.Params.Input[0].AddSource(kv.Params.Output[0]);
+            var path = HostFixture.TempFile("key.txt");
+            ((Param_String)txt.Params.Input[1]).SetPersistentData(path);
+            ((Param_Boolean)txt.Params.Input[2]).SetPersistentData(true);
+            ((Param_Boolean)txt.Params.Input.Last()).SetPersistentData(true);
+            return (HostUi.OnCanvas(source, kv, txt), path);
+        }
+
         [Fact]
         public void UpgradersSwapOldComponentsAddingOneDepthOrEncodingAndKeepingWires()
         {
-            var doc = new GH_Document();
-            var assoc = new GhAssoc();
-            assoc.Add("k", new GH_String("v"));
-            var source = new Param_GenericObject();
-            source.SetPersistentData(assoc);
-            doc.AddObject(source, false);
-            var old = new OldAssocToKvLayout();
-            doc.AddObject(old, false);
-            old.Params.Input[0].AddSource(source);
+            var (doc, path) = KeyToFile(new AssocToKvUpgrader().UpgradeFrom, new ExportTXTUpgrader().UpgradeFrom);
+            doc.NewSolution(true);
+            Assert.Equal(Utf8Key, File.ReadAllBytes(path).Take(5));
+            File.Delete(path);
 
-            var kv = Upgrade(old, doc);
+            var kv = Upgrade((IGH_Component)doc.Objects[1], doc);
             Assert.IsType<pcAssocToKv>(kv);
             Assert.Equal(new[] { "Assoc", "Depth" }, kv.Params.Input.Select(p => p.Name));
-            Assert.Same(source, kv.Params.Input[0].Sources.Single());
+            Assert.Same(doc.Objects[0], kv.Params.Input[0].Sources.Single());
             Assert.Equal(0, ((Param_Integer)kv.Params.Input[1]).PersistentData.AllData(true).Cast<GH_Integer>().Single().Value);
 
-            var path = HostFixture.TempFile("upgraded.txt");
-            var content = new Param_String();
-            content.SetPersistentData("ü");
-            doc.AddObject(content, false);
-            var oldTxt = new OldExportTxtLayout();
-            doc.AddObject(oldTxt, false);
-            oldTxt.Params.Input[0].AddSource(content);
-            ((Param_String)oldTxt.Params.Input[1]).SetPersistentData(path);
-            ((Param_Boolean)oldTxt.Params.Input[3]).SetPersistentData(true);
-
-            var txt = Upgrade(oldTxt, doc);
+            var txt = Upgrade((IGH_Component)doc.Objects[2], doc);
             Assert.IsType<pcExportTXT>(txt);
             Assert.Equal(new[] { "Content", "File Location", "Overwrite", "Encoding", "Export" }, txt.Params.Input.Select(p => p.Name));
-            Assert.Same(content, txt.Params.Input[0].Sources.Single());
+            Assert.Same(kv.Params.Output[0], txt.Params.Input[0].Sources.Single());
 
             doc.NewSolution(true);
-            Assert.Equal(new[] { "k" }, kv.Params.Output[0].VolatileData.AllData(true).Cast<object>().Select(g => g.ToString()));
-            Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, File.ReadAllBytes(path).Take(3));
-            Assert.Equal("ü", File.ReadAllText(path, Encoding.UTF8).TrimEnd());
+            Assert.Equal(Utf8Key, File.ReadAllBytes(path).Take(5));
         }
 
         [Fact]

@@ -10,6 +10,7 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Special;
 using Grasshopper.Kernel.Types;
+using Pancake.Component;
 using Pancake.Dataset;
 using Pancake.GH;
 using Pancake.GH.Settings;
@@ -275,14 +276,13 @@ namespace Pancake.Tests
             doc.UndoServer.Undo();
             Assert.Equal(id, ((IGH_GeometricGoo)loose.PersistentData.AllData(true).Cast<object>().Single()).ReferenceID);
 
-            if (Instances.ComponentServer.FindObjectType(new OldExportTxtStandIn().ComponentGuid) == null)
-                Instances.ComponentServer.LoadLibrary(typeof(OldExportTxtStandIn).Assembly);
-            var newer = Instances.ComponentServer.EmitObject(new Guid("04042ba4-ffff-42d6-a264-2eb6e701c116"));
-            doc = HostUi.OnCanvas(newer);
+            string path;
+            (doc, path) = ComponentTests.KeyToFile(new pcAssocToKv().ComponentGuid, new pcExportTXT().ComponentGuid);
             HostUi.Answer(() => Downgrade.DowngradeComponents(doc));
-            Assert.IsType<OldExportTxtStandIn>(doc.Objects.Single());
+            File.Delete(path);
             doc.UndoServer.Undo();
-            Assert.Same(newer, doc.Objects.Single());
+            Assert.Equal(new[] { typeof(Param_GenericObject), typeof(pcAssocToKv), typeof(pcExportTXT) }, doc.Objects.Select(o => o.GetType()));
+            Assert.Equal(ComponentTests.Utf8Key, File.ReadAllBytes(path).Take(5));
         }
 
         [Fact]

@@ -9,9 +9,11 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Special;
 using Grasshopper.Kernel.Types;
+using Pancake.Component;
 using Pancake.Component.EventComponent;
 using Pancake.Dataset;
 using Pancake.GH.Tweaks;
+using Pancake.GH.Upgrader;
 using Pancake.Helper;
 using Pancake.PancakeMgr;
 using Pancake.UI;
@@ -82,16 +84,6 @@ namespace Pancake.Tests
                 System.Threading.Thread.Sleep(10);
             }
         }
-    }
-
-    /// <summary>An old component the downgrade table points to (what ExportTXTUpgrader upgrades from).</summary>
-    public class OldExportTxtStandIn : GH_Component
-    {
-        public OldExportTxtStandIn() : base("Old Export TXT", "OldTXT", "", "Pancake", "Test") { }
-        public override Guid ComponentGuid => new Guid("04042ba4-ffff-42d6-a264-2eb6e701c115");
-        protected override void RegisterInputParams(GH_InputParamManager pManager) { }
-        protected override void RegisterOutputParams(GH_OutputParamManager pManager) { }
-        protected override void SolveInstance(IGH_DataAccess DA) { }
     }
 
     [Collection("Host")]
@@ -200,17 +192,17 @@ namespace Pancake.Tests
         }
 
         [Fact]
-        public void DowngradeItemSwapsComponentToItsOlderVersion()
+        public void DowngradeItemSwapsComponentsToTheirOlderVersions()
         {
-            if (Instances.ComponentServer.FindObjectType(new OldExportTxtStandIn().ComponentGuid) == null)
-                Instances.ComponentServer.LoadLibrary(typeof(OldExportTxtStandIn).Assembly);
-            var doc = HostUi.OnCanvas(Instances.ComponentServer.EmitObject(new Guid("04042ba4-ffff-42d6-a264-2eb6e701c116")));
+            var (doc, path) = ComponentTests.KeyToFile(new pcAssocToKv().ComponentGuid, new pcExportTXT().ComponentGuid);
 
             var messages = HostUi.Click(Strings.CoreMenu_AddMenuFeatures_DowngradeComponentsToR5Version);
 
-            Assert.IsType<OldExportTxtStandIn>(doc.Objects.Single());
-            Assert.Equal(string.Format(Strings.Downgrade_DowngradeComponents__0__successful___1__failed_, 1, 0), messages.Single());
+            Assert.Equal(new[] { new AssocToKvUpgrader().UpgradeFrom, new ExportTXTUpgrader().UpgradeFrom }, doc.Objects.Skip(1).Select(o => o.ComponentGuid));
+            Assert.Equal(string.Format(Strings.Downgrade_DowngradeComponents__0__successful___1__failed_, 2, 0), messages.Single());
             Assert.Equal("Pancake.Core.Downgrade", doc.UndoServer.UndoNames.First());
+            doc.NewSolution(true);
+            Assert.Equal(ComponentTests.Utf8Key, File.ReadAllBytes(path).Take(5));
         }
 
         [Fact]

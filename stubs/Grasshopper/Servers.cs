@@ -89,6 +89,7 @@ namespace Grasshopper.Kernel
 
         private readonly FileSystemWatcher _watcher;
         private readonly FileChangedSimple _handler;
+        private readonly HashSet<string> _pending = new HashSet<string>();
 
         private GH_FileWatcher(string folder, string filter, GH_FileWatcherEvents events, FileChangedSimple handler)
         {
@@ -106,7 +107,17 @@ namespace Grasshopper.Kernel
 
         public string Path => _watcher.Path;
 
-        private void OnEvent(object sender, FileSystemEventArgs e) => _handler(e.FullPath);
+        /// <summary>Raw events of a file that arrive before the editor's UI thread gets to it make one call there.</summary>
+        private void OnEvent(object sender, FileSystemEventArgs e)
+        {
+            lock (_pending)
+                if (!_pending.Add(e.FullPath)) return;
+            Instances.DocumentEditor.BeginInvoke((Action) (() =>
+            {
+                lock (_pending) _pending.Remove(e.FullPath);
+                _handler(e.FullPath);
+            }));
+        }
 
         public void Dispose() => _watcher.Dispose();
     }

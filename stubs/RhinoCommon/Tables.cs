@@ -280,7 +280,7 @@ namespace Rhino.DocObjects.Tables
         {
             var i = IndexOf(key);
             var old = i < 0 ? null : _entries[i].Value;
-            if (value == null)
+            if (string.IsNullOrEmpty(value))
             {
                 if (i >= 0) _entries.RemoveAt(i);
             }

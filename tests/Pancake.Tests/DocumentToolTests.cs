@@ -151,10 +151,10 @@ namespace Pancake.Tests
             Assert.Contains(Instances.ComponentServer.Libraries, l => l.Location == gha);
 
             // The folder monitor re-checks a new file only while it is switched on.
+            _ = Instances.DocumentEditor.Handle; // as when shown
             Unblock.OnDocumentEditorShown(Instances.DocumentEditor, EventArgs.Empty);
             var watcher = Field<GH_FileWatcher>(new Unblock(), "_watcher");
             Assert.Equal(Path.GetFullPath(folder), Path.GetFullPath(watcher.Path));
-            watcher.Dispose();
             var onNewFile = typeof(Unblock).GetMethod("OnFileChangeSimple", Private);
             File.WriteAllText(clean + ":Zone.Identifier", "ZoneId=3");
             var monitor = Unblock.UnblockMonitor;
@@ -165,11 +165,17 @@ namespace Pancake.Tests
                 Assert.True(File.Exists(clean + ":Zone.Identifier"));
                 Unblock.UnblockMonitor = true;
                 Unblock.AutoUnblock = true;
-                Record.Exception(() => onNewFile.Invoke(null, new object[] { clean }));
+                var dropped = BuildLibrary(folder, "Dropped" + Guid.NewGuid().ToString("N"));
+                File.WriteAllText(dropped + ":Zone.Identifier", "ZoneId=3");
+                System.Threading.Thread.Sleep(500);
+                Assert.True(File.Exists(dropped + ":Zone.Identifier")); // the check waits for the editor's UI thread
+                HostUi.WaitFor(() => !File.Exists(dropped + ":Zone.Identifier"));
                 Assert.False(File.Exists(clean + ":Zone.Identifier"));
+                Assert.Single(Instances.ComponentServer.Libraries, l => l.Location == dropped);
             }
             finally
             {
+                watcher.Dispose();
                 Unblock.UnblockMonitor = monitor;
                 Unblock.AutoUnblock = auto;
             }
@@ -190,8 +196,11 @@ namespace Pancake.Tests
             Assert.Equal(new[] { "[PancakeVersion]", "create_new", "100", "alice", "open" }, lines.Take(5));
             Assert.Equal(new[] { user, "modified", user }, new[] { lines[6], lines[7], lines[9] });
 
-            var history = new VersionTrack.WatermarkString("[PancakeVersion]");
-            history.InitExisting(mark.Text);
+            var io = new GH_DocumentIO(doc);
+            var ghPath = HostFixture.TempFile("tracked.gh");
+            Assert.True(io.SaveQuiet(ghPath) && io.Open(ghPath));
+            Instances.ActiveCanvas.Document = io.Document;
+            var history = (VersionTrack.WatermarkString)typeof(VersionTrack).GetField("_ghWaterMark", Private).GetValue(null);
             var report = (string)typeof(VersionTrack).GetMethod("AnalyzeVersionTree", Private).Invoke(null, new object[] { history.GetVersionHistory(), HostFixture.TempFile("none.gh") });
             Assert.Contains(", alice, create_new", report);
             Assert.Contains(", " + user + ", modified", report);
@@ -260,9 +269,10 @@ namespace Pancake.Tests
         [Fact]
         public void InternalizeAndDowngradeAreUndoneByTheirUndoRecords()
         {
-            var id = RhinoDoc.ActiveDoc.Objects.Add(new Point(new Point3d(4, 5, 6)));
+            var curve = new LineCurve(new Point3d(0, 0, 0), new Point3d(4, 5, 6));
+            var id = RhinoDoc.ActiveDoc.Objects.Add(curve);
             var loose = new Param_Geometry();
-            loose.SetPersistentData(new GH_Point(new Point3d(4, 5, 6)) { ReferenceID = id });
+            loose.SetPersistentData(new GH_Curve(curve) { ReferenceID = id });
             var wired = new Param_Geometry();
             wired.SetPersistentData(new GH_Point(new Point3d(4, 5, 6)) { ReferenceID = id });
             wired.AddSource(new Param_Geometry());
@@ -273,7 +283,8 @@ namespace Pancake.Tests
             Assert.Equal(new[] { id }, result.SuccessfulGeometry);
             Assert.True(((IGH_GeometricGoo)wired.PersistentData.AllData(true).Cast<object>().Single()).IsReferencedGeometry);
             doc.UndoServer.Undo();
-            Assert.Equal(id, ((IGH_GeometricGoo)loose.PersistentData.AllData(true).Cast<object>().Single()).ReferenceID);
+            var restored = (GH_Curve)loose.PersistentData.AllData(true).Cast<object>().Single();
+            Assert.Equal((id, new Point3d(4, 5, 6)), (restored.ReferenceID, restored.Boundingbox.Max));
 
             if (Instances.ComponentServer.FindObjectType(new OldExportTxtStandIn().ComponentGuid) == null)
                 Instances.ComponentServer.LoadLibrary(typeof(OldExportTxtStandIn).Assembly);

@@ -236,8 +236,12 @@ namespace Pancake.Tests
             RhinoDoc.ActiveDoc.Strings.SetString("Pancake", "VersionTrack", "[PancakeVersionRhino]\r\nx");
             var messages = HostUi.Click(Strings.CoreMenu_AddMenuFeatures_RemoveVersionWatermarkInRhino);
             Assert.Equal(Strings.CoreMenu_mnuRemoveVersionWaterstampRhino_Click_WarningRemove, messages.Single());
-            Assert.Equal("", RhinoDoc.ActiveDoc.Strings.GetValue("Pancake", "VersionTrack"));
             Assert.False(VersionTrack.EnabledRhino || Presenter.MnuEnableWatermarkRhino.Checked);
+            var (active, path) = (RhinoDoc.ActiveDoc, HostFixture.TempFile("removed.3dm"));
+            active.Export(path);
+            RhinoDoc.Open(path, out _);
+            RhinoDoc.ActiveDoc = active;
+            Assert.False(VersionTrack.EnabledRhino);
         }
 
         [Fact]

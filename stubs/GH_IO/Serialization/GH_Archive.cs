@@ -26,7 +26,7 @@ namespace GH_IO.Serialization
             doc.AppendChild(doc.CreateXmlDeclaration("1.0", "utf-8", "yes"));
             doc.AppendChild(ToXml(doc, _root, "Archive"));
             var builder = new StringBuilder();
-            using (var writer = XmlWriter.Create(builder, new XmlWriterSettings { Indent = true }))
+            using (var writer = XmlWriter.Create(builder, new XmlWriterSettings { Indent = true, NewLineHandling = NewLineHandling.Entitize }))
                 doc.Save(writer);
             return builder.ToString();
         }
@@ -35,7 +35,7 @@ namespace GH_IO.Serialization
         {
             try
             {
-                var doc = new XmlDocument();
+                var doc = new XmlDocument { PreserveWhitespace = true };
                 doc.LoadXml(xml);
                 _root = FromXml(doc.DocumentElement);
                 return true;

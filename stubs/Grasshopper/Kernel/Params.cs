@@ -156,9 +156,16 @@ namespace Grasshopper.Kernel
             if (Phase == GH_SolutionPhase.Collected || Phase == GH_SolutionPhase.Computed) return;
             Phase = GH_SolutionPhase.Collecting;
             m_data.Clear();
-            if (_sources.Count > 0) CollectVolatileData_FromSources();
-            else CollectVolatileData_Custom();
-            PostProcessData();
+            try
+            {
+                if (_sources.Count > 0) CollectVolatileData_FromSources();
+                else CollectVolatileData_Custom();
+                PostProcessData();
+            }
+            catch (Exception ex)
+            {
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Solution exception:" + ex.Message);
+            }
             Phase = GH_SolutionPhase.Collected;
         }
 

@@ -2,6 +2,8 @@
 using System;
 using System.Drawing;
 using System.Globalization;
+using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
 using GH_IO;
 using GH_IO.Serialization;
 using Rhino;
@@ -800,6 +802,29 @@ namespace Grasshopper.Kernel.Types
         {
             obj_guid = m_value == null ? Guid.Empty : doc.Objects.Add(m_value, att);
             return obj_guid != Guid.Empty;
+        }
+
+        /// <summary>The geometry goes in its serialized form (the Rhino stand-in's text record of it).</summary>
+        public override bool Write(GH_IWriter writer)
+        {
+            if (m_value != null)
+                using (var stream = new MemoryStream())
+                {
+                    new BinaryFormatter().Serialize(stream, m_value);
+                    writer.SetByteArray("Geometry", stream.ToArray());
+                }
+            if (IsReferencedGeometry) writer.SetGuid("RefID", ReferenceID);
+            return true;
+        }
+
+        public override bool Read(GH_IReader reader)
+        {
+            m_value = null;
+            if (reader.ItemExists("Geometry"))
+                using (var stream = new MemoryStream(reader.GetByteArray("Geometry")))
+                    m_value = (T) new BinaryFormatter().Deserialize(stream);
+            if (reader.ItemExists("RefID")) ReferenceID = reader.GetGuid("RefID");
+            return true;
         }
     }
 

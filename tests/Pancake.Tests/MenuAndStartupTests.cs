@@ -221,6 +221,7 @@ namespace Pancake.Tests
         {
             var (doc, path) = ComponentTests.KeyToFile(new pcAssocToKv().ComponentGuid, new pcExportTXT().ComponentGuid);
 
+            Assert.False(File.Exists(path));
             var messages = HostUi.Click(Strings.CoreMenu_AddMenuFeatures_DowngradeComponentsToR5Version);
 
             Assert.Equal(new[] { new AssocToKvUpgrader().UpgradeFrom, new ExportTXTUpgrader().UpgradeFrom }, doc.Objects.Skip(1).Select(o => o.ComponentGuid));

@@ -71,7 +71,7 @@ namespace Pancake.Tests
         [Fact]
         public void ObjectAttributesFromDocumentAndValuesAreExportedAndKeptThrough3dm()
         {
-            string walls = Unique("Walls"), brick = Unique("Brick"), dashed = Unique("Dashed"), newLayer = Unique("FromGh");
+            string walls = Unique("Walls"), brick = Unique("Brick"), dashed = Unique("Dashed"), newLayer = Unique("FromGh"), dots = Unique("Dots");
             var layer = Doc.Layers.Add(new Layer { Name = walls, Color = Color.Red });
             var material = Doc.Materials.Add(new Material { Name = brick });
             var linetype = Doc.Linetypes.Add(new Linetype { Name = dashed });
@@ -101,21 +101,26 @@ namespace Pancake.Tests
             {
                 Layer = LayerAttribute.FromValue(new VirtualLayer { Name = newLayer }),
                 Material = MaterialAttribute.FromValue(new VirtualMaterial { Name = "tc Glass" }),
-                Linetype = LinetypeAttribute.FromValue(new VirtualLineType { Name = "tc Dots" }),
+                Linetype = LinetypeAttribute.FromValue(new VirtualLineType { Name = dots }),
                 ObjectColor = new ObjectColorAttribute { Value = Color.Blue },
                 UserDictionary = userDict,
             };
 
+            // The document also holds a linetype named like the one made from a value, so the file
+            // already has it when the reference is resolved.
+            Doc.Linetypes.Add(new Linetype { Name = dots });
+            var dotsByName = new GhObjAttr { Linetype = LinetypeAttribute.FromName(dots) };
+
             var path = HostFixture.TempFile("attr.3dm");
             var export = (IGH_Component)Instances.ComponentServer.EmitObject(new Guid("24042ba4-51b9-42d6-a264-2eb6e701c115"));
             new GH_Document().AddObject(export, false);
-            var result = HostFixture.Solve(export, ("Geometry", new object[] { new GH_Point(new Point3d(0, 0, 0)), new GH_Point(new Point3d(5, 0, 0)), new GH_Point(new Point3d(0, 1, 0)) }),
-                ("Attributes", new object[] { fromDoc, fromValues, fromDefault }), ("File Location", new object[] { path }), ("Export", new object[] { true }));
+            var result = HostFixture.Solve(export, ("Geometry", new object[] { new GH_Point(new Point3d(0, 0, 0)), new GH_Point(new Point3d(5, 0, 0)), new GH_Point(new Point3d(0, 1, 0)), new GH_Point(new Point3d(0, 2, 0)) }),
+                ("Attributes", new object[] { fromDoc, fromValues, fromDefault, dotsByName }), ("File Location", new object[] { path }), ("Export", new object[] { true }));
             Assert.True(((GH_Boolean)result["OK"].Single()).Value);
 
             var file = File3dm.Read(path);
             var objects = file.Objects.ToList();
-            Assert.Equal(3, objects.Count);
+            Assert.Equal(4, objects.Count);
             var a0 = objects[0].Attributes;
             Assert.Equal("tc obj", objects[0].Name);
             Assert.Equal((walls, Color.Red.ToArgb()), (file.AllLayers[a0.LayerIndex].Name, file.AllLayers[a0.LayerIndex].Color.ToArgb()));
@@ -127,25 +132,34 @@ namespace Pancake.Tests
             var a1 = objects[1].Attributes;
             Assert.Equal(newLayer, file.AllLayers[a1.LayerIndex].Name);
             Assert.Equal("tc Glass", file.AllMaterials[a1.MaterialIndex].Name);
-            Assert.Equal("tc Dots", file.AllLinetypes[a1.LinetypeIndex].Name);
+            Assert.Equal(dots, file.AllLinetypes[a1.LinetypeIndex].Name);
             Assert.Equal(Color.Blue.ToArgb(), a1.ObjectColor.ToArgb());
             Assert.Equal(2, a1.UserDictionary["depth"]);
             var a2 = objects[2].Attributes;
             Assert.Equal(("tc default", "Default", Color.Yellow.ToArgb()), (a2.Name, file.AllLayers[a2.LayerIndex].Name, a2.ObjectColor.ToArgb()));
+            Assert.Equal((ObjectLinetypeSource.LinetypeFromObject, a1.LinetypeIndex), (objects[3].Attributes.LinetypeSource, objects[3].Attributes.LinetypeIndex));
+            Assert.Single(file.AllLinetypes, l => l.Name == dots);
         }
 
         [Fact]
         public void ObjectAttributesResolveReferencesInTargetDocument()
         {
-            string site = Unique("Site"), missing = Unique("Missing");
+            string site = Unique("Site"), missing = Unique("Missing"), dashed = Unique("Dashed");
             var parent = Doc.Layers.Add(new Layer { Name = site, Color = Color.Orange });
             Doc.Layers.Add(new Layer { Name = "Sub", Color = Color.Teal, ParentLayerId = Doc.Layers[parent].Id });
+            Doc.Linetypes.Add(new Linetype { Name = dashed });
             var target = RhinoDoc.CreateHeadless(null);
             var context = new TargetContext(target);
 
             var copied = new GhObjAttr { Layer = LayerAttribute.FromName(site) }.Construct(context);
             Assert.Equal((site, Color.Orange.ToArgb()), (target.Layers[copied.LayerIndex].FullPath, target.Layers[copied.LayerIndex].Color.ToArgb()));
             Assert.Equal(copied.LayerIndex, new GhObjAttr { Layer = LayerAttribute.FromName(site) }.Construct(context).LayerIndex);
+            // A second export into the same target reuses the layer and linetype the first one copied.
+            var onDashed = new GhObjAttr { Layer = LayerAttribute.FromName(site), Linetype = LinetypeAttribute.FromName(dashed) };
+            var first = onDashed.Construct(context);
+            var second = onDashed.Construct(new TargetContext(target));
+            Assert.Equal((copied.LayerIndex, first.LinetypeIndex), (second.LayerIndex, second.LinetypeIndex));
+            Assert.Equal(dashed, target.Linetypes[second.LinetypeIndex].Name);
             var created = new GhObjAttr { Layer = LayerAttribute.FromName(missing + "::Child") }.Construct(context);
             Assert.Equal(missing + "::Child", target.Layers[created.LayerIndex].FullPath);
             Assert.Equal(ObjectLinetypeSource.LinetypeFromLayer, created.LinetypeSource);
@@ -226,10 +240,20 @@ namespace Pancake.Tests
             Assert.Equal(new[] { "tc Cross", grid }, file.AllHatchPatterns.Select(h => h.Name));
 
             var target = RhinoDoc.CreateHeadless(null);
-            var styles = Cast<RefAttributeGoo<AnnotationStyleAttribute>>(new ParamAnnoStyle(), "Default", new VirtualAnnotationStyle { Name = "tc Arch" });
+            var arch = Unique("Arch");
+            var styles = Cast<RefAttributeGoo<AnnotationStyleAttribute>>(new ParamAnnoStyle(), "Default", new VirtualAnnotationStyle { Name = arch });
             Assert.True(styles[0].Value.EnsureReferenceIndex(inDoc));
             Assert.True(styles[1].Value.EnsureReferenceIndex(new TargetContext(target)));
-            Assert.Equal("tc Arch", target.DimStyles[styles[1].Value.InDocumentIndex.Value].Name);
+            Assert.Equal(arch, target.DimStyles[styles[1].Value.InDocumentIndex.Value].Name);
+            // A referenced style the target already holds gives that style: the target's Default,
+            // and in the file the style made from a value of the same name as the document's.
+            Assert.True(styles[0].Value.EnsureReferenceIndex(new TargetContext(target)));
+            Assert.Equal("Default", target.DimStyles[styles[0].Value.InDocumentIndex.Value].Name);
+            Doc.DimStyles.Add(new DimensionStyle { Name = arch }, false);
+            Assert.True(styles[1].Value.EnsureReferenceIndex(toFile));
+            Assert.True(AnnotationStyleAttribute.FromName(arch).EnsureReferenceIndex(toFile));
+            Assert.Equal(new[] { arch }, file.AllDimStyles.Select(d => d.Name));
+            Assert.Equal(styles[1].Value.InDocumentIndex, AnnotationStyleAttribute.FromName(arch).InDocumentIndex);
 
             var param = new ParamLinetype();
             Cast<RefAttributeGoo<LinetypeAttribute>>(param, dashed, "ByLayer");

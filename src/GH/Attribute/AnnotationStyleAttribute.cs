@@ -45,8 +45,7 @@ namespace Pancake.GH.Attribute
                         InDocumentIndex = currentPat.Index;
                         break;
                     case ExportContextType.RhinoDocToRhinoDoc:
-                        // Only succeeds when the target lacks the name; if it already has it, the
-                        // index stays unset.
+                        // A name the target already has gives that style's index.
                         if (TryCopyAcross(context.ActiveRhinoDoc, context.TargetRhinoDoc, this.ReferenceIdentifier, out index))
                             InDocumentIndex = index;
                         return;
@@ -104,8 +103,12 @@ namespace Pancake.GH.Attribute
                 return false;
 
             var toPattern = to.AllDimStyles.FindName(name);
-            // An existing style of the same name blocks the copy, and its index is not returned.
-            if (toPattern != null) return false;
+            // An existing style of the same name is the one to use.
+            if (toPattern != null)
+            {
+                index = toPattern.Index;
+                return true;
+            }
 
             to.AllDimStyles.Add(fromPattern);
             index = to.AllDimStyles.Count - 1;
@@ -124,7 +127,11 @@ namespace Pancake.GH.Attribute
                 return false;
 
             var toPattern = to.DimStyles.FindName(name);
-            if (toPattern != null) return false;
+            if (toPattern != null)
+            {
+                index = toPattern.Index;
+                return true;
+            }
 
             index = to.DimStyles.Add(fromPattern, false);
             return true;

@@ -135,8 +135,8 @@ namespace Pancake.GH.Attribute
         }
 
         /// <summary>
-        /// Fails when the name is null, missing from the source, or already in the target; an
-        /// existing target entry is never reused, so its index is not returned.
+        /// Fails when the name is null or missing from the source; a linetype of that name already
+        /// in the target is reused and its index returned.
         /// </summary>
         private static bool TryCopyAcross(RhinoDoc from, File3dm to, string name, out int index)
         {
@@ -145,7 +145,8 @@ namespace Pancake.GH.Attribute
             var ttIndex = from.Linetypes.Find(name);
             if (ttIndex < 0) { return false; }
             var lType = from.Linetypes[ttIndex];
-            if (to.AllLinetypes.FindName(name) != null) { return false; }
+            var toType = to.AllLinetypes.FindName(name);
+            if (toType != null) { index = toType.Index; return true; }
             to.AllLinetypes.Add(lType);
             index = to.AllLinetypes.Count - 1;
             return true;
@@ -162,7 +163,8 @@ namespace Pancake.GH.Attribute
             var from_idx = from.Linetypes.Find(name);
             if (from_idx < 0) { return false; }
             var lType = from.Linetypes[from_idx];
-            if (to.Linetypes.FindName(name) != null) { return false; }
+            var toType = to.Linetypes.FindName(name);
+            if (toType != null) { index = toType.Index; return true; }
             to.Linetypes.Add(lType);
             index = to.Linetypes.Count - 1;
             return true;

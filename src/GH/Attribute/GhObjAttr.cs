@@ -398,9 +398,9 @@ namespace Pancake.GH.Attribute {
 
         public bool CastTo<T>(out T target) {
             if (typeof(T) == typeof(ObjectAttributes)) {
-                // Returns null when no document is active, yet still reports success.
+                // Fails when no document is active.
                 target = (T)(object)ConstructFromActiveUiDoc();
-                return true;
+                return target != null;
             }
 
             if (typeof(T) == typeof(GH_ObjectWrapper)) {

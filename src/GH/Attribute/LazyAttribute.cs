@@ -69,9 +69,9 @@ namespace Pancake.GH.Attribute
 
         public override int GetHashCode()
         {
-            // Matches Equals: reference name when there is no Value, otherwise the definition's
-            // runtime id.
-            if (this.Value == null)
+            // Matches Equals: reference name when referenced or there is no Value, otherwise the
+            // definition's runtime id.
+            if (this.Value == null || IsReferenced)
                 return ReferenceIdentifier?.GetHashCode() ?? 0;
 
             return this.Value.UniqueRuntimeId.GetHashCode();

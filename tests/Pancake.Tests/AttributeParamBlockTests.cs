@@ -232,12 +232,22 @@ namespace Pancake.Tests
             Assert.True(linetypes[2].Value.EnsureReferenceIndex(toFile));
             Assert.Equal(new[] { "PancakeDefault", dashed, dots.Name }, file.AllLinetypes.Select(l => l.Name));
 
-            var hatch = Cast<RefAttributeGoo<HatchPatternAttribute>>(new ParamHatchPattern(), grid, new VirtualHatchPattern { Name = "tc Cross" });
+            var cross = Unique("Cross");
+            var hatch = Cast<RefAttributeGoo<HatchPatternAttribute>>(new ParamHatchPattern(), grid, new VirtualHatchPattern { Name = cross });
             Assert.True(hatch[0].Value.EnsureReferenceIndex(inDoc));
             Assert.Equal(gridIndex, hatch[0].Value.InDocumentIndex);
             Assert.True(hatch[1].Value.EnsureReferenceIndex(toFile));
             Assert.True(hatch[0].Value.EnsureReferenceIndex(toFile));
-            Assert.Equal(new[] { "tc Cross", grid }, file.AllHatchPatterns.Select(h => h.Name));
+            Assert.Equal(new[] { cross, grid }, file.AllHatchPatterns.Select(h => h.Name));
+            // A document pattern or material named as one the file already holds gives that one.
+            Doc.HatchPatterns.Add(new HatchPattern { Name = cross });
+            Assert.True(HatchPatternAttribute.FromName(cross).EnsureReferenceIndex(toFile));
+            Assert.Equal(hatch[1].Value.InDocumentIndex, HatchPatternAttribute.FromName(cross).InDocumentIndex);
+            var glass = MaterialAttribute.FromValue(new VirtualMaterial { Name = Unique("Glass") });
+            Assert.True(glass.EnsureReferenceIndex(toFile));
+            Doc.Materials.Add(new Material { Name = glass.Value.Name });
+            Assert.True(MaterialAttribute.FromName(glass.Value.Name).EnsureReferenceIndex(toFile));
+            Assert.Equal(glass.InDocumentIndex, MaterialAttribute.FromName(glass.Value.Name).InDocumentIndex);
 
             var target = RhinoDoc.CreateHeadless(null);
             var arch = Unique("Arch");

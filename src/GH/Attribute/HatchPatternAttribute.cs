@@ -107,8 +107,8 @@ namespace Pancake.GH.Attribute
         }
 
         /// <summary>
-        /// Fails on a null name, a name missing from the source, or a name already in the target
-        /// file; an existing entry is never reused.
+        /// Fails on a null name or a name missing from the source; a pattern of that name already in
+        /// the target file is reused and its index returned.
         /// </summary>
         private static bool TryCopyAcross(RhinoDoc from, File3dm to, string name, out int index)
         {
@@ -116,7 +116,8 @@ namespace Pancake.GH.Attribute
             if (name == null) { return false; }
             var hPattern = from.HatchPatterns.FindName(name);
             if (hPattern == null) { return false; }
-            if (to.AllHatchPatterns.FindName(name) != null) { return false; }
+            var toPattern = to.AllHatchPatterns.FindName(name);
+            if (toPattern != null) { index = toPattern.Index; return true; }
             to.AllHatchPatterns.Add(hPattern);
             index = to.AllHatchPatterns.Count - 1;
             return true;
@@ -132,7 +133,8 @@ namespace Pancake.GH.Attribute
             if (name == null) { return false; }
             var hPattern = from.HatchPatterns.FindName(name);
             if(hPattern == null) { return false; }
-            if (to.HatchPatterns.FindName(name) != null) { return false; }
+            var toPattern = to.HatchPatterns.FindName(name);
+            if (toPattern != null) { index = toPattern.Index; return true; }
             index = to.HatchPatterns.Add(hPattern);
             return true;
         }

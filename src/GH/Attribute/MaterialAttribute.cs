@@ -151,9 +151,9 @@ namespace Pancake.GH.Attribute
             {
                 if (!mat.IsDeleted && mat.Name == name)
                 {
-                    // A live material with the same name makes the copy fail rather than reuse its
-                    // index.
-                    return false;
+                    // A live material with the same name is reused.
+                    index = mat.Index;
+                    return true;
                 }
             }
             to.AllMaterials.Add(found);
@@ -173,7 +173,7 @@ namespace Pancake.GH.Attribute
             if (from_idx < 0) { return false; }
             var old_mat = from.Materials[from_idx];
             int new_idx = to.Materials.Find(name, true);
-            if (new_idx >= 0) { return false; }
+            if (new_idx >= 0) { index = new_idx; return true; }
             index = to.Materials.Add(old_mat);
             return true;
         }

@@ -404,10 +404,11 @@ namespace Pancake.Component
                 for (var i = 0; i < geometryLen; i++)
                 {
                     var objAttr = GetListItem(objAttrList, i);
-                    // An attribute that is not intact is duplicated per item, so the per-object
-                    // changes below do not leak into the shared broadcast attribute. The intact
-                    // one is used as is and then disposed by the using block.
-                    using (var bufAttr = GetListItem(isObjAttrIntact, i) ? objAttr : objAttr.Duplicate())
+                    // An attribute that is not intact, or an intact one that a later item still
+                    // shares, is duplicated per item, so the per-object changes below do not leak
+                    // into the shared broadcast attribute. The intact one is used as is on its last
+                    // use and then disposed by the using block.
+                    using (var bufAttr = GetListItem(isObjAttrIntact, i) && (objAttrList.Length != 1 || i == geometryLen - 1) ? objAttr : objAttr.Duplicate())
                     {
                         var item = geometryList[i];
                         // Check if it's a Rhino reference

@@ -133,16 +133,13 @@ namespace Pancake.Component
 
         protected override bool ExportSingleObject(object obj, ObjectAttributes attr, int index)
         {
-            // Only the first hidden or locked object is recorded, but every such object is forced
-            // to Normal mode, since a hidden or locked object cannot be selected and would be
-            // silently skipped by a selection-based export.
-            if (!_containVisibilityDefinition)
+            // Every hidden or locked object is recorded and forced to Normal mode, since a hidden
+            // or locked object cannot be selected and would be silently skipped by a
+            // selection-based export.
+            if (attr.Mode == ObjectMode.Hidden || attr.Mode == ObjectMode.Locked)
             {
-                if (attr.Mode == ObjectMode.Hidden || attr.Mode == ObjectMode.Locked)
-                {
-                    _containVisibilityDefinition = true;
-                    attr.Mode = ObjectMode.Normal;
-                }
+                _containVisibilityDefinition = true;
+                attr.Mode = ObjectMode.Normal;
             }
 
             // Order matters: context-aware baking is tried before the general bake-aware path, and
@@ -233,6 +230,7 @@ namespace Pancake.Component
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, Strings.UnexpectedErrorNothingToExport);
                 res = false;
+                DeleteObjectsFromFile(_activeDoc, _bakedGuidList);
             }
             else
             {

@@ -221,7 +221,8 @@ namespace Rhino.DocObjects
         /// <summary>Like RhinoCommon, hands out a copy: changing it does not change the object.</summary>
         public GeometryBase Geometry => WithResolver(GeometryData.Duplicate());
 
-        public int Select(bool on) { Selected = on && !IsDeleted; return 1; }
+        /// <summary>Like Rhino, a hidden or locked object cannot be selected.</summary>
+        public int Select(bool on) { Selected = on && !IsDeleted && Attributes.Mode == ObjectMode.Normal; return Selected ? 1 : 0; }
 
         internal GeometryBase WithResolver(GeometryBase g)
         {

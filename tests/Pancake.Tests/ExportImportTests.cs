@@ -172,6 +172,19 @@ namespace Pancake.Tests
         }
 
         [Fact]
+        public void ExportAsWritesEveryHiddenOrLockedObject()
+        {
+            var path = HostFixture.TempFile("hidden.3dm");
+            var before = Doc.Objects.Count();
+            var outputs = HostFixture.Solve(Emit(ExportAsId), ("Geometry", TwoGeometries()),
+                ("Attributes", new object[] { new ObjectAttributes { Mode = ObjectMode.Hidden }, new ObjectAttributes { Mode = ObjectMode.Locked } }),
+                ("File Location", new object[] { path }), ("Export", new object[] { true }));
+            Assert.Equal(true, Single(outputs, "OK"));
+            Assert.Equal(2, File3dm.Read(path).Objects.Count);
+            Assert.Equal(before, Doc.Objects.Count());
+        }
+
+        [Fact]
         public void ImportFromBringsExportedFileIntoDocumentAndOutputsIt()
         {
             var path = HostFixture.TempFile("import.3dm");

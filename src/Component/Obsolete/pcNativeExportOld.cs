@@ -224,6 +224,7 @@ namespace Pancake.Component.Obsolete
             if (sel == 0)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, Strings.UnexpectedErrorNothingToExport);
+                DeleteObjectsFromFile(_activeDoc, _bakedGuidList);
                 return false;
             }
 
@@ -297,7 +298,7 @@ namespace Pancake.Component.Obsolete
                     return true;
                 }
             }
-            if (OverrideLayer)
+            if (OverrideLayer && copyAttributes)
             {
                 // Only Single and List layer modes count as an override conflict here.
                 if (LayerStatus == ListCorrespondingMode.Single ||

@@ -125,6 +125,7 @@ namespace Pancake.Component
       _activeDoc = RhinoDocServer.ActiveDoc;
       _errorLog = "";
 
+      _guidExist = false;
       _textObjIncluded = false;
       _instObjIncluded = false;
       _containGroupDefinition = false;
@@ -202,9 +203,9 @@ namespace Pancake.Component
 
     private bool ExportGuid(Guid guid, ObjectAttributes attr)
     {
-      // Guid inputs refer to objects in the active document, so this assumes _activeDoc is not
-      // null when ids are exported. An id that cannot be found returns false without any message.
-      var obj = _activeDoc.Objects.Find(guid);
+      // Guid inputs refer to objects in the active document. With no active document, or an id
+      // that cannot be found, it returns false without any message.
+      var obj = _activeDoc?.Objects.Find(guid);
       if (obj == null)
         return false;
       _guidExist = true;

@@ -161,11 +161,12 @@ namespace Pancake.Component.Obsolete
         }
 
         /// <summary>
-        /// Ids missing from the active document fail without a warning and do not set _guidExist.
+        /// Ids missing from the active document, or given with no active document, fail without a
+        /// warning and do not set _guidExist.
         /// </summary>
         private bool ExportGuid(Guid guid, ObjectAttributes attr)
         {
-            var obj = _activeDoc.Objects.Find(guid);
+            var obj = _activeDoc?.Objects.Find(guid);
             if (obj is null) return false;
             _guidExist = true;
 

@@ -97,13 +97,13 @@ namespace Pancake.Block
         }
 
         /// <summary>
-        /// Returns null rather than an empty sequence when the definition cannot be resolved.
+        /// Returns an empty sequence when the definition cannot be resolved, because
         /// GetGeometricGoos iterates this result directly.
         /// </summary>
         public override IEnumerable<InBlockGeometry> GetInsideGeometry()
         {
             if (!EnsureCachedGeometry())
-                return null;
+                return Array.Empty<InBlockGeometry>();
 
             return _geometry.Geometry;
         }
@@ -111,7 +111,7 @@ namespace Pancake.Block
         public override IEnumerable<InBlockNestedBlock> GetNestedBlocks()
         {
             if (!EnsureCachedGeometry())
-                return null;
+                return Array.Empty<InBlockNestedBlock>();
 
             return _geometry.NestedBlocks;
         }

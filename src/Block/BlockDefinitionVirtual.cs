@@ -312,6 +312,18 @@ namespace Pancake.Block
                             var index = oldDef.Index;
 
                             GenerateGeometryAndAttributes(context, out var geos, out var attribs);
+                            // Items without their own attributes get the same defaults as on the
+                            // add path below.
+                            ObjectAttributes defaultAttributes = null;
+                            for (int i = 0; i < attribs.Count; i++)
+                                if (attribs[i] == null)
+                                {
+                                    if (defaultAttributes == null)
+                                        defaultAttributes = doc.CreateDefaultAttributes();
+                                    defaultAttributes.LayerIndex = 0;
+                                    attribs[i] = defaultAttributes;
+                                }
+
                             // Overwrite keeps the old definition's index and replaces its geometry
                             // in place, so existing instances pick up the new content.
                             insTable.ModifyGeometry(index, geos, attribs);

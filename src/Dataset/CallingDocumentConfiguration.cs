@@ -26,13 +26,17 @@ namespace Pancake.Dataset
         [Entry] public bool IsSet { get; set; }
 
         private string _cachedString;
+        // The values the cached text was made from; the setters and CopyFrom change them later.
+        private object _cachedValues;
         public override string ToString()
         {
-            if (_cachedString != null)
+            var values = (ModelAbsoluteTolerance, ModelAngleToleranceRadians, ModelRelativeTolerance, ModelUnitSystem, IsSet);
+            if (_cachedString != null && values.Equals(_cachedValues))
             {
                 return _cachedString;
             }
 
+            _cachedValues = values;
             return _cachedString = SimpleSerializer.Serialize(this);
         }
 

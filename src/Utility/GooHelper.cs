@@ -303,13 +303,29 @@ namespace Pancake.Utility
                 using (var ms = new MemoryStream(byteArray, false))
                 {
                     ms.Seek(0, SeekOrigin.Begin);
-                    var bf = new BinaryFormatter();
+                    var bf = new BinaryFormatter { Binder = new OwnTypesBinder() };
                     return bf.Deserialize(ms);
                 }
             }
             catch (Exception)
             {
                 return null;
+            }
+        }
+
+        /// <summary>
+        /// Admits only what SerializeObject writes for the plug-in: host geometry (the Rhino.Geometry
+        /// types of RhinoCommon), the one serializable kind a GhAssoc takes from a user dictionary.
+        /// Any other type in the data is refused, so the value reads as null.
+        /// </summary>
+        private sealed class OwnTypesBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = typeof(GeometryBase).Assembly.GetType(typeName);
+                if (type == null || type.Namespace != typeof(GeometryBase).Namespace)
+                    throw new SerializationException("Type not admitted: " + typeName);
+                return type;
             }
         }
         #endregion
@@ -527,13 +543,15 @@ namespace Pancake.Utility
 
                         if (strData.Length == 9)
                         {
+                            // Alpha is the end that is not small: #RRGGBBAA when the first byte is
+                            // small, else #AARRGGBB when the last one is.
                             if (r <= 100)
                             {
-                                color = new GH_Colour(SD.Color.FromArgb(r, g, b, a));
+                                color = new GH_Colour(SD.Color.FromArgb(a, r, g, b));
                             }
                             else if (a <= 100)
                             {
-                                color = new GH_Colour(SD.Color.FromArgb(a, r, g, b));
+                                color = new GH_Colour(SD.Color.FromArgb(r, g, b, a));
                             }
                             else
                             {

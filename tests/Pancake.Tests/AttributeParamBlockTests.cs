@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Reflection;
 using GH_IO;
 using GH_IO.Serialization;
 using Grasshopper;
@@ -278,6 +279,18 @@ namespace Pancake.Tests
             Assert.All(baked, b => Assert.Equal(name, b.InstanceDefinition.Name));
             Assert.Equal(new Point3d(10, 5, 0), baked[0].InsertionPoint);
             Assert.Equal(new Point3d(2, 0, 0), baked[1].InstanceXform * new Point3d(1, 0, 0));
+
+            // A host whose data structure the accessor cannot reach still clears the data.
+            var shown = param.VolatileData.AllData(true).Cast<BlockInstanceGoo>().First();
+            typeof(BlockInstanceGoo).GetMethod("EnsurePreviewContentObject", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(shown, null);
+            Assert.NotNull(CorePlumbingTests.Field(shown, "_previewContents"));
+            var accessor = typeof(ParamBlockInstance).GetField("_internalDataAccessor", BindingFlags.NonPublic | BindingFlags.Static);
+            var saved = accessor.GetValue(null);
+            accessor.SetValue(null, null);
+            try { param.ClearData(); }
+            finally { accessor.SetValue(null, saved); }
+            Assert.True(param.VolatileData.IsEmpty);
+            Assert.Null(CorePlumbingTests.Field(shown, "_previewContents"));
         }
 
         [Fact]
@@ -308,9 +321,14 @@ namespace Pancake.Tests
                 Assert.IsType<LineCurve>(reused.GetObjects()[0].Geometry);
                 Assert.Null(Bake(ConflictResolvingStrategy.Ignore, name));
                 Assert.Null(Bake(ConflictResolvingStrategy.Abort, name));
+                var current = Doc.Layers.CurrentLayerIndex;
+                Doc.Layers.SetCurrentLayerIndex(Doc.Layers.Add(new Layer { Name = Unique("Current") }), true);
+                var added = Bake(ConflictResolvingStrategy.Rename, name);
                 var overwritten = Bake(ConflictResolvingStrategy.Overwrite, name);
+                Doc.Layers.SetCurrentLayerIndex(current, true);
                 Assert.Equal(existing, overwritten.Index);
                 Assert.IsType<Rhino.Geometry.Point>(Doc.InstanceDefinitions[existing].GetObjects().Single().Geometry);
+                Assert.Equal(added.GetObjects().Single().Attributes.LayerIndex, overwritten.GetObjects().Single().Attributes.LayerIndex);
                 Assert.StartsWith(BlockDefinitionVirtual.AnonymousBlockNamePrefix, Bake(ConflictResolvingStrategy.UseExisting, null).Name);
             }
             finally
@@ -350,7 +368,9 @@ namespace Pancake.Tests
 
             Doc.InstanceDefinitions.Delete(idef);
             Assert.False(cached.IsValidInDoc(Doc));
-            Assert.Null(cached.GetInsideGeometry());
+            Assert.Empty(cached.GetInsideGeometry());
+            Assert.Empty(cached.GetGeometricGoos(true));
+            Assert.Empty(cached.GetGeometricGoos());
         }
 
         [Fact]
@@ -370,6 +390,12 @@ namespace Pancake.Tests
             var moved = (ExtrusionGoo)goos[0].Transform(Transform.Translation(0, 0, 10));
             Assert.False(moved.IsReferencedGeometry);
             Assert.Equal(15, moved.Boundingbox.Max.Z, 6);
+            var shown = new ParamExtrusion();
+            Cast<ExtrusionGoo>(shown, extrusion);
+            Assert.Equal(5, shown.ClippingBox.Max.Z, 6);
+            shown.SetPersistentData(moved);
+            shown.OnPingDocument().NewSolution(true);
+            Assert.Equal(15, shown.ClippingBox.Max.Z, 6);
 
             var read = new ExtrusionGoo();
             Assert.True(RoundTrip(goos[0], read));
@@ -409,6 +435,15 @@ namespace Pancake.Tests
             Assert.Throws<NotSupportedException>(() => Single("x", new GhAtomList(new object[] { 1.0, "a" })).WriteTo(new ArchivableDictionary()));
             Assert.Throws<NotSupportedException>(() => Single("x", new GhAtomList(new object[] { new LineCurve(Point3d.Origin, new Point3d(1, 0, 0)) })).WriteTo(new ArchivableDictionary()));
             Assert.Throws<InvalidOperationException>(() => Single("x", DateTime.Now).WriteTo(new ArchivableDictionary()));
+
+            // Kept in document data: host geometry reads back, any other serializable type does not.
+            var stored = Single("shape", new LineCurve(Point3d.Origin, new Point3d(1, 0, 0)));
+            stored.Add("table", new Dictionary<string, int> { ["a"] = 1 });
+            var read = new GhAssoc();
+            Assert.True(RoundTrip(stored, read));
+            var values = read.GetNamedValues().ToDictionary(p => p.Key, p => p.Value);
+            Assert.Equal(new Point3d(1, 0, 0), Assert.IsType<LineCurve>(values["shape"]).PointAtEnd);
+            Assert.Null(values["table"]);
 
             static GhAssoc Single(string key, object value)
             {

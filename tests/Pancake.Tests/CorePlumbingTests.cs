@@ -249,5 +249,14 @@ namespace Pancake.Tests
             doc.NewSolution(false);
             Assert.Equal(generation, VolatileState.Generation);
         }
+
+        [Fact]
+        public void HexColourWithAlphaAtEitherEndParses()
+        {
+            var opaque = System.Drawing.Color.FromArgb(255, 0x10, 0x20, 0x30).ToArgb();
+            Assert.True(GooHelper.TryParseColor("#102030FF", out var alphaLast));
+            Assert.True(GooHelper.TryParseColor("#FF102030", out var alphaFirst));
+            Assert.Equal((opaque, opaque), (alphaLast.Value.ToArgb(), alphaFirst.Value.ToArgb()));
+        }
     }
 }

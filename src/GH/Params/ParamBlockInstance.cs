@@ -146,6 +146,8 @@ namespace Pancake.GH.Params
             // context is read after it is created so that every item bakes against it.
             using var _ = new GeneralBakeTemporaryContext(doc);
             var exportContext = ExportContextUtility.CurrentContext;
+            // Items the fast path has reached, so the default loop does not bake them again.
+            var reached = 0;
 
             if (_internalDataAccessor != null)
             {
@@ -159,6 +161,7 @@ namespace Pancake.GH.Params
                         {
                             // 处理单个 BlockInstanceGoo
                             if (goo == null) continue;
+                            reached++;
                             
                             if (goo.BakeGeometry(exportContext, att, out var blockid))
                                 obj_ids.Add(blockid);
@@ -166,8 +169,7 @@ namespace Pancake.GH.Params
                     }
 
                     // The catch below only swallows the exception. Ids added before a failure stay
-                    // in obj_ids, and the default loop then adds ids again for the items already
-                    // baked.
+                    // in obj_ids, and the default loop goes on after the items already reached.
                     return;
                 }
                 catch
@@ -181,6 +183,7 @@ namespace Pancake.GH.Params
             {
                 // 处理单个 BlockInstanceGoo
                 if (goo == null) continue;
+                if (reached-- > 0) continue;
                 
                 // Fallback for when the accessor is missing or threw. Only items whose bake
                 // reports success add an id, so obj_ids can end up shorter than the item count.
@@ -260,14 +263,28 @@ namespace Pancake.GH.Params
 
         private void ClearInternalCaches()
         {
-            // Unlike the preview and bake paths, this calls the accessor without a null check and
-            // without a try. Caches are cleared before base.ClearData drops the items, because
+            // Like the preview and bake paths, a missing or throwing accessor falls back to the
+            // enumerator. Caches are cleared before base.ClearData drops the items, because
             // afterwards they can no longer be reached.
-            if (_internalDataAccessor(m_data) is not { } internalStructure)
-                return;
+            if (_internalDataAccessor != null)
+            {
+                try
+                {
+                    if (_internalDataAccessor(m_data) is not { } internalStructure)
+                        return;
 
-            foreach (var kvp in internalStructure)
-            foreach (var goo in kvp.Value)
+                    foreach (var kvp in internalStructure)
+                    foreach (var goo in kvp.Value)
+                        goo?.ClearCaches();
+                    return;
+                }
+                catch
+                {
+                    // ignored
+                }
+            }
+
+            foreach (var goo in m_data)
                 goo?.ClearCaches();
         }
 

@@ -17,8 +17,8 @@ namespace Pancake.GH.Params
     public sealed class ParamExtrusion : PancakePersistentGeometryParam<ExtrusionGoo>, IGH_BakeAwareObject, IGH_PreviewObject
     {
         /// <summary>
-        /// Cached result of ComputeClippingBox, filled on first read. Nothing shown here resets it,
-        /// so after it is set it keeps returning that value even if the data changes.
+        /// Cached result of ComputeClippingBox, filled on first read and reset by ClearData, so new
+        /// data gets a new box.
         /// </summary>
         private BoundingBox? _clippingBox;
         protected override Bitmap LightModeIcon => ComponentIcon.ParamExtrusion;
@@ -230,10 +230,9 @@ namespace Pancake.GH.Params
                         // 处理单个 extGoo
                         if (goo is null) continue;
 
-                        // The return value is ignored, so an id is added whether or not baking
-                        // succeeded, and that id may be empty.
-                        goo.BakeGeometry(doc, att, out var extId);
-                        obj_ids.Add(extId); // 无条件烘焙
+                        // Only items whose bake reports success add an id.
+                        if (goo.BakeGeometry(doc, att, out var extId))
+                            obj_ids.Add(extId);
                     }
                 }
             }
@@ -245,8 +244,8 @@ namespace Pancake.GH.Params
                     // 处理单个 extGoo
                     if (goo is null) continue;
 
-                    goo.BakeGeometry(doc, att, out var extId);
-                    obj_ids.Add(extId); // 无条件烘焙
+                    if (goo.BakeGeometry(doc, att, out var extId))
+                        obj_ids.Add(extId);
                 }
             }
         }
@@ -304,6 +303,7 @@ namespace Pancake.GH.Params
         public override void ClearData()
         {
             ClearInternalCaches();
+            _clippingBox = null;
             base.ClearData();
         }
 

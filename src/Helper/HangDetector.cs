@@ -194,12 +194,12 @@ namespace Pancake.Helper
         }
         
         /// <summary>
-        /// Success reading the ACL is taken as write access. On Windows a null or missing path
-        /// throws and yields false.
+        /// Success reading the ACL is taken as write access. A null path yields false; on Windows a
+        /// missing path throws and yields false too.
         /// </summary>
         internal static bool HasWriteAccessToFolder(string folderPath)
         {
-            if(Config.IsMac || Environment.OSVersion.Platform == PlatformID.Unix) return true; // Mac and Mono elsewhere don't have the get-able ACL yet.
+            if(Config.IsMac || Environment.OSVersion.Platform == PlatformID.Unix) return folderPath != null; // Mac and Mono elsewhere don't have the get-able ACL yet.
             
             try
             {

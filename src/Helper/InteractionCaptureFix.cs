@@ -10,7 +10,7 @@ namespace Pancake.Helper
 {
     /// <summary>
     /// Clears a button object's private capture flag when the document editor is activated again,
-    /// so a button that is no longer pressed stops holding the canvas.
+    /// so a button left pressed after the mouse was released elsewhere stops holding the canvas.
     /// </summary>
     public class InteractionCaptureFix : Feature
     {
@@ -104,9 +104,9 @@ namespace Pancake.Helper
             var cv = Instances.ActiveCanvas;
             if (cv == null) return;
 
-            // This applies only when the active object is a button whose ButtonDown is false.
+            // This applies only when the active object is a button whose ButtonDown is still true.
             // Other active objects are left alone.
-            if (cv.ActiveObject is GH_ButtonObject b && !b.ButtonDown)
+            if (cv.ActiveObject is GH_ButtonObject b && b.ButtonDown)
             {
                 b.ButtonDown = false;
 

@@ -204,10 +204,11 @@ namespace Pancake.Helper
                     {
                         var st = GetStackTrace(_thread);
                         // The thread stays suspended while the handler runs, so the handler sees
-                        // the frozen state. Every Suspend here is paired with the Resume below.
+                        // the frozen state. Every Suspend here is paired with the Resume below,
+                        // which runs even when the handler throws.
                         _thread.Suspend();
-                        _hangFunc?.Invoke(st);
-                        _thread.Resume();
+                        try { _hangFunc?.Invoke(st); }
+                        finally { _thread.Resume(); }
                     }
                     catch (Exception) { /* ignored */ }
                 }

@@ -290,19 +290,19 @@ namespace Pancake.UI
                                    target.Infos.Any(t => t.Key == Strings.LoadingMechanism && t.Value == "COFF") &&
                                    target.Infos.Any(t => t.Key == Strings.CoreLibrary && t.Value == "false");
                             break;
-                        // These commands run once per listed plugin, because they sit inside the
-                        // loop. The list stays filtered by the name test: cmd is left unchanged,
+                        // These commands sit inside the loop but run on the first plugin's pass
+                        // only. The list stays filtered by the name test: cmd is left unchanged,
                         // so flag stays false.
                         case "optimizer":
                             switch (aftercmd)
                             {
-                                case "setall":
+                                case "setall" when i == 0:
                                     // The previous mechanism names are written out so that
                                     // "unsetall" can later read them back and restore them.
                                     var prev = StartupOptimizer.SetAllLoadMechanism();
                                     StartupOptimizer.WriteMechanismChangedNames(prev);
                                     break;
-                                case "unsetall":
+                                case "unsetall" when i == 0:
                                     var curr = StartupOptimizer.ReadMechanismChangedNames();
                                     StartupOptimizer.UnsetAllLoadMechanism(curr);
                                     break;
@@ -312,13 +312,13 @@ namespace Pancake.UI
                         case "debug":
                             switch (aftercmd)
                             {
-                                case "loadtime":
+                                case "loadtime" when i == 0:
                                     UiHelper.Information(PancakePriority.LoadTime.ToString());
                                     break;
                             }
 
                             break;
-                        case "guidlist":
+                        case "guidlist" when i == 0:
                             UiHelper.Information(string.Join("\r\n",
                                 Grasshopper.Instances.ComponentServer.Libraries.Select(lib =>
                                     $"{lib.Name} {lib.Id}")));
@@ -343,7 +343,7 @@ namespace Pancake.UI
                 if (flag)
                 {
                     var n = _iconCache[i] ? listView1.Items.Add(_keyCache[i], _nameCache[i], _nameCache[i]) : listView1.Items.Add(_keyCache[i], _nameCache[i], "");
-                    if (itemsString.Contains(_nameCache[i]))
+                    if (itemsString.Contains(_keyCache[i]))
                         n.Selected = true;
                     n.SubItems.Add(_append1[i] == "" ? "N/A" : _append1[i]);
                     n.SubItems.Add(_append2[i] == "" ? "N/A" : _append2[i]);

@@ -47,7 +47,7 @@ namespace Pancake.UI
 
         private void button1_Click(object sender, EventArgs e)
         {
-            if (checkedListBox1.SelectedItems.Count != 0)
+            if (checkedListBox1.CheckedItems.Count != 0)
             {
                 var list = new List<string>();
                 // Item i maps to StrValues[i]. This relies on the list box holding exactly

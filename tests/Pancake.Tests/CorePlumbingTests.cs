@@ -8,6 +8,7 @@ using Grasshopper;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Parameters;
+using Grasshopper.Kernel.Special;
 using Grasshopper.Kernel.Types;
 using Pancake.Component;
 using Pancake.Component.EventComponent;
@@ -212,6 +213,15 @@ namespace Pancake.Tests
                 manager.ProcessStartupHook(FeatureManager.LoadStage.UI);
                 Assert.True(features.OfType<InteractionCaptureFix>().Single().IsEffective());
                 Assert.False(features.OfType<ClusterParamNameMonitor>().Single().IsEffective());
+
+                // A button left pressed (the mouse went up outside the canvas) is released when the editor is activated again.
+                var button = new GH_ButtonObject { ButtonDown = true };
+                var captured = typeof(GH_ButtonObjectAttributes).GetField("m_captured", BindingFlags.Instance | BindingFlags.NonPublic);
+                captured.SetValue(button.Attributes, true);
+                Instances.ActiveCanvas.ActiveObject = button;
+                typeof(Form).GetMethod("OnActivated", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Instances.DocumentEditor, new object[] { EventArgs.Empty });
+                Assert.False(button.ButtonDown || (bool)captured.GetValue(button.Attributes));
+                Assert.Null(Instances.ActiveCanvas.ActiveObject);
             }
             finally
             {

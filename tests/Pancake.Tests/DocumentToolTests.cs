@@ -42,7 +42,7 @@ namespace Pancake.Tests
             var doc = new GH_Document { FilePath = Path.Combine(folder, "model.gh") };
             doc.AddObject(new Param_Number(), false);
             var saved = Path.Combine(folder, "EmergencySave", "model_PancakeEmergency.gh");
-            var (old, idling, location) = (HangDetector._monitor, HangDetector._forceIdlingApproach, HangDetector.SaveLocation);
+            var (old, idling, location, designated) = (HangDetector._monitor, HangDetector._forceIdlingApproach, HangDetector.SaveLocation, HangDetector.AlternativeFolder);
             HangDetector._forceIdlingApproach = true;
             HangDetector.SaveLocation = HangDetector.SaveLocationStrategy.SubFolder;
             var monitor = HangDetector._monitor = new ThreadMonitor(System.Threading.Thread.CurrentThread, HangDetector.EmergencySave);
@@ -54,11 +54,16 @@ namespace Pancake.Tests
                 Instances.ActiveCanvas.Document = doc;
                 doc.SolutionStart += (s, e) => HostUi.WaitFor(() => File.Exists(saved));
                 doc.NewSolution(false);
+
+                // The designated location with no folder chosen keeps the document's own folder.
+                (HangDetector.SaveLocation, HangDetector.AlternativeFolder) = (HangDetector.SaveLocationStrategy.DesignatedLocation, null);
+                HangDetector.EmergencySave(null);
+                Assert.True(File.Exists(Path.Combine(folder, "model_PancakeEmergency.gh")));
             }
             finally
             {
                 monitor.Cancel();
-                (HangDetector._monitor, HangDetector._forceIdlingApproach, HangDetector.SaveLocation) = (old, idling, location);
+                (HangDetector._monitor, HangDetector._forceIdlingApproach, HangDetector.SaveLocation, HangDetector.AlternativeFolder) = (old, idling, location, designated);
             }
             Assert.True(File.Exists(saved));
             Assert.Contains("Idling approach", File.ReadAllText(Path.ChangeExtension(saved, ".txt")));
@@ -92,11 +97,14 @@ namespace Pancake.Tests
         [Fact]
         public void HangDetectorControlWritesTheSaveSettings()
         {
-            var (location, diag) = (HangDetector.SaveLocation, HangDetector.AlsoSaveDiagnosticInfo);
+            var (location, diag, designated) = (HangDetector.SaveLocation, HangDetector.AlsoSaveDiagnosticInfo, HangDetector.AlternativeFolder);
+            var chosen = HostFixture.Root;
+            (HangDetector.SaveLocation, HangDetector.AlternativeFolder) = (HangDetector.SaveLocationStrategy.DesignatedLocation, chosen);
             try
             {
                 using (var control = new HangDetectorControl())
                 {
+                    Assert.Equal(chosen, Field<TextBox>(control, "textBox1").Text);
                     Field<RadioButton>(control, "radioButton3").Checked = true;
                     Assert.Equal(HangDetector.SaveLocationStrategy.SubFolder, HangDetector.SaveLocation);
                     Assert.Equal("2", Config.Read("HangSaveLocation", ""));
@@ -104,6 +112,12 @@ namespace Pancake.Tests
                     Field<RadioButton>(control, "radioButton2").Checked = true;
                     Assert.Equal(HangDetector.SaveLocationStrategy.DesignatedLocation, HangDetector.SaveLocation);
                     Assert.True(Field<Button>(control, "button1").Enabled);
+                    Assert.Equal(chosen, HangDetector.AlternativeFolder);
+                    Field<RadioButton>(control, "radioButton1").Checked = true;
+                    Assert.Equal(HangDetector.SaveLocationStrategy.OriginalLocation, HangDetector.SaveLocation);
+                    Field<RadioButton>(control, "radioButton2").Checked = true;
+                    Assert.Equal(chosen, HangDetector.AlternativeFolder);
+                    Assert.Equal(chosen, Config.Read("HangAltFolder", ""));
                     var box = Field<CheckBox>(control, "checkBox1");
                     box.Checked = !box.Checked;
                     Assert.Equal(box.Checked, HangDetector.AlsoSaveDiagnosticInfo);
@@ -112,7 +126,7 @@ namespace Pancake.Tests
             }
             finally
             {
-                (HangDetector.SaveLocation, HangDetector.AlsoSaveDiagnosticInfo) = (location, diag);
+                (HangDetector.SaveLocation, HangDetector.AlsoSaveDiagnosticInfo, HangDetector.AlternativeFolder) = (location, diag, designated);
             }
         }
 

@@ -198,6 +198,25 @@ namespace Pancake.Tests
                 search.Text = "";
                 Assert.Contains("Pancake", Ui.Texts(libraries));
 
+                // Commands run once, however many add-ons are listed.
+                Assert.Single(Ui.AnswerDialogs(() => search.Text = "debug:loadtime"));
+                Assert.Single(Ui.AnswerDialogs(() => search.Text = "guidlist:"));
+                Assert.Equal("", search.Text);
+                var coff = new GH_AssemblyInfo();
+                Instances.ComponentServer.Libraries.Add(coff);
+                try
+                {
+                    search.Text = "optimizer:setall";
+                    Assert.Equal(coff.Name, Config.Read("StartupOptimizer.ChangedNames", ""));
+                    search.Text = "optimizer:unsetall";
+                    Assert.Equal("", Config.Read("StartupOptimizer.DirectLoad", ""));
+                }
+                finally
+                {
+                    Instances.ComponentServer.Libraries.Remove(coff);
+                    search.Text = "";
+                }
+
                 libraries.Items.Cast<ListViewItem>().Single(i => i.Text == "Pancake").Selected = true;
                 Assert.Contains("Pancake.dll", Ui.Texts(Ui.Field<ListView>(form, "listView3")));
                 Assert.Contains("Eto.dll", Ui.Texts(Ui.Field<ListView>(form, "listView3")));

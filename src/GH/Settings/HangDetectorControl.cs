@@ -99,9 +99,10 @@ namespace Pancake.GH.Settings
             // Designated Location
             if (!radioButton2.Checked) return;
 
-            // The existing AlternativeFolder is kept, so switching back to a designated location
-            // reuses the last chosen folder.
+            // The other strategies clear the stored folder, so the folder still shown is stored
+            // again, and switching back to a designated location reuses the last chosen folder.
             HangDetector.SaveLocation = HangDetector.SaveLocationStrategy.DesignatedLocation;
+            HangDetector.AlternativeFolder = textBox1.Text;
             button1.Enabled = true;
         }
 

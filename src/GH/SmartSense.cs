@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Grasshopper.GUI;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Special;
 
@@ -23,12 +22,12 @@ namespace Pancake.GH
 
         public static PreFillType DetermineParamPreFilled(IGH_Param param)
         {
-            // Floating params are checked before the type tests, so a floating panel or slider
-            // still counts as not pre-filled.
-            if (param.Kind == GH_ParamKind.floating) return PreFillType.NotPreFilled;
-
             if (param is GH_Panel) return PreFillType.ByFixedInput;
-            if (param is GH_Slider) return PreFillType.ByDynamicInput;
+            if (param is GH_NumberSlider) return PreFillType.ByDynamicInput;
+
+            // Floating params are checked after the panel and slider tests, so only other
+            // floating params count as not pre-filled.
+            if (param.Kind == GH_ParamKind.floating) return PreFillType.NotPreFilled;
             if (param is GH_ClusterInputHook) return PreFillType.NotPreFilled;
 
             // sliders, panels: already filled
@@ -50,8 +49,8 @@ namespace Pancake.GH
         }
 
         /// <summary>
-        /// Yields components that recompute when this param changes, looking through component
-        /// input params to their own recipients; a component can be yielded more than once.
+        /// Yields components that recompute when this param changes: the owners of the component
+        /// input params among its recipients; a component can be yielded more than once.
         /// </summary>
         public static IEnumerable<GH_Component> GetDirectlyAffectedDownstreamComponents(IGH_Param param)
         {
@@ -59,11 +58,10 @@ namespace Pancake.GH
             {
                 switch (downstreamParam.Kind)
                 {
-                    case GH_ParamKind.input: // Input_Param is virtual param; will not be directly recomputed
-                        foreach (var affectedComp in GetDirectlyAffectedDownstreamComponents(downstreamParam)) yield return affectedComp;
+                    case GH_ParamKind.floating: // a floating param is recomputed itself; it is no component
                         break;
-                    case GH_ParamKind.output:
-                        // Output params are skipped unless their top-level owner is a component.
+                    case GH_ParamKind.input:
+                        // Input params are skipped unless their top-level owner is a component.
                         var comp = downstreamParam.Attributes?.GetTopLevel?.DocObject as GH_Component;
                         if (comp == null) continue;
                         yield return comp;
@@ -74,7 +72,7 @@ namespace Pancake.GH
 
         /// <summary>
         /// Same walk as GetDirectlyAffectedDownstreamComponents, but yields the owned params
-        /// instead of their components.
+        /// instead of their components, and floating recipients themselves.
         /// </summary>
         public static IEnumerable<IGH_Param> GetDirectlyAffectedDownstreamParams(IGH_Param param)
         {
@@ -82,11 +80,10 @@ namespace Pancake.GH
             {
                 switch (downstreamParam.Kind)
                 {
-                    case GH_ParamKind.input: // Input_Param is virtual param; will not be directly recomputed
-                        foreach (var affectedDownstreamParam in GetDirectlyAffectedDownstreamParams(downstreamParam))
-                            yield return affectedDownstreamParam;
+                    case GH_ParamKind.floating: // a floating param is recomputed itself
+                        yield return downstreamParam;
                         break;
-                    case GH_ParamKind.output:
+                    case GH_ParamKind.input:
                         var affectedParam = downstreamParam.Attributes?.GetTopLevel?.DocObject;
                         if (affectedParam is GH_Component) yield return downstreamParam;
                         break;

@@ -268,7 +268,6 @@ namespace Pancake.Helper
             foreach (var dup in duplicated)
             {
                 var hookdup = (GH_ClusterInputHook)doc.FindObject(hookmap[oldinputs[dup.Key].InstanceGuid], true);
-                duplicatedHook.Add(hookdup);
 
                 var hookmain = (GH_ClusterInputHook)doc.FindObject(hookmap[oldinputs[dup.Value].InstanceGuid], true);
 
@@ -276,6 +275,8 @@ namespace Pancake.Helper
                 {
                     continue;
                 }
+                // Only a hook whose recipients can be moved to its main hook is removed.
+                duplicatedHook.Add(hookdup);
 
                 // The recipients are copied first because ReplaceSource rewires them and changes
                 // the collection being walked.

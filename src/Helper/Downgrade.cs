@@ -43,13 +43,15 @@ namespace Pancake.Helper
                         // Downgrade to normal component
                         try
                         {
-                            // The removal is recorded before swapping, so undo can restore the
-                            // original.
-                            undos.Add(new GH_RemoveObjectAction(oComponent));
+                            // The removal is taken before swapping, so undo can restore the
+                            // original; it is kept only once the swap has succeeded.
+                            var removal = new GH_RemoveObjectAction(oComponent);
 
                             var newcomponent = GH_UpgradeUtil.SwapComponents((oComponent as IGH_Component), dgTarget, true);
 
-                            undos.Add(new GH_AddObjectAction(newcomponent));
+                            var addition = new GH_AddObjectAction(newcomponent);
+                            undos.Add(removal);
+                            undos.Add(addition);
 
                             cntSucc++;
                         }
@@ -67,10 +69,12 @@ namespace Pancake.Helper
                         // Downgrade special component
                         try
                         {
-                            undos.Add(new GH_RemoveObjectAction(oComponent));
+                            var removal = new GH_RemoveObjectAction(oComponent);
                             var newcomponent = DowngradeTable.QuerySpecialRule(oComponent.ComponentGuid)?.Invoke(oComponent as IGH_ActiveObject);
 
-                            undos.Add(new GH_AddObjectAction(newcomponent));
+                            var addition = new GH_AddObjectAction(newcomponent);
+                            undos.Add(removal);
+                            undos.Add(addition);
 
                             cntSucc++;
                         }

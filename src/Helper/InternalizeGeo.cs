@@ -52,9 +52,9 @@ namespace Pancake.Helper
                         {
                             if (geometricGoo.IsReferencedGeometry)
                             {
-                                // Only the first referenced item is tested against the filter.
-                                // Later items in the same param are not checked.
-                                return CheckGeometryGuidFilter(geometricGoo.ReferenceID);
+                                // Every referenced item is tested against the filter until one
+                                // passes.
+                                if (CheckGeometryGuidFilter(geometricGoo.ReferenceID)) return true;
                             }
                         }
                     }
@@ -314,9 +314,6 @@ namespace Pancake.Helper
                 return null;
             }
             var document = canvas.Document;
-            // The document stays locked from here until the undo event is recorded, so no solution
-            // runs while data is half modified.
-            GhAction.LockDocument(document, true);
             var succCounter = 0;
             var failurCounter = 0;
             var succGeo = new List<Guid>();
@@ -338,6 +335,9 @@ namespace Pancake.Helper
                     return null;
                 }
             }
+            // The document stays locked from here until the undo event is recorded, so no solution
+            // runs while data is half modified.
+            GhAction.LockDocument(document, true);
 
             //Begin internalization.
             foreach (var doc in docList)

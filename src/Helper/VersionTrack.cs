@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Grasshopper;
@@ -238,8 +239,8 @@ namespace Pancake.Helper
         internal static void RemoveWatermark()
         {
             var canvas = Instances.ActiveCanvas;
-            if (canvas == null) return;
-            var doc = canvas.Document;
+            var doc = canvas?.Document;
+            if (doc == null) return;
             using (new GhDocLock(doc, true))
             {
                 List<IGH_DocumentObject> removeObj = new List<IGH_DocumentObject>();
@@ -301,7 +302,7 @@ namespace Pancake.Helper
                 for (var i = 1; i < _verTextArr.Length; i += 3)
                 {
                     versions.Add(new VersionEntry(
-                        _epoch.AddSeconds(Convert.ToDouble(_verTextArr[i + 1])),
+                        _epoch.AddSeconds(Convert.ToDouble(_verTextArr[i + 1], CultureInfo.InvariantCulture)),
                         _verTextArr[i], _verTextArr[i + 2]));
                 }
                 return versions;
@@ -314,7 +315,7 @@ namespace Pancake.Helper
             internal string Timestamp(string action) =>
                 action +
                 "\r\n" +
-                DateTime.UtcNow.Subtract(_epoch).TotalSeconds.ToString() +
+                DateTime.UtcNow.Subtract(_epoch).TotalSeconds.ToString(CultureInfo.InvariantCulture) +
                 "\r\n" +
                 ProjectHelper.Author +
                 "\r\n";

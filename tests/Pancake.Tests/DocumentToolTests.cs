@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -15,6 +16,7 @@ using Pancake.Dataset;
 using Pancake.GH;
 using Pancake.GH.Settings;
 using Pancake.GH.Tweaks;
+using Pancake.GH.Upgrader;
 using Pancake.Helper;
 using Pancake.UI;
 using Pancake.Utility;
@@ -34,6 +36,12 @@ namespace Pancake.Tests
         }
 
         private static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, Private).GetValue(owner);
+
+        /// <summary>A param that carries a downgradable component's id, so its swap fails.</summary>
+        private class NotPlainComponent : Param_GenericObject
+        {
+            public override Guid ComponentGuid => new ExportTXTUpgrader().UpgradeTo;
+        }
 
         [Fact]
         public void HangProtectionSavesEmergencyCopyAndWarnsWhenItIsOpened()
@@ -206,6 +214,22 @@ namespace Pancake.Tests
             Assert.Contains(", alice, create_new", report);
             Assert.Contains(", " + user + ", modified", report);
 
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                var written = new VersionTrack.WatermarkString("[PancakeVersion]");
+                written.InitExisting("");
+                var text = written.GetCurrent();
+                CultureInfo.CurrentCulture = new CultureInfo("en-US");
+                written.InitExisting(text);
+                Assert.All(written.GetVersionHistory(), v => Assert.InRange(v.UtcTime, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+
             var active = RhinoDoc.ActiveDoc;
             var path = HostFixture.TempFile("tracked.3dm");
             try
@@ -277,7 +301,11 @@ namespace Pancake.Tests
             var wired = new Param_Geometry();
             wired.SetPersistentData(new GH_Point(new Point3d(4, 5, 6)) { ReferenceID = id });
             wired.AddSource(new Param_Geometry());
-            var doc = HostUi.OnCanvas(loose, wired);
+            var doc = HostUi.OnCanvas();
+            Assert.Null(InternalizeGeo.Internalize(false, null));
+            Assert.Null(InternalizeGeo.Internalize(false, new IGH_DocumentObject[0]));
+            Assert.True(GH_Document.EnableSolutions && doc.RaiseEvents);
+            doc = HostUi.OnCanvas(loose, wired);
 
             var result = InternalizeGeo.Internalize(false, null).Value;
             Assert.Equal(new IGH_DocumentObject[] { loose }, result.SuccessfulDocumentObjects);
@@ -294,6 +322,11 @@ namespace Pancake.Tests
             doc.UndoServer.Undo();
             Assert.Equal(new[] { typeof(Param_GenericObject), typeof(pcAssocToKv), typeof(pcExportTXT) }, doc.Objects.Select(o => o.GetType()));
             Assert.Equal(ComponentTests.Utf8Key, File.ReadAllBytes(path).Take(5));
+
+            doc = HostUi.OnCanvas(new NotPlainComponent());
+            var shown = HostUi.Answer(() => Downgrade.DowngradeComponents(doc));
+            Assert.Equal(string.Format(Strings.Downgrade_DowngradeComponents__0__successful___1__failed_, 0, 1), shown.Single());
+            Assert.Empty(doc.UndoServer.UndoNames);
         }
 
         [Fact]
@@ -319,6 +352,9 @@ namespace Pancake.Tests
             Assert.Equal(new IGH_DocumentObject[] { top, cluster }, visited);
             Assert.Equal(new IGH_DocumentObject[] { top, cluster, innerParam }, doc.ObjectsRecursive());
             Assert.Equal(new IGH_DocumentObject[] { top, cluster }, doc.ObjectsRecursive(c => false));
+            var (nested, _) = HostUi.Cluster(new Param_Number());
+            var (outer, _) = HostUi.Cluster(nested);
+            Assert.Equal(new IGH_DocumentObject[] { outer, nested }, HostUi.OnCanvas(outer).ObjectsRecursive(c => c == outer));
             GhAction.FilterWalkThroughDocument(doc, o => o is Param_Number, o => o.OnPingDocument().RemoveObject(o, false), true);
             Assert.Equal(new IGH_DocumentObject[] { cluster }, doc.ObjectsRecursive());
 
@@ -399,12 +435,18 @@ namespace Pancake.Tests
             var (upstream, downstream) = (HostUi.Cluster(new GH_ClusterInputHook(), new GH_ClusterOutputHook()).cluster, HostUi.Cluster(new GH_ClusterInputHook()).cluster);
             var doc = new GH_Document();
             var floating = new Param_Number();
-            foreach (var obj in new IGH_DocumentObject[] { floating, upstream, downstream }) doc.AddObject(obj, false);
+            var (panel, slider) = (new GH_Panel(), new GH_NumberSlider());
+            foreach (var obj in new IGH_DocumentObject[] { floating, panel, slider, upstream, downstream }) doc.AddObject(obj, false);
             ((Param_GenericObject)upstream.Params.Input[0]).SetPersistentData(1.0);
             downstream.Params.Input[0].AddSource(upstream.Params.Output[0]);
+            floating.AddSource(upstream.Params.Output[0]);
             doc.NewSolution(true);
 
             Assert.Equal(SmartSense.PreFillType.NotPreFilled, SmartSense.DetermineParamPreFilled(floating));
+            Assert.Equal(SmartSense.PreFillType.ByFixedInput, SmartSense.DetermineParamPreFilled(panel));
+            Assert.Equal(SmartSense.PreFillType.ByDynamicInput, SmartSense.DetermineParamPreFilled(slider));
+            Assert.Equal(new GH_Component[] { downstream }, SmartSense.GetDirectlyAffectedDownstreamComponents(upstream.Params.Output[0]));
+            Assert.Equal(new IGH_Param[] { downstream.Params.Input[0], floating }, SmartSense.GetDirectlyAffectedDownstreamParams(upstream.Params.Output[0]));
             Assert.Equal(SmartSense.PreFillType.ByFixedInput, SmartSense.DetermineParamPreFilled(upstream.Params.Input[0]));
             Assert.Equal(SmartSense.PreFillType.ByDynamicInput, SmartSense.DetermineParamPreFilled(downstream.Params.Input[0]));
             ((Param_GenericObject)upstream.Params.Input[0]).ClearPersistentData();

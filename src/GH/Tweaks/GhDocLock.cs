@@ -133,7 +133,7 @@ namespace Pancake.GH.Tweaks
                     continue;
 
                 if (GhCluster.GetInternalDocument(cluster) is GH_Document inGhDoc)
-                    foreach (var inObj in inGhDoc.ObjectsRecursive())
+                    foreach (var inObj in inGhDoc.ObjectsRecursive(clusterFilter))
                         yield return inObj;
             }
         }

@@ -165,7 +165,7 @@ namespace Pancake.Block
             if (PreviewMesh != null) return PreviewMesh;
 
             var doc = RhinoDocServer.ActiveDoc;
-            var idef = doc.InstanceDefinitions?.FindId(_inDocId);
+            var idef = doc?.InstanceDefinitions?.FindId(_inDocId);
 
             if (idef is null) return null;
 

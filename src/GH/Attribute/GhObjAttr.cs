@@ -404,8 +404,10 @@ namespace Pancake.GH.Attribute {
             }
 
             if (typeof(T) == typeof(GH_ObjectWrapper)) {
-                target = (T)(object)new GH_ObjectWrapper(ConstructFromActiveUiDoc());
-                return true;
+                // Fails when no document is active, as above.
+                var attr = ConstructFromActiveUiDoc();
+                target = attr == null ? default : (T)(object)new GH_ObjectWrapper(attr);
+                return attr != null;
             }
 
             if (typeof(T) == typeof(GhAssoc)) {

@@ -314,15 +314,7 @@ namespace Pancake.Block
                             GenerateGeometryAndAttributes(context, out var geos, out var attribs);
                             // Items without their own attributes get the same defaults as on the
                             // add path below.
-                            ObjectAttributes defaultAttributes = null;
-                            for (int i = 0; i < attribs.Count; i++)
-                                if (attribs[i] == null)
-                                {
-                                    if (defaultAttributes == null)
-                                        defaultAttributes = doc.CreateDefaultAttributes();
-                                    defaultAttributes.LayerIndex = 0;
-                                    attribs[i] = defaultAttributes;
-                                }
+                            FillDefaultAttributes(attribs, doc.CreateDefaultAttributes);
 
                             // Overwrite keeps the old definition's index and replaces its geometry
                             // in place, so existing instances pick up the new content.
@@ -353,20 +345,7 @@ namespace Pancake.Block
             }
 
             GenerateGeometryAndAttributes(context, out var geos2, out var attribs2);
-
-            ObjectAttributes createdAttributes = null;
-            // Items without their own attributes share one default attributes object, created once
-            // on first need.
-            for (int i = 0; i < attribs2.Count; i++)
-                if (attribs2[i] == null)
-                {
-                    if (createdAttributes == null)
-                        createdAttributes = doc.CreateDefaultAttributes();
-                    // We don't know why it must be on the first layer.
-                    // Without setting it, some plugins freaking fail.
-                    createdAttributes.LayerIndex = 0;
-                    attribs2[i] = createdAttributes;
-                }
+            FillDefaultAttributes(attribs2, doc.CreateDefaultAttributes);
 
             // Definitions are always based at the origin, so instance transforms are relative to
             // world zero.
@@ -424,23 +403,29 @@ namespace Pancake.Block
             }
 
             GenerateGeometryAndAttributes(context, out var geos, out var attribs);
-
-            ObjectAttributes createdAttributes = null;
             // Same rule as the in-document path, but the default attributes are built without a
             // document.
+            FillDefaultAttributes(attribs, () => new ObjectAttributes());
+
+            int index = insTable.Add(name, Description ?? string.Empty, Point3d.Origin, geos, attribs);
+            return insTable[index];
+        }
+
+        private static void FillDefaultAttributes(List<ObjectAttributes> attribs, Func<ObjectAttributes> createDefault)
+        {
+            ObjectAttributes createdAttributes = null;
+            // Items without their own attributes share one default attributes object, created once
+            // on first need.
             for (int i = 0; i < attribs.Count; i++)
                 if (attribs[i] == null)
                 {
                     if (createdAttributes == null)
-                        createdAttributes = new ObjectAttributes();
+                        createdAttributes = createDefault();
                     // We don't know why it must be on the first layer.
                     // Without setting it, some plugins freaking fail.
                     createdAttributes.LayerIndex = 0;
                     attribs[i] = createdAttributes;
                 }
-
-            int index = insTable.Add(name, Description ?? string.Empty, Point3d.Origin, geos, attribs);
-            return insTable[index];
         }
 
         private void GenerateGeometryAndAttributes([CanBeNull] IExportContext context, out List<GeometryBase> geos,

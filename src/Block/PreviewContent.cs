@@ -95,32 +95,30 @@ namespace Pancake.Block
 
         public void Translate(Rhino.Geometry.Vector3d vec)
         {
-            var me = this;
-            me.CombinedMesh?.Translate(vec);
-            me.Curves.Translate(vec);
-            me.Points.Translate(vec);
-            me.Lines.Translate(vec);
+            CombinedMesh?.Translate(vec);
+            Curves.Translate(vec);
+            Points.Translate(vec);
+            Lines.Translate(vec);
             // A translation moves an axis-aligned box exactly, so a cached box is shifted instead
             // of being recomputed.
-            if (me._clipBox is not null)
+            if (_clipBox is not null)
             {
-                var clipbox = me._clipBox.Value;
+                var clipbox = _clipBox.Value;
                 clipbox.Min += vec;
                 clipbox.Max += vec;
-                me._clipBox = clipbox;
+                _clipBox = clipbox;
             }
         }
 
         public void Transform(Rhino.Geometry.Transform xform)
         {
-            var me = this;
             this.CombinedMesh?.Transform(xform);
-            me.Curves.Transform(xform);
-            me.Points.Transform(xform);
-            me.Lines.Transform(xform);
+            Curves.Transform(xform);
+            Points.Transform(xform);
+            Lines.Transform(xform);
             // A general transform can rotate or skew the content, so the cached box is dropped and
             // recomputed on next use.
-            me._clipBox = null;
+            _clipBox = null;
         }
     }
 }

@@ -62,13 +62,11 @@ namespace Pancake.Block
 
         internal static BlockDefinitionInDoc CreateNewFrom(InstanceDefinition idef)
         {
-            var tmp = new BlockDefinitionInDoc
+            return new BlockDefinitionInDoc
             {
                 _inDocId = idef.Id,
                 _name = idef.Name ?? string.Empty,
             };
-
-            return tmp;
         }
 
         /// <summary>
@@ -347,8 +345,7 @@ namespace Pancake.Block
 
         protected override InstanceDefinition ConstructForGeneralBaking(RhinoDoc doc)
         {
-            var idef = doc.InstanceDefinitions.Find(_inDocId, true);
-            return idef;
+            return doc.InstanceDefinitions.Find(_inDocId, true);
         }
 
         internal void SetIndexInExternalDocument(int index) => _inDocIndex = index;

@@ -446,16 +446,15 @@ namespace Pancake.Block
                 var v = Geometry[i];
                 var a = GeometryAttributes[i];
 
-                var v0 = (IGH_Goo)v;
                 // Lazy attributes must resolve their reference indexes in the target before the
                 // geometry is read.
-                if (v0 is IMayContainLazyObject lazy)
+                if (v is IMayContainLazyObject lazy)
                 {
                     var lazyAttr = lazy.GetLazyAttributeIfAvailable();
                     lazyAttr?.EnsureReferenceIndex(context);
                 }
 
-                var data = v0.ScriptVariable();
+                var data = v.ScriptVariable();
                 if (!(data is GeometryBase g))
                 {
                     g = GH_Convert.ToGeometryBase(data);

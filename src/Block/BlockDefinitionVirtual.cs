@@ -509,8 +509,7 @@ namespace Pancake.Block
             for (int i = 0; i < TryCount; i++)
             {
                 var name = prefix + RandomNameGenerator.Generate16();
-                var _ = idefTable.FindName(name);
-                if (_ == null)
+                if (idefTable.FindName(name) == null)
                     return name;
             }
 

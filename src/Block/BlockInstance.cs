@@ -163,14 +163,14 @@ namespace Pancake.Block
                 }
             }
 
-            bool isIdentity = _xform.IsTranslation(out bool isRigid);
+            bool isTranslation = _xform.IsTranslation(out bool isIdentity);
 
             // Fast path: shallow copy is enough
-            if (isRigid)
+            if (isIdentity)
             {
                 return Definition.GetPreviewMesh()?.DuplicateShallow() as Mesh;
             }
-            else if (isIdentity)
+            else if (isTranslation)
             {
                 var mesh = Definition.GetPreviewMesh()?.DuplicateMesh();
                 // We move it
@@ -239,8 +239,8 @@ namespace Pancake.Block
 
         public void Transform(TransX xform)
         {
-            var isTranslation = xform.IsTranslation(out var rigidTranslation);
-            if (rigidTranslation) return;
+            var isTranslation = xform.IsTranslation(out var isIdentity);
+            if (isIdentity) return;
             TransformWithXformInfo(xform, isTranslation);
         }
 
@@ -281,8 +281,8 @@ namespace Pancake.Block
         {
             var result = Definition.GetPreviewContentObject();
 
-            var isTranslation = _xform.IsTranslation(out var isRigid);
-            if (!isRigid)
+            var isTranslation = _xform.IsTranslation(out var isIdentity);
+            if (!isIdentity)
             {
                 if (isTranslation)
                 {

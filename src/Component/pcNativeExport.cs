@@ -159,13 +159,13 @@ namespace Pancake.Component
                 return true;
             }
 
-            if (obj is IGH_BakeAwareData bakeAware_)
+            if (obj is IGH_BakeAwareData bakeAware)
             {
                 try
                 {
                     // A failed bake returns false without a message, whereas an exception is
                     // reported as a warning.
-                    if (!bakeAware_.BakeGeometry(_activeDoc, attr, out var guidObj))
+                    if (!bakeAware.BakeGeometry(_activeDoc, attr, out var guidObj))
                     {
                         return false;
                     }
@@ -174,7 +174,7 @@ namespace Pancake.Component
                 }
                 catch (Exception)
                 {
-                    AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, string.Format(Strings.Adding0Failed, bakeAware_.GetType().FullName));
+                    AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, string.Format(Strings.Adding0Failed, bakeAware.GetType().FullName));
                     return false;
                 }
                 return true;

@@ -197,8 +197,7 @@ namespace Pancake.Component
             if (GooHelper.IsInstanceOrWrapper<RhinoObject>(obj))
             {
                 var rhObj = GooHelper.GetInstance<RhinoObject>(obj);
-                var data = (ModelComponent)rhObj;
-                _refGuidList.Add(data.Id);
+                _refGuidList.Add(rhObj.Id);
                 return true;
             }
 

@@ -491,10 +491,10 @@ namespace Pancake.Component
         /// </summary>
         protected override void SolveInstance(IGH_DataAccess DA)
         {
-            var p = false;
-            DA.GetData(0, ref p);
+            var condition = false;
+            DA.GetData(0, ref condition);
 
-            if (p)
+            if (condition)
             {
                 // With no active canvas or document the abort request is silently skipped.
                 Grasshopper.Instances.ActiveCanvas?.Document?.RequestAbortSolution();

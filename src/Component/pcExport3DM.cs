@@ -328,9 +328,7 @@ namespace Pancake.Component
       // A version of 0 passes straight through to Write, which means "same as the running
       // program". Other values have already been limited to the range 2 to the current version in
       // PreExportCheck.
-      var opt = versionIn; // default: Same as rhino
-
-      return _activeFileDoc.WriteWithLog(filePath, opt, out _errorLog);
+      return _activeFileDoc.WriteWithLog(filePath, versionIn, out _errorLog);
     }
 
     private int inpIndVersion = -1;

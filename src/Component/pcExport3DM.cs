@@ -256,10 +256,10 @@ namespace Pancake.Component
         return ExportGuid(gi.Value, attr);
       }
 
-      var cleaned = obj as GeometryBase;
-      if (cleaned != null)
+      var geometry = obj as GeometryBase;
+      if (geometry != null)
       {
-        return ExportGeometry(cleaned, attr);
+        return ExportGeometry(geometry, attr);
       }
 
       return false;

@@ -284,11 +284,11 @@ namespace Pancake.Component
       int cnt = doc.Layers.Count;
       var layerChecked = new HashSet<int>();
       var layerFullPathChecked = new HashSet<string>();
-      foreach(var itemi in objAttrList)
+      foreach(var attr in objAttrList)
       {
         string layername;
         int index;
-        IdentifierType idType = itemi.GetLayerIdentifier(out index, out layername);
+        IdentifierType idType = attr.GetLayerIdentifier(out index, out layername);
         if (idType == IdentifierType.None)
           continue;
         if(idType == IdentifierType.Name)

@@ -211,12 +211,12 @@ namespace Pancake.Component.Obsolete
         {
             try
             {
-                var att = _activeFileDoc.Objects.FindId(guid);
-                if (att != null)
+                var obj = _activeFileDoc.Objects.FindId(guid);
+                if (obj != null)
                 {
-                    var atts = att.Attributes;
-                    atts.MaterialSource = ObjectMaterialSource.MaterialFromObject;
-                    atts.MaterialIndex = materialIndex;
+                    var attr = obj.Attributes;
+                    attr.MaterialSource = ObjectMaterialSource.MaterialFromObject;
+                    attr.MaterialIndex = materialIndex;
                 }
             }
             catch (Exception)

@@ -159,13 +159,13 @@ namespace Pancake.Component
                 return true;
             }
 
-            if (obj is IGH_BakeAwareData bakeAware_)
+            if (obj is IGH_BakeAwareData bakeAware)
             {
                 try
                 {
                     // A failed bake returns false without a message, whereas an exception is
                     // reported as a warning.
-                    if (!bakeAware_.BakeGeometry(_activeDoc, attr, out var guidObj))
+                    if (!bakeAware.BakeGeometry(_activeDoc, attr, out var guidObj))
                     {
                         return false;
                     }
@@ -174,7 +174,7 @@ namespace Pancake.Component
                 }
                 catch (Exception)
                 {
-                    AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, string.Format(Strings.Adding0Failed, bakeAware_.GetType().FullName));
+                    AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, string.Format(Strings.Adding0Failed, bakeAware.GetType().FullName));
                     return false;
                 }
                 return true;
@@ -197,8 +197,7 @@ namespace Pancake.Component
             if (GooHelper.IsInstanceOrWrapper<RhinoObject>(obj))
             {
                 var rhObj = GooHelper.GetInstance<RhinoObject>(obj);
-                var data = (ModelComponent)rhObj;
-                _refGuidList.Add(data.Id);
+                _refGuidList.Add(rhObj.Id);
                 return true;
             }
 
@@ -492,10 +491,10 @@ namespace Pancake.Component
         /// </summary>
         protected override void SolveInstance(IGH_DataAccess DA)
         {
-            var p = false;
-            DA.GetData(0, ref p);
+            var condition = false;
+            DA.GetData(0, ref condition);
 
-            if (p)
+            if (condition)
             {
                 // With no active canvas or document the abort request is silently skipped.
                 Grasshopper.Instances.ActiveCanvas?.Document?.RequestAbortSolution();

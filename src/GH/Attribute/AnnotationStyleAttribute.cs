@@ -39,10 +39,10 @@ namespace Pancake.GH.Attribute
                     case ExportContextType.ActiveRhinoDoc:
                         // In the active document the name must already exist; a missing name
                         // leaves the index unset.
-                        var currentPat = context.ActiveRhinoDoc.DimStyles.FindName(this.ReferenceIdentifier);
-                        if (currentPat == null)
+                        var currentStyle = context.ActiveRhinoDoc.DimStyles.FindName(this.ReferenceIdentifier);
+                        if (currentStyle == null)
                             return;
-                        InDocumentIndex = currentPat.Index;
+                        InDocumentIndex = currentStyle.Index;
                         break;
                     case ExportContextType.RhinoDocToRhinoDoc:
                         // A name the target already has gives that style's index.
@@ -77,18 +77,18 @@ namespace Pancake.GH.Attribute
             SetIndexIfValid(index);
         }
 
-        static int AddConstructedObjectTo(Rhino.RhinoDoc parent, DimensionStyle pattern)
+        static int AddConstructedObjectTo(Rhino.RhinoDoc parent, DimensionStyle style)
         {
-            return parent.DimStyles.Add(pattern, false);
+            return parent.DimStyles.Add(style, false);
         }
 
         /// <summary>
         /// The index is taken as the last position after appending, e.g. a table of 3 styles gives
         /// index 3.
         /// </summary>
-        static int AddConstructedObjectTo(File3dm parent, DimensionStyle pattern)
+        static int AddConstructedObjectTo(File3dm parent, DimensionStyle style)
         {
-            parent.AllDimStyles.Add(pattern);
+            parent.AllDimStyles.Add(style);
             return parent.AllDimStyles.Count - 1;
         }
 
@@ -98,19 +98,19 @@ namespace Pancake.GH.Attribute
 
             if (name == null) return false;
 
-            var fromPattern = from.DimStyles.FindName(name);
-            if (fromPattern == null)
+            var fromStyle = from.DimStyles.FindName(name);
+            if (fromStyle == null)
                 return false;
 
-            var toPattern = to.AllDimStyles.FindName(name);
+            var toStyle = to.AllDimStyles.FindName(name);
             // An existing style of the same name is the one to use.
-            if (toPattern != null)
+            if (toStyle != null)
             {
-                index = toPattern.Index;
+                index = toStyle.Index;
                 return true;
             }
 
-            to.AllDimStyles.Add(fromPattern);
+            to.AllDimStyles.Add(fromStyle);
             index = to.AllDimStyles.Count - 1;
             return true;
         }
@@ -122,18 +122,18 @@ namespace Pancake.GH.Attribute
 
             if (name == null) return false;
 
-            var fromPattern = from.DimStyles.FindName(name);
-            if (fromPattern == null)
+            var fromStyle = from.DimStyles.FindName(name);
+            if (fromStyle == null)
                 return false;
 
-            var toPattern = to.DimStyles.FindName(name);
-            if (toPattern != null)
+            var toStyle = to.DimStyles.FindName(name);
+            if (toStyle != null)
             {
-                index = toPattern.Index;
+                index = toStyle.Index;
                 return true;
             }
 
-            index = to.DimStyles.Add(fromPattern, false);
+            index = to.DimStyles.Add(fromStyle, false);
             return true;
         }
 

@@ -131,10 +131,10 @@ namespace Pancake.GH.Attribute {
             Layer srcLayer = from.Layers[layerIndex];
 
             // Check if layer exists in document
-            Guid dstParentLayerId = RhinoUtility.FindByFullPath(to.AllLayers, name, true);
+            Guid existingLayerId = RhinoUtility.FindByFullPath(to.AllLayers, name, true);
             // If the target already has the path, that layer is the one to use.
-            if (dstParentLayerId != Guid.Empty) {
-                index = to.AllLayers.FindId(dstParentLayerId).Index;
+            if (existingLayerId != Guid.Empty) {
+                index = to.AllLayers.FindId(existingLayerId).Index;
                 return true;
             }
 

@@ -28,7 +28,7 @@ namespace Pancake.GH.Attribute {
         /// <summary>
         /// Sentinel for GroupId meaning the object joins no group, so Construct skips AddToGroup.
         /// </summary>
-        internal const int NOT_IN_GRUOP = -1;
+        internal const int NOT_IN_GROUP = -1;
 
         /// <summary>
         /// An unwrapped <see cref="GhObjAttr"/> instance holding default values.
@@ -74,10 +74,10 @@ namespace Pancake.GH.Attribute {
         public ObjectMode ObjectMode { get; set; }
 
         /// <summary>
-        /// Group index in the target document, or NOT_IN_GRUOP when the object should not be
+        /// Group index in the target document, or NOT_IN_GROUP when the object should not be
         /// grouped.
         /// </summary>
-        internal int GroupId { get; set; } = NOT_IN_GRUOP;
+        internal int GroupId { get; set; } = NOT_IN_GROUP;
 
         /// <summary>
         /// Gets or sets the color attribute to use for the object.
@@ -140,7 +140,7 @@ namespace Pancake.GH.Attribute {
                 };
 
                 // Only a real group index is added; the sentinel would not name any group.
-                if (GroupId != NOT_IN_GRUOP) {
+                if (GroupId != NOT_IN_GROUP) {
                     result.AddToGroup(GroupId);
                 }
 

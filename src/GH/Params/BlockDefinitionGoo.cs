@@ -38,9 +38,9 @@ namespace Pancake.GH.Params
 				// A guid only succeeds when it resolves to a definition in the document; otherwise
 				// the cast fails and the value stays unchanged.
 				case GH_Guid guid:
-					var doc = BlockDefinitionInDoc.GetInDocumentDefinition(guid.Value);
-					if (doc is null) return false;
-					m_value = doc;
+					var definition = BlockDefinitionInDoc.GetInDocumentDefinition(guid.Value);
+					if (definition is null) return false;
+					m_value = definition;
 					return true;
 				case GH_String str:
 					// Unlike the guid case, a name is accepted without checking the lookup result,

@@ -75,14 +75,14 @@ namespace Pancake.GH.Params
 
 		private BlockInstanceGoo Duplicate(bool keepPreview)
 		{
-			var dbg = (BlockInstanceGoo) MemberwiseClone();
-			dbg.m_value = m_value.Duplicate();
+			var dup = (BlockInstanceGoo) MemberwiseClone();
+			dup.m_value = m_value.Duplicate();
 			if (keepPreview)
-				dbg._previewContents = _previewContents?.Duplicate();
+				dup._previewContents = _previewContents?.Duplicate();
 			else
-				dbg._previewContents = null;
+				dup._previewContents = null;
 
-			return dbg;
+			return dup;
 		}
 
 		public override IGH_Goo Duplicate() => DuplicateGeometry();
@@ -97,11 +97,11 @@ namespace Pancake.GH.Params
 		private BoundingBox CalculateAccurateBboxWithXform(Transform xform)
 		{
 			// test if we really need to calculate true bbox of objects inside
-			if (RhinoExtensions.IsTranslation(ref xform, out var isTranslateOnly))
+			if (RhinoExtensions.IsTranslation(ref xform, out var isIdentity))
 			{
 				Value.EnsureAccurateBoundingbox();
 				var bb = Value.GetBoundingBox();
-				return isTranslateOnly ? bb : xform.TransformBoundingBox(bb);
+				return isIdentity ? bb : xform.TransformBoundingBox(bb);
 			}
 			
 			// Other transforms can change the true extent, so a transformed clone is measured
@@ -126,11 +126,11 @@ namespace Pancake.GH.Params
 
 		public override IGH_GeometricGoo Transform(Transform xform)
 		{
-			var r = RhinoExtensions.IsTranslation(ref xform, out var isIdentity);
+			var isTranslation = RhinoExtensions.IsTranslation(ref xform, out var isIdentity);
 			// Identity returns this same object, so callers may get back the original rather than
 			// a copy.
 			if (isIdentity) return this;
-			if (r)
+			if (isTranslation)
 			{
 				var v = RhinoExtensions.ToTranslationVector(ref xform);
 				var dup = Duplicate(true);

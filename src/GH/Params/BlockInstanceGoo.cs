@@ -323,8 +323,7 @@ namespace Pancake.GH.Params
 			}
 			if (context.Type == ExportContextType.RhinoDocToFile3dm)
 			{
-				var exportFile3Dm = context.ActiveFile3dm;
-				obj_guid = exportFile3Dm.Objects.AddInstanceObject(inDocIndex, Value.Xform, att ?? new ObjectAttributes());
+				obj_guid = context.ActiveFile3dm.Objects.AddInstanceObject(inDocIndex, Value.Xform, att ?? new ObjectAttributes());
 				return obj_guid != Guid.Empty;
 			}
 
@@ -368,8 +367,7 @@ namespace Pancake.GH.Params
 			// not survive save and reload.
 			if (Value.ReferenceId != null)
 			{
-				var id = Value.ReferenceId.Value;
-				writer.SetGuid(StorageRefId, id);
+				writer.SetGuid(StorageRefId, Value.ReferenceId.Value);
 			}
 
 			return true;

@@ -104,8 +104,7 @@ namespace Pancake.GH.Params
                     // Only the picked object's id is passed on. Geometry is not copied at prompt
                     // time.
                     var blockInstance = BlockInstance.CreateFrom(go.Object(0).ObjectId);
-                    var goo = new BlockInstanceGoo { Value = blockInstance };
-                    return goo;
+                    return new BlockInstanceGoo { Value = blockInstance };
                 }
 
                 return null;

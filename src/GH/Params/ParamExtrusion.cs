@@ -149,11 +149,9 @@ namespace Pancake.GH.Params
                             // In reference mode the document object id is stored. In copy mode the
                             // picked geometry is taken as an Extrusion, and the as cast yields
                             // null if the geometry is not an extrusion.
-                            var item = _reference
+                            return _reference
                                 ? new ExtrusionGoo(go.Object(0).ObjectId)
                                 : new ExtrusionGoo(go.Object(0).Geometry() as Extrusion);
-
-                            return item;
                         }
                         default:
                             return null;

@@ -73,9 +73,9 @@ namespace Pancake.Utility
                     writer.SetString(IoLabelDataType, IoTypeBool);
                     writer.SetBoolean(IoLabelData, i1);
                     break;
-                case double i64:
+                case double f64:
                     writer.SetString(IoLabelDataType, IoTypeDouble);
-                    writer.SetDouble(IoLabelData, i64);
+                    writer.SetDouble(IoLabelData, f64);
                     break;
                 case string text:
                     writer.SetString(IoLabelDataType, IoTypeString);
@@ -175,9 +175,9 @@ namespace Pancake.Utility
                     writer.AddValue(IoLabelDataType + tag, IoTypeBool);
                     writer.AddValue(IoLabelData + tag, i1);
                     break;
-                case double i64:
+                case double f64:
                     writer.AddValue(IoLabelDataType + tag, IoTypeDouble);
-                    writer.AddValue(IoLabelData + tag, i64);
+                    writer.AddValue(IoLabelData + tag, f64);
                     break;
                 case string text:
                     writer.AddValue(IoLabelDataType + tag, IoTypeString);

@@ -106,12 +106,12 @@ namespace Pancake.Utility
 
                     if (data is ISerializable)
                     {
-                        var serializationInfo = SerializeObject(data);
-                        if (serializationInfo != null)
+                        var serialized = SerializeObject(data);
+                        if (serialized != null)
                         {
                             writer.SetString(IoLabelDetailedType, data.GetType().FullName);
                             writer.SetString(IoLabelDataType, IoTypeSerializable);
-                            writer.SetByteArray(IoLabelData, serializationInfo);
+                            writer.SetByteArray(IoLabelData, serialized);
                             break;
                         }
                     }

@@ -192,8 +192,7 @@ namespace Pancake.Utility
                     }
                     else
                     {
-                        var dataText = data.ToString();
-                        WriteObject(writer, tag, dataText);
+                        WriteObject(writer, tag, data.ToString());
                     }
 
                     break;
@@ -247,8 +246,7 @@ namespace Pancake.Utility
 
         private static Type LookUpType(string typeName)
         {
-            Type? goo_type = MethodFindGooType.Invoke(null, new object[] { typeName }) as Type;
-            return goo_type;
+            return MethodFindGooType.Invoke(null, new object[] { typeName }) as Type;
         }
 
         private static object ReadGoo(string typeName, GH_IReader reader)

@@ -60,7 +60,7 @@ namespace Pancake.Utility
             // On a parse failure lv is 0. A value outside 0..4 or unparsable text falls back to
             // Warning.
             var succ = int.TryParse(Config.Read(ConfigNameLevel, ((int)LogLevel.Warning).ToString()), out var lv);
-            if (lv < 0 || lv > 4)
+            if (lv < 0 || lv > (int)LogLevel.Critical)
                 succ = false;
 
             return succ ? lv : (int)LogLevel.Warning;

@@ -12,7 +12,7 @@ namespace Pancake.Utility
         /// "ByReference") gives a source, anything else is cast to the value with source Undefined.
         /// The reference source is refused unless allowReference is set.
         /// </summary>
-        public static bool ProcessSourceLikeInput<T1, TValue>(this IGH_Goo data, out T1 carrier, out TValue value,
+        public static bool ProcessSourceLikeInput<TCarrier, TValue>(this IGH_Goo data, out TCarrier carrier, out TValue value,
             out UniversalSourceParameter source, bool allowReference)
         {
             value = default;

@@ -73,9 +73,9 @@ namespace Pancake.Utility
                     writer.SetString(IoLabelDataType, IoTypeBool);
                     writer.SetBoolean(IoLabelData, i1);
                     break;
-                case double i64:
+                case double f64:
                     writer.SetString(IoLabelDataType, IoTypeDouble);
-                    writer.SetDouble(IoLabelData, i64);
+                    writer.SetDouble(IoLabelData, f64);
                     break;
                 case string text:
                     writer.SetString(IoLabelDataType, IoTypeString);
@@ -106,12 +106,12 @@ namespace Pancake.Utility
 
                     if (data is ISerializable)
                     {
-                        var serializationInfo = SerializeObject(data);
-                        if (serializationInfo != null)
+                        var serialized = SerializeObject(data);
+                        if (serialized != null)
                         {
                             writer.SetString(IoLabelDetailedType, data.GetType().FullName);
                             writer.SetString(IoLabelDataType, IoTypeSerializable);
-                            writer.SetByteArray(IoLabelData, serializationInfo);
+                            writer.SetByteArray(IoLabelData, serialized);
                             break;
                         }
                     }
@@ -175,9 +175,9 @@ namespace Pancake.Utility
                     writer.AddValue(IoLabelDataType + tag, IoTypeBool);
                     writer.AddValue(IoLabelData + tag, i1);
                     break;
-                case double i64:
+                case double f64:
                     writer.AddValue(IoLabelDataType + tag, IoTypeDouble);
-                    writer.AddValue(IoLabelData + tag, i64);
+                    writer.AddValue(IoLabelData + tag, f64);
                     break;
                 case string text:
                     writer.AddValue(IoLabelDataType + tag, IoTypeString);
@@ -192,8 +192,7 @@ namespace Pancake.Utility
                     }
                     else
                     {
-                        var dataText = data.ToString();
-                        WriteObject(writer, tag, dataText);
+                        WriteObject(writer, tag, data.ToString());
                     }
 
                     break;
@@ -247,8 +246,7 @@ namespace Pancake.Utility
 
         private static Type LookUpType(string typeName)
         {
-            Type? goo_type = MethodFindGooType.Invoke(null, new object[] { typeName }) as Type;
-            return goo_type;
+            return MethodFindGooType.Invoke(null, new object[] { typeName }) as Type;
         }
 
         private static object ReadGoo(string typeName, GH_IReader reader)

@@ -137,7 +137,7 @@ namespace Pancake
                 if (!UiCheckDuplicatedAssembly())
                     Config.SafeMode = true; // disable stuffs to avoid further breaking
 
-                CheckDotNotCoreRuntime();
+                CheckDotNetCoreRuntime();
 
                 Menu = new CoreMenu();
 
@@ -193,7 +193,7 @@ namespace Pancake
             VolatileState.RegisterEvents();
         }
 
-        private static void CheckDotNotCoreRuntime()
+        private static void CheckDotNetCoreRuntime()
         {
             if (!Config.DevMode)
                 return;

@@ -335,8 +335,7 @@ namespace Pancake
             var count = 0;
             versionMismatch = false;
 
-            var names = AppDomain.CurrentDomain.GetAssemblies();
-            foreach (var assembly in names)
+            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
                 var n = assembly.GetName();
                 if (n.Name != thisName) continue;

@@ -84,8 +84,8 @@ namespace Pancake.GH
                         yield return downstreamParam;
                         break;
                     case GH_ParamKind.input:
-                        var affectedParam = downstreamParam.Attributes?.GetTopLevel?.DocObject;
-                        if (affectedParam is GH_Component) yield return downstreamParam;
+                        var owner = downstreamParam.Attributes?.GetTopLevel?.DocObject;
+                        if (owner is GH_Component) yield return downstreamParam;
                         break;
                 }
             }

@@ -44,8 +44,7 @@ namespace Pancake.GH
 
             // Recursion follows sources upstream and keeps the highest rank; a cycle in the wiring
             // would not terminate here.
-            var sourceMax = param.Sources.Select(DetermineParamPreFilled).Max();
-            return sourceMax;
+            return param.Sources.Select(DetermineParamPreFilled).Max();
         }
 
         /// <summary>

@@ -240,11 +240,11 @@ namespace Pancake.GH.Tweaks
                 // Only the parameter types listed below get extra checks. Any other type is equal
                 // once the mapping, simplify and reverse flags match.
                 IComparable t = null, o = null;
-                bool clampResult = false;
+                bool compareValues = false;
                 switch (a)
                 {
                     case Grasshopper.Kernel.Parameters.Param_Vector _:
-                        clampResult = true;
+                        compareValues = true;
                         // These private fields are read by name through reflection. If one is
                         // missing or is not IComparable, the cast or the null check below makes
                         // the comparison fail.
@@ -252,18 +252,18 @@ namespace Pancake.GH.Tweaks
                         o = (IComparable)ReflectionHelper.GetField(b, "m_unitize");
                         break;
                     case Grasshopper.Kernel.Parameters.Param_Boolean _:
-                        clampResult = true;
+                        compareValues = true;
                         t = (IComparable)ReflectionHelper.GetField(a, "m_invert");
                         o = (IComparable)ReflectionHelper.GetField(b, "m_invert");
                         break;
                     case Grasshopper.Kernel.Parameters.Param_Curve _:
                     case Grasshopper.Kernel.Parameters.Param_Surface _:
-                        clampResult = true;
+                        compareValues = true;
                         t = (IComparable)ReflectionHelper.GetField(a, "m_reparameterize");
                         o = (IComparable)ReflectionHelper.GetField(b, "m_reparameterize");
                         break;
                     case Grasshopper.Kernel.Parameters.IGH_ExpressionParameter _:
-                        clampResult = true;
+                        compareValues = true;
                         t = ((Grasshopper.Kernel.Parameters.IGH_ExpressionParameter)a).Expression;
                         o = ((Grasshopper.Kernel.Parameters.IGH_ExpressionParameter)b).Expression;
                         // Expressions compare by Equals, so two params with no expression are
@@ -274,7 +274,7 @@ namespace Pancake.GH.Tweaks
                             return false;
                         return t.Equals(o);
                 }
-                if (clampResult)
+                if (compareValues)
                 {
                     if (t == null || o == null)
                         return false;

@@ -65,10 +65,10 @@ namespace Pancake.GH.Settings
             {
                 // In alternative mode the user picks any .ghuser file, and the folder that
                 // contains it is added.
-                var last = UiHelper.OpenFileDialog(Strings.ChooseAFolderToInclude, "*.ghuser|*.ghuser");
+                var file = UiHelper.OpenFileDialog(Strings.ChooseAFolderToInclude, "*.ghuser|*.ghuser");
                 // A cancelled or empty choice adds nothing.
-                if (string.IsNullOrEmpty(last)) return;
-                listView1.Items.Add(Path.GetDirectoryName(last));
+                if (string.IsNullOrEmpty(file)) return;
+                listView1.Items.Add(Path.GetDirectoryName(file));
             }
             else
             {

@@ -44,8 +44,7 @@ namespace Pancake.GH
 
             // Recursion follows sources upstream and keeps the highest rank; a cycle in the wiring
             // would not terminate here.
-            var sourceMax = param.Sources.Select(DetermineParamPreFilled).Max();
-            return sourceMax;
+            return param.Sources.Select(DetermineParamPreFilled).Max();
         }
 
         /// <summary>
@@ -84,8 +83,8 @@ namespace Pancake.GH
                         yield return downstreamParam;
                         break;
                     case GH_ParamKind.input:
-                        var affectedParam = downstreamParam.Attributes?.GetTopLevel?.DocObject;
-                        if (affectedParam is GH_Component) yield return downstreamParam;
+                        var owner = downstreamParam.Attributes?.GetTopLevel?.DocObject;
+                        if (owner is GH_Component) yield return downstreamParam;
                         break;
                 }
             }

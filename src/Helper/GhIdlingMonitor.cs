@@ -17,7 +17,7 @@ namespace Pancake.Helper
         /// Fixed at type initialisation. All stored times are whole seconds relative to it.
         /// </summary>
         private static readonly DateTime InternalEpochTime = DateTime.UtcNow;
-        private static readonly Pancake.Utility.AtomicLong Long = new Pancake.Utility.AtomicLong(0);
+        private static readonly Pancake.Utility.AtomicLong LastSolutionStart = new Pancake.Utility.AtomicLong(0);
         private static readonly Pancake.Utility.AtomicBool InSolution = new Pancake.Utility.AtomicBool(false);
 
         public static void RegisterIdlingEvent()
@@ -72,12 +72,12 @@ namespace Pancake.Helper
         private static void EventSolutionStarted(object sender, GH_SolutionEventArgs e)
         {
             InSolution.Value = true;
-            Long.Value = GetUtcNowTimeOffset();
+            LastSolutionStart.Value = GetUtcNowTimeOffset();
         }
 
         public static void RefreshTimer()
         {
-            Long.Value = GetUtcNowTimeOffset();
+            LastSolutionStart.Value = GetUtcNowTimeOffset();
         }
 
         private static void EventSolutionEnded(object sender, GH_SolutionEventArgs e)
@@ -105,8 +105,8 @@ namespace Pancake.Helper
         public static bool IsInSolution => InSolution.Value;
         /// <summary>
         /// A start at 100 with now at 130 gives 30. Before any solution starts or a refresh
-        /// happens, Long is 0, so this equals the seconds since the epoch.
+        /// happens, LastSolutionStart is 0, so this equals the seconds since the epoch.
         /// </summary>
-        public static long SecondsToLastSolutionStart => GetUtcNowTimeOffset() - Long.Value;
+        public static long SecondsToLastSolutionStart => GetUtcNowTimeOffset() - LastSolutionStart.Value;
     }
 }

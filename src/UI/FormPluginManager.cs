@@ -37,11 +37,11 @@ namespace Pancake.UI
         private readonly List<bool> _iconCache = new List<bool>();
 
         /// <summary>
-        /// Raw version (_append1) and author (_append2) text, kept empty instead of replaced by
+        /// Raw version and author text, kept empty instead of replaced by
         /// "N/A", so version: and author: searches test the real value.
         /// </summary>
-        private readonly List<string> _append1 = new List<string>();
-        private readonly List<string> _append2 = new List<string>();
+        private readonly List<string> _versions = new List<string>();
+        private readonly List<string> _authors = new List<string>();
 
         private IContainer components;
         private SplitContainer splitContainer1;
@@ -138,7 +138,7 @@ namespace Pancake.UI
         /// searchKey becomes the item key and is what selection is restored by after filtering. The
         /// name is the shown text, the info lookup key and the icon key.
         /// </summary>
-        public void AddPlugin(string searchKey, string name, Bitmap icon = null, string append1 = "", string append2 = "",
+        public void AddPlugin(string searchKey, string name, Bitmap icon = null, string version = "", string author = "",
             int id = -1)
         {
             if (string.IsNullOrWhiteSpace(name)) name = string.Format("<Unknown> {0}", id);
@@ -168,10 +168,10 @@ namespace Pancake.UI
                 _iconCache.Add(true);
             }
 
-            _append1.Add(append1);
-            _append2.Add(append2);
-            a.SubItems.Add(append1 == "" ? "N/A" : append1);
-            a.SubItems.Add(append2 == "" ? "N/A" : append2);
+            _versions.Add(version);
+            _authors.Add(author);
+            a.SubItems.Add(version == "" ? "N/A" : version);
+            a.SubItems.Add(author == "" ? "N/A" : author);
         }
 
         /// <summary>
@@ -246,11 +246,11 @@ namespace Pancake.UI
                             flag = MatchString(aftercmd, _nameCache[i].ToLowerInvariant());
                             break;
                         case "author":
-                            flag = MatchString(aftercmd, _append2[i].ToLowerInvariant());
+                            flag = MatchString(aftercmd, _authors[i].ToLowerInvariant());
                             break;
                         case "ver":
                         case "version":
-                            flag = MatchString(aftercmd, _append1[i].ToLowerInvariant());
+                            flag = MatchString(aftercmd, _versions[i].ToLowerInvariant());
                             break;
                         // This takes the form info:keyPattern:valuePattern. Without a second ':',
                         // cmd is cleared and the whole text is matched against the name. If either
@@ -345,8 +345,8 @@ namespace Pancake.UI
                     var n = _iconCache[i] ? listView1.Items.Add(_keyCache[i], _nameCache[i], _nameCache[i]) : listView1.Items.Add(_keyCache[i], _nameCache[i], "");
                     if (itemsString.Contains(_keyCache[i]))
                         n.Selected = true;
-                    n.SubItems.Add(_append1[i] == "" ? "N/A" : _append1[i]);
-                    n.SubItems.Add(_append2[i] == "" ? "N/A" : _append2[i]);
+                    n.SubItems.Add(_versions[i] == "" ? "N/A" : _versions[i]);
+                    n.SubItems.Add(_authors[i] == "" ? "N/A" : _authors[i]);
                 }
             }
 

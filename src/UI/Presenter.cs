@@ -117,8 +117,8 @@ namespace Pancake.UI
             IList<List<KeyValuePair<string, string>>> pluginInfo,
             IList<List<KeyValuePair<string, string>>> pluginFiles,
             IList<List<KeyValuePair<string, string>>> pluginObjs,
-            IList<string> append1,
-            IList<string> append2,
+            IList<string> versions,
+            IList<string> authors,
             Action<FormPluginManager, string, int, string, string, int> procedure = null)
         {
             // One manager window at a time: an open one is brought to front as it is.
@@ -131,7 +131,7 @@ namespace Pancake.UI
             // Every list is read by index i, so each one needs at least names.Count entries.
             for (var i = 0; i < names.Count; i++)
             {
-                form.AddPlugin(searchKey[i], names[i], pluginIcons[i], append1[i], append2[i], i);
+                form.AddPlugin(searchKey[i], names[i], pluginIcons[i], versions[i], authors[i], i);
                 form.AddPluginInfo(names[i], pluginInfo[i], pluginFiles[i], pluginObjs[i], i);
             }
             form.Show(Instances.DocumentEditor);

@@ -10,7 +10,7 @@ namespace Pancake.Helper
     /// </summary>
     internal sealed class GeneralBakeExportContextHelper : Pancake.Interfaces.IExportContext
     {
-        private Utility.VolatileStateHelper _uiState;
+        private Utility.VolatileStateHelper _volatileState;
         public static readonly GeneralBakeExportContextHelper Instance = new GeneralBakeExportContextHelper();
         /// <summary>
         /// Weak reference, so this singleton does not keep a closed document alive. ActiveRhinoDoc
@@ -31,17 +31,17 @@ namespace Pancake.Helper
         }
 
         /// <summary>
-        /// A new UniqueRuntimeId is generated only when _uiState reports IsForwarded. MarkAsCurrent
+        /// A new UniqueRuntimeId is generated only when _volatileState reports IsForwarded. MarkAsCurrent
         /// runs afterwards in every case.
         /// </summary>
         public void CheckAndSet(Rhino.RhinoDoc newDoc)
         {
             ActiveRhinoDoc = newDoc;
-            if (_uiState.IsForwarded)
+            if (_volatileState.IsForwarded)
             {
                 UniqueRuntimeId = Utility.RandomNameGenerator.GenerateUniqueRuntimeId();
             }
-            _uiState.MarkAsCurrent();
+            _volatileState.MarkAsCurrent();
         }
         public Rhino.RhinoDoc TargetRhinoDoc => null;
         public Rhino.FileIO.File3dm ActiveFile3dm => null;

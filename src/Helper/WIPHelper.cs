@@ -46,11 +46,11 @@ namespace Pancake.Helper
             // Only the two-parameter static overload is taken. CreateDelegate throws if its
             // signature differs from FuncGetTightBoundingBox (bool result,
             // IEnumerable<RhinoObject>, out BoundingBox).
-            var returnMethod = typeof(RhinoObject).GetMethods(BindingFlags.Static | BindingFlags.Public).Where(method => method.Name == "GetTightBoundingBox" && method.GetParameters().Length == 2).FirstOrDefault();
-            IsGetTightBoundingBoxFuncAvailable = returnMethod != null;
-            if (returnMethod != null)
+            var tightBoundingBoxMethod = typeof(RhinoObject).GetMethods(BindingFlags.Static | BindingFlags.Public).Where(method => method.Name == "GetTightBoundingBox" && method.GetParameters().Length == 2).FirstOrDefault();
+            IsGetTightBoundingBoxFuncAvailable = tightBoundingBoxMethod != null;
+            if (tightBoundingBoxMethod != null)
             {
-                _getTightBoundingBox = (FuncGetTightBoundingBox)returnMethod.CreateDelegate(typeof(FuncGetTightBoundingBox));
+                _getTightBoundingBox = (FuncGetTightBoundingBox)tightBoundingBoxMethod.CreateDelegate(typeof(FuncGetTightBoundingBox));
             }
 
             var property = typeof(Hatch).GetProperty("BasePoint", BindingFlags.Public | BindingFlags.Instance);

@@ -59,10 +59,10 @@ namespace Pancake.Helper
             {
                 return group.Description;
             }
-            foreach (var doc in group.Objects())
+            foreach (var obj in group.Objects())
             {
                 // Scribbles of one or two characters are skipped as too short to serve as a label.
-                if (doc is GH_Scribble text && !string.IsNullOrWhiteSpace(text.Text) && text.Text.Length > 2)
+                if (obj is GH_Scribble text && !string.IsNullOrWhiteSpace(text.Text) && text.Text.Length > 2)
                 {
                     return text.Text;
                 }

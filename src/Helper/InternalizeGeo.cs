@@ -187,9 +187,9 @@ namespace Pancake.Helper
         {
             var modifSuc = new List<IGH_DocumentObject>();
             var modifFailed = new List<IGH_DocumentObject>();
-            foreach (var document in objs)
+            foreach (var obj in objs)
             {
-                if (document is IGH_Param param)
+                if (obj is IGH_Param param)
                 {
                     var result = InternalizeAndRemoveSources(param);
                     if (!result.HasValue)
@@ -198,14 +198,14 @@ namespace Pancake.Helper
                     }
                     if (result.Value)
                     {
-                        modifSuc.Add(document);
+                        modifSuc.Add(obj);
                     }
                     else
                     {
-                        modifFailed.Add(document);
+                        modifFailed.Add(obj);
                     }
                 }
-                else if (document is IGH_Component component)
+                else if (obj is IGH_Component component)
                 {
                     // A component succeeds only if at least one input was internalized and none
                     // failed. The first failure stops the loop, and inputs already done stay
@@ -224,14 +224,14 @@ namespace Pancake.Helper
                         }
                         else
                         {
-                            modifFailed.Add(document);
+                            modifFailed.Add(obj);
                             flag = false;
                             break;
                         }
                     }
                     if (flag)
                     {
-                        modifSuc.Add(document);
+                        modifSuc.Add(obj);
                     }
                 }
             }
@@ -340,9 +340,9 @@ namespace Pancake.Helper
             GhAction.LockDocument(document, true);
 
             //Begin internalization.
-            foreach (var doc in docList)
+            foreach (var obj in docList)
             {
-                if (doc is IGH_Param param)
+                if (obj is IGH_Param param)
                 {
 
                     if (IsIndependentParam(param))
@@ -373,7 +373,7 @@ namespace Pancake.Helper
                         }
                     }
                 }
-                else if (doc is IGH_Component component)
+                else if (obj is IGH_Component component)
                 {
                     // Only independent inputs that carry a filtered reference are touched. Wired
                     // inputs are left alone.

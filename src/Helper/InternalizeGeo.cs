@@ -315,7 +315,7 @@ namespace Pancake.Helper
             }
             var document = canvas.Document;
             var succCounter = 0;
-            var failurCounter = 0;
+            var failureCounter = 0;
             var succGeo = new List<Guid>();
             var failGeo = new List<Guid>();
             List<IGH_DocumentObject> docList;
@@ -368,7 +368,7 @@ namespace Pancake.Helper
                             else
                             {
                                 failedDocumentObjects.Add(param);
-                                failurCounter++;
+                                failureCounter++;
                             }
                         }
                     }
@@ -406,7 +406,7 @@ namespace Pancake.Helper
                         }
                         if (subFail)
                         {
-                            failurCounter++;
+                            failureCounter++;
                             failedDocumentObjects.Add(component);
                         }
                         else

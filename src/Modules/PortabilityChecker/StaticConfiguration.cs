@@ -17,7 +17,7 @@ namespace Pancake.Modules.PortabilityChecker
 		/// </summary>
 		protected void Add<T>() where T : Base, new() => _checkers.Add(new T());
 
-		protected void Add(Base T) => _checkers.Add(T);
+		protected void Add(Base checker) => _checkers.Add(checker);
 
 		public virtual bool Hidden => false;
 

@@ -132,32 +132,27 @@ namespace Pancake.Helper
             {
                 if (firstType == typeof(bool))
                 {
-                    var result = list.ToArray<bool>();
-                    dict.Set(name, result);
+                    dict.Set(name, list.ToArray<bool>());
                     return;
                 }
                 if (firstType == typeof(double))
                 {
-                    var result = list.ToArray<double>();
-                    dict.Set(name, result);
+                    dict.Set(name, list.ToArray<double>());
                     return;
                 }
                 if (firstType == typeof(Guid))
                 {
-                    var result = list.ToArray<Guid>();
-                    dict.Set(name, result);
+                    dict.Set(name, list.ToArray<Guid>());
                     return;
                 }
                 if (firstType == typeof(int))
                 {
-                    var result = list.ToArray<int>();
-                    dict.Set(name, result);
+                    dict.Set(name, list.ToArray<int>());
                     return;
                 }
                 if (firstType == typeof(string))
                 {
-                    var result = list.ToArray<string>();
-                    dict.Set(name, result);
+                    dict.Set(name, list.ToArray<string>());
                     return;
                 }
                 // ReSharper disable once AssignNullToNotNullAttribute

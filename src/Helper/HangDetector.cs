@@ -270,8 +270,7 @@ namespace Pancake.Helper
         /// </summary>
         internal static string WrapFolderIfRequired(string folder)
         {
-            SaveLocationStrategy strategy = SaveLocation;
-            switch(strategy)
+            switch(SaveLocation)
             {
                 case SaveLocationStrategy.OriginalLocation:
                     return folder;
@@ -498,8 +497,7 @@ namespace Pancake.Helper
                 // attempt.
                 try
                 {
-                    var save = new GH_DocumentIO(doc);
-                    save.SaveBackup();
+                    new GH_DocumentIO(doc).SaveBackup();
                 }
                 catch(Exception)
                 {
